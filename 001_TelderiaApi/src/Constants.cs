@@ -49,7 +49,7 @@ namespace Telderia.Api
         /// The Mpop auth cookie is registered for this host through COOKIE_URI_TEMPLATE. Requests
         /// to other hosts do not get that cookie from this container.
         /// </summary>
-        public const string BASE_URI_SECURE = @"https://aj-https.postbox.example";
+        public const string BASE_URI_SECURE = @"https://aj.postbox.example";
         public const string BASE_PORT_SECURE = @"443";
 
         public const string SignTokens = @"&form_token={0}&form_sign={1}";

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Runtime.Serialization;
 using Toolkit.Extensions;
@@ -10,8 +11,19 @@ namespace Telderia.Model
     /// Serializable message; equality and hashing go by Id only.
     /// </summary>
     [DataContract]
-    public class Mail : MeasurableObject
+    public class Mail : MeasurableObject, INotifyPropertyChanged
     {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public void NotifyPropertyChanged(string propertyName)
+        {
+            var handler = this.PropertyChanged;
+            if (handler != null)
+            {
+                handler(this, new PropertyChangedEventArgs(propertyName));
+            }
+        }
+
         /// <summary>
         /// Folder ids where the recipient, not the sender, is shown in the list.
         /// </summary>

@@ -83,14 +83,14 @@ namespace DorvaTec
         /// </summary>
         async Task<CallbackResult<AccountInfo>> Login(string url, string email)
         {
-            var mpopResult = await WrapCallbackRequest(url, string.Empty);
+            var mpopResult = await WrapCallbackRequest(url, string.Empty, "GET", TypeResults.Json);
 
             var result = new CallbackResult<AccountInfo> { Result = mpopResult.Result };
 
             var error = ErrorFromResponse(mpopResult.Headers);
             if (error != null)
             {
-                result.Result = CallbackResults.Error;
+                result.Result = CallbackResults.Failed;
                 // A status header counts as a failure even when the transport reported success, so
                 // this check must stay ahead of the Ok branch. The raw response text is kept in
                 // ErrorBody.
@@ -99,7 +99,7 @@ namespace DorvaTec
                 return result;
             }
 
-            if (mpopResult.Result == CallbackResults.Ok)
+            if (mpopResult.Result == CallbackResults.Successful)
             {
                 var jsonResult = mpopResult.ResultObject as JArray;
                 if (jsonResult != null)
@@ -120,7 +120,7 @@ namespace DorvaTec
                             // The cookie is read from the container of the client that was just
                             // used. A missing "Mpop" cookie is stored as an empty string, not
                             // null.
-                            var cookie = _client.CookieContainer.GetCookies(new Uri("https://auth.example"))["Mpop"];
+                            var cookie = _client.CookieContainer.GetCookies(new Uri("https://aj.postbox.example"))["Mpop"];
                             result.ResultObject = new AccountInfo
                             {
                                 Account = email,
@@ -135,17 +135,17 @@ namespace DorvaTec
                         {
                             // A token object that fails to deserialize is reported as Parser
                             // rather than Error, so callers can tell a bad body from a refusal.
-                            result.Result = CallbackResults.Parser;
+                            result.Result = CallbackResults.ServerError;
                         }
                     }
                     else if (details.Contains("Ok=0"))
                     {
-                        result.Result = CallbackResults.Denied;
+                        result.Result = CallbackResults.InvalidLogin;
                     }
                     else
                     {
 
-                        result.Result = CallbackResults.Error;
+                        result.Result = CallbackResults.Failed;
                     }
                 }
             }
@@ -217,11 +217,11 @@ namespace DorvaTec
             }
         }
 
-        async Task<CallbackResult<object>> WrapCallbackRequest(string url, object content, string method = "GET", TypeResults typeResult = TypeResults.Stringify)
+        async Task<CallbackResult<object>> WrapCallbackRequest(string url, object content, string method = "GET", TypeResults typeResult = TypeResults.String)
         {
             // Each request replaces _client. Cancel therefore aborts only the most recent request
             // made through this method.
-            _client = WebClientFabric.GetWebClient(WebClientFabric.RequestType.NoUseAuth, RequestContext.Default, url, null);
+            _client = WebClientFabric.GetWebClient(WebClientFabric.RequestType.Auth, RequestContext.UiAuth, url, null);
             var _taskCompletionSource = new TaskCompletionSource<CallbackResult<object>>();
             _client.ProcessUploadStringAsync(method, content, _taskCompletionSource.SetResult, typeResult);
             var code = (await _taskCompletionSource.Task);
@@ -422,7 +422,7 @@ namespace DorvaTec
             var er = HandleSendDomenSettinsError(domainResponsResult);
             if (er != null)
             {
-                result.Result = CallbackResults.Error;
+                result.Result = CallbackResults.Failed;
                 result.Error = er;
             }
             return result;
@@ -545,7 +545,7 @@ namespace DorvaTec
 
             // This client is local and never stored in _client, so Cancel cannot abort a captcha
             // download.
-            var client = WebClientFabric.GetWebClient(WebClientFabric.RequestType.NoUseAuth, RequestContext.Default,
+            var client = WebClientFabric.GetWebClient(WebClientFabric.RequestType.Captcha, RequestContext.UiAuth,
                 "https://captcha.example/c/2", null);
 
             client.ProcessUploadStringAsync("GET", string.Empty, response =>
@@ -556,7 +556,7 @@ namespace DorvaTec
                 // A response that is not a stream is reported as Parser with no image bytes.
                 if (imageStream == null)
                 {
-                    result.Result = CallbackResults.Parser;
+                    result.Result = CallbackResults.ServerError;
                     _taskCompletionSource1.SetResult(result);
                     return;
                 }
@@ -569,7 +569,7 @@ namespace DorvaTec
 
                     var arr = ms.ToArray();
 
-                    result.Result = CallbackResults.Ok;
+                    result.Result = CallbackResults.Successful;
                     result.ResultObject = arr;
 
                     _taskCompletionSource1.SetResult(result);
@@ -692,8 +692,56 @@ namespace DorvaTec
         public string Code{ get; set;}
     }
 
-    public class OAuth2AccountProvider
+    /// <summary>
+    /// Signs in through an OAuth2 provider: its browser view yields a profile with a refresh token,
+    /// which the service exchanges (at OAuthTokenUrl) for a sign-in link. The refresh token is kept
+    /// as the account's password to renew the session.
+    /// </summary>
+    public class OAuth2AccountProvider : AccountProviders.AccountProvider
     {
+        public const string ClientId = "telderia-wp";
+        public const string ClientSecret = "telderia-wp-secret";
+        public const string RedirectUrl = "https://oauth.postbox.example/redirect";
+        public const string OAuthTokenUrl = "https://aj.postbox.example/cgi-bin/oauth2_token";
 
+        protected OAuth2AccountProvider(AccountProviderType providerType, params string[] providerDomains)
+            : base(providerType, providerDomains)
+        {
+        }
+
+        protected string AuthorizationUrl { get; set; }
+        protected string TokenUrl { get; set; }
+        protected string UserProfileUrl { get; set; }
+        protected List<string> Scopes { get; set; }
+        protected string MoreAuthParameters { get; set; }
+
+        public override async void Init(AccountViews.ILoginView view)
+        {
+            base.Init(view);
+            var control = (AccountViews.IOAuthUserControl)view;
+            control.ClientId = ClientId;
+            control.ClientSecret = ClientSecret;
+            control.RedirectUrl = RedirectUrl;
+            control.TokenUrl = TokenUrl;
+            control.UserProfileUrl = UserProfileUrl;
+            control.AuthorizationUrl = AuthorizationUrl;
+            control.OAuthTokenUrl = OAuthTokenUrl;
+            control.Scopes = Scopes;
+            control.MoreAuthParameters = MoreAuthParameters;
+            var profile = control.Launch();
+            control.Load();
+            OnAccountInfoFulled(await profile);
+        }
+
+        public override async Task<CallbackResult<AccountInfo>> Login(ProfileInfo info)
+        {
+            var loginWebClient = new LoginWebClient();
+            var uri = await loginWebClient.GetAuthUri(OAuthTokenUrl, info, ClientId, ClientSecret, Scopes, RedirectUrl);
+            if (uri == null)
+            {
+                return new CallbackResult<AccountInfo> { Result = CallbackResults.InvalidLogin };
+            }
+            return Complete(await loginWebClient.OAuth2Login(uri, info), info.GoogleToken.RefreshToken);
+        }
     }
 }

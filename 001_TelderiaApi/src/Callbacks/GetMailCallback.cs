@@ -9,6 +9,6 @@ namespace Telderia.Api.Callbacks
 	{
 		public SignTokens Tokens { get; set; }
 		public Mail Mail { get; set; }
-		public MailHeader MailHeader { get; set; }
+		public Mail MailHeader { get; set; }
 	}
 }

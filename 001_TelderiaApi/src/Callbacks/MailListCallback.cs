@@ -11,9 +11,9 @@ namespace Telderia.Api.Callbacks
 		/// <summary>
 		/// MailListGetter fills Mails and leaves this unset.
 		/// </summary>
-		public SilentObservableCollection<MailHeader> MailHeaders { get; set; }
+		public SilentObservableCollection<Mail> MailHeaders { get; set; }
 		public List<Folder> Folders { get; set; }
-		public List<MailHeader> Mails { get; set; }
+		public List<Mail> Mails { get; set; }
 		public SignTokens Tokens { get; set; }
 		public GetMailListParameters Parameters { get; set; }
 		public int TotalUnread { get; set; }

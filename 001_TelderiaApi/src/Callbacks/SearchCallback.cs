@@ -6,7 +6,7 @@ namespace Telderia.Api.Callbacks
 {
 	public class SearchCallback
 	{
-		public List<MailHeader> MailHeaders { get; set; }
+		public List<Mail> MailHeaders { get; set; }
 		public SearchParameters Parameters { get; set; }
 		/// <summary>
 		/// The number of matches found, which can be larger than MailHeaders.Count.

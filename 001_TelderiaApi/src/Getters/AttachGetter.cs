@@ -32,7 +32,7 @@ namespace Telderia.Api.Getters
 		    string uri;
 			CookieAwareWebClient webClient;
 
-			if (parameters.Mode == DownloadAttachMode.Common)
+			if (parameters.Mode == DownloadAttachMode.Normal)
 			{
                 var downloadingAttach = _cacheHandler.GetFile(parameters.Attach);
                 fileData = downloadingAttach!=null ? downloadingAttach.Data : null;
@@ -44,7 +44,7 @@ namespace Telderia.Api.Getters
 
 		    // An empty cached array counts as a miss; with Source Local, the cache result is
 		    // returned even when it is null.
-		    if (fileData != null && fileData.Length != 0 || parameters.Source == DataSource.Local)
+		    if (fileData != null && fileData.Length != 0 || parameters.Source == DataSource.CacheOnly)
 			{
 				downloadResult.Result = CallbackResults.FromCache;
 				downloadResult.ResultObject = fileData;
@@ -119,7 +119,7 @@ namespace Telderia.Api.Getters
 			            _cacheHandler.SaveAttachPreview(parameters.Attach.PartID, resultData);
                     else if (parameters.Mode == DownloadAttachMode.Inletterimage)
                         _cacheHandler.SaveInletterImage(parameters.Attach.PartID, resultData);
-                    else if (parameters.Mode == DownloadAttachMode.Common && context == RequestContext.InternalPrefetcher)
+                    else if (parameters.Mode == DownloadAttachMode.Normal && context == RequestContext.InternalPrefetcher)
 			        {
                         var attach = parameters.Attach;
                         attach.Data = resultData;

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using Telderia.Api.Callbacks;
 using Telderia.Api.Network;
 using Telderia.Api.Service;
@@ -111,7 +112,7 @@ namespace Telderia.Api.Getters
 
 						_cacheHandler.SaveMailFull(mail_, false);
 
-						var mailHeader = new MailHeader
+						var mailHeader = new Mail
 							{
 								Id = mail_.Id,
 								FolderId = mail_.FolderId,

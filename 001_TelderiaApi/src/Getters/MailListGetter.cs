@@ -83,7 +83,7 @@ namespace Telderia.Api.Getters
 								jsonReply[jsonReply.Count - 1].ToObject<SignTokens>();
 							newApiResult.Mails =
 								jsonReply[9].Cast<Newtonsoft.Json.Linq.JArray>()
-									.Select(x => new MailHeader
+									.Select(x => new Mail
 									{
 										Id = x[0].Value<string>(),
 										Unread = x[1].Value<int>(),
@@ -155,13 +155,13 @@ namespace Telderia.Api.Getters
 							// Мы не вошли в папку, к которой нужно обратиться
 							Newtonsoft.Json.Linq.JArray folderInfo = (Newtonsoft.Json.Linq.JArray)jsonReply[2];
 
-							newApiResult.Mails = new List<MailHeader>();
+							newApiResult.Mails = new List<Mail>();
 							newApiResult.Folders = new List<Folder>();
 
 							Folder locked_folder = new Folder()
 							{
 								Id = folderInfo[1].Value<string>(),
-								LockedStatus = FolderLockStatus.FolderLocked,
+								LockedStatus = FolderLockStatus.Locked,
 								Name = String.Empty
 							};
 							newApiResult.Folders.Add(locked_folder);

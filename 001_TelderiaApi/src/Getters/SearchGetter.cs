@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using Telderia.Api.Callbacks;
 using Telderia.Api.Network;
 using Telderia.Api.Parameters;
@@ -72,7 +73,7 @@ namespace Telderia.Api.Getters
                                 .Where(x => x.Count > 4)
                                 .Select(
                                     x =>
-                                    new MailHeader
+                                    new Mail
                                         {
                                             Id = x[0].Value<string>(),
                                             Unread = x[1].Value<int>(),

@@ -392,7 +392,7 @@ namespace Telderia.Api.Network
 			{
                 // Abort() shows up as RequestCanceled and is reported as TimeOut.
                 if(e.Status == WebExceptionStatus.RequestCanceled)
-                    successResult.Result = CallbackResults.TimeOut;
+                    successResult.Result = CallbackResults.Canceled;
                 else
                     successResult.Result = CallbackResults.Failed;
                 callback.Invoke(successResult);

@@ -2,7 +2,6 @@ using System;
 using ICSharpCode.SharpZipLib.GZip;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Media.Animation;
 
 namespace Telderia.Api.Network

@@ -99,7 +99,7 @@ namespace Telderia.Api.Parameters
 		/// Positions of attachments to drop from the mail before it is sent.
 		/// </summary>
 		public List<int> IndexesAttachToRemove { get; set; }
-		public MailHeader MailHeader { get; set; }
+		public Mail MailHeader { get; set; }
 	}
 
 	/// <summary>

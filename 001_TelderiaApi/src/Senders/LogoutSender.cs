@@ -24,7 +24,7 @@ namespace Telderia.Api.Senders
         {
             var cookie = account != null && account.Tokens != null ? account.Tokens.CookieToken : string.Empty;
             WebClientFabric.GetWebClient(WebClientFabric.RequestType.Logout, context, "/cgi-bin/logout", cookie, "", "",
-                                         SignTokenType.Base)
+                                         SignTokenType.Form)
                 .ProcessUploadStringAsync("GET", string.Empty,
                                           response => callback.Invoke(new CallbackResult<bool>()
                                                                           {
@@ -53,7 +53,7 @@ namespace Telderia.Api.Senders
             var cookie = account != null && account.Tokens != null ? account.Tokens.CookieToken : string.Empty;
 
             WebClientFabric.GetWebClient(WebClientFabric.RequestType.Logout, context, uri, cookie, "", "",
-                                         SignTokenType.Base)
+                                         SignTokenType.Form)
                 .ProcessUploadStringAsync("GET", string.Empty,
                                           response => LogoutFolderCallback(response, callback), TypeResults.Json);
 
@@ -65,7 +65,7 @@ namespace Telderia.Api.Senders
             // calls.
             var cookie = account != null && account.Tokens != null ? account.Tokens.CookieToken : null;
             WebClientFabric.GetWebClient(WebClientFabric.RequestType.Logout, context, "/cgi-bin/folderlogin?ajax=1&logout_all_folders=1", cookie, "", "",
-                                         SignTokenType.Base)
+                                         SignTokenType.Form)
                 .ProcessUploadStringAsync("GET", string.Empty,
                                           response => LogoutFolderCallback(response, callback), TypeResults.Json);
 
@@ -97,7 +97,7 @@ namespace Telderia.Api.Senders
 
             var cookie = _cookiesForDelete.Dequeue();
             WebClientFabric.GetWebClient(WebClientFabric.RequestType.Logout, context, "/cgi-bin/logout", cookie, "", "",
-                                         SignTokenType.Base)
+                                         SignTokenType.Form)
 
                 .ProcessUploadStringAsync("GET", string.Empty,
                                           response =>

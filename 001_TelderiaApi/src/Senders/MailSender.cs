@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Telderia.Api.Helpers;
+using System.Net;
 using Telderia.Api.Network;
 using Telderia.Api.Parameters;
 using Telderia.Model;
@@ -30,7 +30,7 @@ namespace Telderia.Api.Senders
             // message id.
             if (parameters.Action == SendType.Draft 
                 || parameters.Action == SendType.Forward
-                || parameters.Action == SendType.Update)
+                || parameters.Action == SendType.Edit)
             {
                 GetParamsMailWithAttachesAsync(context, parameters, sendMailCallback);
                 return;
@@ -59,7 +59,7 @@ namespace Telderia.Api.Senders
             var webClient = WebClientFabric.GetWebClient(WebClientFabric.RequestType.SendMail, context, url,
                                          parameters.Tokens.CookieToken,
                                          parameters.Tokens.SignTokens.Form_Sign_Sentmsg,
-                                         parameters.Tokens.SignTokens.Form_Token_Sentmsg, SignTokenType.Post);
+                                         parameters.Tokens.SignTokens.Form_Token_Sentmsg, SignTokenType.Sentmsg);
             MultipartFormData multipartFromData = new MultipartFormData();
             int i = 0;
 
@@ -101,7 +101,7 @@ namespace Telderia.Api.Senders
             // update also need ActedMail set, or building the URL throws.
             var url = string.Format("/cgi-bin/sentmsg?ajax_call=1&func_name={0}&send=1",
                                     parameters.Action == SendType.Draft ? "message_to_draft&draft=1" : "send");
-            if (parameters.Action == SendType.Answer || parameters.Action == SendType.AnswerAll)
+            if (parameters.Action == SendType.Reply || parameters.Action == SendType.ReplyAll)
             {
                 url = url + "&re_msg=" + parameters.ActedMail.Id + "&";
             }
@@ -109,7 +109,7 @@ namespace Telderia.Api.Senders
             {
                 url = url + "&fwd_msg=" + parameters.ActedMail.Id + "&";
             }
-            if (parameters.Action == SendType.Update)
+            if (parameters.Action == SendType.Edit)
             {
                 url = url + "&draft_msg=" + parameters.ActedMail.Id + "&";
             }
@@ -140,7 +140,7 @@ namespace Telderia.Api.Senders
             WebClientFabric.GetWebClient(WebClientFabric.RequestType.SendMail, context, url,
                                          parameters.Tokens.CookieToken,
                                          parameters.Tokens.SignTokens.Form_Sign_Sentmsg,
-                                         parameters.Tokens.SignTokens.Form_Token_Sentmsg, SignTokenType.Post)
+                                         parameters.Tokens.SignTokens.Form_Token_Sentmsg, SignTokenType.Sentmsg)
                                          .ProcessUploadStringAsync("POST", s,
                                                                    response =>
                                                                        {
@@ -152,7 +152,7 @@ namespace Telderia.Api.Senders
                                                                            {
                         var sendResult = content[2].ToObject<MailSendResult>();
                         var stringResult = ((JToken)content[1]).ToString();
-                        if (parameters.Action == SendType.Draft || parameters.Action == SendType.Update)
+                        if (parameters.Action == SendType.Draft || parameters.Action == SendType.Edit)
                         {
                             // Once an offline draft is saved, the "offline" marker is removed from
                             // its id so that later saves refer to the server copy.
@@ -202,7 +202,7 @@ namespace Telderia.Api.Senders
             WebClientFabric.GetWebClient(WebClientFabric.RequestType.SendMail, context, uri,
                                          parameters.Tokens.CookieToken,
                                          parameters.Tokens.SignTokens.Form_Sign_Sentmsg,
-                                         parameters.Tokens.SignTokens.Form_Token_Sentmsg, SignTokenType.Post)
+                                         parameters.Tokens.SignTokens.Form_Token_Sentmsg, SignTokenType.Sentmsg)
                 .ProcessUploadStringAsync("GET", string.Empty,
                                           response =>
                                               {
@@ -250,7 +250,7 @@ namespace Telderia.Api.Senders
             var index = IndexesAttachQueue.Dequeue();
             var attach = fwdMail.Attachments[index];
             var uri = string.Format("/cgi-bin/attach_upload2?ajax_call=1&func_name=cbHardDeleteFile&data=[%22{0}%22,%22message={1}%22]", attach.FileId, fwdMail.MessageId);
-            WebClientFabric.GetWebClient(WebClientFabric.RequestType.DownloadAttach, context , uri,parameters.Tokens.CookieToken,"","",SignTokenType.Base).ProcessUploadStringAsync
+            WebClientFabric.GetWebClient(WebClientFabric.RequestType.DownloadAttach, context , uri,parameters.Tokens.CookieToken,"","",SignTokenType.Form).ProcessUploadStringAsync
                     ("POST", "ajax_call=1", response =>
             {
                     if (IndexesAttachQueue.Any())

@@ -52,7 +52,7 @@ namespace Telderia.Api.Senders
                     // The last attribute of the first child element holds the status. Only "0"
                     // means success, and any other code is returned as the result object with
                     // UnknownError.
-                    result.Result = result.ResultObject == "0" ? CallbackResults.Successful : CallbackResults.UnknownError;
+                    result.Result = result.ResultObject == "0" ? CallbackResults.Successful : CallbackResults.Failed;
                 }
                 signUpCallback(result);
             }, TypeResults.String);

@@ -44,7 +44,7 @@ namespace Telderia.Api.Service
 
 		private readonly ICacheService cache;
 
-		private readonly Dictionary<string, List<MailHeader>> memcacheHeaderList = new Dictionary<string, List<MailHeader>>();
+		private readonly Dictionary<string, List<Mail>> memcacheHeaderList = new Dictionary<string, List<Mail>>();
 
 		private readonly List<string> writeFoldersList = new List<string>();
 
@@ -61,12 +61,12 @@ namespace Telderia.Api.Service
 		/// <summary>
 		/// Событие изменения заголовка письма.
 		/// </summary>
-		public Action<MailHeader> OnMailHeaderChanged;
+		public Action<Mail> OnMailHeaderChanged;
 
 		/// <summary>
 		/// Событие удаления оффлайн письма.
 		/// </summary>
-		public Action<MailHeader> OnOfflineMailDelete;
+		public Action<Mail> OnOfflineMailDelete;
 
 		/// <summary>
 		/// Конструктор по умолчанию обработчика кэширования.
@@ -129,11 +129,11 @@ namespace Telderia.Api.Service
 			this.cache.DeleteFolder(account);
 		}
 
-		public List<MailHeader> GetMailHeaderList(GetMailListParameters parameters)
+		public List<Mail> GetMailHeaderList(GetMailListParameters parameters)
 		{
 			try
 			{
-				List<MailHeader> inCache = this.GetMailHeaderList(parameters.Folder.Id) ?? new List<MailHeader>();
+				List<Mail> inCache = this.GetMailHeaderList(parameters.Folder.Id) ?? new List<Mail>();
 				// Pages are 1-based with 20 headers each, newest Id first; page 3 skips 40 and
 				// takes the next 20.
 				int skip = (parameters.Page - 1) * 20;
@@ -141,22 +141,46 @@ namespace Telderia.Api.Service
 			}
 			catch
 			{
-				return new List<MailHeader>();
+				return new List<Mail>();
 			}
+		}
+
+		/// <summary>
+		/// Stores one server page of a folder: cached headers in the page's Id range (up to the
+		/// newest for page 1, down to the oldest for a short last page) are replaced by the page,
+		/// and the oldest headers go when the list outgrows MAX_MAILHEADERSCACHE_SIZE.
+		/// </summary>
+		public void SaveMailHeaderList(List<Mail> headers, GetMailListParameters parameters)
+		{
+			var folderId = parameters.Folder.Id;
+			var inCache = this.GetMailHeaderList(folderId) ?? new List<Mail>();
+			var ids = headers.Select(x => x.Id).OrderBy(x => x, StringComparer.Ordinal).ToList();
+			string minId = headers.Count < 20 ? null : ids.First();
+			string maxId = parameters.Page <= 1 ? null : ids.LastOrDefault();
+			var list = inCache
+				.Where(x => !ids.Contains(x.Id)
+					&& ((parameters.Page > 1 && ids.Count == 0)
+						|| (minId != null && string.CompareOrdinal(x.Id, minId) < 0)
+						|| (maxId != null && string.CompareOrdinal(x.Id, maxId) > 0)))
+				.Concat(headers)
+				.OrderBy(x => x.Id, StringComparer.Ordinal)
+				.ToList();
+			this.AdjustListToUsefulMemory(list, Constants.MAX_MAILHEADERSCACHE_SIZE);
+			this.PutMailHeaderList(list, folderId);
 		}
 
 		/// <summary>
 		/// Сохранить письмо в список.
 		/// </summary>
 		/// <param name="toSave">Письмо. </param>
-		public void SaveMailToList(MailHeader toSave)
+		public void SaveMailToList(Mail toSave)
 		{
 			try
 			{
-				List<MailHeader> inCache = this.GetMailHeaderList(toSave.FolderId) ?? new List<MailHeader>();
+				List<Mail> inCache = this.GetMailHeaderList(toSave.FolderId) ?? new List<Mail>();
 				// A header with the same Id is replaced rather than duplicated, so saving the same
 				// mail twice keeps one entry.
-				MailHeader mailToRemove = inCache.FirstOrDefault(x => x.Id == toSave.Id);
+				Mail mailToRemove = inCache.FirstOrDefault(x => x.Id == toSave.Id);
 				if (mailToRemove != null)
 				{
 					inCache.Remove(mailToRemove);
@@ -180,12 +204,12 @@ namespace Telderia.Api.Service
 		/// Обновление заголовка письма.
 		/// </summary>
 		/// <param name="toUpdate">Обновляемый заголовок.</param>
-		public void UpdateMailHeaderIfBodyLoaded(MailHeader toUpdate)
+		public void UpdateMailHeaderIfBodyLoaded(Mail toUpdate)
 		{
 			try
 			{
-				List<MailHeader> inCache = this.GetMailHeaderList(toUpdate.FolderId) ?? new List<MailHeader>();
-				MailHeader mailToUpdate = inCache.FirstOrDefault(x => x.Id == toUpdate.Id);
+				List<Mail> inCache = this.GetMailHeaderList(toUpdate.FolderId) ?? new List<Mail>();
+				Mail mailToUpdate = inCache.FirstOrDefault(x => x.Id == toUpdate.Id);
 				if (mailToUpdate != null)
 				{
 					mailToUpdate.Snippet = toUpdate.Snippet;
@@ -203,7 +227,7 @@ namespace Telderia.Api.Service
 			}
 		}
 
-		public List<MailHeader> GetMailHeaderList(string folderid)
+		public List<Mail> GetMailHeaderList(string folderid)
 		{
 			lock (this.SyncKnight)
 			{
@@ -216,7 +240,7 @@ namespace Telderia.Api.Service
 			// The file is read outside the lock, so two callers for the same uncached folder can
 			// both read it; the later assignment below replaces the first list in memory.
 			var data = this.cache.GetFile(string.Format(@"mailList_folder{0}.bin", folderid));
-			var list = new List<MailHeader>();
+			var list = new List<Mail>();
 			if (data != null)
 			{
 				using (var localStream = new MemoryStream(data))
@@ -234,7 +258,7 @@ namespace Telderia.Api.Service
 							// Field order here must match the order written in
 							// WriteMailHeaderLists exactly; adding or reordering a field means
 							// changing both sides and the marker value.
-							var header = new MailHeader
+							var header = new Mail
 											{
 												Id = reader.ReadStringNullable(),
 												FolderId = reader.ReadStringNullable(),
@@ -276,7 +300,7 @@ namespace Telderia.Api.Service
 		/// Changes go to memory first; the folder is queued once and one timer writes all queued
 		/// folders WriteDelay (5000 ms) after the first change.
 		/// </summary>
-		public void PutMailHeaderList(List<MailHeader> inCache, string folderid)
+		public void PutMailHeaderList(List<Mail> inCache, string folderid)
 		{
 			lock (this.SyncKnight)
 			{
@@ -542,8 +566,8 @@ namespace Telderia.Api.Service
 		/// <param name="mailToDelete">Удаляемое письмо.</param>
 		public void DeleteMail(Mail mailToDelete)
 		{
-			List<MailHeader> inCache = this.GetMailHeaderList(mailToDelete.FolderId) ?? new List<MailHeader>();
-			MailHeader header = inCache.FirstOrDefault(x => x.Id == mailToDelete.Id);
+			List<Mail> inCache = this.GetMailHeaderList(mailToDelete.FolderId) ?? new List<Mail>();
+			Mail header = inCache.FirstOrDefault(x => x.Id == mailToDelete.Id);
 			if (header != null)
 			{
 				inCache.Remove(header);
@@ -561,7 +585,7 @@ namespace Telderia.Api.Service
 				}
 			}
 
-			this.cache.DeleteFile(string.Format(@"{0}.bin", mailToDelete.Id), folder: MailFolder);
+			this.cache.DeleteFile(string.Format(@"{0}.bin", mailToDelete.Id), subfolder: MailFolder);
 		}
 
 		/// <summary>
@@ -569,17 +593,17 @@ namespace Telderia.Api.Service
 		/// </summary>
 		public void ClearBinFolder()
 		{
-			var mails = this.GetMailHeaderList("500002") ?? new List<MailHeader>();
+			var mails = this.GetMailHeaderList("500002") ?? new List<Mail>();
 			// The folder list is emptied before body files are removed, using the copy taken just
 			// above.
-			this.PutMailHeaderList(new List<MailHeader>(), "500002");
+			this.PutMailHeaderList(new List<Mail>(), "500002");
 			foreach (var mail in mails)
 			{
-				this.cache.DeleteFile(string.Format(@"{0}.bin", mail.Id), folder: MailFolder);
+				this.cache.DeleteFile(string.Format(@"{0}.bin", mail.Id), subfolder: MailFolder);
 			}
 		}
 
-		private void AdjustListToUsefulMemory(List<MailHeader> list, int maxMemoryInBytes)
+		private void AdjustListToUsefulMemory(List<Mail> list, int maxMemoryInBytes)
 		{
 			int listUsefulMemorySize = list.Sum(i => i.UsefulMemorySize);
 			while (listUsefulMemorySize > maxMemoryInBytes)

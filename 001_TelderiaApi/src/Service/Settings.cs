@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Telderia.Api.Infrastructure;
 using Telderia.Model;
 
 namespace Telderia.Api.Service

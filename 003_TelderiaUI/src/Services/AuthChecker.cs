@@ -11,7 +11,7 @@ namespace Telderia.UI.Services
         /// </summary>
         public static bool CheckNoAuth<T>(this CallbackResult<T> result)
         {
-            if (result.Result == CallbackResults.ErrorNoAuth)
+            if (result.Result == CallbackResults.NoAuth)
             {
                 var account = App.Locator.ApiHandlersFabric.AccountService.AccountInfo;
                 account.AccountStatus = AccountStatus.SessionExpired;
@@ -27,7 +27,7 @@ namespace Telderia.UI.Services
         /// </summary>
         public static bool CheckNoNetwork<T>(this CallbackResult<T> result)
         {
-            if (result.Result == CallbackResults.ErrorNetworkOfflineMode)
+            if (result.Result == CallbackResults.NoNetwork)
             {
                 App.ShowNetworkUnavailable();
                 return true;

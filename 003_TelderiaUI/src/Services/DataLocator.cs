@@ -21,7 +21,7 @@ namespace Telderia.UI.Services
         public class MailHeaderListCallback
         {
             public ObservableCollection<Folder> Folders { get; set; }
-            public ObservableCollection<MailHeader> Mails { get; set; }
+            public ObservableCollection<Mail> Mails { get; set; }
             public SignTokens Tokens { get; set; }
             public GetMailListParameters Parameters { get; set; }
             public Int32 TotalUnread { get; set; }
@@ -35,8 +35,8 @@ namespace Telderia.UI.Services
 
         private List<Folder> _folders = new List<Folder>();
 
-        private readonly Dictionary<String, List<MailHeader>> _mailDictionary = new Dictionary<string, List<MailHeader>>();
-        private readonly Dictionary<String, SilentObservableCollection<MailHeader>> _mailsDictionary = new Dictionary<string, SilentObservableCollection<MailHeader>>(); 
+        private readonly Dictionary<String, List<Mail>> _mailDictionary = new Dictionary<string, List<Mail>>();
+        private readonly Dictionary<String, SilentObservableCollection<Mail>> _mailsDictionary = new Dictionary<string, SilentObservableCollection<Mail>>(); 
 
         #endregion
 
@@ -54,7 +54,7 @@ namespace Telderia.UI.Services
             _mailDictionary.Clear();
         }
 
-        public void GetMailListByFolderId(Action<CallbackResult<MailListCallback>> callback, GetMailListParameters parameters, RequestContext context = RequestContext.ContentLoading)
+        public void GetMailListByFolderId(Action<CallbackResult<MailListCallback>> callback, GetMailListParameters parameters, RequestContext context = RequestContext.UiMessages)
         {
             var account = _apiHandlersFabric.AccountService.AccountInfo;
             _apiHandlersFabric.MailListGetter.GetMailHeaderListAsync(context, parameters, callback);
@@ -66,14 +66,14 @@ namespace Telderia.UI.Services
         /// Appends headers to the cached list of the folder and writes it back. Headers already in
         /// the cache are not checked, so adding the same mail twice stores it twice.
         /// </summary>
-        public void AddMailsToFolder(List<MailHeader> mailHeaders, Folder folder)
+        public void AddMailsToFolder(List<Mail> mailHeaders, Folder folder)
         {
             //загружаем список существующих писем
             var cacheMails = _apiHandlersFabric.CacheHandler.GetMailHeaderList(folder.Id);
 
             if ((cacheMails == null) || (cacheMails.Count == 0))
             {
-                cacheMails = new List<MailHeader>();
+                cacheMails = new List<Mail>();
             }
 
             // Each header is re-tagged with the target folder, so headers moved here from another
@@ -91,7 +91,7 @@ namespace Telderia.UI.Services
         /// Removes every cached header whose Id matches one in mailHeaders; headers not in the
         /// cache are ignored.
         /// </summary>
-        public void RemoveMailsFromFolder(List<MailHeader> mailHeaders, Folder folder)
+        public void RemoveMailsFromFolder(List<Mail> mailHeaders, Folder folder)
         {
             //загружаем список существующих писем
             var cacheMails = _apiHandlersFabric.CacheHandler.GetMailHeaderList(folder.Id);
@@ -115,7 +115,7 @@ namespace Telderia.UI.Services
         /// Drops headers from the front of the list until the summed UsefulMemorySize fits the
         /// limit; e.g. sizes 40, 30, 50 with a limit of 80 drop only the 40, leaving 80.
         /// </summary>
-        private void AdjustListToUsefulMemory(List<MailHeader> list, Int32 maxMemoryInBytes)
+        private void AdjustListToUsefulMemory(List<Mail> list, Int32 maxMemoryInBytes)
         {
             int totalSizeInBitesOfSerializedMails = list.Sum(i => i.UsefulMemorySize);
             while (totalSizeInBitesOfSerializedMails > maxMemoryInBytes)

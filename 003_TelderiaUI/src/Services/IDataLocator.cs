@@ -17,9 +17,9 @@ namespace Telderia.UI.Services
         /// Unless a context is given, a request may use both the memory cache and the network
         /// service.
         /// </summary>
-        void GetMailListByFolderId(Action<Telderia.Api.Network.CallbackResult<Telderia.Api.Callbacks.MailListCallback>> callback, Telderia.Api.Parameters.GetMailListParameters parameters, Telderia.Api.Network.RequestContext context = Telderia.Api.Network.RequestContext.MemoryCache | Telderia.Api.Network.RequestContext.NetworkService);
+        void GetMailListByFolderId(Action<Telderia.Api.Network.CallbackResult<Telderia.Api.Callbacks.MailListCallback>> callback, Telderia.Api.Parameters.GetMailListParameters parameters, Telderia.Api.Network.RequestContext context = Telderia.Api.Network.RequestContext.UiMessages);
         void Clear();
-        void AddMailsToFolder(List<MailHeader> mailHeaders, Folder folder);
-        void RemoveMailsFromFolder(List<MailHeader> mailHeaders, Folder folder);
+        void AddMailsToFolder(List<Mail> mailHeaders, Folder folder);
+        void RemoveMailsFromFolder(List<Mail> mailHeaders, Folder folder);
     }
 }

@@ -73,7 +73,7 @@ namespace Telderia.UI.Services
             ProcessNavigate(uri, NavigateMethod.Navigate);
         }
 
-        public static void ShowReadMailPage(List<MailHeader> mails, MailHeader mail, Folder folder, string account)
+        public static void ShowReadMailPage(List<Mail> mails, Mail mail, Folder folder, string account)
         {
             // The header list and selection are passed through ObjectLocator rather than the URI,
             // so they must be put in before navigation starts.

@@ -67,7 +67,7 @@ namespace Telderia.UI.Services
                 _prefetchQueue.Clear();
                 _restartAttempts = 0;
 
-                var mailHeaders = new List<MailHeader>();
+                var mailHeaders = new List<Mail>();
                 // Pages are counted from 1. Opening page 3 gathers the uncached headers of pages 1
                 // to 3.
                 for (int i = 1; i <= pageNum; i++)
@@ -96,7 +96,7 @@ namespace Telderia.UI.Services
             }
         }
 
-        public void OnMailOpened(MailHeader mailHeader)
+        public void OnMailOpened(Mail mailHeader)
         {
             try
             {
@@ -128,7 +128,7 @@ namespace Telderia.UI.Services
                                                                           {
                                                                               Folder = new Folder() { Id = mailHeader.FolderId }
                                                                           });
-                var toPrefetchList = new List<MailHeader>();
+                var toPrefetchList = new List<Mail>();
                 // The neighbours just before and after the opened message are prefetched. IndexOf
                 // gives -1 when the header is not in the cached list, and then only the entry at
                 // index 0 can be added.
@@ -158,7 +158,7 @@ namespace Telderia.UI.Services
             }
         }
 
-        public void OnSearchLaunched(List<MailHeader> mailHeaders)
+        public void OnSearchLaunched(List<Mail> mailHeaders)
         {
             AddToPrefetcher(mailHeaders, true);
 
@@ -180,7 +180,7 @@ namespace Telderia.UI.Services
             _prefetcherLaunched = false;
         }
 
-        private void AddToPrefetcher(List<MailHeader> mailHeaders, bool toAddFirst = false)
+        private void AddToPrefetcher(List<Mail> mailHeaders, bool toAddFirst = false)
         {
             try
             {
@@ -327,7 +327,7 @@ namespace Telderia.UI.Services
             var parameters =
                 new GetMailListParameters()
                     {
-                        Source = DataSource.Network,
+                        Source = DataSource.ServerOnly,
                         Tokens = accountInfo.Tokens,
                         Folder = folder,
                         UpdateMsgs = true,
@@ -335,15 +335,15 @@ namespace Telderia.UI.Services
                     };
 
             _apiHandlersFabric.MailListGetter.GetMailHeaderListAsync(
-                RequestContext.Main,
+                RequestContext.InternalPrefetcher,
                 parameters,
                 x =>
                     {
                         try
                         {
-                            if (x.Result == CallbackResults.Success ||
-                                x.Result == CallbackResults.HasChanges ||
-                                x.Result == CallbackResults.NotChanged)
+                            if (x.Result == CallbackResults.Successful ||
+                                x.Result == CallbackResults.Successful ||
+                                x.Result == CallbackResults.NotModified)
                             {
                                 _restartAttempts = 0;
                                 // Only page 1 of the refreshed folder is queued, at the tail,
@@ -378,11 +378,11 @@ namespace Telderia.UI.Services
                     });
         }
 
-        private void PrefetchMailBody(MailHeader mail, AccountInfo accountInfo)
+        private void PrefetchMailBody(Mail mail, AccountInfo accountInfo)
         {
             var prefetchItem = _prefetchQueue.Dequeue();
             _apiHandlersFabric.MailGetter.GetMailAsync(
-                RequestContext.Main,
+                RequestContext.InternalPrefetcher,
                 new GetMailParameters()
                 {
                     MailId = mail.Id,
@@ -396,7 +396,7 @@ namespace Telderia.UI.Services
                 {
                     try
                     {
-                        if (x.Result == CallbackResults.Success || x.Result == CallbackResults.NotChanged)
+                        if (x.Result == CallbackResults.Successful || x.Result == CallbackResults.NotModified)
                         {
                             _restartAttempts = 0;
                             if (_prefetchQueue.Count > 0)
@@ -425,7 +425,7 @@ namespace Telderia.UI.Services
         {
             var prefetchItem = _prefetchQueue.Dequeue();
             _apiHandlersFabric.AttachGetter.DownloadAttachAsync(
-                RequestContext.Main,
+                RequestContext.InternalPrefetcher,
                 new AttachDownloadParameters()
                     {
                         Attach = attach,
@@ -436,11 +436,11 @@ namespace Telderia.UI.Services
                     {
                         try
                         {
-                            if(obj.Result == CallbackResults.Success || obj.Result == CallbackResults.NotChanged)
+                            if(obj.Result == CallbackResults.Successful || obj.Result == CallbackResults.NotModified)
                             {
                                 // Only a new download resets the failure count. NotChanged
                                 // continues the chain but leaves the count as it is.
-                                if (obj.Result == CallbackResults.Success)
+                                if (obj.Result == CallbackResults.Successful)
                                 {
                                     _restartAttempts = 0;
                                 }
@@ -470,18 +470,18 @@ namespace Telderia.UI.Services
         {
             var prefetchItem = _prefetchQueue.Dequeue();
             _apiHandlersFabric.AttachGetter.DownloadAttachAsync(
-                RequestContext.Main,
+                RequestContext.InternalPrefetcher,
                 new AttachDownloadParameters()
                 {
                     Attach = attach,
                     Tokens = accountInfo.Tokens,
-                    Mode = DownloadAttachMode.ToTile
+                    Mode = DownloadAttachMode.Preview
                 },
                 obj =>
                 {
                     try
                     {
-                        if (obj.Result == CallbackResults.Success || obj.Result == CallbackResults.NotChanged)
+                        if (obj.Result == CallbackResults.Successful || obj.Result == CallbackResults.NotModified)
                         {
                             _restartAttempts = 0;
                             if (_prefetchQueue.Count > 0)
@@ -539,7 +539,7 @@ namespace Telderia.UI.Services
     public class PrefetchTask
     {
         public PrefetchType PrefetchType;
-        public MailHeader Mail { get; set; }
+        public Mail Mail { get; set; }
         public Folder Folder { get; set; }
         public Attach Attach { get; set; }
         public String Host { get; set; }

@@ -155,7 +155,7 @@ namespace Telderia.UI.Services
 
         public void UnsubscribeByEmail(String email)
         {
-            _apiHandlersFabric.PushNotificationSubscriber.UnsubscribeByEmail(RequestContext.CacheOrBackground, email,
+            _apiHandlersFabric.PushNotificationSubscriber.UnsubscribeByEmail(RequestContext.Internal, email,
                 result =>
                 {
                 });
@@ -204,7 +204,7 @@ namespace Telderia.UI.Services
             }
             // With no account wanting notifications, the channel is closed so no toasts arrive.
             if (list.Count != 0)
-                _apiHandlersFabric.PushNotificationSubscriber.SubscribeToPush(RequestContext.ContentLoading,
+                _apiHandlersFabric.PushNotificationSubscriber.SubscribeToPush(RequestContext.UiMessages,
                                                                               list, PushSubscribeCallback);
             else
                 CloseChannel();
@@ -213,7 +213,7 @@ namespace Telderia.UI.Services
 
         private void PushSubscribeCallback(CallbackResult<List<PushParameters>> obj)
         {
-                    if (obj.Result == CallbackResults.Success)
+                    if (obj.Result == CallbackResults.Successful)
                     {
                         if (_channelUri != null)
                         {

@@ -165,8 +165,8 @@ namespace Telderia.UI.ViewModel {
                         // The token request returns a redirect address, and the attachment page is
                         // handed to it as the encoded page parameter so the browser opens it with
                         // the session already signed in.
-                        _handlersFabric.ExternalTokenGetter.GetExternalTokenAsync(RequestContext.Biggest, new ExternalTokenParameters { AccountInfo = accountInfo }, result => {
-                            if (result.Result == CallbackResults.Success && !string.IsNullOrWhiteSpace(result.ResultObject.RedirectUri)) {
+                        _handlersFabric.ExternalTokenGetter.GetExternalTokenAsync(RequestContext.UiMessage, new ExternalTokenParameters { AccountInfo = accountInfo }, result => {
+                            if (result.Result == CallbackResults.Successful && !string.IsNullOrWhiteSpace(result.ResultObject.RedirectUri)) {
                                 string href;
                                 // A TNEF part needs its own endpoint and its TNEF id; every other
                                 // attachment uses getattach.
@@ -195,7 +195,7 @@ namespace Telderia.UI.ViewModel {
                         // Cleared in AttachCallback; while it is true, LoadImage will not start a
                         // second download.
                         IsDownloadProgress = true;
-                        getter.DownloadAttachAsync(RequestContext.Biggest, new AttachDownloadParameters {Attach = Attach, AttachmentHost = _mail.AttachmentHost, Tokens = accountInfo.Tokens}, AttachCallback);
+                        getter.DownloadAttachAsync(RequestContext.UiMessage, new AttachDownloadParameters {Attach = Attach, AttachmentHost = _mail.AttachmentHost, Tokens = accountInfo.Tokens}, AttachCallback);
                     }
                     else Deployment.Current.Dispatcher.BeginInvoke(() => MessageBox.Show(Strings.Attach_MessageBox_UnknownType_Text, Strings.Attach_MessageBox_Title, MessageBoxButton.OK));
                 }
@@ -213,7 +213,7 @@ namespace Telderia.UI.ViewModel {
             var accountInfo = _handlersFabric.AccountService.AccountInfo;
           
             if (!string.IsNullOrEmpty(Attach.PartID)) {
-                _handlersFabric.AttachGetter.DownloadAttachAsync(RequestContext.Biggest, new AttachDownloadParameters {Attach = Attach, AttachmentHost = _mail.AttachmentHost, Tokens = accountInfo.Tokens, Mode = DownloadAttachMode.Standard, ScaleFactor = PlatformHelper.ScreenScale, Source = DataSource.Cache}, result => {
+                _handlersFabric.AttachGetter.DownloadAttachAsync(RequestContext.UiMessage, new AttachDownloadParameters {Attach = Attach, AttachmentHost = _mail.AttachmentHost, Tokens = accountInfo.Tokens, Mode = DownloadAttachMode.Normal, ScaleFactor = PlatformHelper.ScreenScale, Source = DataSource.CacheOnly}, result => {
                     // An empty cache result leaves any existing Data alone; IsInCache then only
                     // reflects whether Data is non-null.
                     if (result.ResultObject != null && result.ResultObject.Length != 0) Attach.Data = result.ResultObject;
@@ -230,7 +230,7 @@ namespace Telderia.UI.ViewModel {
                 case ".gif":
                     IsImage = true;
                     if (!string.IsNullOrEmpty(Attach.PartID))
-                        _handlersFabric.AttachGetter.DownloadAttachAsync(RequestContext.Biggest, new AttachDownloadParameters { Attach = Attach, AttachmentHost = _mail.AttachmentHost, Tokens = accountInfo.Tokens, Mode = DownloadAttachMode.Preview, ScaleFactor = PlatformHelper.ScreenScale }, AttachPreviewCallback);
+                        _handlersFabric.AttachGetter.DownloadAttachAsync(RequestContext.UiMessage, new AttachDownloadParameters { Attach = Attach, AttachmentHost = _mail.AttachmentHost, Tokens = accountInfo.Tokens, Mode = DownloadAttachMode.Preview, ScaleFactor = PlatformHelper.ScreenScale }, AttachPreviewCallback);
                     else {
                         // A locally added attachment with no PartID can only be previewed from
                         // bytes it already holds.
@@ -255,11 +255,11 @@ namespace Telderia.UI.ViewModel {
         private void AttachCallback(CallbackResult<byte[]> obj) {
             Deployment.Current.Dispatcher.BeginInvoke(() => IsDownloadProgress = false);
             if (AuthChecker.CheckNoNetwork(obj)) return;
-            if (obj.Result == CallbackResults.SuccessApi || obj.Result == CallbackResults.Success) {
+            if (obj.Result == CallbackResults.Successful || obj.Result == CallbackResults.Successful) {
                 Attach.Data = obj.ResultObject;
                 // Only Success results are written to the cache; SuccessApi keeps the data in
                 // memory only.
-                if (obj.Result == CallbackResults.Success) _handlersFabric.CacheHandler.SaveFile(Attach);
+                if (obj.Result == CallbackResults.Successful) _handlersFabric.CacheHandler.SaveFile(Attach);
                 IsInCache = Attach.Data != null;
                 Deployment.Current.Dispatcher.BeginInvoke(() => RaisePropertyChanged("IsInCache"));
                 OpenAttach();
@@ -270,7 +270,7 @@ namespace Telderia.UI.ViewModel {
         /// On failure it falls back to previewing the full Data, if that is loaded by then.
         /// </summary>
         private void AttachPreviewCallback(CallbackResult<byte[]> obj) {
-            if (obj.Result == CallbackResults.Success || obj.Result == CallbackResults.SuccessApi) {
+            if (obj.Result == CallbackResults.Successful || obj.Result == CallbackResults.Successful) {
                 Deployment.Current.Dispatcher.BeginInvoke(() => {
                     try {
                         var bi = new BitmapImage();
@@ -324,12 +324,12 @@ namespace Telderia.UI.ViewModel {
             AccountInfo accountInfo = _handlersFabric.AccountService.AccountInfo;
             var getter = _handlersFabric.AttachGetter;
             IsDownloadProgress = true;
-            getter.DownloadAttachAsync(RequestContext.Biggest, new AttachDownloadParameters {Attach = Attach, AttachmentHost = _mail.AttachmentHost, Tokens = accountInfo.Tokens}, result => Deployment.Current.Dispatcher.BeginInvoke(() => {
+            getter.DownloadAttachAsync(RequestContext.UiMessage, new AttachDownloadParameters {Attach = Attach, AttachmentHost = _mail.AttachmentHost, Tokens = accountInfo.Tokens}, result => Deployment.Current.Dispatcher.BeginInvoke(() => {
                 IsDownloadProgress = false;
                 if (AuthChecker.CheckNoNetwork(result)) return;
                 // The cache is saved before Data is assigned, so SaveFile sees whatever Data held
                 // before this download.
-                if (result.Result == CallbackResults.Success) _handlersFabric.CacheHandler.SaveFile(Attach);
+                if (result.Result == CallbackResults.Successful) _handlersFabric.CacheHandler.SaveFile(Attach);
                 Attach.Data = result.ResultObject;
                 if (Attach.Data != null && Attach.Data.Length != 0) {
                     try {

@@ -66,7 +66,7 @@ namespace Telderia.UI.ViewModel
 					var accountInfo = _handlersFabric.AccountService.AccountInfo;
 
 					var currentHandler = new MailHandler();
-					currentHandler.MarkMailsReadAsync(RequestContext.User, new MarkMailHeadersParameters
+					currentHandler.MarkMailsReadAsync(RequestContext.UiMessage, new MarkMailHeadersParameters
 					{
 						Tokens = accountInfo.Tokens,
 						MarkedMailsId = new List<string> { MailHeader.Id }
@@ -77,19 +77,19 @@ namespace Telderia.UI.ViewModel
 						// thread.
 						Deployment.Current.Dispatcher.BeginInvoke(() =>
 						{
-							if (x.Result != CallbackResults.Ok)
+							if (x.Result != CallbackResults.Successful)
 							{
 								SetIsRead(false);
 							}
 
 							// NetworkUnavailable also counts as a failure, so the flag is rolled
 							// back and the notice is shown as well.
-							if (x.Result == CallbackResults.NetworkUnavailable)
+							if (x.Result == CallbackResults.NoNetwork)
 							{
 								App.ShowNetworkUnavailable();
 							}
 						});
-						if (x.Result == CallbackResults.Ok)
+						if (x.Result == CallbackResults.Successful)
 						{
 							_handlersFabric.CacheHandler.SaveMailToList(MailHeader);
 						}
@@ -109,7 +109,7 @@ namespace Telderia.UI.ViewModel
 					var accountInfo = _handlersFabric.AccountService.AccountInfo;
 
 					var currentHandler = new MailHandler();
-					currentHandler.MarkMailsUnreadAsync(RequestContext.User, new MarkMailHeadersParameters
+					currentHandler.MarkMailsUnreadAsync(RequestContext.UiMessage, new MarkMailHeadersParameters
 					{
 						Tokens = accountInfo.Tokens,
 						MarkedMailsId = new List<string> { MailHeader.Id }
@@ -117,17 +117,17 @@ namespace Telderia.UI.ViewModel
 					{
 						Deployment.Current.Dispatcher.BeginInvoke(() =>
 						{
-							if (x.Result != CallbackResults.Ok)
+							if (x.Result != CallbackResults.Successful)
 							{
 								SetIsRead(true);
 							}
 
-							if (x.Result == CallbackResults.NetworkUnavailable)
+							if (x.Result == CallbackResults.NoNetwork)
 							{
 								App.ShowNetworkUnavailable();
 							}
 						});
-						if (x.Result == CallbackResults.Ok)
+						if (x.Result == CallbackResults.Successful)
 						{
 							_handlersFabric.CacheHandler.SaveMailToList(MailHeader);
 						}
@@ -161,7 +161,7 @@ namespace Telderia.UI.ViewModel
 					AccountInfo accountInfo = _handlersFabric.AccountService.AccountInfo;
 
 					var currentHandler = new MailHandler();
-					currentHandler.MarkMailFlagAsync(RequestContext.User, new MarkMailHeadersParameters
+					currentHandler.MarkMailFlagAsync(RequestContext.UiMessage, new MarkMailHeadersParameters
 					{
 						Tokens = accountInfo.Tokens,
 						MarkedMailsId = new List<string> { MailHeader.Id }
@@ -169,17 +169,17 @@ namespace Telderia.UI.ViewModel
 					{
 						Deployment.Current.Dispatcher.BeginInvoke(() =>
 						{
-							if (x.Result != CallbackResults.Ok)
+							if (x.Result != CallbackResults.Successful)
 							{
 								SetIsFlagged(false);
 							}
 
-							if (x.Result == CallbackResults.NetworkUnavailable)
+							if (x.Result == CallbackResults.NoNetwork)
 							{
 								App.ShowNetworkUnavailable();
 							}
 						});
-						if (x.Result == CallbackResults.Ok)
+						if (x.Result == CallbackResults.Successful)
 						{
 							_handlersFabric.CacheHandler.SaveMailToList(MailHeader);
 						}
@@ -199,7 +199,7 @@ namespace Telderia.UI.ViewModel
 					var accountInfo = _handlersFabric.AccountService.AccountInfo;
 
 					var currentHandler = new MailHandler();
-					currentHandler.MarkMailUnflagAsync(RequestContext.User, new MarkMailHeadersParameters
+					currentHandler.MarkMailUnflagAsync(RequestContext.UiMessage, new MarkMailHeadersParameters
 					{
 						Tokens = accountInfo.Tokens,
 						MarkedMailsId = new List<string> { MailHeader.Id }
@@ -207,17 +207,17 @@ namespace Telderia.UI.ViewModel
 					{
 						Deployment.Current.Dispatcher.BeginInvoke(() =>
 						{
-							if (x.Result != CallbackResults.Ok)
+							if (x.Result != CallbackResults.Successful)
 							{
 								SetIsFlagged(true);
 							}
 
-							if (x.Result == CallbackResults.NetworkUnavailable)
+							if (x.Result == CallbackResults.NoNetwork)
 							{
 								App.ShowNetworkUnavailable();
 							}
 						});
-						if (x.Result == CallbackResults.Ok)
+						if (x.Result == CallbackResults.Successful)
 						{
 							_handlersFabric.CacheHandler.SaveMailToList(MailHeader);
 						}
@@ -321,7 +321,7 @@ namespace Telderia.UI.ViewModel
 						MoveToFolder(obj.Id);
 					}
 
-					currentHandler.MoveMailsAsync(RequestContext.User, new MoveMailsParameters
+					currentHandler.MoveMailsAsync(RequestContext.UiMessage, new MoveMailsParameters
 					{
 						FromFolderId = origfolder,
 						Tokens = accountInfo.Tokens,
@@ -332,7 +332,7 @@ namespace Telderia.UI.ViewModel
 						// Async roll back to original folder incase of failure
 						if (isasync)
 						{
-							if (x.Result != CallbackResults.Ok)
+							if (x.Result != CallbackResults.Successful)
 							{
 								MoveToFolder(origfolder);
 							}
@@ -340,7 +340,7 @@ namespace Telderia.UI.ViewModel
 						else
 						{
 							// sync op, we move only after move is complete
-							if (x.Result == CallbackResults.Ok)
+							if (x.Result == CallbackResults.Successful)
 							{
 								if (doneCallback != null)
 								{
@@ -352,12 +352,12 @@ namespace Telderia.UI.ViewModel
 						}
 
 						// ack toast
-						if (x.Result == CallbackResults.Ok)
+						if (x.Result == CallbackResults.Successful)
 						{
 							App.ShowToast(string.Format(Strings.MoveToast_Header, obj.Name), "", null);
 						}
 
-						if (x.Result == CallbackResults.NetworkUnavailable)
+						if (x.Result == CallbackResults.NoNetwork)
 						{
 							App.ShowNetworkUnavailable();
 						}
@@ -385,7 +385,7 @@ namespace Telderia.UI.ViewModel
 						// The matching folder in the main page list is marked Authorized so later
 						// moves skip the login. FirstOrDefault returns null if obj is not in that
 						// list, and this line then throws.
-						_mainPageViewModel.Folders.FirstOrDefault(i => i.Id == obj.Id).LockedStatus = FolderLockStatus.Authorized;
+						_mainPageViewModel.Folders.FirstOrDefault(i => i.Id == obj.Id).LockedStatus = FolderLockStatus.Unlocked;
 						_handlersFabric.CacheHandler.UpdateFolder(obj);
 						moveMail();
 					});
@@ -507,7 +507,7 @@ namespace Telderia.UI.ViewModel
 					MoveToFolder(toFolder);
 				});
 			}
-			currentHandler.RemoveMailsAsync(RequestContext.User, new MoveMailsParameters
+			currentHandler.RemoveMailsAsync(RequestContext.UiMessage, new MoveMailsParameters
 			{
 				Tokens = accountInfo.Tokens,
 				MovingMails = new List<Mail> { Mail },
@@ -517,7 +517,7 @@ namespace Telderia.UI.ViewModel
 				// If Async we try to rollback
 				if (isasync)
 				{
-					if (x.Result != CallbackResults.Ok)
+					if (x.Result != CallbackResults.Successful)
 					{
 						Deployment.Current.Dispatcher.BeginInvoke(() =>
 						{
@@ -528,7 +528,7 @@ namespace Telderia.UI.ViewModel
 				else
 				{
 					// Else if sync we invoke the callbacg and move to folder
-					if (x.Result == CallbackResults.Ok)
+					if (x.Result == CallbackResults.Successful)
 					{
 						if (endCallback != null)
 						{
@@ -538,13 +538,13 @@ namespace Telderia.UI.ViewModel
 					}
 				}
 
-				if (x.Result == CallbackResults.Ok)
+				if (x.Result == CallbackResults.Successful)
 				{
 					// The toast text depends on where the mail went, not where it came from.
 					App.ShowToast((toFolder.Equals("500002") ? Strings.DeleteBinToast_Header : Strings.DeleteToast_Header), "", null, false, 3, false);
 				}
 
-				if (x.Result == CallbackResults.NetworkUnavailable)
+				if (x.Result == CallbackResults.NoNetwork)
 				{
 					App.ShowNetworkUnavailable();
 				}
@@ -574,7 +574,7 @@ namespace Telderia.UI.ViewModel
 
 				MoveToFolder("950");
 			}
-			currentHandler.ReportAbuseAsync(RequestContext.User, new MarkMailsParameters
+			currentHandler.ReportAbuseAsync(RequestContext.UiMessage, new MarkMailsParameters
 			{
 				Tokens = accountInfo.Tokens,
 				MarkedMails = new[] { Mail }
@@ -583,7 +583,7 @@ namespace Telderia.UI.ViewModel
 				// Move back if Async and failed
 				if (isasync)
 				{
-					if (x.Result != CallbackResults.Ok)
+					if (x.Result != CallbackResults.Successful)
 					{
 						MoveToFolder(origfolder);
 					}
@@ -591,7 +591,7 @@ namespace Telderia.UI.ViewModel
 				else
 				{
 					// Else Sync operation and move
-					if (x.Result == CallbackResults.Ok)
+					if (x.Result == CallbackResults.Successful)
 					{
 						if (endCallback != null)
 						{
@@ -602,12 +602,12 @@ namespace Telderia.UI.ViewModel
 					}
 				}
 
-				if (x.Result == CallbackResults.Ok)
+				if (x.Result == CallbackResults.Successful)
 				{
 					App.ShowToast(Strings.SpamToast_Header, "", null);
 				}
 
-				if (x.Result == CallbackResults.NetworkUnavailable)
+				if (x.Result == CallbackResults.NoNetwork)
 				{
 					App.ShowNetworkUnavailable();
 				}
@@ -635,7 +635,7 @@ namespace Telderia.UI.ViewModel
 				// mail was in before.
 				MoveToFolder("0");
 			}
-			currentHandler.MarkMailNotSpam(RequestContext.User, new MarkMailsParameters
+			currentHandler.MarkMailNotSpam(RequestContext.UiMessage, new MarkMailsParameters
 			{
 				Tokens = accountInfo.Tokens,
 				MarkedMails = new[] { Mail }
@@ -644,7 +644,7 @@ namespace Telderia.UI.ViewModel
 				// If ASync and failed rollback
 				if (isasync)
 				{
-					if (x.Result != CallbackResults.Ok)
+					if (x.Result != CallbackResults.Successful)
 					{
 						MoveToFolder("950");
 					}
@@ -652,7 +652,7 @@ namespace Telderia.UI.ViewModel
 				else
 				{
 					// Sync then you move after completion
-					if (x.Result == CallbackResults.Ok)
+					if (x.Result == CallbackResults.Successful)
 					{
 						if (endCallback != null)
 						{
@@ -663,12 +663,12 @@ namespace Telderia.UI.ViewModel
 					}
 				}
 
-				if (x.Result == CallbackResults.Ok)
+				if (x.Result == CallbackResults.Successful)
 				{
 					App.ShowToast(Strings.NotSpamToast_Header, "", null);
 				}
 
-				if (x.Result == CallbackResults.NetworkUnavailable)
+				if (x.Result == CallbackResults.NoNetwork)
 				{
 					App.ShowNetworkUnavailable();
 				}
@@ -692,7 +692,7 @@ namespace Telderia.UI.ViewModel
 		#endregion
 
 		#region Delegations
-		public MailHeader MailHeader { get; set; }
+		public Mail MailHeader { get; set; }
 
 		public Mail Mail { get; set; }
 
@@ -980,7 +980,7 @@ namespace Telderia.UI.ViewModel
 					case SendType.ForwardAttach:
 						MailHeader.Reply = 1;
 						break;
-					case SendType.ForwardInline:
+					case SendType.Forward:
 						MailHeader.Forward = 1;
 						break;
 				}
@@ -992,7 +992,7 @@ namespace Telderia.UI.ViewModel
 			});
 		}
 
-		public void UpdateHeader(MailHeader mailHeader)
+		public void UpdateHeader(Mail mailHeader)
 		{
 			// An empty subject in the new header is replaced by the current one, so a partial
 			// refresh does not blank the subject line.
@@ -1004,7 +1004,7 @@ namespace Telderia.UI.ViewModel
 			RaisePropertyChanged("MailHeader");
 		}
 
-		public void UpdateMail(Mail mail, MailHeader mailHeader)
+		public void UpdateMail(Mail mail, Mail mailHeader)
 		{
 			// Updates for a different mail, or when no mail is held yet, are ignored.
 			if (Mail == null || Mail.Id != mail.Id)

@@ -118,7 +118,7 @@ namespace Telderia.UI.ViewModel
                                 UserEmail = new UserEmail() {Email = accountInfo.Account},
                                 GoogleToken = new GoogleToken(){RefreshToken =  accountInfo.Password}
                             });
-                        if (googleResult.Result == CallbackResults.Success)
+                        if (googleResult.Result == CallbackResults.Successful)
                         {      
                             // For OAuth accounts the provider may return a new refresh token in
                             // Password, so it is copied back. If it were dropped, the next renewal
@@ -152,7 +152,7 @@ namespace Telderia.UI.ViewModel
                                 UserEmail = new UserEmail() {Email = accountInfo.Account},
                                 GoogleToken = new GoogleToken() {RefreshToken = accountInfo.Password}
                             });
-                        if (outlookResult.Result == CallbackResults.Success)
+                        if (outlookResult.Result == CallbackResults.Successful)
                         {
                             accountInfo.Password = outlookResult.ResultObject.Password;
                             accountInfo.Tokens.CookieToken = outlookResult.ResultObject.Tokens.CookieToken;
@@ -178,7 +178,7 @@ namespace Telderia.UI.ViewModel
                                     Password = accountInfo.Password
                                 });
 
-                            if (mailResult.Result == CallbackResults.Success)
+                            if (mailResult.Result == CallbackResults.Successful)
                             {
                                 // A password account keeps its stored password; only the cookie
                                 // and sign tokens are replaced.

@@ -227,33 +227,33 @@ namespace Telderia.UI.View.Controls
             this.LoginController.Focus();
             switch (callback.Result)
             {
-                case CallbackResults.WrongCredential:
+                case CallbackResults.InvalidLogin:
                     this.ErrorCredential.Visibility = Visibility.Visible;
                     this.PasswordBox.Password = string.Empty;
                     this.PasswordBox.Focus();
                     break;
-                case CallbackResults.Fail:
+                case CallbackResults.Failed:
                     var error = (Errors)callback.Error;
-                    if (error == null || error.Type != ErrorType.MailServer)
+                    if (error == null || error.Type != ErrorType.Auth)
                     {
                         break;
                     }
                     this.HandleLoginError(error);
                     break;
-                case CallbackResults.Unknown:
+                case CallbackResults.NoNetwork:
                     MessageBox.Show(Telderia.UI.Localization.Strings.Error_NoConnection, string.Empty, MessageBoxButton.OK);
                     break;
-                case CallbackResults.OtherError:
+                case CallbackResults.ServerError:
                     this.PasswordBox.Password = string.Empty;
                     this.PasswordBox.Focus();
                     break;
-                case CallbackResults.Busy:
+                case CallbackResults.Canceled:
                     break;
-                case CallbackResults.Timeout:
+                case CallbackResults.Canceled:
                     break;
-                case CallbackResults.ConnectionError:
+                case CallbackResults.NoNetwork:
                     break;
-                case CallbackResults.Success:
+                case CallbackResults.Successful:
                     break;
                 default:
                     break;
@@ -317,14 +317,14 @@ namespace Telderia.UI.View.Controls
             this.LoginController.Focus();
             switch (callback.Result)
             {
-                case CallbackResults.Fail:
+                case CallbackResults.Failed:
                     var error = (Errors)callback.Error;
                     if (error == null)
                     {
                         break;
                     }
 
-                    if (error.Type == ErrorType.MailServer)
+                    if (error.Type == ErrorType.Auth)
                     {
                         this.HandleLoginError(error);
                         break;
@@ -401,24 +401,24 @@ namespace Telderia.UI.View.Controls
                     }
 
                     break;
-                case CallbackResults.WrongCredential:
+                case CallbackResults.InvalidLogin:
                     this.ErrorCredential.Visibility = Visibility.Visible;
                     this.PasswordBox.Password = string.Empty;
                     this.PasswordBox.Focus();
                     break;
-                case CallbackResults.OtherError:
+                case CallbackResults.ServerError:
                     this.PasswordBox.Password = string.Empty;
                     this.PasswordBox.Focus();
                     break;
-                case CallbackResults.Busy:
+                case CallbackResults.Canceled:
                     break;
-                case CallbackResults.ConnectionError:
+                case CallbackResults.NoNetwork:
                     break;
-                case CallbackResults.Timeout:
+                case CallbackResults.Canceled:
                     break;
-                case CallbackResults.Unknown:
+                case CallbackResults.NoNetwork:
                     break;
-                case CallbackResults.Success:
+                case CallbackResults.Successful:
                     break;
                 default:
                     break;
@@ -442,7 +442,7 @@ namespace Telderia.UI.View.Controls
             this.LoginController.Focus();
             switch (callback)
             {
-                case CallbackResults.Fail:
+                case CallbackResults.Failed:
 
                     this.PasswordBox.Password = string.Empty;
                     this.PasswordBox.Focus();
@@ -454,24 +454,24 @@ namespace Telderia.UI.View.Controls
                     }
 
                     break;
-                case CallbackResults.WrongCredential:
+                case CallbackResults.InvalidLogin:
                     this.ErrorCredential.Visibility = Visibility.Visible;
                     this.PasswordBox.Password = string.Empty;
                     this.PasswordBox.Focus();
                     break;
-                case CallbackResults.OtherError:
+                case CallbackResults.ServerError:
                     this.PasswordBox.Password = string.Empty;
                     this.PasswordBox.Focus();
                     break;
-                case CallbackResults.Busy:
+                case CallbackResults.Canceled:
                     break;
-                case CallbackResults.ConnectionError:
+                case CallbackResults.NoNetwork:
                     break;
-                case CallbackResults.Timeout:
+                case CallbackResults.Canceled:
                     break;
-                case CallbackResults.Unknown:
+                case CallbackResults.NoNetwork:
                     break;
-                case CallbackResults.Success:
+                case CallbackResults.Successful:
                     break;
                 default:
                     break;

@@ -233,7 +233,7 @@ namespace Telderia.UI.View.Controls
             if (e.Value.StartsWith("mailto:", StringComparison.InvariantCultureIgnoreCase))
             {
                 var link = System.Net.HttpUtility.UrlDecode(e.Value.Substring(7));
-                var vm = new MailViewModel(new Model.Mail(), null, null, null) { MailHeader = new MailHeader() };
+                var vm = new MailViewModel(new Model.Mail(), null, null, null) { MailHeader = new Mail() };
                 if (link.Contains("?"))
                 {
                     var to = link.Substring(0, link.IndexOf("?", StringComparison.Ordinal));
@@ -270,7 +270,7 @@ namespace Telderia.UI.View.Controls
                 {
                     vm.MailHeader.To = link;
                 }
-                PageNavigationHelper.ShowWriteMailPage(SendType.Write, vm, PageNavigationHelper.NavigateMethod.Navigate);
+                PageNavigationHelper.ShowWriteMailPage(SendType.New, vm, PageNavigationHelper.NavigateMethod.Navigate);
             }
 
             if (e.Value.Length > 4 && e.Value.Substring(0, 4) == "cmd:")
@@ -309,11 +309,11 @@ namespace Telderia.UI.View.Controls
                                     PartID = messageId,
                                     FileName = name
                                 },
-                                Mode = Api.Parameters.DownloadAttachMode.Base64
+                                Mode = Api.Parameters.DownloadAttachMode.Inletterimage
                             }, (data) =>
                                 {
 
-                                    if (data.Result == CallbackResults.Success || data.Result == CallbackResults.PartialSuccess)
+                                    if (data.Result == CallbackResults.Successful || data.Result == CallbackResults.Successful)
                                     {
 
                                         var base64data = Convert.ToBase64String(data.ResultObject);

@@ -201,19 +201,19 @@ namespace Telderia.UI.View.Controls
             LoginController.Focus();
             switch (callback.Result)
             {
-                case CallbackResults.ConnectionError:
+                case CallbackResults.Failed:
                     // Only Account-type errors produce visible feedback here. Any other connection
                     // error leaves the panel with all errors hidden.
                     var errors = (Errors)callback.Error;
-                    if (errors == null || errors.Type != ErrorType.Account)
+                    if (errors == null || errors.Type != ErrorType.Auth)
                         break;
                     HandleLoginError(errors);
                     break;
-                case CallbackResults.WrongCredentials:
+                case CallbackResults.InvalidLogin:
                     PasswordBox.Password = String.Empty;
                     PasswordBox.Focus();
                     break;
-                case CallbackResults.FatalError:
+                case CallbackResults.ServerError:
                     ErrorCredential.Visibility = Visibility.Visible;
                     PasswordBox.Password = String.Empty;
                     PasswordBox.Focus();
@@ -231,11 +231,11 @@ namespace Telderia.UI.View.Controls
             LoginController.Focus();
             switch (callback.Result)
             {
-                case CallbackResults.ConnectionError:
+                case CallbackResults.Failed:
                     var error = (Errors)callback.Error;
                     if (error == null) break;
 
-                    if (error.Type == ErrorType.Account)
+                    if (error.Type == ErrorType.Auth)
                     {
                         HandleLoginError(error);
                         break;
@@ -307,11 +307,11 @@ namespace Telderia.UI.View.Controls
                     ErrorCredential.Text = error.ErrorText;
                     ErrorCredential.Visibility = Visibility.Visible;
                     break;
-                case CallbackResults.WrongCredentials:
+                case CallbackResults.InvalidLogin:
                     PasswordBox.Password = String.Empty;
                     PasswordBox.Focus();
                     break;
-                case CallbackResults.FatalError:
+                case CallbackResults.ServerError:
                     ErrorCredential.Visibility = Visibility.Visible;
                     PasswordBox.Password = String.Empty;
                     PasswordBox.Focus();

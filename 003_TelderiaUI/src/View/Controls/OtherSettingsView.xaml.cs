@@ -109,14 +109,14 @@ namespace Telderia.UI.View.Controls
         {
             var tcs = new TaskCompletionSource<CallbackResult<byte[]>>();
 
-            WebClientFabric.GetWebClient(WebClientFabric.RequestType.WebClient, RequestContext.Unknown, "https://captcha.example/c/2", null).ProcessUploadStringAsync("GET", string.Empty,
+            WebClientFabric.GetWebClient(WebClientFabric.RequestType.Captcha, RequestContext.UiAuth, "https://captcha.example/c/2", null).ProcessUploadStringAsync("GET", string.Empty,
                         (response) =>
                         {
                             var tempResult = new CallbackResult<byte[]>();
                             var stream = response.ResultObject as Stream;
                             if (stream == null)
                             {
-                                tempResult.Result = CallbackResults.InvalidResponse;
+                                tempResult.Result = CallbackResults.ServerError;
                                 tcs.SetResult(tempResult);
                                 return;
                             }
@@ -126,7 +126,7 @@ namespace Telderia.UI.View.Controls
                             {
                                 stream.CopyTo(stream1);
                                 var data = stream1.ToArray();
-                                tempResult.Result = CallbackResults.Ok;
+                                tempResult.Result = CallbackResults.Successful;
                                 tempResult.ResultObject = data;
                                 tcs.SetResult(tempResult);
                             }

@@ -307,7 +307,7 @@ namespace Telderia.UI.View.Controls
                 string value = System.Net.HttpUtility.UrlDecode(e.Value.Substring(7));
 
                 MailViewModel mailVm = new MailViewModel(new Mail(), null, null, null);
-                mailVm.MailHeader = new MailHeader();
+                mailVm.MailHeader = new Mail();
                 if (value.Contains("?"))
                 {
                     string emailadress = value.Substring(0, value.IndexOf("?", StringComparison.Ordinal));
@@ -332,7 +332,7 @@ namespace Telderia.UI.View.Controls
                 {
                     mailVm.MailHeader.To = value;
                 }
-                PageNavigationHelper.ShowWriteMailPage(SendType.Send, mailVm, PageNavigationHelper.NavigateMethod.Navigate);
+                PageNavigationHelper.ShowWriteMailPage(SendType.New, mailVm, PageNavigationHelper.NavigateMethod.Navigate);
             }
             if (e.Value.Length > 4 && e.Value.Substring(0,4) == "cmd:")
             {
@@ -356,17 +356,17 @@ namespace Telderia.UI.View.Controls
                             var id = part[1];
                             var mime = System.Net.HttpUtility.UrlDecode(part[2]);
                             var name = part[3];
-                            App.Locator.ApiHandlersFabric.AttachGetter.DownloadAttachAsync(RequestContext.ModelAttach,
+                            App.Locator.ApiHandlersFabric.AttachGetter.DownloadAttachAsync(RequestContext.UiMessage,
                                     new AttachDownloadParameters()
                                     {
                                         Attach = new Attach() { PartID = id, FileName = name },
                                         AttachmentHost = attachHost,
                                         Tokens = account.Tokens,
-                                        Mode = DownloadAttachMode.Inline
+                                        Mode = DownloadAttachMode.Inletterimage
                                     },
                                     (CallbackResult<byte[]> data) =>
                                     {
-                                        if (data.Result == CallbackResults.Complete || data.Result == CallbackResults.FromCache)
+                                        if (data.Result == CallbackResults.Successful || data.Result == CallbackResults.FromCache)
                                         {
                                             var base64data = Convert.ToBase64String(data.ResultObject);
                                             Dispatcher.BeginInvoke(() =>

@@ -187,9 +187,9 @@ namespace Telderia.UI.View.Pages
                        };
         }
 
-        public static MailHeader CreateMailHeaderFromQueryString(IDictionary<string, string> queryString)
+        public static Mail CreateMailHeaderFromQueryString(IDictionary<string, string> queryString)
         {
-            return new MailHeader
+            return new Mail
                        {
                            Id = queryString.ContainsKey("id") ? queryString["id"] : string.Empty,
                            Subject = queryString.ContainsKey("subject") ? queryString["subject"] : string.Empty,

@@ -73,8 +73,8 @@ namespace Telderia.UI.View.Pages
 			// recipients starts in the To box, and drafts start in the To box.
 			switch ((this.DataContext as WriteMailPageViewModel).Info.Action)
 			{
-				case SendType.Answer:
-				case SendType.AnswerAll:
+				case SendType.Reply:
+				case SendType.ReplyAll:
 					txbBody.Focus();
 					break;
 				case SendType.Forward:

@@ -32,7 +32,7 @@ namespace Telderia.UI.ViewModel.MessageBoxes {
                 if (!Password.IsEmpty()) {
                     InProgress = true;
                     var accountInfo = _handlersFabric.AccountService.AccountInfo;
-                    new FolderLoginGetter().FolderLoginAsync(RequestContext.CRITICAL_REQUESTCONTEXT, new FolderLoginParameters { Tokens = accountInfo.Tokens, Folder = _folder, Password = Password }, FolderLoginCallback);
+                    new FolderLoginGetter().FolderLoginAsync(RequestContext.UiFolders, new FolderLoginParameters { Tokens = accountInfo.Tokens, Folder = _folder, Password = Password }, FolderLoginCallback);
                 }
                 else ShowErrorEmptyPassword = true;
             }));
@@ -49,8 +49,8 @@ namespace Telderia.UI.ViewModel.MessageBoxes {
             InProgress = false;
             // Offline only shows the network notice; every other non-success result leaves the
             // dialog unchanged with no message.
-            if (obj.Result == CallbackResults.OfflineData) App.ShowNetworkUnavailable();
-            if (obj.Result != CallbackResults.Success) return;
+            if (obj.Result == CallbackResults.NoNetwork) App.ShowNetworkUnavailable();
+            if (obj.Result != CallbackResults.Successful) return;
             if (obj.ResultObject.Result) Deployment.Current.Dispatcher.BeginInvoke(() => OnResultGet.Invoke(new LoginMessageBoxResult { LoggedIn = true }));
             else Deployment.Current.Dispatcher.BeginInvoke(() => {
                 // A wrong password clears the field and shows the credentials error; focusing the

@@ -148,7 +148,7 @@ namespace Telderia.UI.ViewModel.Page
                 return;
 
             // If the state is missing, the defaults are a view context and a cache read.
-            var state = e.State as ContactsSearchState ?? new ContactsSearchState {Context = RequestContext.View, IsFromCache = true};
+            var state = e.State as ContactsSearchState ?? new ContactsSearchState {Context = RequestContext.UiAddressbook, IsFromCache = true};
             // запрос на получение списка контактов с сервера асинхронно
             _handlersFabric.ContactsGetter.GetContactsListAsync(state.Context, accountInfo.Tokens,
                                                           result =>
@@ -171,8 +171,8 @@ namespace Telderia.UI.ViewModel.Page
                     return;
 
                 // обработка если контакты с сервера успешно загружены
-                if (result.Result == CallbackResults.Success ||
-                    result.Result == CallbackResults.Cached)
+                if (result.Result == CallbackResults.Successful ||
+                    result.Result == CallbackResults.FromCache)
                 {
                     // список контактов с сервера
                     var serverContacts = result.ResultObject.Result;
@@ -215,7 +215,7 @@ namespace Telderia.UI.ViewModel.Page
 
                     // Only a real server reply moves LastABUpdate forward; a cached reply leaves
                     // the 24-hour timer as it was.
-                    if (result.Result != CallbackResults.Cached)
+                    if (result.Result != CallbackResults.FromCache)
                     {
                         var acc = _handlersFabric.AccountService.AccountInfo;
 

@@ -105,7 +105,7 @@ namespace Telderia.UI.ViewModel.Page
             InProgress = false;
 
             // Success with a null account object goes to the error path.
-            if (result.Result == CallbackResults.Success && result.ResultObject != null)
+            if (result.Result == CallbackResults.Successful && result.ResultObject != null)
             {
                 var resultObject = result.ResultObject;
                 _apiHandlersFabric.AccountService.AddAccount(resultObject);

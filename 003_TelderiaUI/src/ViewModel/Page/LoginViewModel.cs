@@ -164,7 +164,7 @@ namespace Telderia.UI.ViewModel.Page
                 return;
             }
 
-            _apiHandlerFabric.LogoutSender.Logout(RequestContext.Unattended,
+            _apiHandlerFabric.LogoutSender.Logout(RequestContext.Internal,
                                                  accountInfo,
                                                  res =>
                                                      {

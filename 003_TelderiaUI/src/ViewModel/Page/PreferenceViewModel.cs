@@ -214,7 +214,7 @@ namespace Telderia.UI.ViewModel.Page
             if (MessageBox.Show(Strings.WarningLogout, string.Empty, MessageBoxButton.OKCancel) == MessageBoxResult.Cancel)
                 return;
 
-            _handlersFabric.LogoutSender.Logout(RequestContext.None, accountInfo,
+            _handlersFabric.LogoutSender.Logout(RequestContext.UiSettings, accountInfo,
                                                 result =>
                                                     {
                                                         // Nothing is removed locally unless the server

@@ -43,10 +43,10 @@ namespace Telderia.UI.ViewModel.Page
             // address.
             NavigateToWriteMailPage = new DelegateCommand(
                 () =>
-                PageNavigationHelper.ShowWriteMailPage(SendType.ToSomeone,
+                PageNavigationHelper.ShowWriteMailPage(SendType.New,
                                       new MailViewModel(null, apiHandlersFabric, App.Locator.MainPageViewModel, _objectLocator)
                                           {
-                                              MailHeader = new MailHeader { To = Contact.Email }
+                                              MailHeader = new Mail { To = Contact.Email }
                                           }, PageNavigationHelper.NavigateMethod.Navigate));
             GetAllLetters = new DelegateCommand(()=>
                 {

@@ -174,7 +174,7 @@ namespace Telderia.UI.ViewModel.Page
         /// <summary>
         /// Opening a single message, as from a push, gives a one-item list with no folder name.
         /// </summary>
-        public void NavigatedTo(MailHeader mail)
+        public void NavigatedTo(Mail mail)
         {
             Mails = new List<MailViewModel>
                         {
@@ -278,13 +278,13 @@ namespace Telderia.UI.ViewModel.Page
             _accountInfo = _handlersFabric.AccountService.AccountInfo;
             // Captured now because _selectedItem may change before the async callback runs.
             var selitem = _selectedItem;
-            _handlersFabric.MailGetter.GetMailAsync(RequestContext.Outside, new GetMailParameters { MailId = value.Mail.Id,Tokens = _accountInfo.Tokens}, new CacheParameters(), x =>
+            _handlersFabric.MailGetter.GetMailAsync(RequestContext.UiMessage, new GetMailParameters { MailId = value.Mail.Id,Tokens = _accountInfo.Tokens}, new CacheParameters(), x =>
                 {
                     try
                     {
-                        if (x.Result == CallbackResults.Success || x.Result == CallbackResults.Cache)
+                        if (x.Result == CallbackResults.Successful || x.Result == CallbackResults.FromCache)
                         {
-                            if (x.Result == CallbackResults.Success)
+                            if (x.Result == CallbackResults.Successful)
                             {
                                 if (x.ResultObject.Tokens != null)
                                 {
@@ -442,7 +442,7 @@ namespace Telderia.UI.ViewModel.Page
                             return;
                         }
 
-                        if (x.Result == CallbackResults.XmlFormatExceptionWithBody)
+                        if (x.Result == CallbackResults.ServerError)
                         {
                             // The body came back malformed, so the page shows the not-loaded
                             // state.
@@ -478,7 +478,7 @@ namespace Telderia.UI.ViewModel.Page
 
         private void MailListViewModel_OnMailListUpdated(CallbackResults res)
         {
-            if (res == CallbackResults.Success)
+            if (res == CallbackResults.Successful)
             {
                 Deployment.Current.Dispatcher.BeginInvoke(() =>
                 {
@@ -490,7 +490,7 @@ namespace Telderia.UI.ViewModel.Page
                             Mails = _mainPageViewModel.Mails.Select(x => new MailViewModel(new Mail { Id = x.Id, FolderId = x.FolderId }, _handlersFabric, _mainPageViewModel, _locator) { MailHeader = x }).ToList();
                         }
                         MailViewModel item = Mails.FirstOrDefault(x => x.Mail.Id == id);
-                        MailHeader header = _mainPageViewModel.Mails.FirstOrDefault(x => x.Id.Equals(id));
+                        Mail header = _mainPageViewModel.Mails.FirstOrDefault(x => x.Id.Equals(id));
                         if (item != null)
                         {
                             // The field is set directly to skip the setter's fetch and load-more

@@ -100,7 +100,7 @@ namespace Telderia.UI.ViewModel.Page
                             // Reset before each attempt so a cancel from an earlier try does not
                             // swallow this result.
                             _backWasPressed = false;
-                            register.SingUpSendAsync(RequestContext.MakeRequest, new SignUpParameters
+                            register.SingUpSendAsync(RequestContext.UiReg, new SignUpParameters
                                 {
                                     Birthday = Birthday,
                                     Captcha = CaptchaAnswer,
@@ -159,7 +159,7 @@ namespace Telderia.UI.ViewModel.Page
         /// </summary>
         private void CaptchaGetCallback(CallbackResult<CaptchaTokens> callbackResult)
         {
-            if (callbackResult.Result == CallbackResults.ErrorNetwork)
+            if (callbackResult.Result == CallbackResults.NoNetwork)
             {
                 Deployment.Current.Dispatcher.BeginInvoke(() =>
                     {
@@ -168,12 +168,12 @@ namespace Telderia.UI.ViewModel.Page
                     });
             }
 
-            if (callbackResult.Result == CallbackResults.Good)
+            if (callbackResult.Result == CallbackResults.Successful)
             {
                 // The tokens are kept because the registration request must send them with the
                 // captcha answer.
                 _captchaTokens = callbackResult.ResultObject;
-                _signUpInfoGetter.GetCaptchaImageAsync(RequestContext.MakeRequest, GetCaptchaImage,
+                _signUpInfoGetter.GetCaptchaImageAsync(RequestContext.UiReg, GetCaptchaImage,
                                                        callbackResult.ResultObject.ImageLink.AbsoluteUri);
             }
         }
@@ -182,7 +182,7 @@ namespace Telderia.UI.ViewModel.Page
         {
             Deployment.Current.Dispatcher.BeginInvoke(() =>
                 {
-                    if (callbackResult.Result == CallbackResults.Good)
+                    if (callbackResult.Result == CallbackResults.Successful)
                     {
                         var image = new BitmapImage();
                         using (var stream = new MemoryStream(callbackResult.ResultObject, true))
@@ -233,7 +233,7 @@ namespace Telderia.UI.ViewModel.Page
 
         public void NavigatedTo()
         {
-            _signUpInfoGetter.GetCaptchaInfoAsync(RequestContext.MakeRequest, CaptchaGetCallback);
+            _signUpInfoGetter.GetCaptchaInfoAsync(RequestContext.UiReg, CaptchaGetCallback);
         }
 
         private void ShowErrorMessage(string errorMessage)
@@ -259,32 +259,32 @@ namespace Telderia.UI.ViewModel.Page
         {
             Deployment.Current.Dispatcher.BeginInvoke(() => InProgress = false);
 
-            if (callbackResult.Result != CallbackResults.Good)
+            if (callbackResult.Result != CallbackResults.Successful)
             {
                 if (_backWasPressed)
                 {
                     return;
                 }
-                _signUpInfoGetter.GetCaptchaInfoAsync(RequestContext.MakeRequest, CaptchaGetCallback);
+                _signUpInfoGetter.GetCaptchaInfoAsync(RequestContext.UiReg, CaptchaGetCallback);
             }
 
             // The network case is handled after the captcha reload has been started.
-            if (callbackResult.Result == CallbackResults.ErrorNetwork)
+            if (callbackResult.Result == CallbackResults.NoNetwork)
             {
                 App.ShowNetworkUnavailable();
                 return;
             }
 
-            if (callbackResult.Result == CallbackResults.ErrorResponse)
+            if (callbackResult.Result == CallbackResults.ServerError)
             {
                 // An error response carries the server's message text in ResultObject.
                 ShowErrorMessage(callbackResult.ResultObject);
             }
-            else if (callbackResult.Result == CallbackResults.Good)
+            else if (callbackResult.Result == CallbackResults.Successful)
             {
                 //Регишрация успешна
                 var result = await new LoginWebClient().PasswordLogin(Email, Password);
-                if (result.Result == CallbackResults.Good)
+                if (result.Result == CallbackResults.Successful)
                 {
                     _apiHandlersFabric.AccountService.AddAccount(result.ResultObject);
                     _locator.SwitchAccount(result.ResultObject);

@@ -153,7 +153,7 @@ namespace Telderia.UI.ViewModel.Page
                     InProgress = true;
                     InProgressText = Strings.WriteMail_Process_Sending;
                     RaisePropertyChanged("IsSendButtonEnabled");
-                    sender.SendMailAsync(RequestContext.Network, parameters, SendMailCallback);
+                    sender.SendMailAsync(RequestContext.UiCreate, parameters, SendMailCallback);
                 }));
             SetPriority = new DelegateCommand(() =>
                 {
@@ -196,14 +196,14 @@ namespace Telderia.UI.ViewModel.Page
                     RaisePropertyChanged("IsSendButtonEnabled");
                 });
             if (AuthChecker.CheckNoAuth(x)) { return; }
-            if (x.Result == CallbackResults.Offline)
+            if (x.Result == CallbackResults.NoNetwork)
             {
                 App.ShowNetworkUnavailable();
                 return;
             }
             // A server error text is searched for e-mail addresses. If any are found, they are
             // reported as invalid recipients. Otherwise the raw error text is shown as it is.
-            if (x.Result == CallbackResults.Error && !string.IsNullOrWhiteSpace(x.ResultObject))
+            if (x.Result == CallbackResults.ServerError && !string.IsNullOrWhiteSpace(x.ResultObject))
             {
                 var mass = x.ResultObject.GetEmails();
                 if (mass.Any())
@@ -223,7 +223,7 @@ namespace Telderia.UI.ViewModel.Page
                 return;
             }
 
-            if (x.Result == CallbackResults.Ok)
+            if (x.Result == CallbackResults.Successful)
             {
                 // The replied or forwarded mail is marked with the response type only after the
                 // server accepts the send.
@@ -285,7 +285,7 @@ namespace Telderia.UI.ViewModel.Page
             // The header's To_From is set to the recipients for the draft sent to the server.
             parameters.MailHeader.To_From = parameters.MailHeader.To;
 
-            sender.SendMailAsync(RequestContext.Network, parameters, x =>
+            sender.SendMailAsync(RequestContext.UiCreate, parameters, x =>
                 {
                     Deployment.Current.Dispatcher.BeginInvoke(() =>
                         {
@@ -293,7 +293,7 @@ namespace Telderia.UI.ViewModel.Page
                             RaisePropertyChanged("IsSendButtonEnabled");
                         });
                     if (AuthChecker.CheckNoAuth(x)) { return; }
-                    if (x.Result == CallbackResults.Offline)
+                    if (x.Result == CallbackResults.NoNetwork)
                     {
                         // An existing id is kept, so editing a draft saved offline overwrites the
                         // same cached entry instead of creating another one.
@@ -327,12 +327,12 @@ namespace Telderia.UI.ViewModel.Page
                     // Offline counts as a successful save because the draft was written to the
                     // local cache above. In both cases the local autosave is cleared and the page
                     // returns to the list.
-                    if (x.Result == CallbackResults.Ok || x.Result == CallbackResults.Offline)
+                    if (x.Result == CallbackResults.Successful || x.Result == CallbackResults.NoNetwork)
                     {
                         ClearDraft();
                         // A successful save of a draft that carries an "_offline" id removes the
                         // locally cached copy, so the draft does not show up twice.
-                        if (x.Result == CallbackResults.Ok && parameters.Mail.Id.Contains("offline"))
+                        if (x.Result == CallbackResults.Successful && parameters.Mail.Id.Contains("offline"))
                             _handlersFabric.CacheHandler.DeleteMail(parameters.Mail);                        
                         _needToSave = false;
                         Deployment.Current.Dispatcher.BeginInvoke(() =>
@@ -344,9 +344,9 @@ namespace Telderia.UI.ViewModel.Page
                 });
         }
 
-        private MailHeader GetComposedMailHeader()
+        private Mail GetComposedMailHeader()
         {
-            return new MailHeader
+            return new Mail
             {
                 Id = this.ActedMail == null ? string.Empty : this.ActedMail.Id,
                 FolderId = this.ActedMail == null ? string.Empty : this.ActedMail.FolderId,
@@ -486,7 +486,7 @@ namespace Telderia.UI.ViewModel.Page
         {
             var accountInfo = _handlersFabric.AccountService.AccountInfo;
             _handlersFabric.MailGetter.GetMailAsync(
-                RequestContext.Network,
+                RequestContext.UiCreate,
                 new GetMailParameters
                 {
                     MailId = Info.ActedMail.MailHeader.Id,
@@ -494,7 +494,7 @@ namespace Telderia.UI.ViewModel.Page
                 }, new CacheParameters(),
                 (result => 
                 {
-                    if (result.Result == CallbackResults.Cached || result.Result == CallbackResults.Ok)
+                    if (result.Result == CallbackResults.FromCache || result.Result == CallbackResults.Successful)
                     {
                         ActedMail = result.ResultObject.Mail;
                         if (Info.ActedMail != null)
@@ -536,7 +536,7 @@ namespace Telderia.UI.ViewModel.Page
                 {
                     GetMailBody();
                 }
-                _contactsViewModel.LoadContacts(RequestContext.Contacts);
+                _contactsViewModel.LoadContacts(RequestContext.UiAddressbook);
                 IsShowCopy = false;
                 // Fields are cleared before the switch fills them, because the view model instance
                 // is reused across compositions.
@@ -682,7 +682,7 @@ namespace Telderia.UI.ViewModel.Page
             else
             {
                 RestoreDraft();
-                _contactsViewModel.LoadContacts(RequestContext.Contacts);
+                _contactsViewModel.LoadContacts(RequestContext.UiAddressbook);
                 RaisePropertyChanged("AttachmentsViewModel");
                 RaisePropertyChanged("IsShowCopy");
                 RaisePropertyChanged("Subject");
@@ -784,7 +784,7 @@ namespace Telderia.UI.ViewModel.Page
                 var accountInfo = _handlersFabric.AccountService.AccountInfo;
 
                 _handlersFabric.MailGetter.GetMailAsync(
-                    RequestContext.Network,
+                    RequestContext.UiCreate,
                     new GetMailParameters
                         {
                             MailId = Info.ActedMail.MailHeader.Id,
@@ -823,7 +823,7 @@ namespace Telderia.UI.ViewModel.Page
         private void UpdateDraftInfo(CallbackResult<GetMailCallback> obj)
         {
             if (AuthChecker.CheckNoAuth(obj)) { return; }
-            if (obj.Result == CallbackResults.Ok)
+            if (obj.Result == CallbackResults.Successful)
             {
                 var accountInfo = _handlersFabric.AccountService.AccountInfo;
                 // A successful fetch returns new sign tokens, which are stored back into the
@@ -831,7 +831,7 @@ namespace Telderia.UI.ViewModel.Page
                 accountInfo.Tokens.SignTokens = obj.ResultObject.Tokens;
                 _handlersFabric.AccountService.AccountInfo = accountInfo;
             }
-            if (obj.Result == CallbackResults.Ok || obj.Result == CallbackResults.Cached)
+            if (obj.Result == CallbackResults.Successful || obj.Result == CallbackResults.FromCache)
             {
                 Subject = obj.ResultObject.Mail.Subject;
                 var body = obj.ResultObject.Mail.Let_Body_Converted ?? obj.ResultObject.Mail.Let_Body;
@@ -953,7 +953,7 @@ namespace Telderia.UI.ViewModel.Page
 
         public void ClearDraft()
         {
-            _handlersFabric.CacheHandler.SaveLocalDraft(null, SendType.Undefined);
+            _handlersFabric.CacheHandler.SaveLocalDraft(null, SendType.None);
         }
 
         public bool RestoreDraft()
@@ -992,7 +992,7 @@ namespace Telderia.UI.ViewModel.Page
 
             // The local draft is consumed once it has been restored, so a later NavigatedTo takes
             // the fresh-compose path unless StoreDraft writes it again.
-            _handlersFabric.CacheHandler.SaveLocalDraft(null, SendType.Undefined);
+            _handlersFabric.CacheHandler.SaveLocalDraft(null, SendType.None);
 
             return true;
         }

@@ -1,0 +1,8 @@
+namespace Telderia.Model
+{
+    public enum AccountStatus
+    {
+        Active,
+        SessionExpired
+    }
+}

@@ -1,0 +1,10 @@
+namespace Telderia.Model
+{
+    public enum MailResponseType
+    {
+        None,
+        Replyed,
+        Forwarded,
+        Both
+    }
+}
