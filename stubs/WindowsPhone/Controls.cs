@@ -15,10 +15,6 @@ namespace System.Windows.Controls
 
     public enum ScrollBarVisibility { Disabled, Auto, Hidden, Visible }
 
-    public enum SelectionMode { Single, Multiple, Extended }
-
-    public class ControlTemplate : FrameworkTemplate { }
-
     /// <summary>A control: appearance values, focus, template parts (none unless registered by the host).</summary>
     public abstract class Control : FrameworkElement
     {
@@ -32,7 +28,6 @@ namespace System.Windows.Controls
         public double FontSize { get; set; } = 20;
         public FontFamily FontFamily { get; set; }
         public Thickness Padding { get; set; }
-        public ControlTemplate Template { get; set; }
         public HorizontalAlignment HorizontalContentAlignment { get; set; }
         public VerticalAlignment VerticalContentAlignment { get; set; }
         public bool IsTabStop { get; set; } = true;
@@ -122,7 +117,36 @@ namespace System.Windows.Controls
             }
         }
 
-        internal override IEnumerable<UIElement> ChildElements { get { return _content != null ? new[] { _content } : Enumerable.Empty<UIElement>(); } }
+        private List<UIElement> _named;
+
+        internal override IEnumerable<UIElement> ChildElements
+        {
+            get
+            {
+                var c = _content != null ? new[] { _content } : Enumerable.Empty<UIElement>();
+                return _named == null ? c : c.Concat(_named);
+            }
+        }
+
+        /// <summary>Named elements made by InitializeComponent (internal fields of the XAML's class) that nothing has put into
+        /// the tree become children here when the control loads, so they get Loaded and inherit the DataContext as in the XAML tree.</summary>
+        internal override void RaiseLoaded()
+        {
+            if (!IsLoaded && _named == null)
+            {
+                _named = new List<UIElement>();
+                for (var t = GetType(); t != null && t.Assembly != typeof(UserControl).Assembly; t = t.BaseType)
+                    foreach (var f in t.GetFields(Reflection.BindingFlags.Instance | Reflection.BindingFlags.NonPublic | Reflection.BindingFlags.Public | Reflection.BindingFlags.DeclaredOnly))
+                    {
+                        if (!f.IsAssembly || !typeof(UIElement).IsAssignableFrom(f.FieldType)) continue;
+                        var e = f.GetValue(this) as UIElement;
+                        if (e == null || e == this || e.VisualParent != null || _named.Contains(e)) continue;
+                        _named.Add(e);
+                        e.VisualParent = this;
+                    }
+            }
+            base.RaiseLoaded();
+        }
     }
 
     public sealed class ContentPresenter : FrameworkElement
@@ -157,15 +181,7 @@ namespace System.Windows.Controls
         internal override IEnumerable<UIElement> ChildElements { get { return _children; } }
     }
 
-    public class Grid : Panel
-    {
-        public static readonly DependencyProperty RowProperty = DependencyProperty.RegisterAttached("Row", typeof(int), typeof(Grid), new PropertyMetadata(0));
-        public static readonly DependencyProperty ColumnProperty = DependencyProperty.RegisterAttached("Column", typeof(int), typeof(Grid), new PropertyMetadata(0));
-        public static void SetRow(FrameworkElement element, int value) { element.SetValue(RowProperty, value); }
-        public static int GetRow(FrameworkElement element) { return (int)element.GetValue(RowProperty); }
-        public static void SetColumn(FrameworkElement element, int value) { element.SetValue(ColumnProperty, value); }
-        public static int GetColumn(FrameworkElement element) { return (int)element.GetValue(ColumnProperty); }
-    }
+    public class Grid : Panel { }
 
     public class StackPanel : Panel
     {
@@ -207,11 +223,6 @@ namespace System.Windows.Controls
 
     public class CheckBox : ToggleButton { }
 
-    public class RadioButton : ToggleButton
-    {
-        public string GroupName { get; set; }
-    }
-
     public class TextBlock : FrameworkElement
     {
         private readonly InlineCollection _inlines = new InlineCollection();
@@ -228,15 +239,14 @@ namespace System.Windows.Controls
         public double FontSize { get; set; } = 20;
         public FontFamily FontFamily { get; set; }
         public Brush Foreground { get; set; }
-        public TextWrapping TextWrapping { get; set; }
-        public TextAlignment TextAlignment { get; set; }
+        public TextWrapping TextWrapping { get; set; } = TextWrapping.NoWrap;
     }
 
     public sealed class TextChangedEventArgs : RoutedEventArgs { }
 
     public delegate void TextChangedEventHandler(object sender, TextChangedEventArgs e);
 
-    /// <summary>A text box: setting Text raises TextChanged (on the UI queue, as Silverlight does).</summary>
+    /// <summary>A text box: setting Text raises TextChanged.</summary>
     public class TextBox : Control
     {
         public static readonly DependencyProperty TextProperty = DependencyProperty.Register("Text", typeof(string), typeof(TextBox), new PropertyMetadata("", (d, e) => ((TextBox)d).TextSet()));
@@ -249,27 +259,17 @@ namespace System.Windows.Controls
 
         public int SelectionStart { get; set; }
         public int SelectionLength { get; set; }
-        public string SelectedText { get { return Text.Substring(Math.Min(SelectionStart, Text.Length), Math.Min(SelectionLength, Math.Max(0, Text.Length - SelectionStart))); } }
-        public bool IsReadOnly { get; set; }
-        public bool AcceptsReturn { get; set; }
-        public int MaxLength { get; set; }
-        public TextWrapping TextWrapping { get; set; }
 
         public event TextChangedEventHandler TextChanged;
 
         private void TextSet()
         {
             if (SelectionStart > Text.Length) SelectionStart = Text.Length;
-            Dispatcher.BeginInvoke(() =>
-            {
-                var h = TextChanged;
-                if (h != null) h(this, new TextChangedEventArgs { OriginalSource = this });
-            });
+            var h = TextChanged;
+            if (h != null) h(this, new TextChangedEventArgs { OriginalSource = this });
         }
 
         public void SelectAll() { SelectionStart = 0; SelectionLength = Text.Length; }
-
-        public void Select(int start, int length) { SelectionStart = start; SelectionLength = length; }
     }
 
     public sealed class PasswordBox : Control
@@ -282,19 +282,13 @@ namespace System.Windows.Controls
             {
                 _password = value ?? "";
                 var h = PasswordChanged;
-                if (h != null) Dispatcher.BeginInvoke(() => h(this, new RoutedEventArgs { OriginalSource = this }));
+                if (h != null) h(this, new RoutedEventArgs { OriginalSource = this });
             }
         }
-        public int MaxLength { get; set; }
         public event RoutedEventHandler PasswordChanged;
     }
 
-    public sealed class RichTextBox : Control
-    {
-        public bool IsReadOnly { get; set; }
-    }
-
-    public enum Stretch { None, Fill, Uniform, UniformToFill }
+    public sealed class RichTextBox : Control { }
 
     public sealed class Image : FrameworkElement
     {
@@ -313,8 +307,6 @@ namespace System.Windows.Controls
                 if (b != null) { b.ImageFailed += PassFailed; b.ImageOpened += PassOpened; }
             }
         }
-
-        public Stretch Stretch { get; set; }
 
         public event EventHandler<ExceptionRoutedEventArgs> ImageFailed;
         public event EventHandler<RoutedEventArgs> ImageOpened;
@@ -355,8 +347,6 @@ namespace System.Windows.Controls
     }
 
     public sealed class ItemsPresenter : FrameworkElement { }
-
-    public sealed class ItemsPanelTemplate : FrameworkTemplate { }
 
     /// <summary>The items of an ItemsControl: its own list, or a read-only view of ItemsSource.</summary>
     public sealed class ItemCollection : IList<object>, IList, INotifyCollectionChanged
@@ -485,8 +475,6 @@ namespace System.Windows.Controls
         }
 
         public DataTemplate ItemTemplate { get; set; }
-        public ItemsPanelTemplate ItemsPanel { get; set; }
-        public string DisplayMemberPath { get; set; }
         public ItemContainerGenerator ItemContainerGenerator { get { return _generator; } }
 
         internal void ItemsChangedInternal(NotifyCollectionChangedEventArgs e)
@@ -534,10 +522,6 @@ namespace System.Windows.Controls
 
     public class ListBox : Selector
     {
-        public SelectionMode SelectionMode { get; set; }
-
-        public void ScrollIntoView(object item) { }
-
         protected override bool IsItemItsOwnContainerOverride(object item) { return item is ListBoxItem; }
 
         protected override DependencyObject GetContainerForItemOverride() { return new ListBoxItem(); }
@@ -574,7 +558,7 @@ namespace System.Windows.Controls.Primitives
             if (c != null && c.CanExecute(CommandParameter)) c.Execute(CommandParameter);
         }
 
-        internal void PerformClick() { OnClick(); }
+        internal void PerformClick() { if (IsEnabled && Visibility == Visibility.Visible) OnClick(); }
     }
 
     public class ToggleButton : ButtonBase
@@ -705,8 +689,6 @@ namespace System.Windows.Documents
         public Run() { Text = ""; }
         public string Text { get; set; }
     }
-
-    public sealed class LineBreak : Inline { }
 
     public sealed class InlineCollection : Collection<Inline> { }
 }

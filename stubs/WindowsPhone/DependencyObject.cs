@@ -136,8 +136,6 @@ namespace System.Windows
 
     public enum TextWrapping { Wrap = 1, NoWrap = 2 }
 
-    public enum TextAlignment { Center, Left, Right, Justify }
-
     public struct Point
     {
         public Point(double x, double y) : this() { X = x; Y = y; }
@@ -151,7 +149,6 @@ namespace System.Windows
         public Size(double width, double height) : this() { Width = width; Height = height; }
         public double Width { get; set; }
         public double Height { get; set; }
-        public static Size Empty { get { return new Size(double.NegativeInfinity, double.NegativeInfinity); } }
     }
 
     public struct Thickness

@@ -27,8 +27,20 @@ namespace System.IO.IsolatedStorage
             }
         }
 
-        /// <summary>Forgets the in-memory settings; the next use reads the file again (as at a new start of the app).</summary>
-        internal static void Forget() { lock (StaticLock) _application = null; }
+        /// <summary>Replaces the in-memory settings (of the same instance) with what the file holds, as at a new start of the app.</summary>
+        internal static void Reload()
+        {
+            lock (StaticLock)
+            {
+                if (_application == null) return;
+                var loaded = Load();
+                lock (_application._settings)
+                {
+                    _application._settings.Clear();
+                    foreach (var kv in loaded) _application._settings[kv.Key] = kv.Value;
+                }
+            }
+        }
 
         public object this[string key]
         {
@@ -84,6 +96,7 @@ namespace System.IO.IsolatedStorage
                     root.Add(e);
                 }
             }
+            lock (StaticLock)
             using (var store = IsolatedStorageFile.GetUserStoreForApplication())
             using (var stream = store.OpenFile(FileName, FileMode.Create, FileAccess.Write))
                 new XDocument(root).Save(stream);
@@ -166,8 +179,8 @@ namespace System.Windows
 {
     public static partial class PhoneHost
     {
-        /// <summary>Forgets the in-memory IsolatedStorageSettings so the next use reads the saved file (as a new start of the app would).</summary>
-        public static void ReloadSettings() { IO.IsolatedStorage.IsolatedStorageSettings.Forget(); }
+        /// <summary>Makes IsolatedStorageSettings.ApplicationSettings hold what was last saved, dropping unsaved changes (as a new start of the app would).</summary>
+        public static void ReloadSettings() { IO.IsolatedStorage.IsolatedStorageSettings.Reload(); }
 
         /// <summary>Deletes every file and folder in the app's isolated store and forgets the settings (a fresh install).</summary>
         public static void WipeIsolatedStorage()

@@ -38,7 +38,6 @@ namespace Microsoft.Phone.Controls
 
         public event EventHandler<NavigatingEventArgs> Navigating;
         public event EventHandler<NavigationEventArgs> Navigated;
-        public event NavigationFailedEventHandler NavigationFailed;
         public event LoadCompletedEventHandler LoadCompleted;
         public event EventHandler<NotifyEventArgs> ScriptNotify;
 
@@ -121,12 +120,6 @@ namespace Microsoft.Phone.Controls
         public Point GetPosition(UIElement relativeTo) { return _position; }
     }
 
-    public class DragStartedGestureEventArgs : GestureEventArgs
-    {
-        public DragStartedGestureEventArgs(Orientation direction) { Direction = direction; }
-        public Orientation Direction { get; private set; }
-    }
-
     public class DragDeltaGestureEventArgs : GestureEventArgs
     {
         public DragDeltaGestureEventArgs(double horizontalChange, double verticalChange, Orientation direction)
@@ -167,31 +160,24 @@ namespace Microsoft.Phone.Controls
         public double HorizontalVelocity { get; private set; }
         public double VerticalVelocity { get; private set; }
         public Orientation Direction { get { return Math.Abs(HorizontalVelocity) >= Math.Abs(VerticalVelocity) ? Orientation.Horizontal : Orientation.Vertical; } }
-        public double Angle { get { return Math.Atan2(VerticalVelocity, HorizontalVelocity) * 180 / Math.PI; } }
     }
 
     /// <summary>Gesture events of one element; the host raises them with PhoneHost.Gesture.</summary>
     public class GestureListener : DependencyObject
     {
         public event EventHandler<GestureEventArgs> Tap;
-        public event EventHandler<GestureEventArgs> DoubleTap;
-        public event EventHandler<GestureEventArgs> Hold;
-        public event EventHandler<DragStartedGestureEventArgs> DragStarted;
         public event EventHandler<DragDeltaGestureEventArgs> DragDelta;
         public event EventHandler<DragCompletedGestureEventArgs> DragCompleted;
         public event EventHandler<FlickGestureEventArgs> Flick;
 
         internal void Raise(GestureEventArgs e)
         {
-            if (e is DragStartedGestureEventArgs) { var h = DragStarted; if (h != null) h(this, (DragStartedGestureEventArgs)e); }
-            else if (e is DragDeltaGestureEventArgs) { var h = DragDelta; if (h != null) h(this, (DragDeltaGestureEventArgs)e); }
+            if (e is DragDeltaGestureEventArgs) { var h = DragDelta; if (h != null) h(this, (DragDeltaGestureEventArgs)e); }
             else if (e is DragCompletedGestureEventArgs) { var h = DragCompleted; if (h != null) h(this, (DragCompletedGestureEventArgs)e); }
             else if (e is FlickGestureEventArgs) { var h = Flick; if (h != null) h(this, (FlickGestureEventArgs)e); }
             else { var h = Tap; if (h != null) h(this, e); }
         }
 
-        internal void RaiseDoubleTap(GestureEventArgs e) { var h = DoubleTap; if (h != null) h(this, e); }
-        internal void RaiseHold(GestureEventArgs e) { var h = Hold; if (h != null) h(this, e); }
     }
 
     public static class GestureService

@@ -102,8 +102,7 @@ namespace System.Windows
             EnsureThread();
             if (Dispatcher.Main.CheckAccess()) return func();
             T result = default(T);
-            var op = Dispatcher.Main.BeginInvoke(() => { result = func(); });
-            op.Waiter = new ManualResetEventSlim();
+            var op = Dispatcher.Main.Enqueue(new DispatcherOperation(new Action(() => { result = func(); }), null, new ManualResetEventSlim()));
             op.Waiter.Wait();
             if (op.Error != null) Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(op.Error).Throw();
             return result;

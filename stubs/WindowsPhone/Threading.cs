@@ -32,7 +32,7 @@ namespace System.Windows.Threading
 
         public DispatcherOperation BeginInvoke(Delegate d, params object[] args) { return Enqueue(new DispatcherOperation(d, args)); }
 
-        private DispatcherOperation Enqueue(DispatcherOperation op)
+        internal DispatcherOperation Enqueue(DispatcherOperation op)
         {
             if (op.Method == null) throw new ArgumentNullException("d");
             lock (Lock)
@@ -133,8 +133,9 @@ namespace System.Windows.Threading
         internal ManualResetEventSlim Waiter;
         internal Exception Error;
 
-        internal DispatcherOperation(Delegate method, object[] args)
+        internal DispatcherOperation(Delegate method, object[] args, ManualResetEventSlim waiter = null)
         {
+            Waiter = waiter;
             Method = method;
             _args = args;
         }

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 
 using Microsoft.Phone.Controls;
-using Microsoft.Practices.Prism.PubSubEvents;
 using Telderia.UI.Localization;
 using Telderia.Api;
 using Telderia.Model;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Telderia.Model;
-using Telderia.Api.Data;
 using Telderia.Api.Network;
 using Telderia.Api.Callbacks;
 using Telderia.Api.Parameters;

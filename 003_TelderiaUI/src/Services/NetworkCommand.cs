@@ -26,4 +26,27 @@ namespace Telderia.UI.Services
         {
         }
     }
+
+    /// <summary>
+    /// Parameterless form of NetworkCommand&lt;T&gt;: the action runs only when the network is
+    /// available, otherwise the network-unavailable message is shown.
+    /// </summary>
+    class NetworkCommand : DelegateCommand
+    {
+        public NetworkCommand(Action executeAction) :
+            base(() =>
+                        {
+                            if (NetworkHelper.IsNetworkAvailable)
+                            {
+                                executeAction();
+                            }
+                            else
+                            {
+                                App.ShowNetworkUnavailable();
+                            }
+                        }
+                )
+        {
+        }
+    }
 }

@@ -56,7 +56,7 @@ namespace Telderia.UI.Services
             ProcessNavigate(uri, method);
         }
 
-        public static void ShowMainListPage(bool refresh, NavigateMethod method = NavigateMethod.NavigateAndClear, bool isloadingcontent = false)
+        public static void ShowMainListPage(bool refresh = true, NavigateMethod method = NavigateMethod.NavigateAndClear, bool isloadingcontent = false)
         {
             // These view-model flags are set before navigating so that MainPage sees them when it
             // loads; the tile counter is marked updated only when no content is still loading.
@@ -101,7 +101,7 @@ namespace Telderia.UI.Services
         {
             // Reply and forward kinds always use plain Navigate and ignore the method argument;
             // only a new message honours it.
-            if (action != SendType.New)
+            if (action != SendType.New || actedMail != null)
             {
                 App.Locator.ObjectLocator.Put(new ToSendMailInfoKeeper
                 {

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using Telderia.Api.Network;
 using Telderia.Model;
 
@@ -14,7 +13,6 @@ namespace DorvaTec.AccountViews
         Action<ProfileInfo> AccountInfoFulled { get; set; }
         Action<Settings> OtherSettingsFulled { get; set; }
         Action<string> CheckDomain { get; set; }
-        IList<string> DomainList { get; set; }
         void HandleError(CallbackResult<AccountInfo> callback);
         void HandleDomainSettingsError(CallbackResult<object> callback);
     }

@@ -52,7 +52,7 @@ namespace Toolkit.Controls {
     }
 
     private void BindToPageTranslate() {
-      var root = Application.Current.RootVisual as PhoneApplicationFrame;
+      var root = System.Windows.Application.Current.RootVisual as PhoneApplicationFrame;
       if (root == null) return;
 
       var group = root.RenderTransform as TransformGroup;

@@ -11,7 +11,6 @@ namespace Telderia.UI.View.Controls
 
     using Telderia.Api.Network;
     using Telderia.Model;
-    using Telderia.UI.ViewModel.Model;
     using Telderia.UI.ViewModel.Page;
 
     using Microsoft.Phone.Controls;
@@ -249,10 +248,6 @@ namespace Telderia.UI.View.Controls
                     break;
                 case CallbackResults.Canceled:
                     break;
-                case CallbackResults.Canceled:
-                    break;
-                case CallbackResults.NoNetwork:
-                    break;
                 case CallbackResults.Successful:
                     break;
                 default:
@@ -414,10 +409,6 @@ namespace Telderia.UI.View.Controls
                     break;
                 case CallbackResults.NoNetwork:
                     break;
-                case CallbackResults.Canceled:
-                    break;
-                case CallbackResults.NoNetwork:
-                    break;
                 case CallbackResults.Successful:
                     break;
                 default:
@@ -462,10 +453,6 @@ namespace Telderia.UI.View.Controls
                 case CallbackResults.ServerError:
                     this.PasswordBox.Password = string.Empty;
                     this.PasswordBox.Focus();
-                    break;
-                case CallbackResults.Canceled:
-                    break;
-                case CallbackResults.NoNetwork:
                     break;
                 case CallbackResults.Canceled:
                     break;

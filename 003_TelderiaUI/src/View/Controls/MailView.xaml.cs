@@ -38,6 +38,8 @@ namespace Telderia.UI.View.Controls
         public MailView()
         {
             InitializeComponent();
+            Timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(0.001) };
+            Timer.Tick += Timer_Tick;
         
         }
         #region Fix ios scroll 
@@ -233,7 +235,7 @@ namespace Telderia.UI.View.Controls
             if (e.Value.StartsWith("mailto:", StringComparison.InvariantCultureIgnoreCase))
             {
                 var link = System.Net.HttpUtility.UrlDecode(e.Value.Substring(7));
-                var vm = new MailViewModel(new Model.Mail(), null, null, null) { MailHeader = new Mail() };
+                var vm = new MailViewModel(new Mail(), null, null, null) { MailHeader = new Mail() };
                 if (link.Contains("?"))
                 {
                     var to = link.Substring(0, link.IndexOf("?", StringComparison.Ordinal));

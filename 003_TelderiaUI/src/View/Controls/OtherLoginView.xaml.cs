@@ -14,7 +14,6 @@ using Telderia.Api.Network;
 using Telderia.Model;
 using DorvaTec;
 using DorvaTec.AccountViews;
-using Telderia.UI.Common.Extensions;
 using Telderia.UI.Localization;
 using Telderia.UI.ViewModel.Page;
 

@@ -1,11 +1,8 @@
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Telderia.UI.View.Components;
 using Telderia.UI.ViewModel;
-using Telderia.Api.Model;
 using Newtonsoft.Json;
-using Telderia.UI.View.Base;
 using System.Windows.Media;
 using Toolkit.Controls;
 
@@ -33,7 +30,7 @@ namespace Telderia.UI.View.Controls
                 VerticalContentAlignment = VerticalAlignment.Stretch,
                 HorizontalContentAlignment = HorizontalAlignment.Stretch,
                 RenderTransform =  new TranslateTransform { X = 0, Y = 0 },
-                ReadItem = (object)this
+                ReadItem = this
                 
             };
         }

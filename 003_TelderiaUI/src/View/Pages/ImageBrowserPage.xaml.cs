@@ -8,7 +8,6 @@ using Microsoft.Phone.Tasks;
 using Toolkit.Extensions;
 using Telderia.Model;
 using Telderia.UI.Services;
-using System.Windows.Resources;
 using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework;
 using Telderia.UI.ViewModel;

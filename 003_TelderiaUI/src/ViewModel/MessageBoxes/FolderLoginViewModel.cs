@@ -6,10 +6,10 @@ using Telderia.Api;
 using Telderia.Api.Callbacks;
 using Telderia.Api.Getters;
 using Telderia.Api.Network;
-using Telderia.Api.Network.Http;
 using Telderia.Api.Parameters;
 using Telderia.Model;
 using Telderia.UI.Model;
+using Telderia.UI.Services;
 using Telderia.UI.ViewModel.Page;
 using Toolkit.Extensions;
 using Toolkit.Services;
@@ -22,6 +22,9 @@ namespace Telderia.UI.ViewModel.MessageBoxes {
         private readonly Folder _folder;
         private readonly ApiHandlersFabric _handlersFabric;
         public event System.Action<LoginMessageBoxResult> OnResultGet;
+
+        public FolderLoginViewModel() : this(App.Locator.ObjectLocator, App.Locator.ApiHandlersFabric) {
+        }
 
         public FolderLoginViewModel(ObjectLocator objectLocator, ApiHandlersFabric handlersFabric) {
             _handlersFabric = handlersFabric;

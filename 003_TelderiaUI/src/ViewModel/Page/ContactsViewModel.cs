@@ -5,7 +5,6 @@ using Telderia.Model;
 using Telderia.UI.Localization;
 using Telderia.UI.Services;
 using Microsoft.Phone.Net.NetworkInformation;
-using Microsoft.Phone.Reactive;
 using Microsoft.Phone.UserData;
 using System;
 using System.Collections.Generic;

@@ -24,10 +24,10 @@ namespace Telderia.UI.ViewModel.Page
 			// Entries come from the enum names so each matches what the command parses.
 			Services = new List<string>
 			{ 
-				AccountProviderType.Mymail.ToString(),
-				AccountProviderType.Mail.ToString(),
-				AccountProviderType.Gmail.ToString(),
-				AccountProviderType.Exchange.ToString()
+				AccountProviderType.Other.ToString(),
+				AccountProviderType.TeldeRia.ToString(),
+				AccountProviderType.Google.ToString(),
+				AccountProviderType.Outlook.ToString()
 			};
 		}
 	}

@@ -13,7 +13,6 @@ using Telderia.Api;
 using Telderia.Api.Callbacks;
 using Telderia.Api.Network;
 using Telderia.Api.Parameters;
-using Telderia.Api.Parsers;
 using Telderia.Api.Senders;
 using Telderia.Api.Service;
 using Telderia.Model;
@@ -354,7 +353,7 @@ namespace Telderia.UI.ViewModel.Page
                 To = this.Emails,
                 CC = this.EmailsCC,
                 FromFull = string.Empty,
-                Priority_High = this.IsWithPriority ? 1 : 0,
+                Priority = this.IsWithPriority ? 1 : 0,
                 DateFull = DateTime.Now.ToUnixTicks(),
                 Attachfiles = this.Attachments == null ? 0 : this.Attachments.Count
             };

@@ -1,0 +1,8 @@
+using System;
+
+namespace Telderia.UI.View.Controls
+{
+    public class CustomEventArgs : EventArgs
+    {
+    }
+}
