@@ -294,7 +294,14 @@ namespace Microsoft.Phone.Controls
     /// <summary>The phone's frame: back stack access and the Back key. The last one created is PhoneHost.RootFrame.</summary>
     public class PhoneApplicationFrame : Frame
     {
-        public PhoneApplicationFrame() { PhoneHost.RootFrame = this; }
+        /// <summary>As on the phone, the frame's transform is a group led by the translation the keyboard moves.</summary>
+        public PhoneApplicationFrame()
+        {
+            PhoneHost.RootFrame = this;
+            var transform = new System.Windows.Media.TransformGroup();
+            transform.Children.Add(new System.Windows.Media.TranslateTransform());
+            RenderTransform = transform;
+        }
 
         public IEnumerable<JournalEntry> BackStack { get { return Journal.ToList(); } }
 

@@ -21,6 +21,36 @@ namespace System.Windows.Markup
             return value;
         }
 
+        /// <summary>Puts a named element into its named XAML parent: a panel's children, a content control's content or a border's child.</summary>
+        public static void AddChild(object parent, object element)
+        {
+            var child = element as UIElement;
+            if (child == null) return;
+            var panel = parent as Controls.Panel;
+            if (panel != null) panel.Children.Add(child);
+            else if (parent is Controls.ContentControl) ((Controls.ContentControl)parent).Content = child;
+            else if (parent is Controls.Border) ((Controls.Border)parent).Child = child;
+        }
+
+        /// <summary>A literal attribute of a named element: set when the property is a string, number, bool, enum or Uri; others are left.</summary>
+        public static void SetValue(object target, string name, string value)
+        {
+            var property = target.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance);
+            if (property == null || !property.CanWrite || property.GetIndexParameters().Length > 0) return;
+            var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+            object converted;
+            try
+            {
+                if (type.IsEnum) converted = Enum.Parse(type, value, true);
+                else if (type == typeof(Uri)) converted = new Uri(value, UriKind.RelativeOrAbsolute);
+                else if (type == typeof(string) || type == typeof(object) || type.IsPrimitive) converted = Convert.ChangeType(value, type == typeof(object) ? typeof(string) : type, Globalization.CultureInfo.InvariantCulture);
+                else return;
+            }
+            catch (FormatException) { return; }
+            catch (ArgumentException) { return; }
+            property.SetValue(target, converted);
+        }
+
         /// <summary>{Binding path, Source={StaticResource key}}, read once.</summary>
         public static object StaticResourceBinding(string key, string path) => GetPath(StaticResource(key), path);
 

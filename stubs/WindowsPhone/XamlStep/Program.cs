@@ -120,12 +120,20 @@ static class XamlStep
             init.Append($"            this.{n} = new global::{t}();\n");
             objects.Add((e, "this." + n));
         }
+        foreach (var (e, expr) in objects) // a named element directly inside another named one is its child
+        {
+            var parent = e.Parent;
+            while (parent != null && parent.Name.LocalName.Contains('.')) parent = parent.Parent;
+            var p = objects.FirstOrDefault(o => o.e == parent && o.e != root);
+            if (e != root && p.expr != null) init.Append($"            global::System.Windows.Markup.XamlRuntime.AddChild({p.expr}, {expr});\n");
+        }
         foreach (var (e, expr) in objects)
         {
             foreach (var a in e.Attributes().Where(a => a.Name.Namespace == XNamespace.None && !a.Name.LocalName.Contains('.')))
             {
                 if (a.Name.LocalName == "DataContext" && DataContextExpr(a.Value) is string dc) init.Append($"            {expr}.DataContext = {dc};\n");
                 else if (Regex.IsMatch(a.Value, @"^[A-Za-z_]\w*$") && handlers.Contains(a.Value)) init.Append($"            {expr}.{a.Name.LocalName} += this.{a.Value};\n");
+                else if (!a.Value.StartsWith("{") && a.Name.LocalName != "DataContext") init.Append($"            global::System.Windows.Markup.XamlRuntime.SetValue({expr}, {Lit(a.Name.LocalName)}, {Lit(a.Value)});\n");
             }
             var pe = e.Elements().FirstOrDefault(c => c.Name.LocalName.EndsWith(".DataContext"))?.Elements().FirstOrDefault();
             if (pe != null) init.Append($"            {expr}.DataContext = {objects.FirstOrDefault(o => o.e == pe).expr ?? New(pe) ?? throw new XamlError(pe, $"unknown element type {pe.Name}")};\n");

@@ -66,6 +66,7 @@ namespace Telderia.UI.View.Pages
             {
                 viewModel.Email = NavigationContext.QueryString["email"];
             }
+            viewModel.Load.Execute(null);
         }
     }
 }

@@ -505,6 +505,8 @@ namespace Telderia.UI.ViewModel.Page
         {
             if (_loginMessageBox.IsShown)
                 return;
+            // The folders may have been listed anew since the request went out.
+            folder = Folders.FirstOrDefault(f => f.Id == folder.Id) ?? folder;
             _objectLocator.Put(folder);
             _loginMessageBox.Show(Application.Current.RootFrame(), result =>
             {
