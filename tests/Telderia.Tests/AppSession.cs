@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.Windows;
+using DorvaTec.AccountProviders;
+using Microsoft.Phone.Controls;
+using Telderia.Api;
+using Telderia.Api.Network;
+using Telderia.Example;
+using Telderia.Model;
+using Telderia.UI;
+using Xunit;
+
+namespace Telderia.Tests
+{
+    /// <summary>
+    /// The app on the phone stand-in, started as the phone starts it; optionally with an account that
+    /// signed in before (stored as the login page stores it), so it opens on the mail list.
+    /// </summary>
+    public sealed class AppSession : IDisposable
+    {
+        public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
+
+        private readonly StandIn _standIn;
+
+        private AppSession(StandIn standIn)
+        {
+            _standIn = standIn;
+        }
+
+        public List<string> Pages { get; } = new List<string>();
+
+        public PhoneApplicationFrame Frame { get; private set; }
+
+        public static AppSession Start(StandIn standIn, string email = null)
+        {
+            PhoneHost.WipeIsolatedStorage();
+            PhoneHost.ResetRecords();
+            if (email != null)
+            {
+                var password = standIn.State(s => s.Account(email).Password);
+                var result = new TeldeRiaAccountProvider().Login(new ProfileInfo { Account = email, Password = password }).WaitFor(Timeout);
+                Assert.Equal(CallbackResults.Successful, result.Result);
+                var accountService = new ApiHandlersFabric("mobmail wp8 2.1").AccountService;
+                accountService.AddAccount(result.ResultObject);
+                accountService.SaveLastEmail(email);
+            }
+            var session = new AppSession(standIn);
+            session.Frame = Program.Start(session.Pages);
+            var landing = email == null ? "SelectServicePage" : "MainPage";
+            Assert.True(session.PumpUntil(() => session.Pages.Contains(landing)), string.Join(" -> ", session.Pages));
+            if (email != null)
+            {
+                PhoneHost.Run(() => App.Locator.TryCreateDefaultPreference());
+            }
+            return session;
+        }
+
+        /// <summary>The page on screen.</summary>
+        public PhoneApplicationPage Page
+        {
+            get { return PhoneHost.Run(() => (PhoneApplicationPage)Frame.Content); }
+        }
+
+        /// <summary>The view model of the page on screen.</summary>
+        public T ViewModel<T>() where T : class
+        {
+            return PhoneHost.Run(() => (T)((PhoneApplicationPage)Frame.Content).DataContext);
+        }
+
+        /// <summary>Pumps the UI thread until the condition (read on it) holds; false after Timeout.</summary>
+        public bool PumpUntil(Func<bool> condition)
+        {
+            return PhoneHost.PumpUntil(condition, Timeout);
+        }
+
+        public void Dispose()
+        {
+            PhoneHost.Run(() => { });
+            PhoneHost.WipeIsolatedStorage();
+            _standIn.UseApiSettings();
+        }
+    }
+
+    public static class TaskWait
+    {
+        public static T WaitFor<T>(this Task<T> task, TimeSpan timeout)
+        {
+            Assert.True(task.Wait(timeout), "timed out");
+            return task.Result;
+        }
+    }
+}
