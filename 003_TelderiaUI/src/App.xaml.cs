@@ -23,6 +23,8 @@ namespace Telderia.UI
             InitializeComponent();
             RootVisual = new TransitionFrame();
             RestoreAccount();
+            // The compose on screen is kept when the phone puts the app away; the next start reopens it.
+            Microsoft.Phone.Shell.PhoneApplicationService.Current.Deactivated += (sender, e) => { if (((PhoneApplicationFrame)Current.RootVisual).Content is View.Pages.WriteMailPage) Locator.SendMailPageViewModel.StoreDraft(); };
         }
 
         public static ViewModelLocator Locator

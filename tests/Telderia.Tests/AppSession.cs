@@ -56,6 +56,13 @@ namespace Telderia.Tests
             return session;
         }
 
+        /// <summary>Starts the app again as the phone does after it was closed, with what it stored.</summary>
+        public void Restart()
+        {
+            Pages.Clear();
+            Frame = Program.Start(Pages);
+        }
+
         /// <summary>The page on screen.</summary>
         public PhoneApplicationPage Page
         {
@@ -76,8 +83,14 @@ namespace Telderia.Tests
 
         public void Dispose()
         {
-            PhoneHost.Run(() => { });
-            PhoneHost.WipeIsolatedStorage();
+            // The prefetcher may still be writing bodies to the cache: it is stopped, and the wipe
+            // tried again while a file it wrote meanwhile is in the way.
+            PhoneHost.Run(() => App.Locator.PrefetchService.StopPrefetcher());
+            for (int attempt = 1; ; attempt++)
+            {
+                try { PhoneHost.WipeIsolatedStorage(); break; }
+                catch (Exception e) when (attempt < 10 && (e is System.IO.IOException || e is System.IO.IsolatedStorage.IsolatedStorageException)) { System.Threading.Thread.Sleep(100); }
+            }
             _standIn.UseApiSettings();
         }
     }

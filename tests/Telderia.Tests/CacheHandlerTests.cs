@@ -10,8 +10,10 @@ using Xunit;
 namespace Telderia.Tests
 {
     /// <summary>
-    /// The cache handler's rules for mail lists, full mails, folders and drafts, on the isolated store.
+    /// The cache handler's rules for mail lists, full mails, folders and drafts, on the isolated store
+    /// (which the app's tests wipe, hence the shared collection).
     /// </summary>
+    [Collection("stand-in")]
     public class CacheHandlerTests : IDisposable
     {
         private readonly string _account = "cache-" + Guid.NewGuid().ToString("N") + "@webpost.example";

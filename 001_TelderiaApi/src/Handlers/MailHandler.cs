@@ -221,7 +221,7 @@ namespace Telderia.Api.Handlers
 
         /// <summary>
         /// Success needs both a successful transport and the "AjaxResponse","OK" marker in the
-        /// body. Otherwise ResultObject stays false even when Result is Successful.
+        /// body. Otherwise ResultObject stays false, and a reply without the marker is Failed.
         /// </summary>
         private void UploadStringCompleted(CallbackResult<object> response, Action<CallbackResult<bool>> callback)
         {
@@ -230,6 +230,8 @@ namespace Telderia.Api.Handlers
             {
                 if ((response.ResultObject as string ?? string.Empty).Contains(@"""AjaxResponse"",""OK"""))
                     callbackResult.ResultObject = true;
+                else
+                    callbackResult.Result = CallbackResults.Failed;
             }
 
             callback(callbackResult);

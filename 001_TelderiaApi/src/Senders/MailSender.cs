@@ -20,6 +20,11 @@ namespace Telderia.Api.Senders
 
         public void SendMailAsync(RequestContext context, SendMailParameters parameters, Action<CallbackResult<string>> sendMailCallback)
         {
+            if (!NetworkHelper.IsNetworkAvailable)
+            {
+                sendMailCallback(new CallbackResult<string> { Result = CallbackResults.NoNetwork });
+                return;
+            }
             if (parameters.Mail.Attachments == null || parameters.Mail.Attachments.Count == 0)
             {
                 SendMailAsyncWithoutAttaches(context, parameters, sendMailCallback);

@@ -95,6 +95,10 @@ namespace Telderia.UI.Services
                     // A reused channel may not raise ChannelUriUpdated again, so its current URI
                     // is taken right away.
                     _channelUri = _pushChannel.ChannelUri;
+                    _pushChannel.ChannelUriUpdated -= PushChannel_ChannelUriUpdated;
+                    _pushChannel.ErrorOccurred -= PushChannel_ErrorOccurred;
+                    _pushChannel.ShellToastNotificationReceived -= PushChannel_ShellToastNotificationReceived;
+                    _pushChannel.HttpNotificationReceived -= PushChannel_HttpRecieved;
                     _pushChannel.ChannelUriUpdated += PushChannel_ChannelUriUpdated;
                     _pushChannel.ErrorOccurred += PushChannel_ErrorOccurred;
                     _pushChannel.ShellToastNotificationReceived += PushChannel_ShellToastNotificationReceived;

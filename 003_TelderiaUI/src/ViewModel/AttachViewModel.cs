@@ -256,9 +256,9 @@ namespace Telderia.UI.ViewModel {
         private void AttachCallback(CallbackResult<byte[]> obj) {
             Deployment.Current.Dispatcher.BeginInvoke(() => IsDownloadProgress = false);
             if (AuthChecker.CheckNoNetwork(obj)) return;
-            if (obj.Result == CallbackResults.Successful || obj.Result == CallbackResults.Successful) {
+            if (obj.Result == CallbackResults.Successful || obj.Result == CallbackResults.FromCache) {
                 Attach.Data = obj.ResultObject;
-                // Only Success results are written to the cache; SuccessApi keeps the data in
+                // Only Success results are written to the cache; FromCache keeps the data in
                 // memory only.
                 if (obj.Result == CallbackResults.Successful) _handlersFabric.CacheHandler.SaveFile(Attach);
                 IsInCache = Attach.Data != null;
@@ -271,7 +271,7 @@ namespace Telderia.UI.ViewModel {
         /// On failure it falls back to previewing the full Data, if that is loaded by then.
         /// </summary>
         private void AttachPreviewCallback(CallbackResult<byte[]> obj) {
-            if (obj.Result == CallbackResults.Successful || obj.Result == CallbackResults.Successful) {
+            if (obj.Result == CallbackResults.Successful || obj.Result == CallbackResults.FromCache) {
                 Deployment.Current.Dispatcher.BeginInvoke(() => {
                     try {
                         var bi = new BitmapImage();

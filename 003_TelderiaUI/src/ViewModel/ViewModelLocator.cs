@@ -170,6 +170,9 @@ namespace Telderia.UI.ViewModel
                             ApiHandlersFabric.AccountService.AccountInfo = null;
                         }
                         break;
+                    case AccountProviderType.Other:
+                    case AccountProviderType.Rambler:
+                    case AccountProviderType.Yandex:
                     case AccountProviderType.TeldeRia:
                         {
                             CallbackResult<AccountInfo> mailResult = await new TeldeRiaAccountProvider().Login(new ProfileInfo()

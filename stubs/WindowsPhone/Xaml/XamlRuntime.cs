@@ -21,7 +21,7 @@ namespace System.Windows.Markup
             return value;
         }
 
-        /// <summary>Puts a named element into its named XAML parent: a panel's children, a content control's content or a border's child.</summary>
+        /// <summary>Puts a named element into its named XAML parent: a panel's children, a content control's content, a border's child or an items control's items.</summary>
         public static void AddChild(object parent, object element)
         {
             var child = element as UIElement;
@@ -30,6 +30,7 @@ namespace System.Windows.Markup
             if (panel != null) panel.Children.Add(child);
             else if (parent is Controls.ContentControl) ((Controls.ContentControl)parent).Content = child;
             else if (parent is Controls.Border) ((Controls.Border)parent).Child = child;
+            else if (parent is Controls.ItemsControl) ((Controls.ItemsControl)parent).Items.Add(child);
         }
 
         /// <summary>A literal attribute of a named element: set when the property is a string, number, bool, enum or Uri; others are left.</summary>

@@ -200,6 +200,16 @@ namespace Telderia.UI.View.Controls
             this.LoginValidation();
         }
 
+        private void ForgetPassHyperlink_OnClick(object sender, RoutedEventArgs e)
+        {
+            ((LoginViewModel)this.DataContext).RecoverPassword.Execute(null);
+        }
+
+        private void SignController_OnClick(object sender, RoutedEventArgs e)
+        {
+            ((LoginViewModel)this.DataContext).SignUp.Execute(null);
+        }
+
         public Action<ProfileInfo> AccountInfoFulled { get; set; }
 
         public Action<Settings> OtherSettingsFulled { get; set; }

@@ -130,7 +130,7 @@ namespace Telderia.UI.View.Controls
                                 tempResult.ResultObject = data;
                                 tcs.SetResult(tempResult);
                             }
-                        });
+                        }, TypeResults.Stream);
             return await tcs.Task;
         }
 

@@ -38,6 +38,7 @@ namespace Telderia.UI.View.Pages
             }
             else
             {
+                App.InvokePreloadActions(true);
                 // Compose opens with a draft only if one was stored; otherwise the mail list
                 // opens.
                 if (WriteMailPageViewModel.HasStoredDraft(App.Locator.ApiHandlersFabric.CacheHandler))

@@ -321,6 +321,8 @@ namespace Telderia.UI.ViewModel.Page
                         contact.HasAvatar = (await App.Locator.ApiHandlersFabric.AvatarGetter.GetAvatarDataAsync(contact.Email, contact.DisplayName)) != null;
                     }
                 }
+
+                _handlersFabric.CacheHandler.SaveContacts(newContacts);
             }
             finally
             {
@@ -328,8 +330,6 @@ namespace Telderia.UI.ViewModel.Page
                 // held and block later loads and AddNewContacts.
                 AutoEvent.Set();
             }
-
-            _handlersFabric.CacheHandler.SaveContacts(newContacts);
         }
 
         /// <summary>

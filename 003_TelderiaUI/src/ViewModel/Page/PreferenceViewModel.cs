@@ -77,6 +77,7 @@ namespace Telderia.UI.ViewModel.Page
                         // defaults are used, so NavigatedToAppearance never sees null.
                         _commonPreference = _handlersFabric.AccountService.GetCommonPreferences() ??
                                             new CommonPreference();
+                        NavigatedToAppearance();
                         PageNavigationHelper.ShowPreferencePage(PageNavigationHelper.NavigationPreferencePage.Appearance);
                     });
             GoToAbout = new DelegateCommand(

@@ -125,10 +125,9 @@ namespace Telderia.UI.ViewModel.Page
             Prev = new DelegateCommand(() =>
                                            {
                                                // index is changed before the bounds check, so a
-                                               // press at the start leaves it at -1. It is never
-                                               // set from SelectedItem, so it can drift from the
-                                               // shown position when the selection changes in other
-                                               // ways.
+                                               // press at the start leaves it at -1. It starts
+                                               // from the shown position.
+                                               index = Mails.IndexOf(SelectedItem);
                                                index--;
                                                if (index < 0)
                                                {
@@ -138,6 +137,7 @@ namespace Telderia.UI.ViewModel.Page
                                            });
             Next = new DelegateCommand(() =>
                                            {
+                                               index = Mails.IndexOf(SelectedItem);
                                                index++;
                                                // No upper bound check; Mails[index] throws
                                                // ArgumentOutOfRangeException past the last item.

@@ -275,7 +275,7 @@ namespace Telderia.UI.ViewModel.Page
                 return;
             }
 
-            if (callbackResult.Result == CallbackResults.ServerError)
+            if (callbackResult.Result == CallbackResults.Failed)
             {
                 // An error response carries the server's message text in ResultObject.
                 ShowErrorMessage(callbackResult.ResultObject);

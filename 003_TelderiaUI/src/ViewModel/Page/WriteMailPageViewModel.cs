@@ -992,6 +992,7 @@ namespace Telderia.UI.ViewModel.Page
             // The local draft is consumed once it has been restored, so a later NavigatedTo takes
             // the fresh-compose path unless StoreDraft writes it again.
             _handlersFabric.CacheHandler.SaveLocalDraft(null, SendType.None);
+            _needToSave = true;
 
             return true;
         }
@@ -1211,7 +1212,7 @@ namespace Telderia.UI.ViewModel.Page
         {
             get
             {
-                return string.IsNullOrWhiteSpace(Emails) || InProgress;
+                return !string.IsNullOrWhiteSpace(Emails) && !InProgress;
             }
         }
 

@@ -1,0 +1,353 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media.Imaging;
+using DorvaTec;
+using Microsoft.Phone.Controls;
+using Microsoft.Phone.Notification;
+using Microsoft.Phone.Shell;
+using Microsoft.Phone.Tasks;
+using Telderia.Model;
+using Telderia.Stubs.MailServer;
+using Telderia.UI;
+using Telderia.UI.Services;
+using Telderia.UI.View.Controls;
+using Telderia.UI.View.Pages;
+using Telderia.UI.ViewModel.Page;
+using Xunit;
+
+namespace Telderia.Tests
+{
+    /// <summary>
+    /// Signing in, signing up, sessions, push and the tile, driven through the app's pages on the
+    /// phone stand-in against the mail stand-in.
+    /// </summary>
+    [Collection("stand-in")]
+    public class AccountJobsTests
+    {
+        private readonly StandIn _s;
+
+        public AccountJobsTests(StandIn standIn)
+        {
+            _s = standIn;
+        }
+
+        private static T Ui<T>(Func<T> read) => PhoneHost.Run(read);
+
+        /// <summary>From the service picker to the login page of that service; its sign-in view.</summary>
+        internal static T LoginView<T>(AppSession app, string service) where T : class
+        {
+            PhoneHost.Run(() => app.ViewModel<SelectServicePageViewModel>().NavigateToLoginPage.Execute(service));
+            Assert.True(app.PumpUntil(() => app.Page is LoginPage1));
+            return Ui(() => (T)app.ViewModel<LoginPageViewModel>().ServiceContent);
+        }
+
+        [Fact]
+        public void AnotherProvidersMailboxSignsInWithManualServerSettingsAndTheCaptcha()
+        {
+            const string email = "ui-acct-imap@collected-ui.example";
+            using (var app = AppSession.Start(_s))
+            {
+                var view = LoginView<OtherLoginView>(app, "Other");
+                PhoneHost.TypeText(view.LoginBox, email);
+                PhoneHost.TypeText(view.PasswordBox, "imap-pw");
+                PhoneHost.Click(view.LoginController);
+
+                // 708: the server settings appear, filled from the address's domain.
+                Assert.True(app.PumpUntil(() => view.OtherSettings.Visibility == Visibility.Visible));
+                Assert.Equal("imap.collected-ui.example", Ui(() => view.OtherSettings.HostBox.Text));
+                Assert.Equal("smtp.collected-ui.example", Ui(() => view.OtherSettings.OutgoingHostBox.Text));
+
+                // A wrong port is flagged; after three failures the service wants the captcha.
+                PhoneHost.TypeText(view.OtherSettings.PortBox, "99999");
+                for (int i = 1; i <= 3; i++)
+                {
+                    PhoneHost.Click(view.LoginController);
+                    Assert.True(app.PumpUntil(() => view.OtherSettings.ErrorPort.Visibility == Visibility.Visible && _s.State(s => s.DomainSettingsFailures) == i));
+                }
+                PhoneHost.TypeText(view.OtherSettings.PortBox, "993");
+                PhoneHost.Click(view.LoginController);
+                Assert.True(app.PumpUntil(() => view.OtherSettings.CaptchaPanel.Visibility == Visibility.Visible && _s.State(s => s.SwaCaptchaAnswer) != null));
+
+                PhoneHost.TypeText(view.OtherSettings.CaptchaAnswerBox, _s.State(s => s.SwaCaptchaAnswer));
+                PhoneHost.Click(view.LoginController);
+                Assert.True(app.PumpUntil(() => app.Page is MainPage));
+                var collected = _s.State(s => s.Account(email));
+                Assert.Equal("external", collected.Provider);
+                Assert.Equal("993", (string)collected.Collector["collect"]["port"]);
+                Assert.Equal(email, Ui(() => App.Locator.ApiHandlersFabric.AccountService.AccountInfo.Account));
+
+                // Its session, once ended, is renewed with the password like the own service's.
+                var main = app.ViewModel<MainPageViewModel>();
+                Assert.True(app.PumpUntil(() => !main.InProgress));
+                EndSessions(email);
+                PhoneHost.Run(() => main.Refresh.Execute(null));
+                Assert.True(app.PumpUntil(() => _s.State(s => s.Sessions.Values.Any(x => x.Email == email)) && !main.InProgress));
+            }
+        }
+
+        [Theory]
+        [InlineData("ui-acct-oauth@gmail.com", AccountProviderType.Google, "accounts.google.com")]
+        [InlineData("ui-acct-live@outlook.com", AccountProviderType.Outlook, "login.live.com")]
+        public void AnOAuthAddressSwitchesToTheProvidersPageAndSignsInWithTheCodeItRedirectsWith(string email, AccountProviderType type, string host)
+        {
+            using (var app = AppSession.Start(_s))
+            {
+                var login = LoginView<LoginView>(app, "TeldeRia");
+                PhoneHost.TypeText(login.LoginBox, email);
+                PhoneHost.TypeText(login.PasswordBox, ""); // leaving the address box looks up its provider
+                Assert.True(app.PumpUntil(() => app.ViewModel<LoginPageViewModel>().ServiceContent is OAuthUserControl));
+                var browser = Ui(() => ((OAuthUserControl)app.ViewModel<LoginPageViewModel>().ServiceContent).WebBrowser);
+                Assert.True(app.PumpUntil(() => browser.Source != null));
+                Assert.Equal(host, browser.Source.Host);
+
+                // The provider's page (the browser's part, which the stand-in browser does not
+                // load) answers with a redirect carrying the code; the control takes it from there.
+                var request = (HttpWebRequest)WebRequest.Create(browser.Source);
+                request.AllowAutoRedirect = false;
+                string redirect;
+                using (var response = (HttpWebResponse)request.GetResponse()) redirect = response.Headers["Location"];
+                PhoneHost.Run(() => browser.Navigate(new Uri(redirect)));
+
+                Assert.True(app.PumpUntil(() => app.Page is MainPage));
+                var account = Ui(() => App.Locator.ApiHandlersFabric.AccountService.AccountInfo);
+                Assert.Equal(email, account.Account);
+                Assert.Equal(type, account.AccountAccountProviderType);
+                Assert.Equal(email, _s.SessionOwner(account.Tokens.CookieToken));
+                Assert.EndsWith("|" + email, _s.State(s => s.Tokens["refresh:" + account.Password]));
+            }
+        }
+
+        private void EndSessions(string email) => _s.State(s =>
+        {
+            foreach (var id in s.Sessions.Where(x => x.Value.Email == email).Select(x => x.Key).ToList()) s.Sessions.Remove(id);
+            return 0;
+        });
+
+        [Fact]
+        public void AnEndedSessionIsRenewedSilentlyAndTheListStillComes()
+        {
+            const string email = "ui-acct-renew@alpha.example";
+            using (var app = AppSession.Start(_s, email))
+            {
+                var main = app.ViewModel<MainPageViewModel>();
+                Assert.True(app.PumpUntil(() => main.Mails.Any(m => m.Subject == "Renewed") && !main.InProgress));
+                EndSessions(email);
+                PhoneHost.Run(() => main.Mails.Clear());
+                PhoneHost.Run(() => main.Refresh.Execute(null));
+
+                Assert.True(app.PumpUntil(() => main.Mails.Any(m => m.Subject == "Renewed")));
+                var account = Ui(() => App.Locator.ApiHandlersFabric.AccountService.AccountInfo);
+                Assert.Equal(email, _s.SessionOwner(account.Tokens.CookieToken));
+                Assert.Equal(account.Tokens.CookieToken, App.Locator.ApiHandlersFabric.AccountService.Accounts.Single().Tokens.CookieToken);
+            }
+        }
+
+        [Fact]
+        public void ASessionThatCannotBeRenewedEndsOnTheLoginPageForThatAddress()
+        {
+            const string email = "ui-acct-expire@alpha.example";
+            using (var app = AppSession.Start(_s, email))
+            {
+                var main = app.ViewModel<MainPageViewModel>();
+                Assert.True(app.PumpUntil(() => !main.InProgress && main.Folders.Any() && _s.State(s => s.PushSubscriptions.Any(p => p.Account == email))));
+                _s.State(s => s.Account(email).Password = "changed elsewhere");
+                EndSessions(email);
+                PhoneHost.Run(() => main.Refresh.Execute(null));
+
+                Assert.True(app.PumpUntil(() => app.Page is LoginPage1));
+                Assert.Equal(email, app.ViewModel<LoginPageViewModel>().Email);
+                Assert.Empty(App.Locator.ApiHandlersFabric.AccountService.Accounts);
+                Assert.True(app.PumpUntil(() => !_s.State(s => s.PushSubscriptions.Any(p => p.Account == email))));
+            }
+        }
+
+        [Fact]
+        public void TheOwnServicesLinksOpenPasswordRecoveryAndWebSignUpInTheBrowser()
+        {
+            using (var app = AppSession.Start(_s))
+            {
+                var login = LoginView<LoginView>(app, "TeldeRia");
+                Assert.Equal(Visibility.Visible, Ui(() => login.ForgetPassHyperlink.Visibility));
+                PhoneHost.Click(login.ForgetPassHyperlink);
+                PhoneHost.Click(login.SignController);
+
+                // The phone's browser is beyond the host's edge: what is launched is the end here.
+                Assert.Equal(new[] { "https://m.webpost.example/cgi-bin/passremind", "https://touch.webpost.example/signup" },
+                    PhoneHost.Launched.OfType<WebBrowserTask>().Select(t => t.Uri.ToString()));
+            }
+        }
+
+        [Fact]
+        public void ANewMailboxIsSignedUpWithTheCaptchaAndOpensAfterAWrongAnswerIsShown()
+        {
+            const string email = "ui-acct-signup@alpha.example";
+            using (var app = AppSession.Start(_s))
+            {
+                // Nothing in the app leads here (the login view's link opens the web sign-up).
+                PhoneHost.Run(() => PageNavigationHelper.ShowSignUpPage());
+                Assert.True(app.PumpUntil(() => app.Page is SignUpPage && app.ViewModel<SignUpPageViewModel>().Captcha != null));
+                var vm = app.ViewModel<SignUpPageViewModel>();
+                string Answer() => _s.State(s => s.Captchas.Values.Single(c => c.Image.SequenceEqual(((BitmapImage)vm.Captcha).Bytes)).Answer);
+                PhoneHost.Run(() =>
+                {
+                    vm.Name = "Sia";
+                    vm.LastName = "Signup";
+                    vm.Birthday = new DateTime(1991, 2, 3);
+                    vm.Email = "ui-acct-signup@elsewhere.example";
+                    vm.EmailLostFocus.Execute(null);
+                    vm.Password = "signup-pw";
+                    vm.Answer = "Blue";
+                    vm.CaptchaAnswer = "0";
+                });
+                // Only the service's own domains are kept; any other is replaced on leaving the box.
+                Assert.Equal(email, Ui(() => vm.Email));
+                var shown = Ui(() => vm.Captcha);
+                PhoneHost.Run(() => vm.Register.Execute(null));
+                Assert.True(app.PumpUntil(() => vm.Error == "Wrong captcha code" && vm.Captcha != shown && !vm.InProgress));
+                Assert.Null(_s.State(s => s.Account(email)));
+
+                PhoneHost.Run(() => vm.CaptchaAnswer = Answer());
+                PhoneHost.Run(() => vm.Register.Execute(null));
+                Assert.True(app.PumpUntil(() => app.Page is MainPage));
+                Assert.Equal(("Sia", "Signup", "1"), _s.State(s => (s.Account(email).FirstName, s.Account(email).LastName, s.Account(email).Sex)));
+                Assert.Equal(email, Ui(() => App.Locator.ApiHandlersFabric.AccountService.AccountInfo.Account));
+            }
+        }
+
+        /// <summary>Signs in one more mailbox as a user adds one: accounts pane, app bar "add", the own service.</summary>
+        internal static void AddAccount(AppSession app, StandIn s, string email)
+        {
+            PhoneHost.Tap(((MainPage)app.Page).AccButton);
+            Assert.True(PhoneHost.TapAppBar("add"));
+            Assert.True(app.PumpUntil(() => app.Page is SelectServicePage));
+            var login = LoginView<LoginView>(app, "TeldeRia");
+            PhoneHost.TypeText(login.LoginBox, email);
+            PhoneHost.TypeText(login.PasswordBox, s.State(x => x.Account(email).Password));
+            PhoneHost.Click(login.LoginController);
+            Assert.True(app.PumpUntil(() => app.Page is MainPage && App.Locator.ApiHandlersFabric.AccountService.AccountInfo.Account == email));
+        }
+
+        /// <summary>A phone whose push channels were all closed.</summary>
+        internal static void ClosePushChannels()
+        {
+            foreach (var channel in HttpNotificationChannel.OpenChannels) channel.Close();
+        }
+
+        /// <summary>The account's settings page saved with notifications on or off.</summary>
+        internal static void SaveNotifications(AppSession app, string email, bool on)
+        {
+            var prefs = Ui(() => App.Locator.PreferenceViewModel);
+            PhoneHost.Run(() =>
+            {
+                prefs.SelectedAccount = App.Locator.ApiHandlersFabric.AccountService.Accounts.Single(a => a.Account == email);
+                prefs.GoToAccount.Execute(null);
+                prefs.IsNotificationEnabled = on;
+                prefs.SavePreference.Execute(null);
+            });
+            Assert.True(app.PumpUntil(() => app.Page is MainPage));
+        }
+
+        private PushSubscription Subscription(string email) => _s.State(s => s.PushSubscriptions.SingleOrDefault(p => p.Account == email));
+
+        [Fact]
+        public void PushIsSubscribedAtStartAndForAddedAccountsAndDroppedWhenTurnedOff()
+        {
+            const string first = "ui-acct-push1@alpha.example", second = "ui-acct-push2@alpha.example";
+            ClosePushChannels();
+            using (var app = AppSession.Start(_s, first))
+            {
+                Assert.True(app.PumpUntil(() => Subscription(first) != null));
+                var channel = HttpNotificationChannel.Find("ToastChannel");
+                Assert.True(channel.IsShellToastBound && channel.IsShellTileBound);
+                Assert.Equal(channel.ChannelUri.ToString(), Subscription(first).Token);
+                Assert.Equal(first, _s.SessionOwner(Subscription(first).Mpop));
+
+                // Each start subscribes again, with the channel the phone kept.
+                _s.State(s => s.PushSubscriptions.RemoveAll(p => p.Account == first));
+                app.Restart();
+                Assert.True(app.PumpUntil(() => Subscription(first) != null));
+                Assert.Equal(channel.ChannelUri.ToString(), Subscription(first).Token);
+
+                AddAccount(app, _s, second);
+                Assert.True(app.PumpUntil(() => Subscription(second) != null && Subscription(first) != null));
+                Assert.Equal(Subscription(first).Token, Subscription(second).Token);
+
+                // Notifications off for the first: the device is subscribed for the second only;
+                // off for that one too, the channel is closed.
+                SaveNotifications(app, first, false);
+                SaveNotifications(app, second, false);
+                Assert.True(app.PumpUntil(() => Subscription(first) == null && HttpNotificationChannel.Find("ToastChannel") == null));
+                Assert.NotNull(Subscription(second));
+            }
+        }
+
+        /// <summary>The query a toast for that mail carries (the ToastRunParam the push subscription registers).</summary>
+        private string ToastParam(string email, string subject)
+        {
+            var m = _s.Message(email, subject);
+            return "/View/Pages/ReadMailPage.xaml?type=mail&from=tom@beta.example&to=" + email + "&subject=" + subject + "&folder=" + m.FolderId + "&id=" + m.Id + "&fromPush=1";
+        }
+
+        /// <summary>The read page shows that mail (it is marked read on the server once its body came).</summary>
+        private static bool ShownMail(string subject)
+        {
+            return (PhoneHost.CurrentPage?.DataContext as ReadMailPageViewModel)?.SelectedItem?.Subject == subject;
+        }
+
+        [Fact]
+        public void AToastShowsInTheRunningAppOpensItsMailWhenTappedAndStartsTheAppOnThatMail()
+        {
+            const string email = "ui-acct-toast@alpha.example";
+            ClosePushChannels();
+            using (var app = AppSession.Start(_s, email))
+            {
+                Assert.True(app.PumpUntil(() => Subscription(email) != null && app.Page is MainPage));
+                // Settings saved meanwhile subscribe again on the same channel; a toast still shows once.
+                SaveNotifications(app, email, true);
+                int before = Popup.OpenPopups.Count;
+                Assert.True(PhoneHost.DeliverToast("ToastChannel", new Dictionary<string, string>
+                {
+                    ["wp:Text1"] = "Tom Toast", ["wp:Text2"] = "Toast news", ["wp:Param"] = ToastParam(email, "Toast news")
+                }));
+                Assert.True(app.PumpUntil(() => Popup.OpenPopups.Count > before));
+                var popup = Ui(() => Popup.OpenPopups.Skip(before).Single());
+                Assert.Equal(new[] { "Tom Toast", "Toast news" }, Ui(() => ((StackPanel)popup.Child).Children.OfType<TextBlock>().Select(t => t.Text).ToArray()));
+                PhoneHost.Tap(Ui(() => popup.Child));
+                Assert.True(app.PumpUntil(() => ShownMail("Toast news") && !_s.Message(email, "Toast news").Unread));
+
+                // Closed, then started by a tap on the phone's toast: straight onto that mail.
+                PhoneHost.Close();
+                PhoneHost.RootFrame = Ui(() => (PhoneApplicationFrame)new App().RootVisual);
+                PhoneHost.Launch(ToastParam(email, "Cold news"));
+                Assert.True(app.PumpUntil(() => ShownMail("Cold news") && !_s.Message(email, "Cold news").Unread));
+            }
+        }
+
+        internal static IconicTileData Tile => ShellTile.ActiveTiles.First().Data as IconicTileData ?? new IconicTileData();
+
+        [Fact]
+        public void TheTileCountsTheUnreadMailOfAccountsThatNotify()
+        {
+            const string email = "ui-acct-tile@alpha.example";
+            using (var app = AppSession.Start(_s, email))
+            {
+                var main = app.ViewModel<MainPageViewModel>();
+                Assert.True(app.PumpUntil(() => Tile.Count == 2 && !main.InProgress));
+
+                // One read elsewhere: the next refresh counts one.
+                _s.State(s => s.Account(email).Messages.First(m => m.Subject == "One").Unread = false);
+                PhoneHost.Run(() => main.Refresh.Execute(null));
+                Assert.True(app.PumpUntil(() => Tile.Count == 1));
+
+                // Notifications off: the account's mail no longer counts.
+                SaveNotifications(app, email, false);
+                Assert.True(app.PumpUntil(() => Tile.Count == 0));
+            }
+        }
+    }
+}

@@ -1,0 +1,133 @@
+using System;
+using System.Linq;
+using System.Windows;
+using Microsoft.Phone.Net.NetworkInformation;
+using Telderia.UI;
+using Telderia.UI.Localization;
+using Telderia.UI.View.Pages;
+using Telderia.UI.ViewModel;
+using Telderia.UI.ViewModel.Page;
+using Xunit;
+using static Telderia.Tests.WriteJobsTests;
+using PhoneContact = Microsoft.Phone.UserData.Contact;
+
+namespace Telderia.Tests
+{
+    /// <summary>
+    /// Contacts as the compose form offers them (server and phone address books), their avatars,
+    /// and a sender's profile page.
+    /// </summary>
+    [Collection("stand-in")]
+    public class ContactsJobsTests
+    {
+        private readonly StandIn _s;
+
+        public ContactsJobsTests(StandIn s) { _s = s; }
+
+        [Fact]
+        public void TheComposeOffersServerAndPhoneContactsByPriorityAndLearnsNewRecipients()
+        {
+            lock (PhoneHost.Contacts)
+            {
+                PhoneHost.Contacts.Add(new PhoneContact("Pat on the phone", "ui-contacts-pal@alpha.example"));
+                PhoneHost.Contacts.Add(new PhoneContact("Bea Phone", "bea@phone.example"));
+            }
+            try
+            {
+                using (var app = Start(_s, "ui-contacts-list@alpha.example"))
+                {
+                    var vm = NewMail(app);
+                    Assert.True(app.PumpUntil(() => vm.EmailItems.Count == 4));
+                    var offered = PhoneHost.Run(() => vm.EmailItems.ToList());
+                    Assert.Equal(new[] { "Zed Zulu", "Pat Pal", "Amy Adams", "Bea Phone" }, offered.Select(c => c.DisplayName));
+
+                    // Typing "a" offers the contacts whose name or address starts with it, not
+                    // the ones already in To.
+                    var typed = offered.Select(ContactWithFiltration.Create).ToList();
+                    typed.ForEach(c => { c.SelectedEmails = "amy@outside.example;"; c.FilterValue = "p"; });
+                    Assert.Equal(new[] { "Pat Pal" }, typed.Where(c => c.IsPassFiltration).Select(c => c.Contact.DisplayName));
+                    typed.ForEach(c => c.FilterValue = "B");
+                    Assert.Equal(("B", "ea Phone", "b", "ea@phone.example"), typed.Where(c => c.IsPassFiltration)
+                        .Select(c => (c.HighlightedNickPart, c.OtherNickPart, c.HighlightedEmailPart, c.OtherEmailPart)).Single());
+
+                    PhoneHost.Run(() =>
+                    {
+                        vm.Emails = "\"Nell New\" <ui-contacts-new@alpha.example>;";
+                        vm.Subject = "Hi Nell";
+                        vm.Body = "Welcome";
+                        vm.Send.Execute(null);
+                    });
+                    var contacts = PhoneHost.Run(() => App.Locator.ContactsViewModel);
+                    Assert.True(app.PumpUntil(() => contacts.Contacts.Any(c => c.Email == "ui-contacts-new@alpha.example" && c.Name == "Nell New")));
+                    Assert.Contains(_s.State(st => st.Account("ui-contacts-list@alpha.example").Contacts), c => c.Email == "ui-contacts-new@alpha.example");
+                }
+            }
+            finally
+            {
+                lock (PhoneHost.Contacts) PhoneHost.Contacts.Clear();
+            }
+        }
+
+        [Fact]
+        public void ContactsAvatarsAreFetchedOnlyOnWifiAndCached()
+        {
+            NetworkInterface.NetworkInterfaceType = NetworkInterfaceType.MobileBroadbandGsm;
+            try
+            {
+                using (var app = Start(_s, "ui-contacts-avatar@alpha.example"))
+                {
+                    var cache = PhoneHost.Run(() => App.Locator.ApiHandlersFabric.CacheHandler);
+                    Assert.True(app.PumpUntil(() => cache.GetContacts().Count() == 2));
+                    Assert.All(cache.GetContacts(), c => Assert.Null(c.HasAvatar));
+                    Assert.Null(cache.GetAvatar("ui-contacts-pal@alpha.example", false));
+
+                    NetworkInterface.NetworkInterfaceType = NetworkInterfaceType.Wireless80211;
+                    NewMail(app);
+                    var probed = new bool?[0];
+                    Assert.True(app.PumpUntil(() => (probed = cache.GetContacts().OrderBy(c => c.Email).Select(c => c.HasAvatar).ToArray()).Length == 2 && probed.All(h => h != null)));
+                    Assert.Equal(new bool?[] { true, false }, probed);
+                    Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, cache.GetAvatar("ui-contacts-pal@alpha.example", false).Take(4));
+                }
+            }
+            finally
+            {
+                NetworkInterface.NetworkInterfaceType = NetworkInterfaceType.Wireless80211;
+            }
+        }
+
+        [Fact]
+        public void ASendersProfileShowsThemCopiesTheAddressAndWritesToThem()
+        {
+            using (var app = Start(_s, "ui-contacts-profile@alpha.example"))
+            {
+                Open(app, "Hello from Fay");
+                Assert.True(app.PumpUntil(() => app.Page is ReadMailPage));
+                var read = app.ViewModel<ReadMailPageViewModel>();
+                PhoneHost.Run(() => read.NavigateToContact.Execute(read.SelectedItem.MailHeader.FromFull));
+                Assert.True(app.PumpUntil(() => app.Page is ProfilePage));
+
+                var profile = app.ViewModel<ProfilePageViewModel>();
+                PhoneHost.Run(() =>
+                {
+                    Assert.Equal("ui-contacts-friend@alpha.example", profile.Contact.Email);
+                    Assert.Contains("Fay Friend", profile.Contact.DisplayName);
+                    Assert.Equal("https://avt.foto.alpha.example/alpha/ui-contacts-friend/_avatar180", profile.AvatarPath);
+                    profile.Copy.Execute(null);
+                });
+                Assert.Equal("ui-contacts-friend@alpha.example", PhoneHost.ClipboardText);
+                Assert.Equal(Strings.Profile_CopyMsgText, PhoneHost.MessageBoxes.Single().Text);
+
+                PhoneHost.Run(() => profile.NavigateToWriteMailPage.Execute(null));
+                var vm = Compose(app);
+                PhoneHost.Run(() =>
+                {
+                    Assert.Equal("ui-contacts-friend@alpha.example", vm.Emails);
+                    vm.Subject = "Re: hello";
+                    vm.Body = "Hi Fay" + vm.Body;
+                    vm.Send.Execute(null);
+                });
+                Assert.True(app.PumpUntil(() => _s.Message("ui-contacts-friend@alpha.example", "Re: hello") != null));
+            }
+        }
+    }
+}

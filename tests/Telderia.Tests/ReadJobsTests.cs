@@ -1,0 +1,293 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using Microsoft.Phone.Tasks;
+using Telderia.UI;
+using Telderia.UI.Localization;
+using Telderia.UI.MessageBoxes;
+using Telderia.UI.View.Controls;
+using Telderia.UI.View.Pages;
+using Telderia.UI.ViewModel.MessageBoxes;
+using Telderia.UI.ViewModel.Page;
+using Xunit;
+
+namespace Telderia.Tests
+{
+    /// <summary>
+    /// A mail opened from the list on ReadMailPage, and what is done to it there: its body, links and
+    /// pictures, its attachments, and marking, flagging, moving, deleting and reporting it.
+    /// </summary>
+    [Collection("stand-in")]
+    public class ReadJobsTests
+    {
+        private readonly StandIn _s;
+
+        public ReadJobsTests(StandIn s) { _s = s; }
+
+        private static T Ui<T>(Func<T> read) => PhoneHost.Run(read);
+
+        /// <summary>Taps the mail in the list shown and waits until the read page shows its body.</summary>
+        private static ReadMailPageViewModel Open(AppSession app, string subject)
+        {
+            var main = App.Locator.MainPageViewModel;
+            Assert.True(app.PumpUntil(() => main.Mails.Any(m => m.Subject == subject) && !main.InProgress), "listed");
+            PhoneHost.Run(() => main.OpenMail.Execute(main.Mails.First(m => m.Subject == subject)));
+            Assert.True(app.PumpUntil(() => app.Page is ReadMailPage), "read page");
+            var read = app.ViewModel<ReadMailPageViewModel>();
+            Assert.True(app.PumpUntil(() => read.SelectedItem.Subject == subject && read.SelectedItem.Body != null), "body");
+            return read;
+        }
+
+        /// <summary>Waits for the mail list and shows the folder with that id.</summary>
+        private static MainPageViewModel BackToList(AppSession app, string folderId = null)
+        {
+            var main = App.Locator.MainPageViewModel;
+            Assert.True(app.PumpUntil(() => app.Page is MainPage), "main page");
+            if (folderId != null)
+                PhoneHost.Run(() => main.SelectedFolder = main.Folders.Single(f => f.Id == folderId));
+            return main;
+        }
+
+        /// <summary>The open popup showing a T (a message box, a toast), or null; toasts open from any thread.</summary>
+        internal static T Shown<T>() where T : class
+        {
+            lock (Popup.OpenPopups) return Popup.OpenPopups.Select(p => p.Child).OfType<T>().FirstOrDefault();
+        }
+
+        private static string Toast()
+        {
+            lock (Popup.OpenPopups)
+                return string.Join(" ", Popup.OpenPopups.Select(p => p.Child).OfType<StackPanel>().SelectMany(c => c.Children.OfType<TextBlock>()).Select(t => t.Text));
+        }
+
+        private string Folder(string email, string subject) => _s.Message(email, subject)?.FolderId;
+
+        [Fact]
+        public void AMailOpensWithItsBodyBecomesReadAndPagesLinksAndMailtoWork()
+        {
+            const string email = "ui-read-open@alpha.example";
+            using (var app = AppSession.Start(_s, email))
+            {
+                var read = Open(app, "Second");
+                Assert.Contains("the news", Ui(() => read.SelectedItem.Body));
+                Assert.Equal("Olga Brown", Ui(() => read.SelectedItem.To_From));
+                Assert.Equal(new[] { "\"Ivan Petrov\" <ivan@beta.example>" }, Ui(() => read.SelectedItem.EmailsCC));
+                Assert.True(app.PumpUntil(() => !_s.Message(email, "Second").Unread));
+                Assert.Equal(0, Ui(() => App.Locator.MainPageViewModel.Folders.Single(f => f.Id == "0").UnreadCount));
+
+                // Next goes to the older mail, Prev back.
+                PhoneHost.Run(() => read.Next.Execute(null));
+                Assert.True(app.PumpUntil(() => read.SelectedItem.Subject == "First" && read.SelectedItem.Body == "one"), "next");
+                PhoneHost.Run(() => read.Prev.Execute(null));
+                Assert.True(app.PumpUntil(() => read.SelectedItem.Subject == "Second"), "prev");
+
+                // In the body (ReadMailPivot's control): a web link opens the browser, a mailto link the editor.
+                var body = Ui(() => new ReadMailProxyControl());
+                PhoneHost.Run(() => body.WebBrowserControl.Navigate(new Uri("http://news.example/today")));
+                Assert.True(app.PumpUntil(() => PhoneHost.Launched.OfType<WebBrowserTask>().Any(t => t.Uri.ToString() == "http://news.example/today")));
+                PhoneHost.BrowserNotify(body.WebBrowserControl, "mailto:olga@alpha.example?subject=Re%3A%20news");
+                Assert.True(app.PumpUntil(() => app.Page is WriteMailPage));
+                var write = app.ViewModel<WriteMailPageViewModel>();
+                Assert.Equal("olga@alpha.example", Ui(() => write.Emails));
+                Assert.Equal("Re: news", Ui(() => write.Subject));
+            }
+        }
+
+        [Fact]
+        public void APictureInTheBodyIsDownloadedAndHandedToThePage()
+        {
+            const string email = "ui-read-inline@alpha.example";
+            using (var app = AppSession.Start(_s, email))
+            {
+                var read = Open(app, "Picture inside");
+                var src = Regex.Match(Ui(() => read.SelectedItem.Body), "src=\"([^\"]+)\"").Groups[1].Value;
+                var shown = new List<string[]>();
+                PhoneHost.ScriptHandler = (browser, name, args) =>
+                {
+                    if (name == "SetPicture") lock (shown) shown.Add(args);
+                    return "";
+                };
+                try
+                {
+                    var body = Ui(() => new ReadMailProxyControl());
+                    PhoneHost.BrowserNotify(body.WebBrowserControl, "cmd:img1|" + src);
+                    Assert.True(app.PumpUntil(() => { lock (shown) return shown.Count == 1; }));
+                    var png = _s.Message(email, "Picture inside").Attachments.Single().Data;
+                    Assert.Equal(new[] { "img1", "image/png", Convert.ToBase64String(png) }, shown[0]);
+                }
+                finally
+                {
+                    PhoneHost.ScriptHandler = null;
+                }
+            }
+        }
+
+        [Fact]
+        public void AttachmentsOpenByTheirKind()
+        {
+            const string email = "ui-read-attach@alpha.example";
+            using (var app = AppSession.Start(_s, email))
+            {
+                var read = Open(app, "Four files");
+                var files = Ui(() => read.SelectedItem.Attachments.ToDictionary(a => a.Attach.FileName));
+                Assert.True(app.PumpUntil(() => files["photo.png"].HasPreview), "preview");
+
+                // A document opens in the browser, signed in; an archive cannot be opened; a song plays.
+                PhoneHost.Run(() => files["report.pdf"].Open.Execute(null));
+                Assert.True(app.PumpUntil(() => PhoneHost.Launched.OfType<WebBrowserTask>().Any()), "browser");
+                var link = Uri.UnescapeDataString(PhoneHost.Launched.OfType<WebBrowserTask>().Single().Uri.ToString());
+                Assert.Contains("/cgi-bin/getattach?id=" + files["report.pdf"].Attach.PartID, link);
+                PhoneHost.Run(() => files["archive.zip"].Open.Execute(null));
+                Assert.True(app.PumpUntil(() => PhoneHost.MessageBoxes.Any(b => b.Text == Strings.Attach_MessageBox_UnknownType_Text)), "unknown");
+                PhoneHost.Run(() => files["song.mp3"].Open.Execute(null));
+                Assert.True(app.PumpUntil(() => PhoneHost.Launched.OfType<MediaPlayerLauncher>().Any()), "player");
+
+                // A picture opens in the image browser, where it can be saved to the phone.
+                PhoneHost.Run(() => files["photo.png"].Open.Execute(null));
+                Assert.True(app.PumpUntil(() => app.Page is ImageBrowserPage), "image page");
+                var browser = app.ViewModel<ImageBrowserPageViewModel>();
+                Assert.True(app.PumpUntil(() => browser.Attach.Image != null), "image");
+                PhoneHost.Run(() => browser.Save.Execute(null));
+                var png = _s.Message(email, "Four files").Attachments.First().Data;
+                Assert.Equal(png, PhoneHost.SavedPictures.Single(p => p.Name == "photo.png").Data);
+                Assert.Equal(Strings.ImageBrowse_MsgText_Saved, PhoneHost.MessageBoxes.Last().Text);
+
+                // While the phone is tethered to the desktop the library refuses, and says so.
+                PhoneHost.MediaLibraryBusy = true;
+                try
+                {
+                    PhoneHost.Run(() => browser.Save.Execute(null));
+                    Assert.Equal(Strings.ImageBrowse_MsgText_ZuneConnected, PhoneHost.MessageBoxes.Last().Text);
+                }
+                finally
+                {
+                    PhoneHost.MediaLibraryBusy = false;
+                }
+            }
+        }
+
+        [Fact]
+        public void AnOpenedMailCanBeMarkedUnreadAgain()
+        {
+            const string email = "ui-read-marks@alpha.example";
+            using (var app = AppSession.Start(_s, email))
+            {
+                var read = Open(app, "Mark me");
+                Assert.True(app.PumpUntil(() => !_s.Message(email, "Mark me").Unread));
+
+                PhoneHost.Run(() => read.SelectedItem.MarkAsUnread.Execute(null));
+                Assert.True(app.PumpUntil(() => _s.Message(email, "Mark me").Unread));
+                var main = App.Locator.MainPageViewModel;
+                Assert.False(Ui(() => main.Mails.Single().IsRead));
+                Assert.Equal(1, Ui(() => main.Folders.Single(f => f.Id == "0").UnreadCount));
+            }
+        }
+
+        [Fact]
+        public void FlagsGoToTheServerAndAFlagTheServerRefusesIsTakenBack()
+        {
+            const string email = "ui-read-flags@alpha.example";
+            using (var app = AppSession.Start(_s, email))
+            {
+                var read = Open(app, "Flag me");
+                PhoneHost.Run(() => read.SelectedItem.ChangeFlag.Execute(null));
+                Assert.True(app.PumpUntil(() => _s.Message(email, "Flag me").Flagged), "flagged");
+                PhoneHost.Run(() => read.SelectedItem.ChangeFlag.Execute(null));
+                Assert.True(app.PumpUntil(() => !_s.Message(email, "Flag me").Flagged), "unflagged");
+
+                // Deleted elsewhere meanwhile: the server refuses, and the flag shown goes back.
+                _s.State(s => s.Account(email).Messages.RemoveAll(m => m.Subject == "Flag me"));
+                PhoneHost.Run(() => read.SelectedItem.ChangeFlag.Execute(null));
+                Assert.True(app.PumpUntil(() => read.SelectedItem.IsFlagged), "shown at once");
+                Assert.True(app.PumpUntil(() => !read.SelectedItem.IsFlagged), "taken back");
+            }
+        }
+
+        [Fact]
+        public void AMailIsMovedToAFolderPickedAndIntoALockedOneWithItsPassword()
+        {
+            const string email = "ui-read-move@alpha.example";
+            using (var app = AppSession.Start(_s, email))
+            {
+                var read = Open(app, "File me");
+                PhoneHost.Run(() => read.Move.Execute(null));
+                Pick(app, "Work");
+                Assert.True(app.PumpUntil(() => Folder(email, "File me") == "1"), "moved");
+                var main = BackToList(app);
+                Assert.True(app.PumpUntil(() => Toast().Contains("Work")), "toast");
+                Assert.True(app.PumpUntil(() => main.Mails.All(m => m.Subject != "File me")), "gone from the list");
+
+                read = Open(app, "Hide me");
+                PhoneHost.Run(() => read.Move.Execute(null));
+                Pick(app, "Vault");
+                Assert.True(app.PumpUntil(() => Shown<LoginToFolderMessageBox>() != null), "password box");
+                var login = Ui(() => (FolderLoginViewModel)Shown<LoginToFolderMessageBox>().DataContext);
+                PhoneHost.Run(() => { login.Password = "open sesame"; login.Login.Execute(null); });
+                Assert.True(app.PumpUntil(() => Folder(email, "Hide me") == "2"), "moved in");
+            }
+        }
+
+        /// <summary>Picks the folder in the move dialog's list (bound to the mailbox's folders).</summary>
+        private static void Pick(AppSession app, string folder)
+        {
+            Assert.True(app.PumpUntil(() => Shown<FoldersMessageBox>() != null), "folder picker");
+            PhoneHost.Run(() =>
+            {
+                var box = Shown<FoldersMessageBox>();
+                var folders = App.Locator.MainPageViewModel.Folders;
+                box.FoldersList.ItemsSource = folders;
+                box.FoldersList.SelectedItem = folders.Single(f => f.Name == folder);
+            });
+        }
+
+        [Fact]
+        public void DeletingAsksFirstMovesToTheBinAndFromTheBinDeletesForGood()
+        {
+            const string email = "ui-read-delete@alpha.example";
+            using (var app = AppSession.Start(_s, email))
+            {
+                var read = Open(app, "Delete me");
+                PhoneHost.MessageBoxAnswers.Enqueue(MessageBoxResult.Cancel);
+                PhoneHost.Run(() => read.Delete.Execute(null));
+                Assert.True(app.PumpUntil(() => PhoneHost.MessageBoxes.Count == 1));
+                Assert.Equal(Strings.DeleteBinMailQuestion, PhoneHost.MessageBoxes[0].Text);
+                Assert.Equal("0", Folder(email, "Delete me"));
+
+                PhoneHost.Run(() => read.Delete.Execute(null));
+                Assert.True(app.PumpUntil(() => Folder(email, "Delete me") == "500002"), "in the bin");
+                BackToList(app, "500002");
+                Assert.True(app.PumpUntil(() => Toast().Contains(Strings.DeleteBinToast_Header)), "toast");
+
+                read = Open(app, "Delete me");
+                PhoneHost.Run(() => read.Delete.Execute(null));
+                Assert.True(app.PumpUntil(() => _s.Message(email, "Delete me") == null), "gone");
+                Assert.Equal(Strings.DeleteMailQuestion, PhoneHost.MessageBoxes.Last().Text);
+            }
+        }
+
+        [Fact]
+        public void SpamIsReportedAndCanBeTakenBackFromTheSpamFolder()
+        {
+            const string email = "ui-read-spam@alpha.example";
+            using (var app = AppSession.Start(_s, email))
+            {
+                var read = Open(app, "You won");
+                Assert.True(Ui(() => read.IsSpamVisible && !read.IsNotSpamVisible));
+                PhoneHost.Run(() => read.Spam.Execute(null));
+                Assert.True(app.PumpUntil(() => Folder(email, "You won") == "950"), "in spam");
+                Assert.True(_s.State(s => s.Account(email).SpamSenders.Contains("win@spam.example")));
+
+                BackToList(app, "950");
+                read = Open(app, "You won");
+                Assert.True(Ui(() => !read.IsSpamVisible && read.IsNotSpamVisible));
+                PhoneHost.Run(() => read.NotSpam.Execute(null));
+                Assert.True(app.PumpUntil(() => Folder(email, "You won") == "0"), "back in the inbox");
+                Assert.False(_s.State(s => s.Account(email).SpamSenders.Contains("win@spam.example")));
+            }
+        }
+    }
+}

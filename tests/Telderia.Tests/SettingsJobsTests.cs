@@ -1,0 +1,317 @@
+using System;
+using System.Linq;
+using System.IO.IsolatedStorage;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Media;
+using HockeyApp;
+using Microsoft.Phone.Controls;
+using Microsoft.Phone.Net.NetworkInformation;
+using Telderia.Model;
+using Telderia.UI;
+using Telderia.UI.Localization;
+using Telderia.UI.Services;
+using Telderia.UI.View.Controls;
+using Telderia.UI.View.Pages;
+using Telderia.UI.View.Preference;
+using Telderia.UI.ViewModel.Page;
+using Xunit;
+
+namespace Telderia.Tests
+{
+    /// <summary>
+    /// The settings pages, several accounts, logging out, the rate-me prompt, the offline phone and
+    /// analytics, driven through the app's pages on the phone stand-in against the mail stand-in.
+    /// The settings pages' buttons are bound to PreferenceViewModel commands, run here as a tap would.
+    /// </summary>
+    [Collection("stand-in")]
+    public class SettingsJobsTests
+    {
+        private readonly StandIn _s;
+
+        public SettingsJobsTests(StandIn standIn)
+        {
+            _s = standIn;
+        }
+
+        private static T Ui<T>(Func<T> read) => PhoneHost.Run(read);
+
+        /// <summary>The main page's menu "settings", then the page's view model.</summary>
+        private static PreferenceViewModel Settings(AppSession app)
+        {
+            Assert.True(app.PumpUntil(() => app.Page is MainPage && !App.Locator.MainPageViewModel.InProgress && PhoneHost.TapAppBar("settings")));
+            Assert.True(app.PumpUntil(() => app.Page is PreferencePage));
+            return app.ViewModel<PreferenceViewModel>();
+        }
+
+        /// <summary>Settings, the account list, then that account's page.</summary>
+        private static PreferenceViewModel AccountSettings(AppSession app, string email)
+        {
+            var prefs = Settings(app);
+            PhoneHost.Run(() => prefs.GoToAccounts.Execute(null));
+            Assert.True(app.PumpUntil(() => app.Page is AccountsPreferencePage));
+            PhoneHost.Run(() =>
+            {
+                prefs.Load.Execute(null); // what the page's Loaded trigger runs (behaviours are not evaluated here)
+                prefs.SelectedAccount = prefs.Accounts.Single(a => a.Account == email);
+                prefs.GoToAccount.Execute(null);
+            });
+            Assert.True(app.PumpUntil(() => app.Page is AccountPreferencePage));
+            return prefs;
+        }
+
+        [Fact]
+        public void SettingsListTheAccountsAndShowAnAccountsOwnSettings()
+        {
+            const string email = "ui-acct-prefs@alpha.example";
+            using (var app = AppSession.Start(_s, email))
+            {
+                var prefs = AccountSettings(app, email);
+                Assert.Equal(email, Ui(() => prefs.Account));
+                Assert.Equal(new[] { email }, Ui(() => prefs.Accounts.Select(a => a.Account).ToArray()));
+                Assert.True(Ui(() => prefs.IsNotificationEnabled && !prefs.IsNotificationAllday));
+                Assert.Equal(new TimeSpan(9, 0, 0), Ui(() => prefs.NotificationFrom.TimeOfDay));
+                Assert.Equal(Strings.MailSign, Ui(() => prefs.SignBody));
+            }
+        }
+
+        [Fact]
+        public void ASavedSignatureEndsNewMailAndTheDefaultOneIsKeptAsNone()
+        {
+            const string email = "ui-acct-sign@alpha.example";
+            using (var app = AppSession.Start(_s, email))
+            {
+                var prefs = AccountSettings(app, email);
+                PhoneHost.Run(() => prefs.GoToSign.Execute(null));
+                Assert.True(app.PumpUntil(() => app.Page is SignPreferencePage));
+                PhoneHost.Run(() =>
+                {
+                    prefs.SignBody = "Sent by Sign";
+                    prefs.SaveSign.Execute(null);
+                    prefs.SavePreference.Execute(null);
+                });
+                Assert.Equal("Sent by Sign", App.Locator.ApiHandlersFabric.AccountService.GetPreferences(email).SignBody);
+
+                PhoneHost.Run(() => App.Locator.MainPageViewModel.WriteMail.Execute(null));
+                Assert.True(app.PumpUntil(() => app.Page is WriteMailPage));
+                Assert.StartsWith("\r\rSent by Sign\r", app.ViewModel<WriteMailPageViewModel>().Body);
+
+                // The default text is kept as no signature of its own, so it follows the language.
+                PhoneHost.Run(() =>
+                {
+                    prefs.SignBody = Strings.MailSign;
+                    prefs.SavePreference.Execute(null);
+                });
+                Assert.Null(App.Locator.ApiHandlersFabric.AccountService.GetPreferences(email).SignBody);
+            }
+        }
+
+        [Fact]
+        public void NotificationHoursAndPrivateTextGoToThePushServiceAndAnEmptyPeriodIsRefused()
+        {
+            const string email = "ui-acct-notify@alpha.example";
+            using (var app = AppSession.Start(_s, email))
+            {
+                var prefs = AccountSettings(app, email);
+                PhoneHost.Run(() => prefs.GoToNotification.Execute(null));
+                Assert.True(app.PumpUntil(() => app.Page is NotificationPage));
+                PhoneHost.Run(() =>
+                {
+                    prefs.NotificationFrom = new DateTime(2000, 1, 1, 8, 0, 0);
+                    prefs.NotificationTill = new DateTime(2001, 5, 5, 8, 0, 0);
+                    prefs.SaveNotifications.Execute(null);
+                });
+                Assert.Equal(Strings.Notification_Error_EmptyPeriod, PhoneHost.MessageBoxes.Single().Text);
+
+                PhoneHost.Run(() =>
+                {
+                    prefs.NotificationTill = new DateTime(2000, 1, 1, 20, 30, 0);
+                    prefs.IsDepersonalizeNotification = true;
+                    prefs.SaveNotifications.Execute(null);
+                    prefs.SavePreference.Execute(null);
+                });
+                Assert.Single(PhoneHost.MessageBoxes);
+                // What the start-up subscribed (the defaults) is replaced by the new choice.
+                string Hours() => _s.State(s => (string)s.PushSubscriptions.SingleOrDefault(p => p.Account == email)?.Settings["capabilities"]["can_mail"]["PushDeliveryTimeRange"]);
+                Assert.True(app.PumpUntil(() => Hours() == "08:00-20:30"));
+                var settings = _s.State(s => s.PushSubscriptions.Single(p => p.Account == email).Settings);
+                Assert.Equal(Strings.PushNotification_Private, (string)settings["NewMessageText"]);
+            }
+        }
+
+        [Fact]
+        public void AppearanceStartsFromTheStoredChoiceChangesTheListLayoutAndTheTile()
+        {
+            using (var app = AppSession.Start(_s, "ui-acct-look@alpha.example"))
+            {
+                var prefs = Settings(app);
+                PhoneHost.Run(() => prefs.GoToAppearance.Execute(null));
+                Assert.True(app.PumpUntil(() => app.Page is AppearancePage));
+                Assert.True(Ui(() => prefs.ShowAvatars && prefs.ShowSnippets && prefs.IsTileTransparent));
+                PhoneHost.Run(() =>
+                {
+                    prefs.ShowSnippets = false;
+                    prefs.SaveAppearance.Execute(null);
+                    prefs.IsTileTransparent = false;
+                    prefs.ChangeTileColor.Execute(null);
+                });
+                Assert.Equal(Telderia.UI.Services.MailView.NoSnippet, Ui(() => App.Locator.MainPageViewModel.MailView));
+                Assert.Equal(Color.FromArgb(255, 0, 90, 160), AccountJobsTests.Tile.BackgroundColor);
+
+                // Opened again after a restart, the page shows what was chosen.
+                app.Restart();
+                prefs = Settings(app);
+                PhoneHost.Run(() => prefs.GoToAppearance.Execute(null));
+                Assert.True(Ui(() => prefs.ShowAvatars && !prefs.ShowSnippets && !prefs.IsTileTransparent));
+            }
+        }
+
+        [Fact]
+        public void AboutIsReachedFromSettings()
+        {
+            using (var app = AppSession.Start(_s, "ui-acct-about@alpha.example"))
+            {
+                var prefs = Settings(app);
+                PhoneHost.Run(() => prefs.GoToAbout.Execute(null));
+                Assert.True(app.PumpUntil(() => app.Page is AboutPage));
+                Assert.True(PhoneHost.PressBack());
+                Assert.True(app.PumpUntil(() => app.Page is PreferencePage));
+            }
+        }
+
+        [Fact]
+        public void AnAddedAccountOpensAndTheAccountsPaneSwitchesBackToTheFirst()
+        {
+            const string first = "ui-acct-multi1@alpha.example", second = "ui-acct-multi2@alpha.example";
+            using (var app = AppSession.Start(_s, first))
+            {
+                AccountJobsTests.AddAccount(app, _s, second);
+                var main = app.ViewModel<MainPageViewModel>();
+                Assert.True(app.PumpUntil(() => main.Mails.Select(m => m.Subject).SequenceEqual(new[] { "For multi two" })));
+                Assert.Equal(new[] { first, second }, Ui(() => main.Accounts.Select(a => a.Account).ToArray()));
+
+                // Picked in the accounts pane: the mailbox shown is the first one's, also after a restart.
+                var page = (MainPage)app.Page;
+                PhoneHost.Run(() => main.CurrentAccount = main.Accounts.Single(a => a.Account == first));
+                PhoneHost.Tap(page.AccountsList);
+                Assert.Equal(2, Ui(() => page.SwipeControl.SelectedIndex));
+                Assert.True(app.PumpUntil(() => main.Mails.Select(m => m.Subject).SequenceEqual(new[] { "For multi one" })));
+                app.Restart();
+                Assert.True(app.PumpUntil(() => app.Page is MainPage));
+                Assert.Equal(first, Ui(() => App.Locator.ApiHandlersFabric.AccountService.AccountInfo.Account));
+            }
+        }
+
+        [Fact]
+        public void LoggingOutAsksEndsTheSessionAndGoesToTheNextAccountThenToTheServicePicker()
+        {
+            const string first = "ui-acct-logout1@alpha.example", second = "ui-acct-logout2@alpha.example";
+            using (var app = AppSession.Start(_s, first))
+            {
+                AccountJobsTests.AddAccount(app, _s, second);
+                var prefs = Settings(app);
+                PhoneHost.Run(() => prefs.GoToAccounts.Execute(null));
+                PhoneHost.Run(() => prefs.Load.Execute(null));
+                AccountInfo Listed(string email) => Ui(() => prefs.Accounts.Single(a => a.Account == email));
+                var secondCookie = Listed(second).Tokens.CookieToken;
+
+                // Cancelled, nothing happens.
+                PhoneHost.MessageBoxAnswers.Enqueue(MessageBoxResult.Cancel);
+                PhoneHost.Run(() => prefs.GoToExit.Execute(Listed(second)));
+                Assert.Equal(Strings.WarningLogout, PhoneHost.MessageBoxes.Single().Text);
+                Assert.Equal(second, _s.SessionOwner(secondCookie));
+
+                // Confirmed: the current account's session ends and the other one is shown.
+                PhoneHost.Run(() => prefs.GoToExit.Execute(Listed(second)));
+                Assert.True(app.PumpUntil(() => prefs.Accounts.Count == 1 && prefs.Account == first));
+                Assert.Null(_s.SessionOwner(secondCookie));
+                Assert.Equal(first, App.Locator.ApiHandlersFabric.AccountService.AccountInfo.Account);
+
+                // The last one, from its own page: the service picker, and the tile counts nothing.
+                Assert.True(app.PumpUntil(() => AccountJobsTests.Tile.Count == 1));
+                PhoneHost.Run(() =>
+                {
+                    prefs.SelectedAccount = Listed(first);
+                    prefs.GoToAccount.Execute(null);
+                    prefs.LogoutAccount.Execute(prefs.SelectedAccount);
+                });
+                Assert.True(app.PumpUntil(() => app.Page is SelectServicePage));
+                Assert.Empty(App.Locator.ApiHandlersFabric.AccountService.Accounts);
+                Assert.Equal(0, AccountJobsTests.Tile.Count);
+            }
+        }
+
+        [Fact]
+        public void TheFifthLaunchAsksForAReviewAndAfterTheReviewButtonItAsksNoMore()
+        {
+            using (var app = AppSession.Start(_s, "ui-acct-rate@alpha.example"))
+            {
+                var page = (MainPage)app.Page;
+                var rate = page.RateControl;
+                // Each return to the app counts as a launch; the prompt's bar shows when one is due.
+                Assert.True(app.PumpUntil(() =>
+                {
+                    if (rate.ToastGrid.Visibility != Visibility.Visible) PhoneHost.Activate();
+                    return rate.ToastGrid.Visibility == Visibility.Visible;
+                }));
+                PhoneHost.Manipulate(rate.ToastGrid, new ManipulationStartedEventArgs(), null, new ManipulationCompletedEventArgs());
+                Assert.True(app.PumpUntil(() => rate.GridDialog.Visibility == Visibility.Visible && !page.ApplicationBar.IsVisible));
+
+                // Nothing binds the review and feedback commands: the button only closes and remembers.
+                PhoneHost.Click(rate.BtnReview);
+                Assert.True(app.PumpUntil(() => rate.GridDialog.Visibility == Visibility.Collapsed && page.ApplicationBar.IsVisible));
+                Assert.True((bool)IsolatedStorageSettings.ApplicationSettings["RemindMeNever"]);
+                PhoneHost.Activate();
+                Assert.Equal(Visibility.Collapsed, Ui(() => rate.Visibility));
+            }
+        }
+
+        [Fact]
+        public void OfflineANetworkCommandOnlySaysSoAndARefreshKeepsTheCachedList()
+        {
+            using (var app = AppSession.Start(_s, "ui-acct-offline@alpha.example"))
+            {
+                var main = app.ViewModel<MainPageViewModel>();
+                Assert.True(app.PumpUntil(() => main.Mails.Any(m => m.Subject == "Kept offline") && !main.InProgress));
+                NetworkInterface.NetworkInterfaceType = NetworkInterfaceType.None;
+                try
+                {
+                    PhoneHost.Run(() =>
+                    {
+                        main.SearchText = "Kept";
+                        main.Search.Execute(null);
+                        main.Refresh.Execute(null);
+                    });
+                    Assert.True(app.PumpUntil(() => !main.InProgress));
+                    Assert.Equal(Strings.Error_NoConnection, PhoneHost.MessageBoxes.Single().Text);
+                    Assert.False(Ui(() => main.IsSearchEnabled));
+                    Assert.Equal(new[] { "Kept offline" }, Ui(() => main.Mails.Select(m => m.Subject).ToArray()));
+                }
+                finally
+                {
+                    NetworkInterface.NetworkInterfaceType = NetworkInterfaceType.Wireless80211;
+                }
+            }
+        }
+
+        [Fact]
+        public void CrashReportsAreSentFromTheMainPageAndAPushLaunchIsLogged()
+        {
+            const string email = "ui-acct-crash@alpha.example";
+            lock (CrashHandler.Calls) CrashHandler.Calls.Clear();
+            lock (FlurryWP8SDK.Api.Calls) FlurryWP8SDK.Api.Calls.Clear();
+            using (var app = AppSession.Start(_s, email))
+            {
+                Assert.Contains("HandleCrashes", CrashHandler.Calls);
+
+                // Started by a tap on a toast: the analytics session starts and the launch is logged.
+                PhoneHost.Close();
+                PhoneHost.RootFrame = Ui(() => (PhoneApplicationFrame)new App().RootVisual);
+                PhoneHost.Launch("/View/Pages/ReadMailPage.xaml?type=mail&from=tom@beta.example&to=" + email + "&subject=Hi&folder=0&id=1&fromPush=1");
+                Assert.True(app.PumpUntil(() => FlurryWP8SDK.Api.Calls.Any(c => c.Method == "LogEvent" && c.Name == "OpenByPush")));
+                Assert.Equal(new[] { "StartSession", "SetVersion(2.1)", "LogEvent(OpenByPush)" },
+                    FlurryWP8SDK.Api.Calls.Where(c => c.Method != "LogError").Select(c => c.Method == "StartSession" ? c.Method : c.ToString()).ToArray());
+            }
+        }
+    }
+}
