@@ -41,11 +41,13 @@ namespace Telderia.Tests
                     var offered = PhoneHost.Run(() => vm.EmailItems.ToList());
                     Assert.Equal(new[] { "Zed Zulu", "Pat Pal", "Amy Adams", "Bea Phone" }, offered.Select(c => c.DisplayName));
 
-                    // Typing "a" offers the contacts whose name or address starts with it, not
-                    // the ones already in To.
+                    // Typed letters offer the contacts whose name or address starts with them (the
+                    // match shown apart), but not one already in To.
                     var typed = offered.Select(ContactWithFiltration.Create).ToList();
-                    typed.ForEach(c => { c.SelectedEmails = "amy@outside.example;"; c.FilterValue = "p"; });
+                    typed.ForEach(c => c.FilterValue = "p");
                     Assert.Equal(new[] { "Pat Pal" }, typed.Where(c => c.IsPassFiltration).Select(c => c.Contact.DisplayName));
+                    typed.ForEach(c => c.SelectedEmails = "ui-contacts-pal@alpha.example;");
+                    Assert.DoesNotContain(typed, c => c.IsPassFiltration);
                     typed.ForEach(c => c.FilterValue = "B");
                     Assert.Equal(("B", "ea Phone", "b", "ea@phone.example"), typed.Where(c => c.IsPassFiltration)
                         .Select(c => (c.HighlightedNickPart, c.OtherNickPart, c.HighlightedEmailPart, c.OtherEmailPart)).Single());
