@@ -56,9 +56,18 @@ namespace Telderia.Tests
             return session;
         }
 
-        /// <summary>Starts the app again as the phone does after it was closed, with what it stored.</summary>
+        /// <summary>
+        /// Starts the app again as the phone does after it ended it, with what it stored. The phone
+        /// stops the ended app's background work; here that work is sent to a store folder of its
+        /// own, so the two apps don't open the same files at once.
+        /// </summary>
         public void Restart()
         {
+            PhoneHost.Run(() =>
+            {
+                App.Locator.PrefetchService.StopPrefetcher();
+                App.Locator.ApiHandlersFabric.CacheHandler.SwitchAccount("ended-app");
+            });
             Pages.Clear();
             Frame = Program.Start(Pages);
         }

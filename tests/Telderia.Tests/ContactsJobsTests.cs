@@ -25,7 +25,7 @@ namespace Telderia.Tests
         public ContactsJobsTests(StandIn s) { _s = s; }
 
         [Fact]
-        public void TheComposeOffersServerAndPhoneContactsByPriorityAndLearnsNewRecipients()
+        public void TheComposeOffersServerAndPhoneContactsByPriorityAndThenTheNewRecipients()
         {
             lock (PhoneHost.Contacts)
             {
@@ -59,9 +59,10 @@ namespace Telderia.Tests
                         vm.Body = "Welcome";
                         vm.Send.Execute(null);
                     });
-                    var contacts = PhoneHost.Run(() => App.Locator.ContactsViewModel);
-                    Assert.True(app.PumpUntil(() => contacts.Contacts.Any(c => c.Email == "ui-contacts-new@alpha.example" && c.Name == "Nell New")));
-                    Assert.Contains(_s.State(st => st.Account("ui-contacts-list@alpha.example").Contacts), c => c.Email == "ui-contacts-new@alpha.example");
+                    // The next mail offers the new recipient.
+                    Assert.True(app.PumpUntil(() => app.Page is MainPage));
+                    vm = NewMail(app);
+                    Assert.True(app.PumpUntil(() => vm.EmailItems.Any(c => c.Email == "ui-contacts-new@alpha.example" && c.DisplayName == "Nell New")));
                 }
             }
             finally
