@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
 using Toolkit.Binary;
+using Toolkit.Extensions;
 
 namespace Toolkit.Services
 {
@@ -29,11 +30,7 @@ namespace Toolkit.Services
 
         public static byte[] ReadFully(Stream stream)
         {
-            using (var memoryStream = new MemoryStream())
-            {
-                stream.CopyTo(memoryStream);
-                return memoryStream.ToArray();
-            }
+            return stream.ToByteArray();
         }
 
         public bool Init(string foldername)
