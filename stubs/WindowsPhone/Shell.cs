@@ -195,7 +195,7 @@ namespace Microsoft.Phone.Shell
 
         public Uri NavigationUri { get; private set; }
 
-        /// <summary>The tile's data: each Update copies the values it sets (non-null, as on the phone) over the ones kept.</summary>
+        /// <summary>The tile's data: each Update copies the values it sets over the ones kept; one left as a new data object has it is not set.</summary>
         public ShellTileData Data { get; private set; }
 
         public static IEnumerable<ShellTile> ActiveTiles { get { lock (Tiles) return Tiles.ToList(); } }
@@ -219,10 +219,11 @@ namespace Microsoft.Phone.Shell
             lock (Tiles)
             {
                 if (Data == null || Data.GetType() != data.GetType()) { Data = data; return; }
+                var unset = Activator.CreateInstance(data.GetType());
                 foreach (var p in data.GetType().GetProperties().Where(p => p.CanRead && p.CanWrite))
                 {
                     var v = p.GetValue(data);
-                    if (v != null) p.SetValue(Data, v);
+                    if (v != null && !v.Equals(p.GetValue(unset))) p.SetValue(Data, v);
                 }
             }
         }

@@ -85,7 +85,7 @@ namespace Telderia.Tests
                 var main = app.ViewModel<MainPageViewModel>();
                 Assert.True(app.PumpUntil(() => !main.InProgress));
                 EndSessions(email);
-                PhoneHost.Run(() => main.Refresh.Execute(null));
+                app.TapAppBar("refresh");
                 Assert.True(app.PumpUntil(() => _s.State(s => s.Sessions.Values.Any(x => x.Email == email)) && !main.InProgress));
             }
         }
@@ -138,7 +138,7 @@ namespace Telderia.Tests
                 Assert.True(app.PumpUntil(() => main.Mails.Any(m => m.Subject == "Renewed") && !main.InProgress));
                 EndSessions(email);
                 PhoneHost.Run(() => main.Mails.Clear());
-                PhoneHost.Run(() => main.Refresh.Execute(null));
+                app.TapAppBar("refresh");
 
                 Assert.True(app.PumpUntil(() => main.Mails.Any(m => m.Subject == "Renewed")));
                 var account = Ui(() => App.Locator.ApiHandlersFabric.AccountService.AccountInfo);
@@ -157,7 +157,7 @@ namespace Telderia.Tests
                 Assert.True(app.PumpUntil(() => !main.InProgress && main.Folders.Any() && _s.State(s => s.PushSubscriptions.Any(p => p.Account == email))));
                 _s.State(s => s.Account(email).Password = "changed elsewhere");
                 EndSessions(email);
-                PhoneHost.Run(() => main.Refresh.Execute(null));
+                app.TapAppBar("refresh");
 
                 Assert.True(app.PumpUntil(() => app.Page is LoginPage1));
                 Assert.Equal(email, app.ViewModel<LoginPageViewModel>().Email);
@@ -341,7 +341,7 @@ namespace Telderia.Tests
 
                 // One read elsewhere: the next refresh counts one.
                 _s.State(s => s.Account(email).Messages.First(m => m.Subject == "One").Unread = false);
-                PhoneHost.Run(() => main.Refresh.Execute(null));
+                app.TapAppBar("refresh");
                 Assert.True(app.PumpUntil(() => Tile.Count == 1));
 
                 // Notifications off: the account's mail no longer counts.

@@ -84,6 +84,18 @@ namespace Telderia.Tests
             return PhoneHost.Run(() => (T)((PhoneApplicationPage)Frame.Content).DataContext);
         }
 
+        /// <summary>Taps the app-bar button or menu item of the page shown, once the page shows it.</summary>
+        public void TapAppBar(string text)
+        {
+            Assert.True(PumpUntil(() => PhoneHost.TapAppBar(text)), "app bar: " + text);
+        }
+
+        /// <summary>Raises a control's own event on the UI thread, as the control does (a list's LoadNew at its end).</summary>
+        public static void Raise(object control, string eventName)
+        {
+            PhoneHost.Run(() => ((Delegate)control.GetType().GetField(eventName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(control))?.DynamicInvoke(control, EventArgs.Empty));
+        }
+
         /// <summary>Pumps the UI thread until the condition (read on it) holds; false after Timeout.</summary>
         public bool PumpUntil(Func<bool> condition)
         {

@@ -57,8 +57,8 @@ namespace Telderia.Tests
                         vm.Emails = "\"Nell New\" <ui-contacts-new@alpha.example>;";
                         vm.Subject = "Hi Nell";
                         vm.Body = "Welcome";
-                        vm.Send.Execute(null);
                     });
+                    app.TapAppBar("send");
                     // The next mail offers the new recipient.
                     Assert.True(app.PumpUntil(() => app.Page is MainPage));
                     vm = NewMail(app);
@@ -127,8 +127,8 @@ namespace Telderia.Tests
                     Assert.Equal("ui-contacts-friend@alpha.example", vm.Emails);
                     vm.Subject = "Re: hello";
                     vm.Body = "Hi Fay" + vm.Body;
-                    vm.Send.Execute(null);
                 });
+                app.TapAppBar("send");
                 Assert.True(app.PumpUntil(() => _s.Message("ui-contacts-friend@alpha.example", "Re: hello") != null));
             }
         }

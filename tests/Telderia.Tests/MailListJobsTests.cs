@@ -56,8 +56,8 @@ namespace Telderia.Tests
                 Assert.True(app.PumpUntil(() => vm.Mails.Count == 20 && !vm.InProgress));
                 Assert.Equal("Page mail 25", Ui(() => vm.Mails[0].Subject));
 
-                // The list reached its end: the next page is added below.
-                PhoneHost.Run(() => vm.GetMoreLetters.Execute(null));
+                // The list scrolled to its end: the next page is added below.
+                AppSession.Raise(((MainPage)app.Page).mail1, "LoadNew");
                 Assert.True(app.PumpUntil(() => vm.Mails.Count == 25 && !vm.InProgress));
                 Assert.Equal("Page mail 01", Ui(() => vm.Mails[24].Subject));
 
@@ -86,7 +86,7 @@ namespace Telderia.Tests
                 Assert.True(app.PumpUntil(() => vm.Mails.Count == 1 && !vm.InProgress));
 
                 Arrive(email, "Breaking news");
-                PhoneHost.Run(() => vm.Refresh.Execute(null));
+                AppSession.Raise(((MainPage)app.Page).mail1, "ReachTop");
 
                 Assert.True(app.PumpUntil(() => vm.Mails.Count == 2 && vm.Mails[0].Subject == "Breaking news"));
                 Assert.Equal(1, Ui(() => vm.Folders.Single(f => f.Id == "0").UnreadCount));
@@ -147,10 +147,11 @@ namespace Telderia.Tests
                 var vm = app.ViewModel<MainPageViewModel>();
                 Assert.True(app.PumpUntil(() => vm.Mails.Count == 20 && !vm.InProgress));
 
-                PhoneHost.Run(() => { vm.SearchText = "budget"; vm.Search.Execute(null); });
+                PhoneHost.Run(() => vm.SearchText = "budget");
+                app.TapAppBar("search");
                 Assert.True(app.PumpUntil(() => vm.IsSearchEnabled && vm.Mails.Count == 20 && !vm.InProgress));
                 Assert.Equal("Report 22 on budget", Ui(() => vm.Mails[0].Subject));
-                PhoneHost.Run(() => vm.GetMoreLetters.Execute(null));
+                AppSession.Raise(((MainPage)app.Page).mail1, "LoadNew");
                 Assert.True(app.PumpUntil(() => vm.Mails.Count == 22 && !vm.InProgress));
                 Assert.DoesNotContain("Cheap budget loans", Ui(() => vm.Mails.Select(m => m.Subject).ToList()));
 

@@ -151,7 +151,7 @@ namespace Telderia.Tests
                 Assert.True(app.PumpUntil(() => app.Page is ImageBrowserPage), "image page");
                 var browser = app.ViewModel<ImageBrowserPageViewModel>();
                 Assert.True(app.PumpUntil(() => browser.Attach.Image != null), "image");
-                PhoneHost.Run(() => browser.Save.Execute(null));
+                app.TapAppBar("save");
                 var png = _s.Message(email, "Four files").Attachments.First().Data;
                 Assert.Equal(png, PhoneHost.SavedPictures.Single(p => p.Name == "photo.png").Data);
                 Assert.Equal(Strings.ImageBrowse_MsgText_Saved, PhoneHost.MessageBoxes.Last().Text);
@@ -160,7 +160,7 @@ namespace Telderia.Tests
                 PhoneHost.MediaLibraryBusy = true;
                 try
                 {
-                    PhoneHost.Run(() => browser.Save.Execute(null));
+                    app.TapAppBar("save");
                     Assert.Equal(Strings.ImageBrowse_MsgText_ZuneConnected, PhoneHost.MessageBoxes.Last().Text);
                 }
                 finally
@@ -214,7 +214,7 @@ namespace Telderia.Tests
             using (var app = AppSession.Start(_s, email))
             {
                 var read = Open(app, "File me");
-                PhoneHost.Run(() => read.Move.Execute(null));
+                app.TapAppBar("move");
                 Pick(app, "Work");
                 Assert.True(app.PumpUntil(() => Folder(email, "File me") == "1"), "moved");
                 var main = BackToList(app);
@@ -222,7 +222,7 @@ namespace Telderia.Tests
                 Assert.True(app.PumpUntil(() => main.Mails.All(m => m.Subject != "File me")), "gone from the list");
 
                 read = Open(app, "Hide me");
-                PhoneHost.Run(() => read.Move.Execute(null));
+                app.TapAppBar("move");
                 Pick(app, "Vault");
                 Assert.True(app.PumpUntil(() => Shown<LoginToFolderMessageBox>() != null), "password box");
                 var login = Ui(() => (FolderLoginViewModel)Shown<LoginToFolderMessageBox>().DataContext);
@@ -252,18 +252,18 @@ namespace Telderia.Tests
             {
                 var read = Open(app, "Delete me");
                 PhoneHost.MessageBoxAnswers.Enqueue(MessageBoxResult.Cancel);
-                PhoneHost.Run(() => read.Delete.Execute(null));
+                app.TapAppBar("delete");
                 Assert.True(app.PumpUntil(() => PhoneHost.MessageBoxes.Count == 1));
                 Assert.Equal(Strings.DeleteBinMailQuestion, PhoneHost.MessageBoxes[0].Text);
                 Assert.Equal("0", Folder(email, "Delete me"));
 
-                PhoneHost.Run(() => read.Delete.Execute(null));
+                app.TapAppBar("delete");
                 Assert.True(app.PumpUntil(() => Folder(email, "Delete me") == "500002"), "in the bin");
                 BackToList(app, "500002");
                 Assert.True(app.PumpUntil(() => Toast().Contains(Strings.DeleteBinToast_Header)), "toast");
 
                 read = Open(app, "Delete me");
-                PhoneHost.Run(() => read.Delete.Execute(null));
+                app.TapAppBar("delete");
                 Assert.True(app.PumpUntil(() => _s.Message(email, "Delete me") == null), "gone");
                 Assert.Equal(Strings.DeleteMailQuestion, PhoneHost.MessageBoxes.Last().Text);
             }
@@ -277,14 +277,14 @@ namespace Telderia.Tests
             {
                 var read = Open(app, "You won");
                 Assert.True(Ui(() => read.IsSpamVisible && !read.IsNotSpamVisible));
-                PhoneHost.Run(() => read.Spam.Execute(null));
+                app.TapAppBar("spam");
                 Assert.True(app.PumpUntil(() => Folder(email, "You won") == "950"), "in spam");
                 Assert.True(_s.State(s => s.Account(email).SpamSenders.Contains("win@spam.example")));
 
                 BackToList(app, "950");
                 read = Open(app, "You won");
                 Assert.True(Ui(() => !read.IsSpamVisible && read.IsNotSpamVisible));
-                PhoneHost.Run(() => read.NotSpam.Execute(null));
+                app.TapAppBar("not spam");
                 Assert.True(app.PumpUntil(() => Folder(email, "You won") == "0"), "back in the inbox");
                 Assert.False(_s.State(s => s.Account(email).SpamSenders.Contains("win@spam.example")));
             }

@@ -50,14 +50,20 @@ namespace Telderia.Tests
             var prefs = Settings(app);
             PhoneHost.Run(() => prefs.GoToAccounts.Execute(null));
             Assert.True(app.PumpUntil(() => app.Page is AccountsPreferencePage));
-            PhoneHost.Run(() =>
-            {
-                prefs.Load.Execute(null); // what the page's Loaded trigger runs (behaviours are not evaluated here)
-                prefs.SelectedAccount = prefs.Accounts.Single(a => a.Account == email);
-                prefs.GoToAccount.Execute(null);
-            });
+            PhoneHost.Run(() => Pick((AccountsPreferencePage)app.Page, prefs, email));
             Assert.True(app.PumpUntil(() => app.Page is AccountPreferencePage));
             return prefs;
+        }
+
+        /// <summary>
+        /// Taps the account in the page's list; the test does the list's bindings (ItemsSource, the
+        /// two-way SelectedItem), the list's SelectionChanged trigger runs GoToAccount.
+        /// </summary>
+        private static void Pick(AccountsPreferencePage page, PreferenceViewModel prefs, string email)
+        {
+            page.AccountsList.ItemsSource = prefs.Accounts;
+            prefs.SelectedAccount = prefs.Accounts.Single(a => a.Account == email);
+            page.AccountsList.SelectedItem = prefs.SelectedAccount;
         }
 
         [Fact]
@@ -158,6 +164,14 @@ namespace Telderia.Tests
                 Assert.Equal(Telderia.UI.Services.MailView.NoSnippet, Ui(() => App.Locator.MainPageViewModel.MailView));
                 Assert.Equal(Color.FromArgb(255, 0, 90, 160), AccountJobsTests.Tile.BackgroundColor);
 
+                // The counter changes, the colour stays.
+                PhoneHost.PressBack();
+                PhoneHost.PressBack();
+                Assert.True(app.PumpUntil(() => app.Page is MainPage));
+                AccountJobsTests.SaveNotifications(app, "ui-acct-look@alpha.example", false);
+                Assert.True(app.PumpUntil(() => AccountJobsTests.Tile.Count == 0));
+                Assert.Equal(Color.FromArgb(255, 0, 90, 160), AccountJobsTests.Tile.BackgroundColor);
+
                 // Opened again after a restart, the page shows what was chosen.
                 app.Restart();
                 prefs = Settings(app);
@@ -211,7 +225,7 @@ namespace Telderia.Tests
                 AccountJobsTests.AddAccount(app, _s, second);
                 var prefs = Settings(app);
                 PhoneHost.Run(() => prefs.GoToAccounts.Execute(null));
-                PhoneHost.Run(() => prefs.Load.Execute(null));
+                Assert.True(app.PumpUntil(() => app.Page is AccountsPreferencePage && prefs.Accounts.Count == 2));
                 AccountInfo Listed(string email) => Ui(() => prefs.Accounts.Single(a => a.Account == email));
                 var secondCookie = Listed(second).Tokens.CookieToken;
 
@@ -231,8 +245,7 @@ namespace Telderia.Tests
                 Assert.True(app.PumpUntil(() => AccountJobsTests.Tile.Count == 1));
                 PhoneHost.Run(() =>
                 {
-                    prefs.SelectedAccount = Listed(first);
-                    prefs.GoToAccount.Execute(null);
+                    Pick((AccountsPreferencePage)app.Page, prefs, first);
                     prefs.LogoutAccount.Execute(prefs.SelectedAccount);
                 });
                 Assert.True(app.PumpUntil(() => app.Page is SelectServicePage));
@@ -276,12 +289,9 @@ namespace Telderia.Tests
                 NetworkInterface.NetworkInterfaceType = NetworkInterfaceType.None;
                 try
                 {
-                    PhoneHost.Run(() =>
-                    {
-                        main.SearchText = "Kept";
-                        main.Search.Execute(null);
-                        main.Refresh.Execute(null);
-                    });
+                    PhoneHost.Run(() => main.SearchText = "Kept");
+                    app.TapAppBar("search");
+                    app.TapAppBar("refresh");
                     Assert.True(app.PumpUntil(() => !main.InProgress));
                     Assert.Equal(Strings.Error_NoConnection, PhoneHost.MessageBoxes.Single().Text);
                     Assert.False(Ui(() => main.IsSearchEnabled));

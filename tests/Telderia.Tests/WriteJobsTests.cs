@@ -52,7 +52,7 @@ namespace Telderia.Tests
         {
             var list = app.ViewModel<MainPageViewModel>();
             Assert.True(app.PumpUntil(() => list.Folders.Any()));
-            PhoneHost.Run(() => list.WriteMail.Execute(null));
+            app.TapAppBar("new");
             return Compose(app);
         }
 
@@ -76,8 +76,8 @@ namespace Telderia.Tests
                     vm.Emails = "\"Tia To\" <ui-write-new-to@alpha.example>";
                     vm.Subject = "Hello & welcome";
                     vm.Body = "Line one\rLine two" + vm.Body;
-                    vm.Send.Execute(null);
                 });
+                app.TapAppBar("send");
 
                 Assert.True(app.PumpUntil(() => app.Page is MainPage && Toast(Strings.WriteMail_SentToast_Header)), string.Join(" -> ", app.Pages));
                 var got = _s.Message("ui-write-new-to@alpha.example", "Hello & welcome");
@@ -118,7 +118,17 @@ namespace Telderia.Tests
             using (var app = Start(_s, "ui-write-reply@alpha.example"))
             {
                 var read = Read(app, "Lunch plans");
-                PhoneHost.Run(() => read.Reply.Execute(null));
+
+                // Back on a reply left untouched goes back to the mail, one page.
+                app.TapAppBar("reply");
+                Answer<ReplyMessageBox>(app, b => b.ReplyButton);
+                Compose(app);
+                PhoneHost.PressBack();
+                Assert.True(app.PumpUntil(() => app.Page is ReadMailPage), string.Join(" -> ", app.Pages));
+                PhoneHost.PumpUntilIdle();
+                Assert.IsType<ReadMailPage>(app.Page);
+
+                app.TapAppBar("reply");
                 Answer<ReplyMessageBox>(app, b => b.ReplyAllButton);
                 var vm = Compose(app);
                 PhoneHost.Run(() =>
@@ -128,8 +138,8 @@ namespace Telderia.Tests
                     Assert.Equal("Re: Lunch plans", vm.Subject);
                     Assert.EndsWith("\r> Pizza?\r> Or sushi?", vm.Body);
                     vm.Body = "Sushi!" + vm.Body;
-                    vm.Send.Execute(null);
                 });
+                app.TapAppBar("send");
                 Assert.True(app.PumpUntil(() => Toast(Strings.WriteMail_SentToast_Header)));
                 foreach (var to in new[] { "from", "to", "cc" })
                     Assert.StartsWith("Sushi!", _s.Message("ui-write-reply-" + to + "@alpha.example", "Re: Lunch plans").Text);
@@ -143,7 +153,7 @@ namespace Telderia.Tests
             using (var app = Start(_s, "ui-write-fwd@alpha.example"))
             {
                 var read = Read(app, "Agenda file");
-                PhoneHost.Run(() => read.Reply.Execute(null));
+                app.TapAppBar("reply");
                 Answer<ReplyMessageBox>(app, b => b.ForwardButton);
                 var vm = Compose(app);
                 PhoneHost.Run(() =>
@@ -154,8 +164,8 @@ namespace Telderia.Tests
                     Assert.EndsWith("\r> see file", vm.Body);
                     Assert.Equal("agenda.txt", vm.Attachments.Single().FileName);
                     vm.Emails = "ui-write-fwd-to@alpha.example";
-                    vm.Send.Execute(null);
                 });
+                app.TapAppBar("send");
 
                 Assert.True(app.PumpUntil(() => _s.Message("ui-write-fwd-to@alpha.example", "Fwd: Agenda file") != null));
                 Assert.Equal("1. Lunch", System.Text.Encoding.UTF8.GetString(_s.Message("ui-write-fwd-to@alpha.example", "Fwd: Agenda file").Attachments.Single().Data));
@@ -183,18 +193,18 @@ namespace Telderia.Tests
                 var vm = NewMail(app);
                 var photo = new byte[] { 0xff, 0xd8, 0xff, 0xe0, 7, 7 };
                 PickPhoto(photo);
-                PhoneHost.Run(() => vm.GetAttach.Execute(null));
+                app.TapAppBar("attach");
                 PickPhoto(new byte[] { 0xff, 0xd8, 0xff, 0xe0, 9 });
-                PhoneHost.Run(() => vm.GetAttach.Execute(null));
+                app.TapAppBar("attach");
                 Assert.True(app.PumpUntil(() => vm.AttachmentsViewModel.Count == 2));
                 PhoneHost.Run(() =>
                 {
                     vm.AttachmentsViewModel[1].Remove.Execute(null);
-                    vm.SetPriority.Execute(null);
                     vm.Emails = "ui-write-attach-to@alpha.example";
                     vm.Subject = "Photo";
-                    vm.Send.Execute(null);
                 });
+                app.TapAppBar("priority");
+                app.TapAppBar("send");
 
                 Assert.True(app.PumpUntil(() => Toast(Strings.WriteMail_SentToast_Header)));
                 Assert.Empty(Boxes());
@@ -213,13 +223,14 @@ namespace Telderia.Tests
                 var vm = NewMail(app);
                 void Send(string to, params string[] expected)
                 {
-                    PhoneHost.Run(() => { vm.Emails = to; vm.Send.Execute(null); });
+                    PhoneHost.Run(() => vm.Emails = to);
+                    app.TapAppBar("send");
                     Assert.True(app.PumpUntil(() => Boxes().Length == expected.Length), string.Join(" | ", Boxes()));
                     Assert.Equal(expected, Boxes());
                 }
 
                 // The send button is off until there is a recipient.
-                Assert.False(PhoneHost.Run(() => vm.IsSendButtonEnabled));
+                Assert.False(PhoneHost.TapAppBar("send"));
                 Send("friend@, ui-write-check", string.Format(Strings.WriteMail_ViewModel_ErrorFewIncorrectAddressMessage, "friend@, ui-write-check"));
                 Assert.True(PhoneHost.Run(() => vm.IsSendButtonEnabled));
                 lock (PhoneHost.MessageBoxAnswers) PhoneHost.MessageBoxAnswers.Enqueue(MessageBoxResult.Cancel);
@@ -231,7 +242,7 @@ namespace Telderia.Tests
 
                 // A photo that would bring the mail to 25 MB stays out.
                 PickPhoto(new byte[25 * 1024 * 1024]);
-                PhoneHost.Run(() => vm.GetAttach.Execute(null));
+                app.TapAppBar("attach");
                 Assert.True(app.PumpUntil(() => Boxes().Last() == Strings.ContactsMessageBox_Error_AttachmentsSize));
                 Assert.Empty(PhoneHost.Run(() => vm.Attachments));
 
@@ -297,7 +308,8 @@ namespace Telderia.Tests
                 vm = OpenDraft(app, "Plan B");
                 Assert.Equal(("ui-write-draft-to@alpha.example", "Plan B"), PhoneHost.Run(() => (vm.Emails, vm.Subject)));
                 Assert.StartsWith("First idea", PhoneHost.Run(() => vm.Body));
-                PhoneHost.Run(() => { vm.Body = "Final plan"; vm.Send.Execute(null); });
+                PhoneHost.Run(() => vm.Body = "Final plan");
+                app.TapAppBar("send");
 
                 Assert.True(app.PumpUntil(() => Toast(Strings.WriteMail_SentToast_Header)));
                 Assert.Equal("Final plan", _s.Message("ui-write-draft-to@alpha.example", "Plan B").Text);

@@ -1,6 +1,7 @@
 // Stand-in for the phone SDK's XAML compiler: the runtime half of the code that stubs/WindowsPhone/XamlStep generates.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 
@@ -50,6 +51,47 @@ namespace System.Windows.Markup
             catch (FormatException) { return; }
             catch (ArgumentException) { return; }
             property.SetValue(target, converted);
+        }
+
+        /// <summary>A property element's object, set when the target has a settable property of that name and type.</summary>
+        public static void SetProperty(object target, string name, object value)
+        {
+            var property = target.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance);
+            if (property != null && property.CanWrite && property.PropertyType.IsInstanceOfType(value)) property.SetValue(target, value);
+        }
+
+        /// <summary>
+        /// {Binding path} on a behavior: the value read from the DataContext of the element it is attached to is set on
+        /// the behavior's property, again when the element loads (its DataContext may come from its parent) and whenever
+        /// the source raises PropertyChanged (on the UI thread).
+        /// </summary>
+        public static void Bind(object target, string name, FrameworkElement element, string path)
+        {
+            var property = target.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance);
+            if (property == null || !property.CanWrite) throw new InvalidOperationException("XAML: " + target.GetType().FullName + " has no settable property '" + name + "'.");
+            INotifyPropertyChanged watched = null;
+            PropertyChangedEventHandler changed = null;
+            Action update = () =>
+            {
+                var source = element.DataContext;
+                if (!ReferenceEquals(source, watched))
+                {
+                    if (watched != null) watched.PropertyChanged -= changed;
+                    watched = source as INotifyPropertyChanged;
+                    if (watched != null) watched.PropertyChanged += changed;
+                }
+                if (source == null) return;
+                var value = GetPath(source, path);
+                if (value != null || !property.PropertyType.IsValueType) property.SetValue(target, value);
+            };
+            var first = (path ?? "").Split('.')[0];
+            changed = (s, e) =>
+            {
+                if (!string.IsNullOrEmpty(e.PropertyName) && e.PropertyName != first) return;
+                if (element.CheckAccess()) update(); else element.Dispatcher.BeginInvoke(update);
+            };
+            element.Loaded += (s, e) => update();
+            update();
         }
 
         /// <summary>{Binding path, Source={StaticResource key}}, read once.</summary>

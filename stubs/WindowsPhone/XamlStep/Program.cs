@@ -120,13 +120,6 @@ static class XamlStep
             init.Append($"            this.{n} = new global::{t}();\n");
             objects.Add((e, "this." + n));
         }
-        foreach (var (e, expr) in objects) // a named element directly inside another named one is its child
-        {
-            var parent = e.Parent;
-            while (parent != null && parent.Name.LocalName.Contains('.')) parent = parent.Parent;
-            var p = objects.FirstOrDefault(o => o.e == parent && o.e != root);
-            if (e != root && p.expr != null) init.Append($"            global::System.Windows.Markup.XamlRuntime.AddChild({p.expr}, {expr});\n");
-        }
         foreach (var (e, expr) in objects)
         {
             foreach (var a in e.Attributes().Where(a => a.Name.Namespace == XNamespace.None && !a.Name.LocalName.Contains('.')))
@@ -137,6 +130,39 @@ static class XamlStep
             }
             var pe = e.Elements().FirstOrDefault(c => c.Name.LocalName.EndsWith(".DataContext"))?.Elements().FirstOrDefault();
             if (pe != null) init.Append($"            {expr}.DataContext = {objects.FirstOrDefault(o => o.e == pe).expr ?? New(pe) ?? throw new XamlError(pe, $"unknown element type {pe.Name}")};\n");
+            // A property element holding one object of a CLR namespace (a page's ApplicationBar), set when the element has that property.
+            foreach (var prop in e.Elements().Where(c => c.Name.LocalName.Contains('.') && !c.Name.LocalName.EndsWith(".DataContext") && c.Name.LocalName != "Interaction.Behaviors"))
+            {
+                var v = prop.Elements().ToList();
+                if (v.Count == 1 && v[0].Name.NamespaceName.StartsWith("clr-namespace:") && v[0].Attribute(XName.Get("Key", X)) == null && !objects.Any(o => o.e == v[0]) && New(v[0]) is string value)
+                    init.Append($"            global::System.Windows.Markup.XamlRuntime.SetProperty({expr}, {Lit(prop.Name.LocalName.Split('.')[1])}, {value});\n");
+            }
+        }
+        // As the XAML parser does, an element gets its attributes before its children: a named element directly
+        // inside another named one is its child.
+        foreach (var (e, expr) in objects)
+        {
+            var parent = e.Parent;
+            while (parent != null && parent.Name.LocalName.Contains('.')) parent = parent.Parent;
+            var p = objects.FirstOrDefault(o => o.e == parent && o.e != root);
+            if (e != root && p.expr != null) init.Append($"            global::System.Windows.Markup.XamlRuntime.AddChild({p.expr}, {expr});\n");
+        }
+        // i:Interaction.Behaviors: each behavior is created with its literal attributes and {Binding Path} values
+        // (taken from the element's DataContext, kept current) and attached to its element.
+        int behaviors = 0;
+        foreach (var b in root.DescendantsAndSelf().Where(d => d.Name.LocalName == "Interaction.Behaviors" && !d.Ancestors().Any(a => a.Name.LocalName.EndsWith("Template") || a.Name.LocalName.EndsWith("Style"))).SelectMany(d => d.Elements()))
+        {
+            var owner = b.Parent.Parent;
+            string target = objects.FirstOrDefault(o => o.e == owner).expr ?? throw new XamlError(b, $"the element holding {b.Name.LocalName} needs an x:Name");
+            string v = "__behavior" + behaviors++;
+            init.Append($"            var {v} = {New(b) ?? throw new XamlError(b, $"unknown behavior type {b.Name}")};\n");
+            foreach (var a in b.Attributes().Where(a => a.Name.Namespace == XNamespace.None))
+            {
+                var m = Regex.Match(a.Value, @"^\{\s*Binding\s*(?:Path\s*=\s*)?([\w.]*)\s*\}$");
+                if (m.Success) init.Append($"            global::System.Windows.Markup.XamlRuntime.Bind({v}, {Lit(a.Name.LocalName)}, {target}, {Lit(m.Groups[1].Value)});\n");
+                else if (!a.Value.StartsWith("{")) init.Append($"            global::System.Windows.Markup.XamlRuntime.SetValue({v}, {Lit(a.Name.LocalName)}, {Lit(a.Value)});\n");
+            }
+            init.Append($"            global::System.Windows.Interactivity.Interaction.GetBehaviors({target}).Add({v});\n");
         }
         if (root.Name.LocalName == "Application") // keyed resources of App.xaml
         {

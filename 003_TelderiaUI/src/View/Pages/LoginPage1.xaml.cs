@@ -66,7 +66,6 @@ namespace Telderia.UI.View.Pages
             {
                 viewModel.Email = NavigationContext.QueryString["email"];
             }
-            viewModel.Load.Execute(null);
         }
     }
 }

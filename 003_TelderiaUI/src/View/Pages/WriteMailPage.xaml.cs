@@ -22,7 +22,6 @@ namespace Telderia.UI.View.Pages
 			txbBody.Tap += txbBody_Tap;
 			txbBody.GotFocus += txbBody_GotFocus;
 			scrollContent.SizeChanged += scrollContent_SizeChanged;
-			BackKeyPress += (sender, e) => ((WriteMailPageViewModel)DataContext).BackKeyPress.Execute(new Toolkit.UI.Triggers.ExtendedCommandParameter(e, sender, null));
 		}
 
 		/// <summary>
