@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using DorvaTec.AccountProviders;
@@ -9,6 +10,7 @@ using Telderia.Api.Network;
 using Telderia.Example;
 using Telderia.Model;
 using Telderia.UI;
+using Telderia.UI.View.Pages;
 using Xunit;
 
 namespace Telderia.Tests
@@ -82,6 +84,23 @@ namespace Telderia.Tests
         public T ViewModel<T>() where T : class
         {
             return PhoneHost.Run(() => (T)((PhoneApplicationPage)Frame.Content).DataContext);
+        }
+
+        /// <summary>
+        /// Taps the first mail of the main page's list that matches, once it is listed: the test does the
+        /// list's ItemsSource binding, the tap selects the item.
+        /// </summary>
+        public void TapMail(Func<Mail, bool> which)
+        {
+            var main = App.Locator.MainPageViewModel;
+            Mail mail = null;
+            Assert.True(PumpUntil(() => Page is MainPage && (mail = main.Mails.FirstOrDefault(which)) != null && !main.InProgress), "listed");
+            PhoneHost.Run(() =>
+            {
+                var list = ((MainPage)Page).mail1;
+                list.ItemsSource = main.Mails;
+                list.SelectedItem = mail;
+            });
         }
 
         /// <summary>Taps the app-bar button or menu item of the page shown, once the page shows it.</summary>

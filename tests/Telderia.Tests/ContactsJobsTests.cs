@@ -103,10 +103,12 @@ namespace Telderia.Tests
         {
             using (var app = Start(_s, "ui-contacts-profile@alpha.example"))
             {
-                Open(app, "Hello from Fay");
-                Assert.True(app.PumpUntil(() => app.Page is ReadMailPage));
-                var read = app.ViewModel<ReadMailPageViewModel>();
-                PhoneHost.Run(() => read.NavigateToContact.Execute(read.SelectedItem.MailHeader.FromFull));
+                ReadJobsTests.Open(app, "Hello from Fay");
+                // The details show the sender, whose line opens the profile.
+                var body = ReadJobsTests.Body(app);
+                PhoneHost.Tap(body.ShowHideButton);
+                Assert.Equal(Visibility.Visible, PhoneHost.Run(() => body.FromTexBlock.Visibility));
+                PhoneHost.Tap(body.FromTexBlock);
                 Assert.True(app.PumpUntil(() => app.Page is ProfilePage));
 
                 var profile = app.ViewModel<ProfilePageViewModel>();

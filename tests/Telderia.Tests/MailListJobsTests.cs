@@ -1,10 +1,16 @@
 using System;
 using System.Linq;
 using System.Windows;
+using System.Windows.Data;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using Microsoft.Phone.Net.NetworkInformation;
 using Telderia.Api.Parameters;
 using Telderia.Stubs.MailServer;
 using Telderia.UI;
+using Telderia.UI.Converters;
+using Telderia.UI.Services;
 using Telderia.UI.MessageBoxes;
 using Telderia.UI.View.Pages;
 using Telderia.UI.ViewModel.MessageBoxes;
@@ -36,6 +42,11 @@ namespace Telderia.Tests
                 Assert.Equal(1, Ui(() => vm.Folders.Single(f => f.Id == "0").UnreadCount));
                 Assert.Equal(2, Ui(() => vm.Folders.Single(f => f.Name == "Work").UnreadCount));
                 Assert.Equal(new[] { "Hello there", "Lunch?" }, Ui(() => vm.Mails.Select(m => m.Subject).ToList()));
+
+                // An item's picture (its template's image binding) comes in from the sender's avatar.
+                var avatar = Ui(() => (BitmapImage)((IValueConverter)Application.Current.Resources["SenderToAvatarConverter"]).Convert(vm.Mails[0], typeof(ImageSource), null, null));
+                var cache = App.Locator.ApiHandlersFabric.CacheHandler;
+                Assert.True(app.PumpUntil(() => cache.GetAvatar("ui-list-folders@alpha.example", false) is byte[] picture && picture.SequenceEqual(avatar.Bytes)));
 
                 var page = (MainPage)app.Page;
                 PhoneHost.Tap(page.FoldersButton);
@@ -93,7 +104,7 @@ namespace Telderia.Tests
                 Assert.Equal(1, Ui(() => vm.CurrentAccount.UnreadCounter));
 
                 // Mail that came while one was read is there on the way back.
-                PhoneHost.Run(() => vm.OpenMail.Execute(vm.Mails[1]));
+                app.TapMail(m => m == vm.Mails[1]);
                 Assert.True(app.PumpUntil(() => app.Page is ReadMailPage));
                 Arrive(email, "Later news");
                 PhoneHost.PressBack();
@@ -124,15 +135,20 @@ namespace Telderia.Tests
                 var box = ReadJobsTests.Shown<LoginToFolderMessageBox>;
                 Assert.True(app.PumpUntil(() => box() != null));
                 var login = Ui(() => (FolderLoginViewModel)box().DataContext);
+                var password = Ui(() => box().passwordBox);
+                // The folder list shows the folder's lock (its item template's icon binding).
+                Assert.Equal(MultiResImageChooser.FoldersLocked, Ui(() => new FolderIdToImageConverter().Convert(vm.Folders.Single(f => f.Name == "Vault"), null, null, null)));
 
                 // No password: nothing is sent; a wrong one: the box stays, emptied, with the error.
-                PhoneHost.Run(() => login.Login.Execute(null));
+                PhoneHost.PressKey(password, Key.Enter);
                 Assert.True(app.PumpUntil(() => login.ShowErrorEmptyPassword));
-                PhoneHost.Run(() => { login.Password = "guess"; login.Login.Execute(null); });
+                PhoneHost.TypeText(password, "guess");
+                PhoneHost.PressKey(password, Key.Enter);
                 Assert.True(app.PumpUntil(() => login.ShowErrorCredentials));
                 Assert.True(Ui(() => string.IsNullOrEmpty(login.Password) && box() != null));
 
-                PhoneHost.Run(() => { login.Password = "open sesame"; login.Login.Execute(null); });
+                PhoneHost.TypeText(password, "open sesame");
+                PhoneHost.PressKey(password, Key.Enter);
                 Assert.True(app.PumpUntil(() => vm.Mails.Any(m => m.Subject == "Secret recipe")));
                 Assert.Null(box());
                 Assert.Equal("Vault", Ui(() => vm.SelectedFolder.Name));
@@ -176,7 +192,7 @@ namespace Telderia.Tests
                 NetworkInterface.NetworkInterfaceType = NetworkInterfaceType.None;
                 try
                 {
-                    PhoneHost.Run(() => vm.OpenMail.Execute(vm.Mails[1]));
+                    app.TapMail(m => m == vm.Mails[1]);
                     Assert.True(app.PumpUntil(() => app.Page is ReadMailPage));
                     var read = app.ViewModel<ReadMailPageViewModel>();
                     Assert.True(app.PumpUntil(() => read.SelectedItem.Body == "body one"));

@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using Microsoft.Phone.Tasks;
 using Telderia.UI;
 using Telderia.UI.Localization;
@@ -30,17 +31,37 @@ namespace Telderia.Tests
 
         private static T Ui<T>(Func<T> read) => PhoneHost.Run(read);
 
-        /// <summary>Taps the mail in the list shown and waits until the read page shows its body.</summary>
-        private static ReadMailPageViewModel Open(AppSession app, string subject)
+        /// <summary>
+        /// Taps the mail in the list shown and waits until the read page shows its body in the browser.
+        /// The test does the bindings (the pivot's ItemsSource and SelectedItem, its body control's Body)
+        /// and, as the page's script does once loaded, reports the page's layout.
+        /// </summary>
+        internal static ReadMailPageViewModel Open(AppSession app, string subject)
         {
-            var main = App.Locator.MainPageViewModel;
-            Assert.True(app.PumpUntil(() => main.Mails.Any(m => m.Subject == subject) && !main.InProgress), "listed");
-            PhoneHost.Run(() => main.OpenMail.Execute(main.Mails.First(m => m.Subject == subject)));
+            app.TapMail(m => m.Subject == subject);
             Assert.True(app.PumpUntil(() => app.Page is ReadMailPage), "read page");
             var read = app.ViewModel<ReadMailPageViewModel>();
             Assert.True(app.PumpUntil(() => read.SelectedItem.Subject == subject && read.SelectedItem.Body != null), "body");
+            var body = PhoneHost.Run(() =>
+            {
+                var pivot = ((ReadMailPage)app.Page).MailPivot;
+                pivot.ItemsSource = read.Mails;
+                pivot.SelectedItem = read.SelectedItem;
+                var control = (ReadMailProxyControl)pivot.Content;
+                control.Body = read.SelectedItem.Body;
+                return control;
+            });
+            Assert.True(app.PumpUntil(() => Page(body).Contains("<body>" + read.SelectedItem.Body + "</body>")), "page");
+            PhoneHost.BrowserNotify(body.WebBrowserControl, "{\"type\":\"scroll\",\"scrollTop\":\"0\"}");
+            Assert.True(app.PumpUntil(() => !read.IsLoading), "reported");
             return read;
         }
+
+        /// <summary>The read page's body control.</summary>
+        internal static ReadMailProxyControl Body(AppSession app) => Ui(() => (ReadMailProxyControl)((ReadMailPage)app.Page).MailPivot.Content);
+
+        /// <summary>The HTML the body control's browser was given.</summary>
+        private static string Page(ReadMailProxyControl body) => body.WebBrowserControl.SaveToString();
 
         /// <summary>Waits for the mail list and shows the folder with that id.</summary>
         private static MainPageViewModel BackToList(AppSession app, string folderId = null)
@@ -85,8 +106,10 @@ namespace Telderia.Tests
                 PhoneHost.Run(() => read.Prev.Execute(null));
                 Assert.True(app.PumpUntil(() => read.SelectedItem.Subject == "Second"), "prev");
 
-                // In the body (ReadMailPivot's control): a web link opens the browser, a mailto link the editor.
-                var body = Ui(() => new ReadMailProxyControl());
+                // In the body's page, whose script reports to the control and answers it: a web link opens
+                // the browser, a mailto link (reported by the script) the editor.
+                var body = Body(app);
+                Assert.All(new[] { "\"scroll\"", "\"cmd:\"", "mailto:", "function SetPicture", "function GetYOffset" }, part => Assert.Contains(part, Ui(() => Page(body))));
                 PhoneHost.Run(() => body.WebBrowserControl.Navigate(new Uri("http://news.example/today")));
                 Assert.True(app.PumpUntil(() => PhoneHost.Launched.OfType<WebBrowserTask>().Any(t => t.Uri.ToString() == "http://news.example/today")));
                 PhoneHost.BrowserNotify(body.WebBrowserControl, "mailto:olga@alpha.example?subject=Re%3A%20news");
@@ -103,8 +126,9 @@ namespace Telderia.Tests
             const string email = "ui-read-inline@alpha.example";
             using (var app = AppSession.Start(_s, email))
             {
-                var read = Open(app, "Picture inside");
-                var src = Regex.Match(Ui(() => read.SelectedItem.Body), "src=\"([^\"]+)\"").Groups[1].Value;
+                Open(app, "Picture inside");
+                var body = Body(app);
+                var src = Regex.Match(Ui(() => Page(body)), "<img src=\"([^\"]+)\"").Groups[1].Value;
                 var shown = new List<string[]>();
                 PhoneHost.ScriptHandler = (browser, name, args) =>
                 {
@@ -113,11 +137,11 @@ namespace Telderia.Tests
                 };
                 try
                 {
-                    var body = Ui(() => new ReadMailProxyControl());
-                    PhoneHost.BrowserNotify(body.WebBrowserControl, "cmd:img1|" + src);
+                    // What the page's script asks for the first picture.
+                    PhoneHost.BrowserNotify(body.WebBrowserControl, "cmd:img0|" + src);
                     Assert.True(app.PumpUntil(() => { lock (shown) return shown.Count == 1; }));
                     var png = _s.Message(email, "Picture inside").Attachments.Single().Data;
-                    Assert.Equal(new[] { "img1", "image/png", Convert.ToBase64String(png) }, shown[0]);
+                    Assert.Equal(new[] { "img0", "image/png", Convert.ToBase64String(png) }, shown[0]);
                 }
                 finally
                 {
@@ -179,7 +203,9 @@ namespace Telderia.Tests
                 var read = Open(app, "Mark me");
                 Assert.True(app.PumpUntil(() => !_s.Message(email, "Mark me").Unread));
 
-                PhoneHost.Run(() => read.SelectedItem.MarkAsUnread.Execute(null));
+                var body = Body(app);
+                PhoneHost.Run(() => body.ReadButton.Command = read.SelectedItem.ChangeRead); // the button's Command binding
+                PhoneHost.Click(body.ReadButton);
                 Assert.True(app.PumpUntil(() => _s.Message(email, "Mark me").Unread));
                 var main = App.Locator.MainPageViewModel;
                 Assert.False(Ui(() => main.Mails.Single().IsRead));
@@ -194,14 +220,16 @@ namespace Telderia.Tests
             using (var app = AppSession.Start(_s, email))
             {
                 var read = Open(app, "Flag me");
-                PhoneHost.Run(() => read.SelectedItem.ChangeFlag.Execute(null));
+                var body = Body(app);
+                PhoneHost.Run(() => body.FlagButton.Command = read.SelectedItem.ChangeFlag); // the button's Command binding
+                PhoneHost.Click(body.FlagButton);
                 Assert.True(app.PumpUntil(() => _s.Message(email, "Flag me").Flagged), "flagged");
-                PhoneHost.Run(() => read.SelectedItem.ChangeFlag.Execute(null));
+                PhoneHost.Click(body.FlagButton);
                 Assert.True(app.PumpUntil(() => !_s.Message(email, "Flag me").Flagged), "unflagged");
 
                 // Deleted elsewhere meanwhile: the server refuses, and the flag shown goes back.
                 _s.State(s => s.Account(email).Messages.RemoveAll(m => m.Subject == "Flag me"));
-                PhoneHost.Run(() => read.SelectedItem.ChangeFlag.Execute(null));
+                PhoneHost.Click(body.FlagButton);
                 Assert.True(app.PumpUntil(() => read.SelectedItem.IsFlagged), "shown at once");
                 Assert.True(app.PumpUntil(() => !read.SelectedItem.IsFlagged), "taken back");
             }
@@ -225,8 +253,9 @@ namespace Telderia.Tests
                 app.TapAppBar("move");
                 Pick(app, "Vault");
                 Assert.True(app.PumpUntil(() => Shown<LoginToFolderMessageBox>() != null), "password box");
-                var login = Ui(() => (FolderLoginViewModel)Shown<LoginToFolderMessageBox>().DataContext);
-                PhoneHost.Run(() => { login.Password = "open sesame"; login.Login.Execute(null); });
+                var box = Ui(() => Shown<LoginToFolderMessageBox>());
+                PhoneHost.TypeText(box.passwordBox, "open sesame");
+                PhoneHost.PressKey(box.passwordBox, Key.Enter);
                 Assert.True(app.PumpUntil(() => Folder(email, "Hide me") == "2"), "moved in");
             }
         }

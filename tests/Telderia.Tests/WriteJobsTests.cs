@@ -87,22 +87,8 @@ namespace Telderia.Tests
             }
         }
 
-        /// <summary>
-        /// Opens that mail of the list on the read page and waits for its body; the body control
-        /// (the one ReadMailPivot makes) shows it and its page reports the layout, as the browser does.
-        /// </summary>
-        internal static ReadMailPageViewModel Read(AppSession app, string subject)
-        {
-            Open(app, subject);
-            Assert.True(app.PumpUntil(() => app.Page is ReadMailPage));
-            var read = app.ViewModel<ReadMailPageViewModel>();
-            Assert.True(app.PumpUntil(() => read.SelectedItem.Subject == subject && read.SelectedItem.Mail.Let_Body != null));
-            var body = PhoneHost.Run(() => new ReadMailProxyControl());
-            PhoneHost.Run(() => body.WebBrowserControl.NavigateToString("<html><body><p>" + read.SelectedItem.Mail.Let_Body + "</p></body></html>".PadRight(100)));
-            PhoneHost.BrowserNotify(body.WebBrowserControl, "{\"type\":\"scroll\",\"scrollTop\":\"0\"}");
-            Assert.True(app.PumpUntil(() => !read.IsLoading));
-            return read;
-        }
+        /// <summary>Opens that mail of the list on the read page once its body page has reported.</summary>
+        internal static ReadMailPageViewModel Read(AppSession app, string subject) => ReadJobsTests.Open(app, subject);
 
         /// <summary>Taps a button of the open message box of that type.</summary>
         internal static void Answer<T>(AppSession app, Func<T, Button> button) where T : UserControl
@@ -269,9 +255,7 @@ namespace Telderia.Tests
                 Assert.True(app.PumpUntil(() => list.Folders.Any(f => f.Id == folderId)));
                 PhoneHost.Run(() => list.GetMailsCommand.Execute(list.Folders.Single(f => f.Id == folderId)));
             }
-            Mail mail = null;
-            Assert.True(app.PumpUntil(() => (mail = list.Mails.FirstOrDefault(m => m.Subject == subject && m.FolderId == folderId)) != null));
-            PhoneHost.Run(() => list.OpenMail.Execute(mail));
+            app.TapMail(m => m.Subject == subject && m.FolderId == folderId);
         }
 
         /// <summary>

@@ -33,6 +33,17 @@ namespace Telderia.UI.MessageBoxes
         }
 
         /// <summary>
+        /// Enter logs in with the password typed.
+        /// </summary>
+        private void PasswordBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        {
+            if (e.Key != System.Windows.Input.Key.Enter) return;
+            var viewModel = (Telderia.UI.ViewModel.MessageBoxes.FolderLoginViewModel)DataContext;
+            viewModel.Password = passwordBox.Password;
+            viewModel.Login.Execute(null);
+        }
+
+        /// <summary>
         /// Only a horizontal drag with positive change, a swipe right, produces a result; vertical
         /// and leftward drags are marked handled and ignored.
         /// </summary>

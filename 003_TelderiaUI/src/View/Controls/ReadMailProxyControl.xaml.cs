@@ -38,7 +38,20 @@ namespace Telderia.UI.View.Controls
 
         private static void BodyPropertyChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            ((ReadMailProxyControl)sender).Body = (string)e.NewValue;
+            ((ReadMailProxyControl)sender).ShowBody((string)e.NewValue);
+        }
+
+        /// <summary>
+        /// The body goes into the browser inside the page (Html/MailBody.html) whose script reports
+        /// to WebBrowserControl_ScriptNotify and answers SetPicture and GetYOffset.
+        /// </summary>
+        private void ShowBody(string body)
+        {
+            if (body == null) return;
+            using (var page = new System.IO.StreamReader(typeof(ReadMailProxyControl).Assembly.GetManifestResourceStream("Telderia.UI.Html.MailBody.html")))
+            {
+                WebBrowserControl.NavigateToString(page.ReadToEnd().Replace("{body}", body));
+            }
         }
 
         public string Body
@@ -509,6 +522,14 @@ namespace Telderia.UI.View.Controls
                 DetailsPanel.Visibility = Visibility.Visible;
                 ShowHideButton.Content = Strings.ReadMail_Menu_HideDetails;
             }
+        }
+
+        /// <summary>
+        /// The sender opens in the profile page.
+        /// </summary>
+        private void FromTexBlock_Tap(object sender, System.Windows.Input.GestureEventArgs e)
+        {
+            App.Locator.ReadMailPageViewModel.NavigateToContact.Execute(((MailViewModel)DataContext).MailHeader.FromFull.ExtractEmail());
         }
 
         private void Prev_OnClick(object sender, EventArgs e)

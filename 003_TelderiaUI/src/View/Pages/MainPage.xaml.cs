@@ -108,6 +108,18 @@ namespace Telderia.UI.View.Pages
             mail1.ScrollToBegin();
         }
 
+        /// <summary>
+        /// A tapped mail opens; the selection is cleared so that the same mail opens again on the
+        /// next tap.
+        /// </summary>
+        private void Mail_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            var mail = mail1.SelectedItem as Mail;
+            if (mail == null) return;
+            mail1.SelectedItem = null;
+            ((MainPageViewModel)DataContext).OpenMail.Execute(mail);
+        }
+
         private void SwipeControl_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             DefineApplicationBar();
