@@ -17,12 +17,18 @@ namespace Telderia.UI
     public partial class App : Application
     {
         private const string FlurryApiKey = "";
+        private const string HockeyAppId = "";
 
         public App()
         {
             InitializeComponent();
             RootVisual = new TransitionFrame();
+            // Unhandled exceptions are kept by the crash reporter; MainPage sends them at the next start.
+            HockeyApp.CrashHandler.Instance.Configure(this, HockeyAppId, (PhoneApplicationFrame)RootVisual);
             RestoreAccount();
+            // The analytics session covers every start: a launch and a return to the app.
+            Microsoft.Phone.Shell.PhoneApplicationService.Current.Launching += (sender, e) => InitFlury();
+            Microsoft.Phone.Shell.PhoneApplicationService.Current.Activated += (sender, e) => InitFlury();
             // The compose on screen is kept when the phone puts the app away; the next start reopens it.
             Microsoft.Phone.Shell.PhoneApplicationService.Current.Deactivated += (sender, e) => { if (((PhoneApplicationFrame)Current.RootVisual).Content is View.Pages.WriteMailPage) Locator.SendMailPageViewModel.StoreDraft(); };
         }

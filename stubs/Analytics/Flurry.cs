@@ -1,4 +1,4 @@
-// Stand-in for Flurry analytics (FlurryWP8SDK.Api): records every call in Api.Calls instead of sending it.
+// Plain stand-in for Flurry analytics (FlurryWP8SDK.Api; the SDK is not a served package): records every call in Api.Calls instead of sending it.
 using System;
 using System.Collections.Generic;
 

@@ -14,6 +14,7 @@ using Microsoft.Phone.Tasks;
 using Telderia.Model;
 using Telderia.Stubs.MailServer;
 using Telderia.UI;
+using Telderia.UI.Localization;
 using Telderia.UI.Services;
 using Telderia.UI.View.Controls;
 using Telderia.UI.View.Pages;
@@ -53,6 +54,10 @@ namespace Telderia.Tests
             using (var app = AppSession.Start(_s))
             {
                 var view = LoginView<OtherLoginView>(app, "Other");
+                // Labelled fields; left empty, the error box says why.
+                PhoneHost.Click(view.LoginController);
+                Assert.Equal(("Email", "Password", "Log in"), Ui(() => (view.LoginBoxTextBlock.Text, view.PasswordBoxTextBlock.Text, (string)view.LoginController.Content)));
+                Assert.Equal(Strings.Login_Error_IncorrectLoginOrPass, Ui(() => view.ErrorCredential.Visibility == Visibility.Visible ? view.ErrorCredential.Text : null));
                 PhoneHost.TypeText(view.LoginBox, email);
                 PhoneHost.TypeText(view.PasswordBox, "imap-pw");
                 PhoneHost.Click(view.LoginController);
@@ -159,47 +164,45 @@ namespace Telderia.Tests
                 EndSessions(email);
                 app.TapAppBar("refresh");
 
-                Assert.True(app.PumpUntil(() => app.Page is LoginPage1));
+                Assert.True(app.PumpUntil(() => app.Page is LoginPage1 && app.ViewModel<LoginPageViewModel>().ServiceContent is LoginView));
                 Assert.Equal(email, app.ViewModel<LoginPageViewModel>().Email);
+                // The page shows its sign-in view (its ContentControl's binding, done here); loaded, the
+                // view gives the address to its model, whose Email the address box's binding shows.
+                var view = Ui(() => (LoginView)app.ViewModel<LoginPageViewModel>().ServiceContent);
+                PhoneHost.Run(() => ((LoginPage1)app.Page).LayoutRoot.Children.Add(view));
+                Assert.Equal(email, Ui(() => ((LoginViewModel)view.DataContext).Email));
                 Assert.Empty(App.Locator.ApiHandlersFabric.AccountService.Accounts);
                 Assert.True(app.PumpUntil(() => !_s.State(s => s.PushSubscriptions.Any(p => p.Account == email))));
             }
         }
 
         [Fact]
-        public void TheOwnServicesLinksOpenPasswordRecoveryAndWebSignUpInTheBrowser()
+        public void TheLoginViewsLinksOpenPasswordRecoveryAndTheSignUpPageWhereANewMailboxGetsTheCaptchaAndOpens()
         {
+            const string email = "ui-acct-signup@alpha.example";
             using (var app = AppSession.Start(_s))
             {
                 var login = LoginView<LoginView>(app, "TeldeRia");
                 Assert.Equal(Visibility.Visible, Ui(() => login.ForgetPassHyperlink.Visibility));
                 PhoneHost.Click(login.ForgetPassHyperlink);
-                PhoneHost.Click(login.SignController);
-
                 // The phone's browser is beyond the host's edge: what is launched is the end here.
-                Assert.Equal(new[] { "https://m.webpost.example/cgi-bin/passremind", "https://touch.webpost.example/signup" },
-                    PhoneHost.Launched.OfType<WebBrowserTask>().Select(t => t.Uri.ToString()));
-            }
-        }
+                Assert.Equal("https://m.webpost.example/cgi-bin/passremind", PhoneHost.Launched.OfType<WebBrowserTask>().Single().Uri.ToString());
 
-        [Fact]
-        public void ANewMailboxIsSignedUpWithTheCaptchaAndOpensAfterAWrongAnswerIsShown()
-        {
-            const string email = "ui-acct-signup@alpha.example";
-            using (var app = AppSession.Start(_s))
-            {
-                // Nothing in the app leads here (the login view's link opens the web sign-up).
-                PhoneHost.Run(() => PageNavigationHelper.ShowSignUpPage());
+                PhoneHost.Click(login.SignController);
                 Assert.True(app.PumpUntil(() => app.Page is SignUpPage && app.ViewModel<SignUpPageViewModel>().Captcha != null));
+                Assert.Single(PhoneHost.Launched);
+                var page = (SignUpPage)app.Page;
                 var vm = app.ViewModel<SignUpPageViewModel>();
                 string Answer() => _s.State(s => s.Captchas.Values.Single(c => c.Image.SequenceEqual(((BitmapImage)vm.Captcha).Bytes)).Answer);
+                // The form's two-way bindings are done here: what is typed goes to the model.
+                PhoneHost.TypeText(page.emailBox, "ui-acct-signup@elsewhere.example");
                 PhoneHost.Run(() =>
                 {
+                    vm.Email = page.emailBox.Text;
+                    page.Focus();
                     vm.Name = "Sia";
                     vm.LastName = "Signup";
                     vm.Birthday = new DateTime(1991, 2, 3);
-                    vm.Email = "ui-acct-signup@elsewhere.example";
-                    vm.EmailLostFocus.Execute(null);
                     vm.Password = "signup-pw";
                     vm.Answer = "Blue";
                     vm.CaptchaAnswer = "0";

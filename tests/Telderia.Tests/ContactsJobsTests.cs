@@ -2,8 +2,10 @@ using System;
 using System.Linq;
 using System.Windows;
 using Microsoft.Phone.Net.NetworkInformation;
+using Telderia.Model;
 using Telderia.UI;
 using Telderia.UI.Localization;
+using Telderia.UI.View.Controls;
 using Telderia.UI.View.Pages;
 using Telderia.UI.ViewModel;
 using Telderia.UI.ViewModel.Page;
@@ -41,26 +43,34 @@ namespace Telderia.Tests
                     var offered = PhoneHost.Run(() => vm.EmailItems.ToList());
                     Assert.Equal(new[] { "Zed Zulu", "Pat Pal", "Amy Adams", "Bea Phone" }, offered.Select(c => c.DisplayName));
 
-                    // Typed letters offer the contacts whose name or address starts with them (the
-                    // match shown apart), but not one already in To.
-                    var typed = offered.Select(ContactWithFiltration.Create).ToList();
-                    typed.ForEach(c => c.FilterValue = "p");
-                    Assert.Equal(new[] { "Pat Pal" }, typed.Where(c => c.IsPassFiltration).Select(c => c.Contact.DisplayName));
-                    typed.ForEach(c => c.SelectedEmails = "ui-contacts-pal@alpha.example;");
-                    Assert.DoesNotContain(typed, c => c.IsPassFiltration);
-                    typed.ForEach(c => c.FilterValue = "B");
-                    Assert.Equal(("B", "ea Phone", "b", "ea@phone.example"), typed.Where(c => c.IsPassFiltration)
+                    // The To box offers, as an address is typed, the contacts whose name or address
+                    // starts with it (the match shown apart), but not one already in To; its
+                    // ItemsSource binding to EmailItems is done here.
+                    var box = ((WriteMailPage)app.Page).toEmailBox;
+                    PhoneHost.Run(() => box.ItemsSource = vm.EmailItems);
+                    ContactWithFiltration[] Offered() => PhoneHost.Run(() => box.Suggestions.Items.Cast<ContactWithFiltrationView>().Select(r => (ContactWithFiltration)r.DataContext).ToArray());
+                    PhoneHost.TypeText(box, "p");
+                    Assert.Equal(new[] { "Pat Pal" }, Offered().Select(c => c.Contact.DisplayName));
+                    PhoneHost.Run(() => box.Suggestions.SelectedItem = box.Suggestions.Items[0]);
+                    Assert.Equal("\"Pat Pal\" <ui-contacts-pal@alpha.example>;", PhoneHost.Run(() => box.Text));
+                    PhoneHost.TypeText(box, "\"Pat Pal\" <ui-contacts-pal@alpha.example>; p");
+                    Assert.Empty(Offered());
+                    PhoneHost.TypeText(box, "\"Pat Pal\" <ui-contacts-pal@alpha.example>; B");
+                    Assert.Equal(("B", "ea Phone", "b", "ea@phone.example"), Offered()
                         .Select(c => (c.HighlightedNickPart, c.OtherNickPart, c.HighlightedEmailPart, c.OtherEmailPart)).Single());
+                    PhoneHost.Run(() => box.Suggestions.SelectedItem = box.Suggestions.Items[0]);
+                    Assert.Equal("\"Pat Pal\" <ui-contacts-pal@alpha.example>;\"Bea Phone\" <bea@phone.example>;", PhoneHost.Run(() => box.Text));
 
+                    // The box's binding to Emails is done here, with one more address typed.
                     PhoneHost.Run(() =>
                     {
-                        vm.Emails = "\"Nell New\" <ui-contacts-new@alpha.example>;";
+                        vm.Emails = box.Text + "\"Nell New\" <ui-contacts-new@alpha.example>;";
                         vm.Subject = "Hi Nell";
                         vm.Body = "Welcome";
                     });
                     app.TapAppBar("send");
-                    // The next mail offers the new recipient.
-                    Assert.True(app.PumpUntil(() => app.Page is MainPage));
+                    // The picked contact gets the mail; the next mail offers the new recipient.
+                    Assert.True(app.PumpUntil(() => app.Page is MainPage && _s.Message("ui-contacts-pal@alpha.example", "Hi Nell") != null));
                     vm = NewMail(app);
                     Assert.True(app.PumpUntil(() => vm.EmailItems.Any(c => c.Email == "ui-contacts-new@alpha.example" && c.DisplayName == "Nell New")));
                 }
@@ -130,6 +140,33 @@ namespace Telderia.Tests
                 });
                 app.TapAppBar("send");
                 Assert.True(app.PumpUntil(() => _s.Message("ui-contacts-friend@alpha.example", "Re: hello") != null));
+            }
+        }
+
+        [Fact]
+        public void TheMenusContactsOpenAProfileWhoseAllLettersListsTheMailOfThatAddress()
+        {
+            using (var app = Start(_s, "ui-contacts-page@alpha.example"))
+            {
+                var contacts = PhoneHost.Run(() => App.Locator.ContactsViewModel);
+                Assert.True(app.PumpUntil(() => contacts.Contacts != null && contacts.Contacts.Count == 2));
+                app.TapAppBar("contacts");
+                Assert.True(app.PumpUntil(() => app.Page is ContactsPage));
+                // The list's ItemsSource binding is done here; a tap selects the contact.
+                var list = ((ContactsPage)app.Page).ContactsList;
+                PhoneHost.Run(() => list.ItemsSource = app.ViewModel<ContactsViewModel>().Contacts);
+                Assert.Equal(new[] { "Amy Adams", "Gus Green" }, PhoneHost.Run(() => list.Items.Cast<Contact>().Select(c => c.DisplayName).ToArray()));
+                PhoneHost.Run(() => list.SelectedItem = list.Items[1]);
+                Assert.True(app.PumpUntil(() => app.Page is ProfilePage));
+                var profile = app.ViewModel<ProfilePageViewModel>();
+                Assert.Equal("gus@outside.example", PhoneHost.Run(() => profile.Contact.Email));
+
+                // "all letters" (its button's Command binding, run here): the mail list searches for the address.
+                PhoneHost.Run(() => profile.GetAllLetters.Execute(null));
+                Assert.True(app.PumpUntil(() => app.Page is MainPage));
+                var main = app.ViewModel<MainPageViewModel>();
+                Assert.True(app.PumpUntil(() => main.IsSearchEnabled && !main.InProgress && main.Mails.Count == 2));
+                Assert.Equal(new[] { "From Gus", "To Gus" }, PhoneHost.Run(() => main.Mails.Select(m => m.Subject).OrderBy(x => x).ToArray()));
             }
         }
     }

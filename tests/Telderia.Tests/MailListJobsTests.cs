@@ -172,6 +172,10 @@ namespace Telderia.Tests
                 Assert.True(app.PumpUntil(() => vm.Mails.Count == 2));
                 var ids = Ui(() => vm.Mails.Select(m => m.Id).ToList());
                 Assert.True(app.PumpUntil(() => ids.All(id => cache.GetMailFull(new GetMailParameters { MailId = id }) != null)));
+                // The other folders the list loaded are queued too: their lists, then their bodies.
+                var work = _s.Message(email, "Fetched ahead 3");
+                Assert.True(app.PumpUntil(() => cache.GetMailHeaderList(new GetMailListParameters { Folder = new Telderia.Model.Folder { Id = work.FolderId }, Page = 1 }).Any(m => m.Id == work.Id)
+                    && cache.GetMailFull(new GetMailParameters { MailId = work.Id }) != null));
 
                 NetworkInterface.NetworkInterfaceType = NetworkInterfaceType.None;
                 try

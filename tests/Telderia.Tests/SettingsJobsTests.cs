@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.IO.IsolatedStorage;
 using System.Windows;
 using System.Windows.Input;
@@ -7,6 +8,7 @@ using System.Windows.Media;
 using HockeyApp;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Net.NetworkInformation;
+using Microsoft.Phone.Tasks;
 using Telderia.Model;
 using Telderia.UI;
 using Telderia.UI.Localization;
@@ -269,10 +271,23 @@ namespace Telderia.Tests
                 }));
                 PhoneHost.Manipulate(rate.ToastGrid, new ManipulationStartedEventArgs(), null, new ManipulationCompletedEventArgs());
                 Assert.True(app.PumpUntil(() => rate.GridDialog.Visibility == Visibility.Visible && !page.ApplicationBar.IsVisible));
+                Assert.All(Ui(() => new[] { rate.ToastTextBlock.Text, rate.MsgHeader.Text, (string)rate.BtnReview.Content, (string)rate.BtnNo.Content, (string)rate.NeverCheckBox.Content }),
+                    text => Assert.False(string.IsNullOrEmpty(text)));
 
-                // Nothing binds the review and feedback commands: the button only closes and remembers.
+                // The control's bindings to the page's review and feedback commands are done here;
+                // the feedback link (inside the RichTextBox, which the stand-in doesn't build) is
+                // clicked through its handler. Both end at the phone's launchers.
+                var main = app.ViewModel<MainPageViewModel>();
+                PhoneHost.Run(() =>
+                {
+                    rate.CommandReview = main.CommandReview;
+                    rate.CommandFeedback = main.CommandFeedback;
+                    typeof(RateMePlease).GetMethod("Hyperlink_OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(rate, new object[] { null, new RoutedEventArgs() });
+                });
+                Assert.Equal("support@alpha.example", PhoneHost.Launched.OfType<EmailComposeTask>().Single().To);
                 PhoneHost.Click(rate.BtnReview);
                 Assert.True(app.PumpUntil(() => rate.GridDialog.Visibility == Visibility.Collapsed && page.ApplicationBar.IsVisible));
+                Assert.Single(PhoneHost.Launched.OfType<MarketplaceReviewTask>());
                 Assert.True((bool)IsolatedStorageSettings.ApplicationSettings["RemindMeNever"]);
                 PhoneHost.Activate();
                 Assert.Equal(Visibility.Collapsed, Ui(() => rate.Visibility));
@@ -305,22 +320,36 @@ namespace Telderia.Tests
         }
 
         [Fact]
-        public void CrashReportsAreSentFromTheMainPageAndAPushLaunchIsLogged()
+        public void ACrashIsReportedAtTheNextStartAndEachStartRunsAnAnalyticsSession()
         {
             const string email = "ui-acct-crash@alpha.example";
             lock (CrashHandler.Calls) CrashHandler.Calls.Clear();
             lock (FlurryWP8SDK.Api.Calls) FlurryWP8SDK.Api.Calls.Clear();
             using (var app = AppSession.Start(_s, email))
             {
+                // Launched, the session starts before anything is logged.
+                Assert.Equal("StartSession", FlurryWP8SDK.Api.Calls.First().Method);
                 Assert.Contains("HandleCrashes", CrashHandler.Calls);
 
-                // Started by a tap on a toast: the analytics session starts and the launch is logged.
+                // A fault on the UI thread; the next start sends it.
+                PhoneHost.Dispatcher.BeginInvoke(() => throw new InvalidOperationException("crash in a page"));
+                Assert.True(app.PumpUntil(() => PhoneHost.UnhandledExceptions.Any(e => e.Message == "crash in a page")));
+                Assert.DoesNotContain("Report(InvalidOperationException: crash in a page)", CrashHandler.Calls);
+                app.Restart();
+                Assert.True(app.PumpUntil(() => app.Page is MainPage));
+                Assert.Contains("Report(InvalidOperationException: crash in a page)", CrashHandler.Calls);
+
+                // A return to the app starts a session again; so does a start by a tap on a toast,
+                // which is logged.
+                lock (FlurryWP8SDK.Api.Calls) FlurryWP8SDK.Api.Calls.Clear();
+                PhoneHost.Activate();
+                Assert.Equal("StartSession", FlurryWP8SDK.Api.Calls.First().Method);
                 PhoneHost.Close();
+                lock (FlurryWP8SDK.Api.Calls) FlurryWP8SDK.Api.Calls.Clear();
                 PhoneHost.RootFrame = Ui(() => (PhoneApplicationFrame)new App().RootVisual);
                 PhoneHost.Launch("/View/Pages/ReadMailPage.xaml?type=mail&from=tom@beta.example&to=" + email + "&subject=Hi&folder=0&id=1&fromPush=1");
-                Assert.True(app.PumpUntil(() => FlurryWP8SDK.Api.Calls.Any(c => c.Method == "LogEvent" && c.Name == "OpenByPush")));
-                Assert.Equal(new[] { "StartSession", "SetVersion(2.1)", "LogEvent(OpenByPush)" },
-                    FlurryWP8SDK.Api.Calls.Where(c => c.Method != "LogError").Select(c => c.Method == "StartSession" ? c.Method : c.ToString()).ToArray());
+                Assert.True(app.PumpUntil(() => FlurryWP8SDK.Api.Calls.Any(c => c.ToString() == "LogEvent(OpenByPush)")));
+                Assert.Equal("StartSession", FlurryWP8SDK.Api.Calls.First().Method);
             }
         }
     }

@@ -226,7 +226,7 @@ namespace Telderia.UI.Services
             }
         }
 
-        private void AddToPrefetcher(List<Folder> folders)
+        public void AddToPrefetcher(List<Folder> folders)
         {
             try
             {
@@ -248,6 +248,13 @@ namespace Telderia.UI.Services
             }
             catch (Exception)
             {
+            }
+
+            lock (_syncKnight)
+            {
+                if (_prefetcherLaunched) return;
+                _prefetcherLaunched = true;
+                Prefetch();
             }
         }
 
@@ -347,7 +354,8 @@ namespace Telderia.UI.Services
                             {
                                 _restartAttempts = 0;
                                 // Only page 1 of the refreshed folder is queued, at the tail,
-                                // behind work already waiting.
+                                // behind work already waiting, once the getter has stored it.
+                                x.ResultObject.CacheSaveDoneEvent.WaitOne(5000);
                                 var headers = _apiHandlersFabric.CacheHandler.GetMailHeaderList(new GetMailListParameters { Folder = folder, Page = 1 });
                                 var toPrefetchList = headers.Where(y => !y.IsBodyInCache).ToList();
                                 if (toPrefetchList != null && toPrefetchList.Count > 0)

@@ -6,7 +6,7 @@ namespace Telderia.UI.View.Controls
     {
         public ContactWithFiltrationView()
         {
-            // Loads the XAML layout, a single empty StackPanel named LayoutRoot.
+            // Loads the XAML layout: the name and the address, the typed part of each in bold.
             InitializeComponent();
         }
     }

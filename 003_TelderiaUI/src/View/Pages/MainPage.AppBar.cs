@@ -9,8 +9,8 @@ namespace Telderia.UI.View.Pages
     {
         /// <summary>
         /// Builds the app bar of the swipe panel shown: accounts (0) add an account, folders (1)
-        /// refresh, the mail list (2) writes, refreshes and searches; settings are in the menu of
-        /// every panel.
+        /// refresh, the mail list (2) writes, refreshes and searches; contacts and settings are in the
+        /// menu of every panel.
         /// </summary>
         private void DefineApplicationBar()
         {
@@ -30,6 +30,10 @@ namespace Telderia.UI.View.Pages
                     AddButton(appBar, "search", "/Images/appbar.search.png", () => viewModel.Search.Execute(null));
                     break;
             }
+
+            var contacts = new ApplicationBarMenuItem("contacts");
+            contacts.Click += (s, e) => PageNavigationHelper.ShowContactsPage();
+            appBar.MenuItems.Add(contacts);
 
             var settings = new ApplicationBarMenuItem("settings");
             settings.Click += (s, e) => PageNavigationHelper.ShowPreferencePage(PageNavigationHelper.NavigationPreferencePage.Main);

@@ -84,7 +84,7 @@ namespace Telderia.UI.ViewModel.Page
                     ShowUaMail = false;
                 });
 
-            SignUp = new DelegateCommand(() => new WebBrowserTask { Uri = new Uri("https://touch.webpost.example/signup")}.Show());
+            SignUp = new DelegateCommand(PageNavigationHelper.ShowSignUpPage);
         }
 
         public event Action<AccountInfo> AccountInfoFulled;

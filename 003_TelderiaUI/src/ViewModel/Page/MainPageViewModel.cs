@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Input;
+using Microsoft.Phone.Tasks;
 using Microsoft.Practices.Prism.Commands;
 using Telderia.Api;
 using Telderia.Api.Callbacks;
@@ -31,6 +32,7 @@ namespace Telderia.UI.ViewModel.Page
     {
         private const string InboxId = "0";
         private const string DraftsId = "500001";
+        private const string SupportAddress = "support@alpha.example";
 
         private readonly ApiHandlersFabric _handlersFabric;
         private readonly ObjectLocator _objectLocator;
@@ -143,6 +145,10 @@ namespace Telderia.UI.ViewModel.Page
                 _objectLocator.Put(new ToSendMailInfoKeeper { Action = SendType.New });
                 PageNavigationHelper.ShowWriteMailPage(SendType.New);
             });
+
+            // The rate-me prompt's review button and feedback link.
+            CommandReview = new DelegateCommand(() => new MarketplaceReviewTask().Show());
+            CommandFeedback = new DelegateCommand(() => new EmailComposeTask { To = SupportAddress }.Show());
         }
 
         #region Events
@@ -381,13 +387,17 @@ namespace Telderia.UI.ViewModel.Page
                 _page = parameters.Page;
                 if (result.Result == CallbackResults.Successful)
                 {
-                    // The bodies are fetched ahead once the getter has stored the page.
+                    // The bodies are fetched ahead once the getter has stored the page, and the
+                    // lists of the other folders loaded with it.
                     var done = answer.CacheSaveDoneEvent;
+                    var folders = parameters.UpdateFlds && answer.Folders != null ? answer.Folders.Where(f => f.Id != parameters.Folder.Id).ToList() : null;
                     ThreadPool.QueueUserWorkItem(state =>
                     {
                         if (done != null)
                             done.WaitOne(5000);
                         _prefetchService.OnFolderLaunched(parameters.Folder.Id, parameters.Page);
+                        if (folders != null)
+                            _prefetchService.AddToPrefetcher(folders);
                     });
                     if (!IsTileCounterUpdated)
                         UpdateTileCounter();
@@ -754,6 +764,8 @@ namespace Telderia.UI.ViewModel.Page
         public ICommand Search { get; set; }
         public ICommand OpenMail { get; set; }
         public ICommand WriteMail { get; set; }
+        public ICommand CommandReview { get; set; }
+        public ICommand CommandFeedback { get; set; }
 
         #endregion
     }

@@ -48,8 +48,12 @@ namespace Telderia.UI.ViewModel.Page
                                           {
                                               MailHeader = new Mail { To = Contact.Email }
                                           }, PageNavigationHelper.NavigateMethod.Navigate));
+            // The contact's mail: the mail list searches for the address.
             GetAllLetters = new DelegateCommand(()=>
                 {
+                    App.Locator.MainPageViewModel.SearchText = Contact.Email;
+                    App.Locator.MainPageViewModel.Search.Execute(null);
+                    PageNavigationHelper.ShowMainListPage(false);
                 });
         }
 
