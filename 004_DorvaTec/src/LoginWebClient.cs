@@ -735,6 +735,10 @@ namespace DorvaTec
 
         public override async Task<CallbackResult<AccountInfo>> Login(ProfileInfo info)
         {
+            if (!NetworkHelper.IsNetworkAvailable)
+            {
+                return new CallbackResult<AccountInfo> { Result = CallbackResults.NoNetwork };
+            }
             var loginWebClient = new LoginWebClient();
             var uri = await loginWebClient.GetAuthUri(OAuthTokenUrl, info, ClientId, ClientSecret, Scopes, RedirectUrl);
             if (uri == null)

@@ -8,6 +8,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media.Imaging;
 using DorvaTec;
 using Microsoft.Phone.Controls;
+using Microsoft.Phone.Net.NetworkInformation;
 using Microsoft.Phone.Notification;
 using Microsoft.Phone.Shell;
 using Microsoft.Phone.Tasks;
@@ -119,6 +120,17 @@ namespace Telderia.Tests
                 Assert.Equal(type, account.AccountAccountProviderType);
                 Assert.Equal(email, _s.SessionOwner(account.Tokens.CookieToken));
                 Assert.EndsWith("|" + email, _s.State(s => s.Tokens["refresh:" + account.Password]));
+
+                // Its session is renewed with the refresh token, again and again.
+                var main = app.ViewModel<MainPageViewModel>();
+                for (int i = 0; i < 2; i++)
+                {
+                    Assert.True(app.PumpUntil(() => !main.InProgress));
+                    EndSessions(email);
+                    app.TapAppBar("refresh");
+                    Assert.True(app.PumpUntil(() => _s.State(s => s.Sessions.Values.Any(x => x.Email == email)) && !main.InProgress), "renewal " + i);
+                }
+                Assert.IsType<MainPage>(app.Page);
             }
         }
 
@@ -216,6 +228,14 @@ namespace Telderia.Tests
                 Assert.True(app.PumpUntil(() => app.Page is MainPage));
                 Assert.Equal(("Sia", "Signup", "1"), _s.State(s => (s.Account(email).FirstName, s.Account(email).LastName, s.Account(email).Sex)));
                 Assert.Equal(email, Ui(() => App.Locator.ApiHandlersFabric.AccountService.AccountInfo.Account));
+
+                // Its session, once ended, is renewed with the password given at sign-up.
+                var main = app.ViewModel<MainPageViewModel>();
+                Assert.True(app.PumpUntil(() => !main.InProgress));
+                EndSessions(email);
+                app.TapAppBar("refresh");
+                Assert.True(app.PumpUntil(() => _s.State(s => s.Sessions.Values.Any(x => x.Email == email)) && !main.InProgress));
+                Assert.IsType<MainPage>(app.Page);
             }
         }
 
@@ -238,8 +258,8 @@ namespace Telderia.Tests
             foreach (var channel in HttpNotificationChannel.OpenChannels) channel.Close();
         }
 
-        /// <summary>The account's settings page saved with notifications on or off.</summary>
-        internal static void SaveNotifications(AppSession app, string email, bool on)
+        /// <summary>The account's settings page saved with notifications on or off; then, still on the UI thread, meanwhile.</summary>
+        internal static void SaveNotifications(AppSession app, string email, bool on, Action meanwhile = null)
         {
             var prefs = Ui(() => App.Locator.PreferenceViewModel);
             PhoneHost.Run(() =>
@@ -248,6 +268,7 @@ namespace Telderia.Tests
                 prefs.GoToAccount.Execute(null);
                 prefs.IsNotificationEnabled = on;
                 prefs.SavePreference.Execute(null);
+                meanwhile?.Invoke();
             });
             Assert.True(app.PumpUntil(() => app.Page is MainPage));
         }
@@ -283,6 +304,22 @@ namespace Telderia.Tests
                 SaveNotifications(app, second, false);
                 Assert.True(app.PumpUntil(() => Subscription(first) == null && HttpNotificationChannel.Find("ToastChannel") == null));
                 Assert.NotNull(Subscription(second));
+
+                // On again: a new channel, whose URI comes later on the UI thread (held here for up to 2 s);
+                // what is sent meanwhile is not the closed one's (the server's state is read as each request is answered).
+                var closed = Subscription(second).Token;
+                var sent = new List<string>();
+                _s.Server.Log = line => { if (line.Contains("/set_settings")) lock (sent) sent.Add(Subscription(first)?.Token); };
+                try
+                {
+                    SaveNotifications(app, first, true, () => System.Threading.SpinWait.SpinUntil(() => { lock (sent) return sent.Count > 0; }, 2000));
+                    Assert.True(app.PumpUntil(() => HttpNotificationChannel.Find("ToastChannel")?.ChannelUri?.ToString() is string uri && Subscription(first)?.Token == uri));
+                }
+                finally
+                {
+                    _s.Server.Log = null;
+                }
+                lock (sent) Assert.DoesNotContain(closed, sent);
             }
         }
 
@@ -319,6 +356,42 @@ namespace Telderia.Tests
                 Assert.Equal(new[] { "Tom Toast", "Toast news" }, Ui(() => ((StackPanel)popup.Child).Children.OfType<TextBlock>().Select(t => t.Text).ToArray()));
                 PhoneHost.Tap(Ui(() => popup.Child));
                 Assert.True(app.PumpUntil(() => ShownMail("Toast news") && !_s.Message(email, "Toast news").Unread));
+
+                // A toast for an account not shown: its mail opens and stays; that account is shown
+                // with its own cache, so the other one's list, offline, is still its own.
+                const string other = "ui-acct-toast2@alpha.example";
+                PhoneHost.PressBack();
+                Assert.True(app.PumpUntil(() => app.Page is MainPage));
+                AddAccount(app, _s, other);
+                var main = app.ViewModel<MainPageViewModel>();
+                var cache = App.Locator.ApiHandlersFabric.CacheHandler;
+                // (The sign-in's await ends off the UI thread here, so the list is fetched again into the account's cache.)
+                Assert.True(app.PumpUntil(() => !main.InProgress));
+                app.TapAppBar("refresh");
+                Assert.True(app.PumpUntil(() => !main.InProgress && cache.GetMailHeaderList("0").Any(m => m.Subject == "For toast two")));
+                Assert.True(PhoneHost.DeliverToast("ToastChannel", new Dictionary<string, string>
+                {
+                    ["wp:Text1"] = "Tom Toast", ["wp:Text2"] = "Other news", ["wp:Param"] = ToastParam(email, "Other news")
+                }));
+                Popup toast = null;
+                Assert.True(app.PumpUntil(() => (toast = Popup.OpenPopups.FirstOrDefault(p => ((StackPanel)p.Child).Children.OfType<TextBlock>().Any(t => t.Text == "Other news"))) != null));
+                PhoneHost.Tap(Ui(() => toast.Child));
+                Assert.True(app.PumpUntil(() => ShownMail("Other news") && !_s.Message(email, "Other news").Unread));
+                PhoneHost.PumpUntilIdle();
+                Assert.True(Ui(() => ShownMail("Other news")));
+                PhoneHost.PressBack();
+                Assert.True(app.PumpUntil(() => app.Page is MainPage && !main.InProgress));
+                NetworkInterface.NetworkInterfaceType = NetworkInterfaceType.None;
+                try
+                {
+                    PhoneHost.Run(() => main.CurrentAccount = main.Accounts.Single(a => a.Account == other));
+                    Assert.True(app.PumpUntil(() => !main.InProgress));
+                    Assert.Equal(new[] { "For toast two" }, Ui(() => main.Mails.Select(m => m.Subject).ToArray()));
+                }
+                finally
+                {
+                    NetworkInterface.NetworkInterfaceType = NetworkInterfaceType.Wireless80211;
+                }
 
                 // Closed, then started by a tap on the phone's toast: straight onto that mail.
                 PhoneHost.Close();

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using Microsoft.Phone.Net.NetworkInformation;
 using Telderia.Api.Parameters;
+using Telderia.Model;
 using Telderia.Stubs.MailServer;
 using Telderia.UI;
 using Telderia.UI.MessageBoxes;
@@ -135,7 +136,7 @@ namespace Telderia.Tests
                 PhoneHost.Run(() => { login.Password = "open sesame"; login.Login.Execute(null); });
                 Assert.True(app.PumpUntil(() => vm.Mails.Any(m => m.Subject == "Secret recipe")));
                 Assert.Null(box());
-                Assert.Equal("Vault", Ui(() => vm.SelectedFolder.Name));
+                Assert.Equal(("Vault", FolderLockStatus.Unlocked), Ui(() => (vm.SelectedFolder.Name, vm.SelectedFolder.LockedStatus)));
             }
         }
 

@@ -82,6 +82,8 @@ namespace Telderia.Tests
                 // Next goes to the older mail, Prev back.
                 PhoneHost.Run(() => read.Next.Execute(null));
                 Assert.True(app.PumpUntil(() => read.SelectedItem.Subject == "First" && read.SelectedItem.Body == "one"), "next");
+                PhoneHost.Run(() => read.Next.Execute(null));
+                Assert.Equal("First", Ui(() => read.SelectedItem.Subject));
                 PhoneHost.Run(() => read.Prev.Execute(null));
                 Assert.True(app.PumpUntil(() => read.SelectedItem.Subject == "Second"), "prev");
 
@@ -89,11 +91,13 @@ namespace Telderia.Tests
                 var body = Ui(() => new ReadMailProxyControl());
                 PhoneHost.Run(() => body.WebBrowserControl.Navigate(new Uri("http://news.example/today")));
                 Assert.True(app.PumpUntil(() => PhoneHost.Launched.OfType<WebBrowserTask>().Any(t => t.Uri.ToString() == "http://news.example/today")));
-                PhoneHost.BrowserNotify(body.WebBrowserControl, "mailto:olga@alpha.example?subject=Re%3A%20news");
+                PhoneHost.BrowserNotify(body.WebBrowserControl, "mailto:olga@alpha.example?subject=Re%3A%20news&cc=ivan%40beta.example&body=Count%20me%20in");
                 Assert.True(app.PumpUntil(() => app.Page is WriteMailPage));
                 var write = app.ViewModel<WriteMailPageViewModel>();
                 Assert.Equal("olga@alpha.example", Ui(() => write.Emails));
                 Assert.Equal("Re: news", Ui(() => write.Subject));
+                Assert.Equal("ivan@beta.example", Ui(() => write.EmailsCC));
+                Assert.StartsWith("Count me in\r", Ui(() => write.Body));
             }
         }
 
@@ -254,18 +258,18 @@ namespace Telderia.Tests
                 PhoneHost.MessageBoxAnswers.Enqueue(MessageBoxResult.Cancel);
                 app.TapAppBar("delete");
                 Assert.True(app.PumpUntil(() => PhoneHost.MessageBoxes.Count == 1));
-                Assert.Equal(Strings.DeleteBinMailQuestion, PhoneHost.MessageBoxes[0].Text);
+                Assert.Equal("Delete this message?", PhoneHost.MessageBoxes[0].Text);
                 Assert.Equal("0", Folder(email, "Delete me"));
 
                 app.TapAppBar("delete");
                 Assert.True(app.PumpUntil(() => Folder(email, "Delete me") == "500002"), "in the bin");
                 BackToList(app, "500002");
-                Assert.True(app.PumpUntil(() => Toast().Contains(Strings.DeleteBinToast_Header)), "toast");
+                Assert.True(app.PumpUntil(() => Toast().Contains("Message moved to Trash")), "toast");
 
                 read = Open(app, "Delete me");
                 app.TapAppBar("delete");
                 Assert.True(app.PumpUntil(() => _s.Message(email, "Delete me") == null), "gone");
-                Assert.Equal(Strings.DeleteMailQuestion, PhoneHost.MessageBoxes.Last().Text);
+                Assert.Equal("Delete this message permanently?", PhoneHost.MessageBoxes.Last().Text);
             }
         }
 

@@ -282,7 +282,8 @@ namespace Telderia.Tests
         [Fact]
         public void OfflineANetworkCommandOnlySaysSoAndARefreshKeepsTheCachedList()
         {
-            using (var app = AppSession.Start(_s, "ui-acct-offline@alpha.example"))
+            const string email = "ui-acct-offline@alpha.example";
+            using (var app = AppSession.Start(_s, email))
             {
                 var main = app.ViewModel<MainPageViewModel>();
                 Assert.True(app.PumpUntil(() => main.Mails.Any(m => m.Subject == "Kept offline") && !main.InProgress));
@@ -293,9 +294,22 @@ namespace Telderia.Tests
                     app.TapAppBar("search");
                     app.TapAppBar("refresh");
                     Assert.True(app.PumpUntil(() => !main.InProgress));
-                    Assert.Equal(Strings.Error_NoConnection, PhoneHost.MessageBoxes.Single().Text);
+                    Assert.Equal(new[] { Strings.Error_NoConnection, Strings.Error_NoConnection }, PhoneHost.MessageBoxes.Select(b => b.Text));
                     Assert.False(Ui(() => main.IsSearchEnabled));
                     Assert.Equal(new[] { "Kept offline" }, Ui(() => main.Mails.Select(m => m.Subject).ToArray()));
+
+                    // A sign-in is not sent; the login view says why.
+                    int sessions = _s.State(s => s.Sessions.Count);
+                    PhoneHost.Tap(((MainPage)app.Page).AccButton);
+                    Assert.True(PhoneHost.TapAppBar("add"));
+                    Assert.True(app.PumpUntil(() => app.Page is SelectServicePage));
+                    var login = AccountJobsTests.LoginView<LoginView>(app, "TeldeRia");
+                    PhoneHost.TypeText(login.LoginBox, email);
+                    PhoneHost.TypeText(login.PasswordBox, "ui-acct-pw");
+                    PhoneHost.Click(login.LoginController);
+                    Assert.True(app.PumpUntil(() => PhoneHost.MessageBoxes.Count == 3 && !app.ViewModel<LoginPageViewModel>().InProgress));
+                    Assert.Equal(Strings.Error_NoConnection, PhoneHost.MessageBoxes.Last().Text);
+                    Assert.Equal(sessions, _s.State(s => s.Sessions.Count));
                 }
                 finally
                 {

@@ -136,7 +136,7 @@ namespace Telderia.Tests
                     Assert.Equal("\"Rob From\" <ui-write-reply-from@alpha.example>", vm.Emails);
                     Assert.Equal("ui-write-reply-cc@alpha.example;\"Tom Two\" <ui-write-reply-to@alpha.example>", vm.EmailsCC);
                     Assert.Equal("Re: Lunch plans", vm.Subject);
-                    Assert.EndsWith("\r> Pizza?\r> Or sushi?", vm.Body);
+                    Assert.EndsWith(" from \"Rob From\" <ui-write-reply-from@alpha.example>:\r> Pizza?\r> Or sushi?", vm.Body);
                     vm.Body = "Sushi!" + vm.Body;
                 });
                 app.TapAppBar("send");
@@ -160,7 +160,8 @@ namespace Telderia.Tests
                 {
                     Assert.Equal("", vm.Emails);
                     Assert.Equal("Fwd: Agenda file", vm.Subject);
-                    Assert.Contains(Strings.ForwardedMessage, vm.Body);
+                    Assert.Contains("\r-------- Forwarded message --------\rFrom: ", vm.Body);
+                    Assert.Contains("\rDate: ", vm.Body);
                     Assert.EndsWith("\r> see file", vm.Body);
                     Assert.Equal("agenda.txt", vm.Attachments.Single().FileName);
                     vm.Emails = "ui-write-fwd-to@alpha.example";
@@ -308,6 +309,14 @@ namespace Telderia.Tests
                 vm = OpenDraft(app, "Plan B");
                 Assert.Equal(("ui-write-draft-to@alpha.example", "Plan B"), PhoneHost.Run(() => (vm.Emails, vm.Subject)));
                 Assert.StartsWith("First idea", PhoneHost.Run(() => vm.Body));
+
+                // Changed and saved again, it opens with what was saved last.
+                PhoneHost.Run(() => vm.Body = "Second idea");
+                PhoneHost.PressBack();
+                Answer<DraftMessageBox>(app, b => b.DraftButton);
+                Assert.True(app.PumpUntil(() => app.Page is MainPage && _s.Message("ui-write-draft@alpha.example", "Plan B").Text == "Second idea"));
+                vm = OpenDraft(app, "Plan B");
+                Assert.Equal("Second idea", PhoneHost.Run(() => vm.Body));
                 PhoneHost.Run(() => vm.Body = "Final plan");
                 app.TapAppBar("send");
 
@@ -331,6 +340,13 @@ namespace Telderia.Tests
                     PhoneHost.PressBack();
                     Answer<DraftMessageBox>(app, b => b.DraftButton);
                     Assert.True(app.PumpUntil(() => app.Page is MainPage && Toast(Strings.WriteMail_DraftToast_Header)));
+
+                    // Drafts listed from the server meanwhile: the phone's Drafts still hold it.
+                    var list = app.ViewModel<MainPageViewModel>();
+                    NetworkInterface.NetworkInterfaceType = NetworkInterfaceType.Wireless80211;
+                    PhoneHost.Run(() => list.GetMailsCommand.Execute(list.Folders.Single(f => f.Id == "500001")));
+                    Assert.True(app.PumpUntil(() => !list.InProgress));
+                    NetworkInterface.NetworkInterfaceType = NetworkInterfaceType.None;
                     vm = OpenDraft(app, "Train plan");
                 }
                 finally

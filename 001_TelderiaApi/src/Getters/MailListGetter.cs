@@ -168,12 +168,9 @@ namespace Telderia.Api.Getters
 							_cacheHandler.UpdateFolderLockStatus(locked_folder);
 							// Обновить название папки
 							newApiResult.Folders.First().Name = parameters.Folder.Name;
+							// The requested folder is locked; when it opens, it keeps its own status.
+							parameters.Folder.LockedStatus = locked_folder.LockedStatus;
 						}
-						
-						// Both branches leave at least one folder in Folders, so First() does not
-						// throw. The first folder's lock status is copied onto the requesting
-						// folder.
-						parameters.Folder.LockedStatus = newApiResult.Folders.First().LockedStatus;
 
 						newApiResult.Parameters = parameters;
 						newApiResult.CacheSaveDoneEvent = cacheSaveDoneEvent;

@@ -435,14 +435,14 @@ namespace Telderia.Api.Network
 
         /// <summary>
         /// Replaces the whole cookie container with one that holds only the new Mpop cookie, then
-        /// stores the tokens along with the saved login and password.
+        /// stores the tokens in the current account, which keeps the rest of its data.
         /// </summary>
         private void SaveAccountInfo(Tokens token)
         {
             CookieContainer = new CookieContainer();
             CookieContainer.Add(new Uri(string.Format("{0}/", "https://aj.postbox.example")), new Cookie("Mpop", token.CookieToken));
-            var authParameters = GetAuthParameters();
-            var accountInfo = new AccountInfo{Tokens = token, Account = authParameters.Login, Password = authParameters.Password };
+            var accountInfo = AccountService.AccountInfo;
+            accountInfo.Tokens = token;
              AccountService.AccountInfo = accountInfo;
         }
 	}

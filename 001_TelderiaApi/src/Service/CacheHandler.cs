@@ -148,7 +148,8 @@ namespace Telderia.Api.Service
 		/// <summary>
 		/// Stores one server page of a folder: cached headers in the page's Id range (up to the
 		/// newest for page 1, down to the oldest for a short last page) are replaced by the page,
-		/// and the oldest headers go when the list outgrows MAX_MAILHEADERSCACHE_SIZE.
+		/// drafts saved offline stay, and the oldest headers go when the list outgrows
+		/// MAX_MAILHEADERSCACHE_SIZE.
 		/// </summary>
 		public void SaveMailHeaderList(List<Mail> headers, GetMailListParameters parameters)
 		{
@@ -159,7 +160,7 @@ namespace Telderia.Api.Service
 			string maxId = parameters.Page <= 1 ? null : ids.LastOrDefault();
 			var list = inCache
 				.Where(x => !ids.Contains(x.Id)
-					&& ((parameters.Page > 1 && ids.Count == 0)
+					&& (x.Id.Contains("offline") || (parameters.Page > 1 && ids.Count == 0)
 						|| (minId != null && string.CompareOrdinal(x.Id, minId) < 0)
 						|| (maxId != null && string.CompareOrdinal(x.Id, maxId) > 0)))
 				.Concat(headers)

@@ -176,6 +176,7 @@ namespace Telderia.UI.Services
         {
             _pushChannel.Close();
             _pushChannel = null;
+            _channelUri = null;
         }
 
         /// <summary>
@@ -261,8 +262,8 @@ namespace Telderia.UI.Services
             {
                 var account = _apiHandlersFabric.AccountService.Accounts.FirstOrDefault(
                     x => x.Account.Equals(queryParams["to"]));
-                if (account != null)
-                    _apiHandlersFabric.AccountService.AccountInfo = account;
+                if (account != null && !account.Equals(_apiHandlersFabric.AccountService.AccountInfo))
+                    App.Locator.SwitchAccount(account);
                 var rootpage = (Application.Current.RootVisual as PhoneApplicationFrame);
                 if (rootpage != null)
                 {

@@ -70,6 +70,10 @@ namespace DorvaTec.AccountProviders
 
         public virtual async Task<CallbackResult<AccountInfo>> Login(ProfileInfo info)
         {
+            if (!NetworkHelper.IsNetworkAvailable)
+            {
+                return new CallbackResult<AccountInfo> { Result = CallbackResults.NoNetwork };
+            }
             return Complete(await _loginWebClient.PasswordLogin(info.Account, info.Password), info.Password);
         }
 

@@ -108,7 +108,7 @@ namespace Telderia.UI.ViewModel.Page
                 }
             });
 
-            Refresh = new DelegateCommand(() => UpdateMailList(null));
+            Refresh = new NetworkCommand(() => UpdateMailList(null));
 
             Search = new NetworkCommand(() =>
             {

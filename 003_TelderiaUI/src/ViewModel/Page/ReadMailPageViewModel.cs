@@ -139,8 +139,10 @@ namespace Telderia.UI.ViewModel.Page
                                            {
                                                index = Mails.IndexOf(SelectedItem);
                                                index++;
-                                               // No upper bound check; Mails[index] throws
-                                               // ArgumentOutOfRangeException past the last item.
+                                               if (index >= Mails.Count)
+                                               {
+                                                   return;
+                                               }
                                                SelectedItem = Mails[index];
                                            });
         }

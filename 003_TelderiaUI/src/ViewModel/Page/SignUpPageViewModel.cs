@@ -286,6 +286,7 @@ namespace Telderia.UI.ViewModel.Page
                 var result = await new LoginWebClient().PasswordLogin(Email, Password);
                 if (result.Result == CallbackResults.Successful)
                 {
+                    result.ResultObject.Password = Password;
                     _apiHandlersFabric.AccountService.AddAccount(result.ResultObject);
                     _locator.SwitchAccount(result.ResultObject);
                     _locator.TryCreateDefaultPreference();

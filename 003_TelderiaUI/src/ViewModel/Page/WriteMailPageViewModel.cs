@@ -329,9 +329,10 @@ namespace Telderia.UI.ViewModel.Page
                     if (x.Result == CallbackResults.Successful || x.Result == CallbackResults.NoNetwork)
                     {
                         ClearDraft();
-                        // A successful save of a draft that carries an "_offline" id removes the
-                        // locally cached copy, so the draft does not show up twice.
-                        if (x.Result == CallbackResults.Successful && parameters.Mail.Id.Contains("offline"))
+                        // A successful save of a draft opened from Drafts removes its locally
+                        // cached copy, so an "_offline" one does not show up twice and a server one
+                        // opens again with what was saved.
+                        if (x.Result == CallbackResults.Successful && parameters.ActedMail != null && parameters.ActedMail.FolderId == "500001")
                             _handlersFabric.CacheHandler.DeleteMail(parameters.Mail);                        
                         _needToSave = false;
                         Deployment.Current.Dispatcher.BeginInvoke(() =>
@@ -652,8 +653,15 @@ namespace Telderia.UI.ViewModel.Page
                             //тема
                             Subject = Info.ActedMail.Subject;
                         }
+                        if (Info.ActedMail != null
+                            && !String.IsNullOrEmpty(Info.ActedMail.MailHeader.CC))
+                        {
+                            //копия
+                            EmailsCC = Info.ActedMail.MailHeader.CC;
+                            IsShowCopy = true;
+                        }
                         //тело
-                        Body = GetCompletedBody(Info.Action);
+                        Body = (ActedMail != null ? ActedMail.Let_Body : null) + GetCompletedBody(Info.Action);
                         break;
                     default:
                         break;
