@@ -7,6 +7,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Phone.Net.NetworkInformation;
 using Telderia.Api.Parameters;
+using Telderia.Model;
 using Telderia.Stubs.MailServer;
 using Telderia.UI;
 using Telderia.UI.Converters;
@@ -151,7 +152,7 @@ namespace Telderia.Tests
                 PhoneHost.PressKey(password, Key.Enter);
                 Assert.True(app.PumpUntil(() => vm.Mails.Any(m => m.Subject == "Secret recipe")));
                 Assert.Null(box());
-                Assert.Equal("Vault", Ui(() => vm.SelectedFolder.Name));
+                Assert.Equal(("Vault", FolderLockStatus.Unlocked), Ui(() => (vm.SelectedFolder.Name, vm.SelectedFolder.LockedStatus)));
             }
         }
 
