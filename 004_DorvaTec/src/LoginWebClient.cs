@@ -133,8 +133,8 @@ namespace DorvaTec
                         }
                         catch (Exception)
                         {
-                            // A token object that fails to deserialize is reported as Parser
-                            // rather than Error, so callers can tell a bad body from a refusal.
+                            // A token object that fails to deserialize is reported as ServerError
+                            // rather than Failed, so callers can tell a bad body from a refusal.
                             result.Result = CallbackResults.ServerError;
                         }
                     }
@@ -553,7 +553,7 @@ namespace DorvaTec
                 var result = new CallbackResult<byte[]>();
 
                 var imageStream = response.ResultObject as System.IO.Stream;
-                // A response that is not a stream is reported as Parser with no image bytes.
+                // A response that is not a stream is reported as ServerError with no image bytes.
                 if (imageStream == null)
                 {
                     result.Result = CallbackResults.ServerError;

@@ -25,8 +25,6 @@ namespace FlurryWP8SDK
 
         public static void StartSession(string apiKey) { Record("StartSession", apiKey, null); }
 
-        public static void EndSession() { Record("EndSession", null, null); }
-
         public static void SetVersion(string version) { Record("SetVersion", version, null); }
 
         public static void LogEvent(string eventName) { Record("LogEvent", eventName, null); }

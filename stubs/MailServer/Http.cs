@@ -13,7 +13,6 @@ namespace Telderia.Stubs.MailServer
     public sealed class HttpRequest
     {
         public string Method, Host, Path, RawQuery = "";
-        public bool Secure;
         public Dictionary<string, string> Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public byte[] Body = new byte[0];
         public List<KeyValuePair<string, string>> Query = new List<KeyValuePair<string, string>>();

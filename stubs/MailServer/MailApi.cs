@@ -309,7 +309,6 @@ namespace Telderia.Stubs.MailServer
                 m.FolderId = FolderIds.Spam;
                 var from = Sender(m).Value;
                 if (from != "") a.SpamSenders.Add(from);
-                S.AbuseReports.Add(a.Email + " reported " + m.Id + " from " + from);
             }
             return Ok();
         }

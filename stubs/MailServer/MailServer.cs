@@ -73,9 +73,6 @@ namespace Telderia.Stubs.MailServer
         /// <summary>Starts the service on 127.0.0.1 (port 0 picks a free one), optionally loading a seed file.</summary>
         public static MailServer Start(string seedFile = null, int port = 0) => new MailServer(seedFile, port);
 
-        /// <summary>Host names the service answers for.</summary>
-        public IEnumerable<string> Hosts => _hosts.Keys;
-
         /// <summary>
         /// Points this process's web requests at the service: the default proxy is this server, and a
         /// TLS certificate is trusted exactly when it is the one this server made.
@@ -185,7 +182,6 @@ namespace Telderia.Stubs.MailServer
             else
             {
                 req.Host = tunnelHost ?? (req.Header("Host") ?? "").Split(':')[0];
-                req.Secure = tunnelHost != null;
             }
             int q = target.IndexOf('?');
             req.Path = Uri.UnescapeDataString(q < 0 ? target : target.Substring(0, q));

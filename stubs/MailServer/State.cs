@@ -75,7 +75,6 @@ namespace Telderia.Stubs.MailServer
     public sealed class Session
     {
         public string Id, Email;
-        public DateTime Created = DateTime.UtcNow;
         public HashSet<string> UnlockedFolders = new HashSet<string>();
     }
 
@@ -119,7 +118,6 @@ namespace Telderia.Stubs.MailServer
         /// <summary>Answer of the last login-side captcha image (captcha.example/c/2), or null.</summary>
         public string SwaCaptchaAnswer;
         public int DomainSettingsFailures;
-        public readonly List<string> AbuseReports = new List<string>();
         /// <summary>One-use and short-lived tokens: external viewer, browser SSO, OAuth codes/tokens, auth URIs.</summary>
         public readonly Dictionary<string, string> Tokens = new Dictionary<string, string>();
         private long _seq;

@@ -1,10 +1,10 @@
-// Stand-in for Prism 4's Microsoft.Practices.Prism.Commands.DelegateCommand and DelegateCommand<T>: ICommand over delegates with RaiseCanExecuteChanged.
+// Stand-in for Prism 4's Microsoft.Practices.Prism.Commands.DelegateCommand and DelegateCommand<T>: ICommand over delegates.
 using System;
 using System.Windows.Input;
 
 namespace Microsoft.Practices.Prism.Commands
 {
-    /// <summary>Shared part: the CanExecuteChanged event.</summary>
+    /// <summary>Shared part: ICommand over the two delegates.</summary>
     public abstract class DelegateCommandBase : ICommand
     {
         private readonly Action<object> _execute;
@@ -17,21 +17,12 @@ namespace Microsoft.Practices.Prism.Commands
             _canExecute = canExecute;
         }
 
-        public event EventHandler CanExecuteChanged;
-
-        public void RaiseCanExecuteChanged()
-        {
-            var h = CanExecuteChanged;
-            if (h != null) h(this, EventArgs.Empty);
-        }
+        /// <summary>Nothing here changes whether a command can run, so nothing is raised.</summary>
+        public event EventHandler CanExecuteChanged { add { } remove { } }
 
         bool ICommand.CanExecute(object parameter) { return _canExecute == null || _canExecute(parameter); }
 
         void ICommand.Execute(object parameter) { _execute(parameter); }
-
-        protected bool CanExecuteCore(object parameter) { return _canExecute == null || _canExecute(parameter); }
-
-        protected void ExecuteCore(object parameter) { _execute(parameter); }
     }
 
     public class DelegateCommand : DelegateCommandBase
@@ -44,10 +35,6 @@ namespace Microsoft.Practices.Prism.Commands
             if (executeMethod == null) throw new ArgumentNullException("executeMethod");
             if (canExecuteMethod == null) throw new ArgumentNullException("canExecuteMethod");
         }
-
-        public bool CanExecute() { return CanExecuteCore(null); }
-
-        public void Execute() { ExecuteCore(null); }
     }
 
     public class DelegateCommand<T> : DelegateCommandBase
@@ -60,10 +47,6 @@ namespace Microsoft.Practices.Prism.Commands
             if (executeMethod == null) throw new ArgumentNullException("executeMethod");
             if (canExecuteMethod == null) throw new ArgumentNullException("canExecuteMethod");
         }
-
-        public bool CanExecute(T parameter) { return CanExecuteCore(parameter); }
-
-        public void Execute(T parameter) { ExecuteCore(parameter); }
 
         private static T Cast(object o) { return o == null ? default(T) : (T)o; }
     }

@@ -38,9 +38,6 @@ namespace System.Windows
 
         public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
 
-        /// <summary>Loads a XAML component; here the XAML step has done that work already, so nothing happens.</summary>
-        public static void LoadComponent(object component, Uri resourceLocator) { }
-
         internal void RaiseUnhandledException(Exception e)
         {
             var h = UnhandledException;
@@ -108,10 +105,6 @@ namespace System.Windows
             if (text == null) throw new ArgumentNullException("text");
             PhoneHost.ClipboardText = text;
         }
-
-        public static string GetText() { return PhoneHost.ClipboardText ?? ""; }
-
-        public static bool ContainsText() { return !string.IsNullOrEmpty(PhoneHost.ClipboardText); }
     }
 }
 

@@ -15,11 +15,10 @@ namespace System.Windows.Controls
 
     public enum ScrollBarVisibility { Disabled, Auto, Hidden, Visible }
 
-    /// <summary>A control: appearance values, focus, template parts (none unless registered by the host).</summary>
+    /// <summary>A control: appearance values, focus; no template, so no template parts.</summary>
     public abstract class Control : FrameworkElement
     {
         public static readonly DependencyProperty IsEnabledProperty = DependencyProperty.Register("IsEnabled", typeof(bool), typeof(Control), new PropertyMetadata(true));
-        internal readonly Dictionary<string, DependencyObject> TemplateParts = new Dictionary<string, DependencyObject>();
 
         public Brush Background { get; set; }
         public Brush BorderBrush { get; set; }
@@ -59,11 +58,7 @@ namespace System.Windows.Controls
             return true;
         }
 
-        protected DependencyObject GetTemplateChild(string childName)
-        {
-            DependencyObject d;
-            lock (TemplateParts) return TemplateParts.TryGetValue(childName, out d) ? d : null;
-        }
+        protected DependencyObject GetTemplateChild(string childName) { return null; }
 
         public bool ApplyTemplate()
         {

@@ -96,14 +96,14 @@ namespace System.Windows.Media.Imaging
     [Flags]
     public enum BitmapCreateOptions { None = 0, DelayCreation = 2, IgnoreImageCache = 8, BackgroundCreation = 16 }
 
-    /// <summary>A bitmap: keeps the encoded bytes it was given (Bytes) and reads its size from their header.</summary>
+    /// <summary>A bitmap: keeps the encoded bytes it was given (Bytes); nothing is decoded, so its size is only what it is built with.</summary>
     public abstract class BitmapSource : ImageSource
     {
         /// <summary>The encoded bytes given by SetSource or loaded from UriSource (stand-in addition, for the host to read).</summary>
         public byte[] Bytes { get; protected set; }
 
-        public int PixelWidth { get; protected set; }
-        public int PixelHeight { get; protected set; }
+        public int PixelWidth { get { return 0; } }
+        public int PixelHeight { get { return 0; } }
 
         public void SetSource(Stream streamSource)
         {
@@ -116,14 +116,7 @@ namespace System.Windows.Media.Imaging
 
         internal virtual void OnSourceSet() { }
 
-        internal void Keep(byte[] bytes)
-        {
-            Bytes = bytes;
-            int w, h;
-            ImageHeader.TryGetSize(bytes, out w, out h);
-            PixelWidth = w;
-            PixelHeight = h;
-        }
+        internal void Keep(byte[] bytes) { Bytes = bytes; }
     }
 
     /// <summary>An image from a URI (app files under the app's folder are read) or from SetSource.</summary>
@@ -174,28 +167,14 @@ namespace System.Windows.Media.Imaging
         }
     }
 
-    /// <summary>A bitmap built from another (keeps its bytes) or blank of a given size.</summary>
+    /// <summary>A bitmap built from another: keeps its bytes.</summary>
     public sealed class WriteableBitmap : BitmapSource
     {
         public WriteableBitmap(BitmapSource source)
         {
             if (source == null) throw new ArgumentNullException("source");
             Bytes = source.Bytes;
-            PixelWidth = source.PixelWidth;
-            PixelHeight = source.PixelHeight;
-            Pixels = new int[Math.Max(0, PixelWidth * PixelHeight)];
         }
-
-        public WriteableBitmap(int pixelWidth, int pixelHeight)
-        {
-            PixelWidth = pixelWidth;
-            PixelHeight = pixelHeight;
-            Pixels = new int[pixelWidth * pixelHeight];
-        }
-
-        public int[] Pixels { get; private set; }
-
-        public void Invalidate() { }
     }
 
     /// <summary>JPEG helpers (Microsoft.Phone.dll). No encoder here: SaveJpeg writes the bytes the bitmap keeps.</summary>
@@ -208,50 +187,5 @@ namespace System.Windows.Media.Imaging
             var b = bitmap.Bytes ?? new byte[0];
             targetStream.Write(b, 0, b.Length);
         }
-
-        public static void LoadJpeg(this WriteableBitmap bitmap, Stream sourceStream) { bitmap.SetSource(sourceStream); }
-    }
-
-    internal static class ImageHeader
-    {
-        /// <summary>Width and height from a PNG, GIF, BMP or JPEG header; 0 when unknown.</summary>
-        public static bool TryGetSize(byte[] b, out int w, out int h)
-        {
-            w = h = 0;
-            if (b == null || b.Length < 24) return false;
-            if (b[0] == 0x89 && b[1] == 'P' && b[2] == 'N' && b[3] == 'G')
-            {
-                w = Be32(b, 16); h = Be32(b, 20); return true;
-            }
-            if (b[0] == 'G' && b[1] == 'I' && b[2] == 'F')
-            {
-                w = b[6] | b[7] << 8; h = b[8] | b[9] << 8; return true;
-            }
-            if (b[0] == 'B' && b[1] == 'M' && b.Length >= 26)
-            {
-                w = BitConverter.ToInt32(b, 18); h = Math.Abs(BitConverter.ToInt32(b, 22)); return true;
-            }
-            if (b[0] == 0xFF && b[1] == 0xD8)
-            {
-                var i = 2;
-                while (i + 9 < b.Length)
-                {
-                    if (b[i] != 0xFF) { i++; continue; }
-                    var marker = b[i + 1];
-                    if (marker == 0xD8 || marker == 0x01 || (marker >= 0xD0 && marker <= 0xD7)) { i += 2; continue; }
-                    var len = b[i + 2] << 8 | b[i + 3];
-                    if (marker >= 0xC0 && marker <= 0xCF && marker != 0xC4 && marker != 0xC8 && marker != 0xCC)
-                    {
-                        h = b[i + 5] << 8 | b[i + 6];
-                        w = b[i + 7] << 8 | b[i + 8];
-                        return true;
-                    }
-                    i += 2 + len;
-                }
-            }
-            return false;
-        }
-
-        private static int Be32(byte[] b, int i) { return b[i] << 24 | b[i + 1] << 16 | b[i + 2] << 8 | b[i + 3]; }
     }
 }

@@ -81,7 +81,6 @@ namespace System.Windows.Navigation
         public bool Navigate(Uri source) { return _frame.Navigate(source); }
         public void GoBack() { _frame.GoBack(); }
         public bool CanGoBack { get { return _frame.CanGoBack; } }
-        public bool CanGoForward { get { return false; } }
         public Uri Source { get { return _frame.Source; } }
         public Uri CurrentSource { get { return _frame.CurrentSource; } }
         public IEnumerable<JournalEntry> BackStack { get { return _frame.Journal.ToList(); } }
@@ -90,8 +89,7 @@ namespace System.Windows.Navigation
         public event NavigatingCancelEventHandler Navigating { add { _frame.Navigating += value; } remove { _frame.Navigating -= value; } }
     }
 
-    /// <summary>Maps page URIs (path part, e.g. "/View/Pages/MainPage.xaml") to page classes. The XAML step registers every page;
-    /// an unregistered URI falls back to the only loaded Page class named like the file.</summary>
+    /// <summary>Maps page URIs (path part, e.g. "/View/Pages/MainPage.xaml") to page classes. The XAML step registers every page.</summary>
     public static class PageRegistry
     {
         private static readonly Dictionary<string, Type> Pages = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
@@ -110,16 +108,8 @@ namespace System.Windows.Navigation
             lock (Pages)
             {
                 Type t;
-                if (Pages.TryGetValue(key, out t)) return t;
+                return Pages.TryGetValue(key, out t) ? t : null;
             }
-            var name = key.Split('/').Last();
-            if (name.EndsWith(".xaml", StringComparison.OrdinalIgnoreCase)) name = name.Substring(0, name.Length - 5);
-            var found = AppDomain.CurrentDomain.GetAssemblies()
-                .Where(a => !a.IsDynamic)
-                .SelectMany(a => { try { return a.GetTypes(); } catch (Reflection.ReflectionTypeLoadException e) { return e.Types.Where(x => x != null).ToArray(); } })
-                .Where(x => x.Name == name && typeof(Page).IsAssignableFrom(x) && !x.IsAbstract)
-                .ToList();
-            return found.Count == 1 ? found[0] : null;
         }
 
         private static string Key(string uri)
@@ -184,8 +174,6 @@ namespace System.Windows.Controls
         public Uri Source { get; set; }
         public Uri CurrentSource { get; private set; }
         public bool CanGoBack { get { return Journal.Count > 0; } }
-        public bool CanGoForward { get { return false; } }
-
         public event NavigatedEventHandler Navigated;
         public event NavigatingCancelEventHandler Navigating;
         public event NavigationFailedEventHandler NavigationFailed;
@@ -202,8 +190,6 @@ namespace System.Windows.Controls
             if (!CanGoBack) throw new InvalidOperationException("Cannot go back: the back stack is empty.");
             Dispatcher.BeginInvoke(() => { if (CanGoBack) Go(null, NavigationMode.Back); });
         }
-
-        public void GoForward() { throw new InvalidOperationException("Cannot go forward."); }
 
         internal JournalEntry RemoveBackEntryInternal()
         {

@@ -23,7 +23,7 @@ namespace Microsoft.Phone.Controls
         public string Value { get; private set; }
     }
 
-    /// <summary>A browser that loads nothing: Navigate raises Navigating (cancellable) and then Navigated/LoadCompleted on the UI queue;
+    /// <summary>A browser that loads nothing: Navigate raises Navigating (cancellable) and then Navigated on the UI queue;
     /// NavigateToString keeps the HTML for SaveToString; InvokeScript asks PhoneHost.ScriptHandler; the host raises ScriptNotify with PhoneHost.BrowserNotify.</summary>
     public class WebBrowser : Control
     {
@@ -34,11 +34,9 @@ namespace Microsoft.Phone.Controls
 
         public bool IsScriptEnabled { get; set; }
         public Uri Source { get; set; }
-        public string Base { get; set; }
 
         public event EventHandler<NavigatingEventArgs> Navigating;
         public event EventHandler<NavigationEventArgs> Navigated;
-        public event LoadCompletedEventHandler LoadCompleted;
         public event EventHandler<NotifyEventArgs> ScriptNotify;
 
         internal override IEnumerable<UIElement> ChildElements { get { return new UIElement[] { _surface }; } }
@@ -71,8 +69,6 @@ namespace Microsoft.Phone.Controls
             var args = new NavigationEventArgs(null, uri, NavigationMode.New);
             var n = Navigated;
             if (n != null) n(this, args);
-            var l = LoadCompleted;
-            if (l != null) l(this, args);
         }
 
         public string SaveToString() { return _html; }
@@ -94,8 +90,6 @@ namespace Microsoft.Phone.Controls
             if (h != null) h(this, new NotifyEventArgs(value));
         }
     }
-
-    public delegate void LoadCompletedEventHandler(object sender, NavigationEventArgs e);
 
     /// <summary>An items control whose item containers are T.</summary>
     public abstract class TemplatedItemsControl<T> : ItemsControl where T : FrameworkElement, new()

@@ -39,9 +39,6 @@ namespace System.Windows
 
         public static Dispatcher Dispatcher { get { return Dispatcher.Main; } }
 
-        /// <summary>True when the UI queue runs on a thread of its own.</summary>
-        public static bool HasOwnUiThread { get { return _uiThread != null; } }
-
         /// <summary>Starts a UI thread of its own that pumps the queue until Stop(). Idempotent.</summary>
         public static Dispatcher StartUiThread()
         {
@@ -139,9 +136,6 @@ namespace System.Windows
         {
             return PumpUntil(() => Dispatcher.Main.IsIdle, timeout ?? TimeSpan.FromSeconds(10));
         }
-
-        /// <summary>Moves the clock of DispatcherTimers forward (timers fall due sooner).</summary>
-        public static void AdvanceClock(TimeSpan by) { Dispatcher.Advance(by); }
 
         // ---- errors ----
 

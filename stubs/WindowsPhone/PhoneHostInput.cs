@@ -88,20 +88,6 @@ namespace System.Windows
             Run(() => browser.RaiseScriptNotify(value));
         }
 
-        /// <summary>Makes the part the control's template would have (GetTemplateChild(name) then returns it).</summary>
-        public static void SetTemplatePart(Control control, string name, DependencyObject part)
-        {
-            lock (control.TemplateParts) control.TemplateParts[name] = part;
-        }
-
-        /// <summary>Gives a scroll viewer the sizes layout would.</summary>
-        public static void SetScrollExtent(ScrollViewer viewer, double scrollableHeight, double viewportHeight)
-        {
-            viewer.ScrollableHeight = scrollableHeight;
-            viewer.ViewportHeight = viewportHeight;
-            viewer.ExtentHeight = scrollableHeight + viewportHeight;
-        }
-
         /// <summary>Turns the phone: the shown page gets OrientationChanged.</summary>
         public static void SetOrientation(PageOrientation orientation)
         {

@@ -149,69 +149,23 @@ namespace Microsoft.Phone.Shell
 
     // ---- live tiles ----
 
-    public abstract class ShellTileData
-    {
-        public string Title { get; set; }
-    }
-
-    public class StandardTileData : ShellTileData
-    {
-        public int? Count { get; set; }
-        public Uri BackgroundImage { get; set; }
-        public string BackTitle { get; set; }
-        public string BackContent { get; set; }
-        public Uri BackBackgroundImage { get; set; }
-    }
-
-    public class FlipTileData : StandardTileData
-    {
-        public Uri SmallBackgroundImage { get; set; }
-        public Uri WideBackgroundImage { get; set; }
-        public Uri WideBackBackgroundImage { get; set; }
-        public string WideBackContent { get; set; }
-    }
+    public abstract class ShellTileData { }
 
     public class IconicTileData : ShellTileData
     {
         public int? Count { get; set; }
-        public Uri IconImage { get; set; }
-        public Uri SmallIconImage { get; set; }
         public Color BackgroundColor { get; set; }
-        public string WideContent1 { get; set; }
-        public string WideContent2 { get; set; }
-        public string WideContent3 { get; set; }
     }
 
-    /// <summary>A tile on the start screen. ActiveTiles starts with the app's own tile (NavigationUri "/"); Data is what was last applied (stand-in addition).</summary>
+    /// <summary>A tile on the start screen. ActiveTiles holds the app's own tile; Data is what was last applied (stand-in addition).</summary>
     public sealed class ShellTile
     {
-        private static readonly List<ShellTile> Tiles = new List<ShellTile> { new ShellTile(new Uri("/", UriKind.Relative), null) };
-
-        private ShellTile(Uri uri, ShellTileData data)
-        {
-            NavigationUri = uri;
-            Data = data;
-        }
-
-        public Uri NavigationUri { get; private set; }
+        private static readonly List<ShellTile> Tiles = new List<ShellTile> { new ShellTile() };
 
         /// <summary>The tile's data: each Update copies the values it sets over the ones kept; one left as a new data object has it is not set.</summary>
         public ShellTileData Data { get; private set; }
 
         public static IEnumerable<ShellTile> ActiveTiles { get { lock (Tiles) return Tiles.ToList(); } }
-
-        public static void Create(Uri navigationUri, ShellTileData initialData) { Create(navigationUri, initialData, false); }
-
-        public static void Create(Uri navigationUri, ShellTileData initialData, bool supportsWideTile)
-        {
-            if (navigationUri == null) throw new ArgumentNullException("navigationUri");
-            lock (Tiles)
-            {
-                if (Tiles.Any(t => t.NavigationUri.OriginalString == navigationUri.OriginalString))
-                    throw new InvalidOperationException("A tile with that navigation URI already exists.");
-                Tiles.Add(new ShellTile(navigationUri, initialData));
-            }
-        }
 
         public void Update(ShellTileData data)
         {
@@ -225,15 +179,6 @@ namespace Microsoft.Phone.Shell
                     var v = p.GetValue(data);
                     if (v != null && !v.Equals(p.GetValue(unset))) p.SetValue(Data, v);
                 }
-            }
-        }
-
-        public void Delete()
-        {
-            lock (Tiles)
-            {
-                if (NavigationUri.OriginalString == "/") throw new InvalidOperationException("The application tile cannot be deleted.");
-                Tiles.Remove(this);
             }
         }
     }

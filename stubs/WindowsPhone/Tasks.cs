@@ -21,7 +21,6 @@ namespace Microsoft.Phone.Tasks
         public PhotoResult() { }
         public PhotoResult(TaskResult taskResult) : base(taskResult) { }
         public Stream ChosenPhoto { get; set; }
-        public string OriginalFileName { get; set; }
     }
 
     public abstract class ChooserBase<TTaskEventArgs> where TTaskEventArgs : TaskEventArgs
@@ -65,8 +64,6 @@ namespace Microsoft.Phone.Tasks
     public sealed class EmailComposeTask
     {
         public string To { get; set; }
-        public string Cc { get; set; }
-        public string Bcc { get; set; }
         public string Subject { get; set; }
         public string Body { get; set; }
         public void Show() { PhoneHost.RecordLaunch(this); }

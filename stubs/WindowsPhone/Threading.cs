@@ -10,7 +10,6 @@ namespace System.Windows.Threading
     {
         internal static readonly Dispatcher Main = new Dispatcher();
         private static readonly Stopwatch Clock = Stopwatch.StartNew();
-        private static TimeSpan _clockOffset;
 
         internal readonly object Lock = new object();
         private readonly Queue<DispatcherOperation> _queue = new Queue<DispatcherOperation>();
@@ -21,9 +20,7 @@ namespace System.Windows.Threading
 
         private Dispatcher() { }
 
-        internal static TimeSpan Now { get { lock (Clock) return Clock.Elapsed + _clockOffset; } }
-
-        internal static void Advance(TimeSpan by) { lock (Clock) _clockOffset += by; lock (Main.Lock) Monitor.PulseAll(Main.Lock); }
+        internal static TimeSpan Now { get { lock (Clock) return Clock.Elapsed; } }
 
         /// <summary>True on the UI thread.</summary>
         public bool CheckAccess() { return Thread != null && Thread == Thread.CurrentThread; }

@@ -7,6 +7,7 @@ using Telderia.Api;
 using Telderia.Api.Network;
 using Telderia.Model;
 using Telderia.Stubs.MailServer;
+using Telderia.UI.ViewModel;
 using Xunit;
 
 namespace Telderia.Tests
@@ -17,53 +18,21 @@ namespace Telderia.Tests
     /// </summary>
     public sealed class StandIn : IDisposable
     {
+        private readonly ViewModelLocator _locator = new ViewModelLocator();
+
         public MailServer Server { get; }
-        public ApiHandlersFabric Api { get; }
+        public ApiHandlersFabric Api => _locator.ApiHandlersFabric;
 
         public StandIn()
         {
             Server = MailServer.Start(Path.Combine(AppContext.BaseDirectory, "seed.json"));
             Server.UseAsProxy();
-            Api = new ApiHandlersFabric("mobmail wp8 2.1");
             UseApiSettings();
             ClearCaches();
         }
 
-        /// <summary>The request settings for Api; the app sets its own when it starts.</summary>
-        public void UseApiSettings()
-        {
-            WebClientFabric.Version = "2.1";
-            WebClientFabric.DontUseGzip = false;
-            WebClientFabric.DontUseHttps = false;
-            WebClientFabric.STATISTICS_MP = "wp8";
-            WebClientFabric.UserAgent = string.Format("mobmail {0} {1}", WebClientFabric.STATISTICS_MP, WebClientFabric.Version);
-            WebClientFabric.CacheHandler = Api.CacheHandler;
-            WebClientFabric.AccountService = Api.AccountService;
-            // ViewModelLocator's renewal for a password account.
-            WebClientFabric.RenewAuth = async (context, onSuccess, onFail, onError) =>
-            {
-                var accountInfo = Api.AccountService.AccountInfo;
-                if (accountInfo == null)
-                {
-                    onFail();
-                    return;
-                }
-                var mailResult = await new TeldeRiaAccountProvider().Login(new ProfileInfo { Account = accountInfo.Account, Password = accountInfo.Password });
-                if (mailResult.Result == CallbackResults.Successful)
-                {
-                    accountInfo.Tokens.CookieToken = mailResult.ResultObject.Tokens.CookieToken;
-                    accountInfo.Tokens.SignTokens = mailResult.ResultObject.Tokens.SignTokens;
-                    Api.AccountService.AccountInfo = accountInfo;
-                    onSuccess(mailResult.ResultObject.Tokens.CookieToken, accountInfo.Tokens.SignTokens);
-                }
-                else
-                {
-                    onFail();
-                    Api.AccountService.ClearPassword(accountInfo.Account);
-                    Api.AccountService.AccountInfo = null;
-                }
-            };
-        }
+        /// <summary>The request settings and session renewal the app makes (ViewModelLocator's), for Api; a started app sets its own.</summary>
+        public void UseApiSettings() => _locator.ResetViewModelLocator();
 
         /// <summary>Signs in with the seeded password and makes the account the current one, as SwitchAccount does.</summary>
         public async Task<AccountInfo> SignIn(string email)

@@ -390,7 +390,7 @@ namespace Telderia.Api.Network
 			}
 			catch (WebException e)
 			{
-                // Abort() shows up as RequestCanceled and is reported as TimeOut.
+                // Abort() shows up as RequestCanceled and is reported as Canceled.
                 if(e.Status == WebExceptionStatus.RequestCanceled)
                     successResult.Result = CallbackResults.Canceled;
                 else

@@ -51,7 +51,7 @@ namespace Telderia.Api.Senders
                     result.ResultObject = xElements[0].LastAttribute.Value;
                     // The last attribute of the first child element holds the status. Only "0"
                     // means success, and any other code is returned as the result object with
-                    // UnknownError.
+                    // Failed.
                     result.Result = result.ResultObject == "0" ? CallbackResults.Successful : CallbackResults.Failed;
                 }
                 signUpCallback(result);
