@@ -325,11 +325,12 @@ namespace Telderia.Tests
                     Answer<DraftMessageBox>(app, b => b.DraftButton);
                     Assert.True(app.PumpUntil(() => app.Page is MainPage && Toast(Strings.WriteMail_DraftToast_Header)));
 
-                    // Drafts listed from the server meanwhile: the phone's Drafts still hold it.
+                    // Drafts listed from the server meanwhile: the list and the phone's Drafts still hold it.
                     var list = app.ViewModel<MainPageViewModel>();
                     NetworkInterface.NetworkInterfaceType = NetworkInterfaceType.Wireless80211;
                     PhoneHost.Run(() => list.GetMailsCommand.Execute(list.Folders.Single(f => f.Id == "500001")));
                     Assert.True(app.PumpUntil(() => !list.InProgress));
+                    Assert.Contains("Train plan", PhoneHost.Run(() => list.Mails.Select(m => m.Subject).ToList()));
                     NetworkInterface.NetworkInterfaceType = NetworkInterfaceType.None;
                     vm = OpenDraft(app, "Train plan");
                 }
@@ -349,6 +350,9 @@ namespace Telderia.Tests
                 Assert.True(app.PumpUntil(() => app.Page is MainPage && _s.Message("ui-write-offline@alpha.example", "Train plan") != null));
                 Assert.Equal("Written in a tunnel, out now", _s.Message("ui-write-offline@alpha.example", "Train plan").Text);
                 Assert.Null(cache.GetMailFull(new GetMailParameters { MailId = localId }));
+                var drafts = app.ViewModel<MainPageViewModel>();
+                Assert.True(app.PumpUntil(() => !drafts.InProgress && drafts.Mails.Any(m => m.Subject == "Train plan" && !m.Id.Contains("offline"))));
+                Assert.Single(PhoneHost.Run(() => drafts.Mails.Where(m => m.Subject == "Train plan").ToList()));
             }
         }
 

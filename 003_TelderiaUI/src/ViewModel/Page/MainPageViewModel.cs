@@ -383,7 +383,12 @@ namespace Telderia.UI.ViewModel.Page
                 var answer = result.ResultObject;
                 if (parameters.UpdateFlds && answer.Folders != null && answer.Folders.Count > 0)
                     SetFolders(answer.Folders);
-                ApplyPage(answer.Mails ?? new List<Mail>(), parameters.Page, result.Result == CallbackResults.FromCache);
+                var mails = answer.Mails ?? new List<Mail>();
+                // Drafts saved offline are on the phone alone, so the server's first page goes
+                // with the ones the cache holds.
+                if (result.Result == CallbackResults.Successful && parameters.Page == 1)
+                    mails = (_handlersFabric.CacheHandler.GetMailHeaderList(parameters.Folder.Id) ?? new List<Mail>()).Where(m => m.Id.Contains("offline")).Concat(mails).ToList();
+                ApplyPage(mails, parameters.Page, result.Result == CallbackResults.FromCache);
                 _page = parameters.Page;
                 if (result.Result == CallbackResults.Successful)
                 {
