@@ -58,20 +58,25 @@ namespace Telderia.Tests
             return session;
         }
 
-        /// <summary>
-        /// Starts the app again as the phone does after it ended it, with what it stored. The phone
-        /// stops the ended app's background work; here that work is sent to a store folder of its
-        /// own, so the two apps don't open the same files at once.
-        /// </summary>
+        /// <summary>Starts the app again as the phone does after it ended it, with what it stored.</summary>
         public void Restart()
+        {
+            EndApp();
+            Pages.Clear();
+            Frame = Program.Start(Pages);
+        }
+
+        /// <summary>
+        /// The phone stops an ended app's background work; here that work is sent to a store folder
+        /// of its own, so the ended app and the next one don't open the same files at once.
+        /// </summary>
+        public static void EndApp()
         {
             PhoneHost.Run(() =>
             {
                 App.Locator.PrefetchService.StopPrefetcher();
                 App.Locator.ApiHandlersFabric.CacheHandler.SwitchAccount("ended-app");
             });
-            Pages.Clear();
-            Frame = Program.Start(Pages);
         }
 
         /// <summary>The page on screen.</summary>
@@ -123,15 +128,22 @@ namespace Telderia.Tests
 
         public void Dispose()
         {
-            // The prefetcher may still be writing bodies to the cache: it is stopped, and the wipe
-            // tried again while a file it wrote meanwhile is in the way.
+            Wipe();
+            _standIn.UseApiSettings();
+        }
+
+        /// <summary>
+        /// Wipes what the app stored. The prefetcher may still be writing bodies to the cache: it is
+        /// stopped, and the wipe tried again while a file written meanwhile is in the way.
+        /// </summary>
+        public static void Wipe()
+        {
             PhoneHost.Run(() => App.Locator.PrefetchService.StopPrefetcher());
             for (int attempt = 1; ; attempt++)
             {
                 try { PhoneHost.WipeIsolatedStorage(); break; }
                 catch (Exception e) when (attempt < 10 && (e is System.IO.IOException || e is System.IO.IsolatedStorage.IsolatedStorageException)) { System.Threading.Thread.Sleep(100); }
             }
-            _standIn.UseApiSettings();
         }
     }
 

@@ -28,8 +28,7 @@ namespace Telderia.Tests
 
         public void Dispose()
         {
-            PhoneHost.Run(() => { });
-            PhoneHost.WipeIsolatedStorage();
+            AppSession.Wipe();
             _standIn.UseApiSettings();
         }
 
@@ -59,6 +58,7 @@ namespace Telderia.Tests
             Assert.True(PhoneHost.PumpUntil(() => pages.Contains("MainPage"), Timeout));
 
             // Started again, the app restores the account and opens its mail list.
+            AppSession.EndApp();
             var restarted = new List<string>();
             frame = Program.Start(restarted);
             Assert.True(PhoneHost.PumpUntil(() => restarted.Contains("MainPage"), Timeout));

@@ -360,6 +360,9 @@ namespace Telderia.UI.ViewModel.Page
             _dataLocator.GetMailListByFolderId(result =>
             {
                 TakeServerData(result, account);
+                // A lost session is handled in the callback, as the other view models do: the
+                // renewal drops the current account once the callback returns.
+                result.CheckNoAuth();
                 OnUi(() => OnMailList(result, request, parameters));
             }, parameters, RequestContext.UiMessages);
         }
@@ -408,10 +411,6 @@ namespace Telderia.UI.ViewModel.Page
                         UpdateTileCounter();
                 }
             }
-            else if (isFinal)
-            {
-                result.CheckNoAuth();
-            }
             RaiseMailListUpdated(result.Result);
         }
 
@@ -445,26 +444,26 @@ namespace Telderia.UI.ViewModel.Page
             _cachedPage = null;
             InProgress = true;
             var parameters = new SearchParameters { Tokens = account.Tokens, Folder = SelectedFolder, Query = SearchText, Page = page };
-            _handlersFabric.SearchGetter.GetSearchResultAsync(RequestContext.UiSearchresult, parameters, result => OnUi(() =>
+            _handlersFabric.SearchGetter.GetSearchResultAsync(RequestContext.UiSearchresult, parameters, result =>
             {
-                if (request != _request)
-                    return;
-                EndLoading();
-                if (result.Result == CallbackResults.Successful)
+                result.CheckNoAuth();
+                OnUi(() =>
                 {
-                    var headers = result.ResultObject.MailHeaders;
-                    _numberOfFound = result.ResultObject.NumberOfFound;
-                    ApplyPage(headers, page, false);
-                    _page = page;
-                    var toPrefetch = headers.ToList();
-                    ThreadPool.QueueUserWorkItem(state => _prefetchService.OnSearchLaunched(toPrefetch));
-                }
-                else
-                {
-                    result.CheckNoAuth();
-                }
-                RaiseMailListUpdated(result.Result);
-            }));
+                    if (request != _request)
+                        return;
+                    EndLoading();
+                    if (result.Result == CallbackResults.Successful)
+                    {
+                        var headers = result.ResultObject.MailHeaders;
+                        _numberOfFound = result.ResultObject.NumberOfFound;
+                        ApplyPage(headers, page, false);
+                        _page = page;
+                        var toPrefetch = headers.ToList();
+                        ThreadPool.QueueUserWorkItem(state => _prefetchService.OnSearchLaunched(toPrefetch));
+                    }
+                    RaiseMailListUpdated(result.Result);
+                });
+            });
         }
 
         private void EndLoading()
