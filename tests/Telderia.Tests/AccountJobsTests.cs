@@ -88,11 +88,7 @@ namespace Telderia.Tests
                 Assert.Equal(email, Ui(() => App.Locator.ApiHandlersFabric.AccountService.AccountInfo.Account));
 
                 // Its session, once ended, is renewed with the password like the own service's.
-                var main = app.ViewModel<MainPageViewModel>();
-                Assert.True(app.PumpUntil(() => !main.InProgress));
-                EndSessions(email);
-                app.TapAppBar("refresh");
-                Assert.True(app.PumpUntil(() => _s.State(s => s.Sessions.Values.Any(x => x.Email == email)) && !main.InProgress));
+                Assert.True(RenewedOnRefresh(app, email));
             }
         }
 
@@ -127,16 +123,22 @@ namespace Telderia.Tests
                 Assert.EndsWith("|" + email, _s.State(s => s.Tokens["refresh:" + account.Password]));
 
                 // Its session is renewed with the refresh token, again and again.
-                var main = app.ViewModel<MainPageViewModel>();
                 for (int i = 0; i < 2; i++)
                 {
-                    Assert.True(app.PumpUntil(() => !main.InProgress));
-                    EndSessions(email);
-                    app.TapAppBar("refresh");
-                    Assert.True(app.PumpUntil(() => _s.State(s => s.Sessions.Values.Any(x => x.Email == email)) && !main.InProgress), "renewal " + i);
+                    Assert.True(RenewedOnRefresh(app, email), "renewal " + i);
                 }
                 Assert.IsType<MainPage>(app.Page);
             }
+        }
+
+        /// <summary>Ends the account's sessions and refreshes the list: true once a renewed session has loaded it.</summary>
+        private bool RenewedOnRefresh(AppSession app, string email)
+        {
+            var main = app.ViewModel<MainPageViewModel>();
+            Assert.True(app.PumpUntil(() => !main.InProgress));
+            EndSessions(email);
+            app.TapAppBar("refresh");
+            return app.PumpUntil(() => _s.State(s => s.Sessions.Values.Any(x => x.Email == email)) && !main.InProgress);
         }
 
         private void EndSessions(string email) => _s.State(s =>
@@ -233,11 +235,7 @@ namespace Telderia.Tests
                 Assert.Equal(email, Ui(() => App.Locator.ApiHandlersFabric.AccountService.AccountInfo.Account));
 
                 // Its session, once ended, is renewed with the password given at sign-up.
-                var main = app.ViewModel<MainPageViewModel>();
-                Assert.True(app.PumpUntil(() => !main.InProgress));
-                EndSessions(email);
-                app.TapAppBar("refresh");
-                Assert.True(app.PumpUntil(() => _s.State(s => s.Sessions.Values.Any(x => x.Email == email)) && !main.InProgress));
+                Assert.True(RenewedOnRefresh(app, email));
                 Assert.IsType<MainPage>(app.Page);
             }
         }

@@ -84,12 +84,7 @@ namespace Telderia.UI.Services
                     AddToPrefetcher(mailHeaders, true);
                 }
 
-                lock (_syncKnight)
-                {
-                    if (_prefetcherLaunched) return;
-                    _prefetcherLaunched = true;
-                    Prefetch();
-                }
+                LaunchPrefetcher();
             }
             catch (Exception)
             {
@@ -146,12 +141,7 @@ namespace Telderia.UI.Services
                     AddToPrefetcher(toPrefetchList, true);
                 }
 
-                lock (_syncKnight)
-                {
-                    if (_prefetcherLaunched) return;
-                    _prefetcherLaunched = true;
-                    Prefetch();
-                }
+                LaunchPrefetcher();
             }
             catch(Exception)
             {
@@ -162,6 +152,14 @@ namespace Telderia.UI.Services
         {
             AddToPrefetcher(mailHeaders, true);
 
+            LaunchPrefetcher();
+        }
+
+        /// <summary>
+        /// Starts a chain of steps unless one is running.
+        /// </summary>
+        private void LaunchPrefetcher()
+        {
             lock (_syncKnight)
             {
                 if (_prefetcherLaunched) return;
@@ -250,12 +248,7 @@ namespace Telderia.UI.Services
             {
             }
 
-            lock (_syncKnight)
-            {
-                if (_prefetcherLaunched) return;
-                _prefetcherLaunched = true;
-                Prefetch();
-            }
+            LaunchPrefetcher();
         }
 
         private void AddToPrefetcher(Attach attach, string host = null)

@@ -42,16 +42,15 @@ namespace Telderia.UI.View.Controls
         }
 
         /// <summary>
-        /// The body goes into the browser inside the page (Html/MailBody.html) whose script reports
-        /// to WebBrowserControl_ScriptNotify and answers SetPicture and GetYOffset.
+        /// The page (Html/MailBody.html) a body is shown in: its script reports to
+        /// WebBrowserControl_ScriptNotify and answers SetPicture and GetYOffset.
         /// </summary>
+        private static readonly string BodyPage = new System.IO.StreamReader(typeof(ReadMailProxyControl).Assembly.GetManifestResourceStream("Telderia.UI.Html.MailBody.html")).ReadToEnd();
+
         private void ShowBody(string body)
         {
             if (body == null) return;
-            using (var page = new System.IO.StreamReader(typeof(ReadMailProxyControl).Assembly.GetManifestResourceStream("Telderia.UI.Html.MailBody.html")))
-            {
-                WebBrowserControl.NavigateToString(page.ReadToEnd().Replace("{body}", body));
-            }
+            WebBrowserControl.NavigateToString(BodyPage.Replace("{body}", body));
         }
 
         public string Body
