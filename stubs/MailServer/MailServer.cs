@@ -126,9 +126,10 @@ namespace Telderia.Stubs.MailServer
 
         private void Serve(TcpClient client)
         {
-            Stream stream = client.GetStream();
+            Stream stream = null;
             try
             {
+                stream = client.GetStream();
                 var reader = new HttpReader(stream);
                 string tunnelHost = null;
                 while (!_stopped)
@@ -164,7 +165,7 @@ namespace Telderia.Stubs.MailServer
             finally
             {
                 lock (_clients) _clients.Remove(client);
-                stream.Dispose();
+                stream?.Dispose();
                 client.Close();
             }
         }

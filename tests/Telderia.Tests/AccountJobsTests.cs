@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Imaging;
+using System.Xml.Linq;
 using DorvaTec;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Net.NetworkInformation;
@@ -166,10 +169,11 @@ namespace Telderia.Tests
             }
         }
 
-        [Fact]
-        public void ASessionThatCannotBeRenewedEndsOnTheLoginPageForThatAddress()
+        [Theory]
+        [InlineData("ui-acct-expire@alpha.example", typeof(LoginView), "View/Controls/LoginView.xaml")]
+        [InlineData("ui-acct-expire@kestrel.example", typeof(OtherLoginView), "View/Controls/OtherLoginView.xaml")]
+        public void ASessionThatCannotBeRenewedEndsOnTheLoginPageForThatAddress(string email, Type viewType, string xaml)
         {
-            const string email = "ui-acct-expire@alpha.example";
             using (var app = AppSession.Start(_s, email))
             {
                 var main = app.ViewModel<MainPageViewModel>();
@@ -178,15 +182,56 @@ namespace Telderia.Tests
                 EndSessions(email);
                 app.TapAppBar("refresh");
 
-                Assert.True(app.PumpUntil(() => app.Page is LoginPage1 && app.ViewModel<LoginPageViewModel>().ServiceContent is LoginView));
+                Assert.True(app.PumpUntil(() => app.Page is LoginPage1 && viewType.IsInstanceOfType(app.ViewModel<LoginPageViewModel>().ServiceContent)));
                 Assert.Equal(email, app.ViewModel<LoginPageViewModel>().Email);
                 // The page shows its sign-in view (its ContentControl's binding, done here); loaded, the
                 // view gives the address to its model, whose Email the address box's binding shows.
-                var view = Ui(() => (LoginView)app.ViewModel<LoginPageViewModel>().ServiceContent);
+                var view = Ui(() => (UserControl)app.ViewModel<LoginPageViewModel>().ServiceContent);
                 PhoneHost.Run(() => ((LoginPage1)app.Page).LayoutRoot.Children.Add(view));
                 Assert.Equal(email, Ui(() => ((LoginViewModel)view.DataContext).Email));
+                Assert.Equal("{Binding Email, Mode=TwoWay}", Declared(xaml, "LoginBox", "Text"));
                 Assert.Empty(App.Locator.ApiHandlersFabric.AccountService.Accounts);
                 Assert.True(app.PumpUntil(() => !_s.State(s => s.PushSubscriptions.Any(p => p.Account == email))));
+            }
+        }
+
+        /// <summary>An attribute a view's XAML gives a named element: the bindings the stand-in doesn't evaluate.</summary>
+        internal static string Declared(string xaml, string name, string attribute, [CallerFilePath] string here = "")
+        {
+            var doc = XDocument.Load(Path.Combine(Path.GetDirectoryName(here), "../../003_TelderiaUI/src", xaml));
+            XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
+            return (string)doc.Descendants().Single(e => (string)e.Attribute(x + "Name") == name).Attribute(attribute);
+        }
+
+        [Fact]
+        public void AnAddressOfAProviderWithItsOwnViewOffersItsDomainsAndCompletesABareName()
+        {
+            const string Xaml = "View/Controls/OtherLoginView.xaml";
+            using (var app = AppSession.Start(_s))
+            {
+                var other = LoginView<OtherLoginView>(app, "Other");
+                PhoneHost.TypeText(other.LoginBox, "leo@rambler.ru");
+                PhoneHost.TypeText(other.PasswordBox, ""); // leaving the address box looks up its provider
+                Assert.True(app.PumpUntil(() => app.ViewModel<LoginPageViewModel>().ServiceContent is OtherLoginView v && v != other));
+                var view = Ui(() => (OtherLoginView)app.ViewModel<LoginPageViewModel>().ServiceContent);
+                PhoneHost.Run(() => ((LoginPage1)app.Page).LayoutRoot.Children.Add(view));
+                var vm = Ui(() => (OtherLoginViewModel)view.DataContext);
+                Assert.Equal("leo@rambler.ru", Ui(() => vm.Email));
+
+                // On focus the provider's domains are offered (the list's ItemsSource and Visibility
+                // bindings, declared in the view, are read here from its model).
+                PhoneHost.TypeText(view.LoginBox, "leo");
+                Assert.Equal(("{Binding DomainList}", "{Binding ShowMailList, Converter={StaticResource BooleanToVisibilityConverter}}"),
+                    (Declared(Xaml, "DomainListBox", "ItemsSource"), Declared(Xaml, "DomainListBox", "Visibility")));
+                Assert.True(Ui(() => vm.ShowMailList));
+                Assert.Equal(new[] { "@rambler.ru", "@lenta.ru", "@ro.ru" }, Ui(() => vm.DomainList.ToArray()));
+
+                // The box's two-way binding, done here, hands the bare name to the model; leaving
+                // the box completes it with the first domain and closes the list.
+                PhoneHost.Run(() => vm.Email = view.LoginBox.Text);
+                PhoneHost.TypeText(view.PasswordBox, "");
+                Assert.Equal("leo@rambler.ru", Ui(() => vm.Email));
+                Assert.False(Ui(() => vm.ShowMailList));
             }
         }
 
@@ -378,8 +423,11 @@ namespace Telderia.Tests
                 Assert.True(app.PumpUntil(() => (toast = Popup.OpenPopups.FirstOrDefault(p => ((StackPanel)p.Child).Children.OfType<TextBlock>().Any(t => t.Text == "Other news"))) != null));
                 PhoneHost.Tap(Ui(() => toast.Child));
                 Assert.True(app.PumpUntil(() => ShownMail("Other news") && !_s.Message(email, "Other news").Unread));
+                // The switch reloads the main list while the mail is open; the mail keeps its body.
+                Assert.True(app.PumpUntil(() => !main.InProgress && main.Mails.Any(m => m.Subject == "Other news")));
                 PhoneHost.PumpUntilIdle();
                 Assert.True(Ui(() => ShownMail("Other news")));
+                Assert.Contains("Elsewhere", Ui(() => ((ReadMailPageViewModel)PhoneHost.CurrentPage.DataContext).SelectedItem.Body));
                 PhoneHost.PressBack();
                 Assert.True(app.PumpUntil(() => app.Page is MainPage && !main.InProgress));
                 NetworkInterface.NetworkInterfaceType = NetworkInterfaceType.None;

@@ -11,6 +11,7 @@ using Telderia.Example;
 using Telderia.Model;
 using Telderia.UI;
 using Telderia.UI.View.Pages;
+using Telderia.UI.ViewModel;
 using Xunit;
 
 namespace Telderia.Tests
@@ -41,20 +42,24 @@ namespace Telderia.Tests
             if (email != null)
             {
                 var password = standIn.State(s => s.Account(email).Password);
-                var result = new TeldeRiaAccountProvider().Login(new ProfileInfo { Account = email, Password = password }).WaitFor(Timeout);
+                // Signed in with the provider the app picks for the address: the own service's or another's.
+                AccountProvider provider = new TeldeRiaAccountProvider();
+                if (!provider.ProviderDomains.Any(email.Contains)) provider = new OtherAccountProvider();
+                var result = provider.Login(new ProfileInfo { Account = email, Password = password }).WaitFor(Timeout);
                 Assert.Equal(CallbackResults.Successful, result.Result);
                 var accountService = new ApiHandlersFabric("mobmail wp8 2.1").AccountService;
                 accountService.AddAccount(result.ResultObject);
                 accountService.SaveLastEmail(email);
+                // The sign-in stores the account's default settings, which the start's push
+                // subscription reads.
+                var locator = new ViewModelLocator();
+                locator.ApiHandlersFabric.AccountService.AccountInfo = result.ResultObject;
+                locator.TryCreateDefaultPreference();
             }
             var session = new AppSession(standIn);
             session.Frame = Program.Start(session.Pages);
             var landing = email == null ? "SelectServicePage" : "MainPage";
             Assert.True(session.PumpUntil(() => session.Pages.Contains(landing)), string.Join(" -> ", session.Pages));
-            if (email != null)
-            {
-                PhoneHost.Run(() => App.Locator.TryCreateDefaultPreference());
-            }
             return session;
         }
 

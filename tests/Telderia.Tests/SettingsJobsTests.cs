@@ -243,8 +243,10 @@ namespace Telderia.Tests
                 Assert.Null(_s.SessionOwner(secondCookie));
                 Assert.Equal(first, App.Locator.ApiHandlersFabric.AccountService.AccountInfo.Account);
 
-                // The last one, from its own page: the service picker, and the tile counts nothing.
-                Assert.True(app.PumpUntil(() => AccountJobsTests.Tile.Count == 1));
+                // The last one, once her mailbox is shown, from its own page: the service picker,
+                // and the tile counts nothing.
+                var main = App.Locator.MainPageViewModel;
+                Assert.True(app.PumpUntil(() => AccountJobsTests.Tile.Count == 1 && !main.InProgress && main.Mails.Any(m => m.Subject == "Still unread") && App.Locator.ContactsViewModel.Account == first && !App.Locator.ContactsViewModel.InProgress));
                 PhoneHost.Run(() =>
                 {
                     Pick((AccountsPreferencePage)app.Page, prefs, first);
@@ -253,6 +255,9 @@ namespace Telderia.Tests
                 Assert.True(app.PumpUntil(() => app.Page is SelectServicePage));
                 Assert.Empty(App.Locator.ApiHandlersFabric.AccountService.Accounts);
                 Assert.Equal(0, AccountJobsTests.Tile.Count);
+                // Past the cache's write delay (5 s), nothing of hers is written back.
+                System.Threading.Thread.Sleep(6000);
+                Assert.False(IsolatedStorageFile.GetUserStoreForApplication().DirectoryExists(first));
             }
         }
 

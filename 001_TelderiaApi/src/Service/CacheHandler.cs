@@ -126,6 +126,7 @@ namespace Telderia.Api.Service
 		/// <param name="account">Учетная запись</param>
 		public void RemoveAccountData(string account)
 		{
+			this.FlushMemoryCacheData();
 			this.cache.DeleteFolder(account);
 		}
 

@@ -107,7 +107,7 @@ namespace DorvaTec.AccountProviders
 
     public class TeldeRiaAccountProvider : AccountProvider
     {
-        public TeldeRiaAccountProvider() : base(AccountProviderType.TeldeRia, "webpost.example", "alpha.example")
+        public TeldeRiaAccountProvider() : base(AccountProviderType.TeldeRia, "@webpost.example", "@alpha.example")
         {
         }
     }
@@ -121,21 +121,21 @@ namespace DorvaTec.AccountProviders
 
     public class RamblerAccountProvider : AccountProvider
     {
-        public RamblerAccountProvider() : base(AccountProviderType.Rambler, "rambler.ru", "lenta.ru", "ro.ru")
+        public RamblerAccountProvider() : base(AccountProviderType.Rambler, "@rambler.ru", "@lenta.ru", "@ro.ru")
         {
         }
     }
 
     public class YandexAccountProvider : AccountProvider
     {
-        public YandexAccountProvider() : base(AccountProviderType.Yandex, "yandex.ru", "ya.ru")
+        public YandexAccountProvider() : base(AccountProviderType.Yandex, "@yandex.ru", "@ya.ru")
         {
         }
     }
 
     public class GoogleAccountProvider : OAuth2AccountProvider
     {
-        public GoogleAccountProvider() : base(AccountProviderType.Google, "gmail.com", "googlemail.com")
+        public GoogleAccountProvider() : base(AccountProviderType.Google, "@gmail.com", "@googlemail.com")
         {
             AuthorizationUrl = "https://accounts.google.com/o/oauth2/auth";
             TokenUrl = "https://accounts.google.com/o/oauth2/token";
@@ -147,7 +147,7 @@ namespace DorvaTec.AccountProviders
 
     public class OutlookAccountProvider : OAuth2AccountProvider
     {
-        public OutlookAccountProvider() : this(AccountProviderType.Outlook, "outlook.com", "hotmail.com", "live.com")
+        public OutlookAccountProvider() : this(AccountProviderType.Outlook, "@outlook.com", "@hotmail.com", "@live.com")
         {
         }
 

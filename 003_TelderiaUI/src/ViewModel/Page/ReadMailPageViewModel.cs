@@ -489,7 +489,7 @@ namespace Telderia.UI.ViewModel.Page
                         // so paging keeps matching the main list.
                         if (_mainPageViewModel.SelectedFolder != null && _mainPageViewModel.SelectedFolder.Id.Equals(SelectedItem.Mail.FolderId))
                         {
-                            Mails = _mainPageViewModel.Mails.Select(x => new MailViewModel(new Mail { Id = x.Id, FolderId = x.FolderId }, _handlersFabric, _mainPageViewModel, _locator) { MailHeader = x }).ToList();
+                            Mails = _mainPageViewModel.Mails.Select(x => x.Id == id ? SelectedItem : new MailViewModel(new Mail { Id = x.Id, FolderId = x.FolderId }, _handlersFabric, _mainPageViewModel, _locator) { MailHeader = x }).ToList();
                         }
                         MailViewModel item = Mails.FirstOrDefault(x => x.Mail.Id == id);
                         Mail header = _mainPageViewModel.Mails.FirstOrDefault(x => x.Id.Equals(id));
