@@ -243,10 +243,16 @@ namespace Telderia.Tests
                 Assert.Null(_s.SessionOwner(secondCookie));
                 Assert.Equal(first, App.Locator.ApiHandlersFabric.AccountService.AccountInfo.Account);
 
-                // The last one, once her mailbox is shown, from its own page: the service picker,
-                // and the tile counts nothing.
+                // The last one, once her mailbox is shown and its loads and prefetch have ended and
+                // stay ended a moment (a reply still on its way would write into her folder again),
+                // from its own page: the service picker, and the tile counts nothing.
                 var main = App.Locator.MainPageViewModel;
-                Assert.True(app.PumpUntil(() => AccountJobsTests.Tile.Count == 1 && !main.InProgress && main.Mails.Any(m => m.Subject == "Still unread") && App.Locator.ContactsViewModel.Account == first && !App.Locator.ContactsViewModel.InProgress));
+                var prefetching = typeof(PrefetchService).GetField("_prefetcherLaunched", BindingFlags.NonPublic | BindingFlags.Static);
+                bool Idle() => AccountJobsTests.Tile.Count == 1 && !main.InProgress && main.Mails.Any(m => m.Subject == "Still unread") && App.Locator.ContactsViewModel.Account == first
+                    && !App.Locator.ContactsViewModel.InProgress && !(bool)prefetching.GetValue(null);
+                Assert.True(app.PumpUntil(Idle));
+                System.Threading.Thread.Sleep(1000);
+                Assert.True(app.PumpUntil(Idle));
                 PhoneHost.Run(() =>
                 {
                     Pick((AccountsPreferencePage)app.Page, prefs, first);
