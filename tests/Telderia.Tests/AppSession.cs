@@ -73,14 +73,14 @@ namespace Telderia.Tests
 
         /// <summary>
         /// The phone stops an ended app's background work; here that work is sent to a store folder
-        /// of its own, so the ended app and the next one don't open the same files at once.
+        /// of its own, so the ended apps and the next one don't open the same files at once.
         /// </summary>
         public static void EndApp()
         {
             PhoneHost.Run(() =>
             {
                 App.Locator.PrefetchService.StopPrefetcher();
-                App.Locator.ApiHandlersFabric.CacheHandler.SwitchAccount("ended-app");
+                App.Locator.ApiHandlersFabric.CacheHandler.SwitchAccount("ended-app-" + Guid.NewGuid().ToString("N"));
             });
         }
 

@@ -14,6 +14,10 @@ namespace Telderia.UI.Services
             if (result.Result == CallbackResults.NoAuth)
             {
                 var account = App.Locator.ApiHandlersFabric.AccountService.AccountInfo;
+                // Requests that lose the session together each end here; the first one has
+                // already dropped the account and opened the login page.
+                if (account == null)
+                    return true;
                 account.AccountStatus = AccountStatus.SessionExpired;
                 App.Locator.ApiHandlersFabric.AccountService.RemoveAccount(account.Account);
                 PageNavigationHelper.ShowLoginPage1(account.AccountAccountProviderType, account.Account, PageNavigationHelper.NavigateMethod.Navigate);
