@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using DorvaTec.AccountProviders;
 using Microsoft.Phone.Controls;
-using Telderia.Api;
 using Telderia.Api.Network;
 using Telderia.Example;
 using Telderia.Model;
@@ -47,13 +46,13 @@ namespace Telderia.Tests
                 if (!provider.ProviderDomains.Any(email.Contains)) provider = new OtherAccountProvider();
                 var result = provider.Login(new ProfileInfo { Account = email, Password = password }).WaitFor(Timeout);
                 Assert.Equal(CallbackResults.Successful, result.Result);
-                var accountService = new ApiHandlersFabric("mobmail wp8 2.1").AccountService;
+                // Stored as the sign-in stores it, with its default settings, which the start's
+                // push subscription reads.
+                var locator = new ViewModelLocator();
+                var accountService = locator.ApiHandlersFabric.AccountService;
                 accountService.AddAccount(result.ResultObject);
                 accountService.SaveLastEmail(email);
-                // The sign-in stores the account's default settings, which the start's push
-                // subscription reads.
-                var locator = new ViewModelLocator();
-                locator.ApiHandlersFabric.AccountService.AccountInfo = result.ResultObject;
+                accountService.AccountInfo = result.ResultObject;
                 locator.TryCreateDefaultPreference();
             }
             var session = new AppSession(standIn);
