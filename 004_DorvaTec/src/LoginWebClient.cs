@@ -189,16 +189,24 @@ namespace DorvaTec
                 r.BeginGetResponse(asyncresponse =>
                 {
                     var rs = (HttpWebRequest)asyncresponse.AsyncState;
-                    using (var response = (HttpWebResponse)rs.EndGetResponse(asyncresponse))
+                    try
                     {
-                        string ss;
-                        // The task completes only when the response has a header collection. A
-                        // missing X-Auth-URI header completes it with null.
-                        if (response.Headers != null)
+                        using (var response = (HttpWebResponse)rs.EndGetResponse(asyncresponse))
                         {
-                            ss = response.Headers["X-Auth-URI"];
-                            tcs.SetResult(ss);
+                            string ss;
+                            // The task completes only when the response has a header collection. A
+                            // missing X-Auth-URI header completes it with null.
+                            if (response.Headers != null)
+                            {
+                                ss = response.Headers["X-Auth-URI"];
+                                tcs.SetResult(ss);
+                            }
                         }
+                    }
+                    catch (WebException)
+                    {
+                        // An error status or a failed connection completes it with null too.
+                        tcs.SetResult(null);
                     }
                 }, r);
             }, request);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using Telderia.Api.Parameters;
 using Telderia.Api.Service;
 using Telderia.Model;
@@ -161,13 +162,17 @@ namespace Telderia.Tests
         [Fact]
         public void BinarySerializerRoundTripsAndRejectsAnotherType()
         {
-            var draft = new LocalDraft { SendType = SendType.Forward, Mail = new Mail { Id = "1", Unread = 1, DateFull = 5L, Attachments = new List<Attach> { new Attach { FileName = "x" } } } };
+            var draft = new LocalDraft { SendType = SendType.Forward, Mail = new Mail { Id = "1", Unread = 1, DateFull = 5L, Attachments = new List<Attach> { new Attach { FileName = "x" }, null } } };
             var data = BinarySerializer.Serialize(draft);
 
             var read = BinarySerializer.Deserialize<LocalDraft>(data);
             Assert.Equal(SendType.Forward, read.SendType);
             Assert.Equal(1, read.Mail.Unread);
-            Assert.Equal("x", read.Mail.Attachments.Single().FileName);
+            Assert.Equal("x", read.Mail.Attachments[0].FileName);
+            Assert.Null(read.Mail.Attachments[1]);
+            // Data of an older shape, with a property the type no longer has, is still read.
+            var older = Encoding.Latin1.GetBytes(Encoding.Latin1.GetString(data).Replace("FileName", "OldField"));
+            Assert.Null(BinarySerializer.Deserialize<LocalDraft>(older).Mail.Attachments[0].FileName);
             Assert.Throws<InvalidCastException>(() => BinarySerializer.Deserialize<Folder>(data));
             data[0] = 2;
             Assert.Null(BinarySerializer.Deserialize<LocalDraft>(data));

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using DorvaTec;
@@ -41,6 +42,17 @@ namespace Telderia.Tests
             Assert.True(read.ResultObject);
             Assert.False(_s.Message("renew@alpha.example", "Still here").Unread);
             Assert.Equal("renew@alpha.example", _s.SessionOwner(_s.Api.AccountService.AccountInfo.Tokens.CookieToken));
+        }
+
+        [Fact]
+        public async Task AnErrorStatusFromTheTokenHostGivesNoLoginUri()
+        {
+            var info = new ProfileInfo { Account = "ui-acct-oauth@gmail.com", GoogleToken = new GoogleToken { RefreshToken = "r" } };
+
+            var uri = await Wait.For(new LoginWebClient().GetAuthUri("https://aj.postbox.example/no-such-path", info,
+                OAuth2AccountProvider.ClientId, OAuth2AccountProvider.ClientSecret, new List<string>(), OAuth2AccountProvider.RedirectUrl));
+
+            Assert.Null(uri);
         }
 
         [Fact]

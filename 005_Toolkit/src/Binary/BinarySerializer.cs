@@ -15,9 +15,10 @@ namespace Toolkit.Binary
     {
         /// <summary>
         /// The byte value of each member is its position and is written to the stream as a tag, so
-        /// reordering or inserting members changes the meaning of stored data.
+        /// reordering or inserting members changes the meaning of stored data; TypeNull (a null
+        /// list item) is added last.
         /// </summary>
-        private enum BinarySerializeType { TypeObject, TypeList, TypeDictionary, TypeString, TypeBool, TypeInt, TypeLong }
+        private enum BinarySerializeType { TypeObject, TypeList, TypeDictionary, TypeString, TypeBool, TypeInt, TypeLong, TypeNull }
 
         public static byte[] Serialize(object obj)
         {
@@ -34,6 +35,12 @@ namespace Toolkit.Binary
 
         private static void SerializeType(StreamBinaryWriter binWriter, Object obj)
         {
+            if (obj == null)
+            {
+                binWriter.Write((byte)BinarySerializeType.TypeNull);
+                return;
+            }
+
             var type = obj.GetType();
             // Lists are checked before the scalar types, so a list of any element type becomes a
             // count followed by each item, each with its own tag.
@@ -168,8 +175,13 @@ namespace Toolkit.Binary
                         {
                             var propName = binReader.ReadString();
                             // Looked up by name at read time, so a property written by an older
-                            // shape that no longer exists makes prop null.
+                            // shape that no longer exists makes prop null; its value is skipped.
                             var prop = type.GetProperty(propName);
+                            if (prop == null)
+                            {
+                                SkipType(binReader);
+                                continue;
+                            }
                             var propValue = DeserializeType(binReader, prop.PropertyType);
                             prop.SetValue(obj, propValue, null);
                         }
@@ -254,6 +266,47 @@ namespace Toolkit.Binary
                         throw new InvalidCastException();
                     }
 
+                case BinarySerializeType.TypeNull:
+                    return null;
+
+                default:
+                    throw new InvalidCastException();
+            }
+        }
+
+        /// <summary>Reads past one stored value without making it.</summary>
+        private static void SkipType(StreamBinaryReader binReader)
+        {
+            switch ((BinarySerializeType)binReader.ReadByte())
+            {
+                case BinarySerializeType.TypeObject:
+                    binReader.ReadString();
+                    for (int i = binReader.ReadInt(); i > 0; i--)
+                    {
+                        binReader.ReadString();
+                        SkipType(binReader);
+                    }
+                    break;
+                case BinarySerializeType.TypeList:
+                    for (int i = binReader.ReadInt(); i > 0; i--)
+                    {
+                        SkipType(binReader);
+                    }
+                    break;
+                case BinarySerializeType.TypeString:
+                    binReader.ReadString();
+                    break;
+                case BinarySerializeType.TypeBool:
+                    binReader.ReadBool();
+                    break;
+                case BinarySerializeType.TypeInt:
+                    binReader.ReadInt();
+                    break;
+                case BinarySerializeType.TypeLong:
+                    binReader.ReadLong();
+                    break;
+                case BinarySerializeType.TypeNull:
+                    break;
                 default:
                     throw new InvalidCastException();
             }

@@ -72,10 +72,11 @@ namespace Toolkit.UI.Behaviors {
                 if (button != null) {
                     appBar.Buttons.Remove(button);
 
-                    // Removing frees a slot, so the oldest queued button takes it.
-                    if (ButtonsToAdd.Count > 0) {
-                        appBar.Buttons.Add(ButtonsToAdd.First());
-                        ButtonsToAdd.RemoveAt(0);
+                    // Removing frees a slot, so the oldest button queued for this bar takes it.
+                    var queued = ButtonsToAdd.FirstOrDefault(x => x.Item1 == appBar);
+                    if (queued != null) {
+                        appBar.Buttons.Add(queued.Item2);
+                        ButtonsToAdd.Remove(queued);
                     }
                 }
             }
@@ -101,7 +102,17 @@ namespace Toolkit.UI.Behaviors {
                 return;
             }
 
-            var button = controller.AssociatedObject.ApplicationBar.Buttons.Cast<ApplicationBarIconButton>().FirstOrDefault(x => x.Text == controller.Text);
+            var appBar = controller.AssociatedObject.ApplicationBar;
+
+            // If it exist an external appBar, this is the one use
+            if (!string.IsNullOrEmpty(controller.AppBarKey)) {
+                var externalAppBar = ((FrameworkElement)controller.AssociatedObject).Resources[controller.AppBarKey] as ApplicationBar;
+                if (externalAppBar != null) {
+                    appBar = externalAppBar;
+                }
+            }
+
+            var button = appBar.Buttons.Cast<ApplicationBarIconButton>().FirstOrDefault(x => x.Text == controller.Text);
 
             if (button != null) {
                 button.IsEnabled = (bool)e.NewValue;
@@ -153,9 +164,10 @@ namespace Toolkit.UI.Behaviors {
         }
 
         /// <summary>
-        /// Static, so this queue is shared by every controller on every page.
+        /// Static, so this queue is shared by every controller on every page; each button is queued
+        /// with the bar it waits for.
         /// </summary>
-        private static List<ApplicationBarIconButton> ButtonsToAdd = new List<ApplicationBarIconButton>();
+        private static List<Tuple<IApplicationBar, ApplicationBarIconButton>> ButtonsToAdd = new List<Tuple<IApplicationBar, ApplicationBarIconButton>>();
 
         private static void CreateButtonInApplicationBar(ApplicationBarController controller) {
             var appBar = controller.AssociatedObject.ApplicationBar;
@@ -192,8 +204,8 @@ namespace Toolkit.UI.Behaviors {
 
             // This inserts at Index: buttons from Index onward are removed, the new one is added,
             // then they are re-added. For example, [A,B,C] with Index 1 becomes [A,new,B,C]. An
-            // Index at or past Count just appends.
-            if (controller.Index != -1) {
+            // Index at or past Count just appends. A full bar queues it as below.
+            if (controller.Index != -1 && appBar.Buttons.Count < 4) {
                 var tempButtons = new List<ApplicationBarIconButton>();
 
                 for (int i = controller.Index; i < appBar.Buttons.Count; i++) {
@@ -210,7 +222,7 @@ namespace Toolkit.UI.Behaviors {
                     appBar.Buttons.Add(button);
                 }
                 else {
-                    ButtonsToAdd.Add(button);
+                    ButtonsToAdd.Add(Tuple.Create(appBar, button));
                 }
             }
         }
