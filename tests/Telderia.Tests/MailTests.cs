@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Telderia.Api.Callbacks;
 using Telderia.Api.Network;
@@ -24,6 +25,28 @@ namespace Telderia.Tests
                 new SearchParameters { Tokens = account.Tokens, Query = "budget", Folder = new Folder { Id = "950" } }, cb));
 
             Assert.Equal(CallbackResults.Canceled, inSpam.Result);
+        }
+
+        [Fact]
+        public async Task ALockedFolderListsNothingAndTellsAtOnceThatItsCacheIsSaved()
+        {
+            var account = await _s.SignIn("ui-list-locked@alpha.example");
+
+            var locked = await Wait.For<MailListCallback>(cb => _s.Api.MailListGetter.GetMailHeaderListAsync(RequestContext.InternalPrefetcher,
+                new GetMailListParameters { Source = DataSource.ServerOnly, Tokens = account.Tokens, Folder = new Folder { Id = "1" }, UpdateMsgs = true }, cb));
+
+            Assert.Equal(FolderLockStatus.Locked, locked.ResultObject.Parameters.Folder.LockedStatus);
+            Assert.Empty(locked.ResultObject.Mails);
+            Assert.True(locked.ResultObject.CacheSaveDoneEvent.WaitOne(AppSession.Timeout));
+        }
+
+        [Fact]
+        public void AnAvatarSourceForNoOrSeveralAddressesIsThePlaceholder()
+        {
+            var getter = _s.Api.AvatarGetter;
+
+            Assert.Equal("/Images/no_avatar90x90.png", getter.GetAvatarImageSource(new List<string>()));
+            Assert.Equal("/Images/no_avatar90x90.png", getter.GetAvatarImageSource(new List<string> { "a@alpha.example", "b@alpha.example" }));
         }
     }
 }

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Telderia.Tests
 {
-    /// <summary>Error paths of sign-up and push subscriptions that no job test reaches.</summary>
+    /// <summary>Error paths of sign-up, push subscriptions and logging out that no job test reaches.</summary>
     [Collection("stand-in")]
     public class SendTests
     {
@@ -54,6 +54,25 @@ namespace Telderia.Tests
 
             Assert.Equal(CallbackResults.ServerError, result.Result);
             Assert.Empty(_s.State(s => s.PushSubscriptions.FindAll(p => p.Account == "push@alpha.example")));
+        }
+
+        [Fact]
+        public async Task AnUnsubscribeTheServiceRefusesIsAServerError()
+        {
+            var refused = await Wait.For<string>(cb => _s.Api.PushNotificationSubscriber.UnsubscribeByEmail(RequestContext.Internal, "", cb));
+
+            Assert.Equal(CallbackResults.ServerError, refused.Result);
+            Assert.Equal("account is required", refused.ResultObject);
+        }
+
+        [Fact]
+        public async Task LoggingOutNoCookiesAnswersAtOnceThatNoneFailed()
+        {
+            var failed = new TaskCompletionSource<List<string>>();
+
+            _s.Api.LogoutSender.DeleteCookies(RequestContext.Internal, new List<string>(), failed.SetResult);
+
+            Assert.Null(await Wait.For(failed.Task));
         }
     }
 }

@@ -134,14 +134,14 @@ namespace Telderia.Api.Getters
             switch (addresseeList.Count)
             {
                 case 0:
-                    return DefaultAvatarUri.AbsolutePath;
+                    return DefaultAvatarUri.OriginalString;
                 case 1:
                     {
                         return GetAvatarSource(addresseeList[0].ExtractEmail().ToLower(),
                                                   addresseeList[0].ExtractNick(true));
                     }
                 default:
-                    return DefaultAvatarUri.AbsolutePath;
+                    return DefaultAvatarUri.OriginalString;
             }
         }
 
@@ -166,6 +166,9 @@ namespace Telderia.Api.Getters
                 lock (Loadpool)
                 {
                     Loadpool.Dequeue();
+                    // Ends under the lock once the queue is empty, so a getter enqueued after
+                    // this starts a loop of its own instead of joining this one.
+                    if (!Loadpool.Any()) break;
                 }
             }
         }
@@ -316,7 +319,9 @@ namespace Telderia.Api.Getters
                     }
                     catch (Exception)
                     {
+                        // No response callback will run, so nothing is left to wait for.
                         data = null;
+                        mre.Set();
                     }
                     mre.WaitOne();
                 });

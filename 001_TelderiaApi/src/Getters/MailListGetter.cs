@@ -69,7 +69,8 @@ namespace Telderia.Api.Getters
 						var newApiResult = new MailListCallback();
 
 						// Handed to the caller and set only after the background cache save
-						// finishes. In the locked-folder branch nothing ever sets it.
+						// finishes. The locked-folder branch saves nothing in the background and
+						// sets it at once.
 						var cacheSaveDoneEvent = new System.Threading.AutoResetEvent(false);
 
 						var jsonReply = response.ResultObject as Newtonsoft.Json.Linq.JArray;
@@ -170,6 +171,7 @@ namespace Telderia.Api.Getters
 							newApiResult.Folders.First().Name = parameters.Folder.Name;
 							// The requested folder is locked; when it opens, it keeps its own status.
 							parameters.Folder.LockedStatus = locked_folder.LockedStatus;
+							cacheSaveDoneEvent.Set();
 						}
 
 						newApiResult.Parameters = parameters;

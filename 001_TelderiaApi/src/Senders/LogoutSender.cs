@@ -41,10 +41,12 @@ namespace Telderia.Api.Senders
         public void DeleteCookies(RequestContext context, List<string> cookies, Action<List<string>> callback)
         {
             _callbackResult = callback;
-            // An empty list makes the Dequeue below throw, because only a null queue is guarded
-            // against.
             _cookiesForDelete = new Queue<string>(cookies);
-            DeleteCookie(context);
+            // An empty list has nothing to log out, so the callback is told at once.
+            if (_cookiesForDelete.Any())
+                DeleteCookie(context);
+            else if (callback != null)
+                callback.Invoke(unDeleteCookies);
         }
 
         public void LogoutFromLockFolder(RequestContext context, AccountInfo account, string folderId, Action<CallbackResult<bool>> callback)

@@ -72,24 +72,23 @@ namespace Telderia.Api.Senders
         }
 
         /// <summary>
-        /// Removes all push registrations for one account. The body is form data, not JSON, and the
-        /// email is inserted without URL encoding.
+        /// Removes all push registrations for one account. The body is form data, not JSON, with the
+        /// email URL-encoded.
         /// </summary>
         public void UnsubscribeByEmail(RequestContext context, string email, Action<CallbackResult<string>> callback)
         {
             const string url = @"https://push.service.example/ss/unsubscribe_by_account";
 
             var client = WebClientFabric.GetWebClient(WebClientFabric.RequestType.PushSubscribe, context, url, null, "", "");
-            var data = string.Format("account={0}", email);
+            var data = string.Format("account={0}", System.Net.HttpUtility.UrlEncode(email));
             client.ProcessUploadStringAsync("POST", data, response =>
             {
                 string resultObject;
                 if (response.Result == CallbackResults.Successful && (resultObject = response.ResultObject as string) != null)
                 {
                     var subscriptionResult = JsonConvert.DeserializeObject<PushSubscriptionResult>(resultObject);
-                    // Both branches return the transport result with the service message, so a
-                    // nonzero error code does not reach the caller as a failure result. Callers
-                    // have to inspect the message.
+                    // Both branches pass on the service message. As for subscribing, only error
+                    // code 0 counts as done, and any other code becomes ServerError.
                     if (subscriptionResult.Error.Code == 0)
                     {
                         callback(new CallbackResult<string>
@@ -101,7 +100,7 @@ namespace Telderia.Api.Senders
                     }
                     callback(new CallbackResult<string>
                     {
-                        Result = response.Result,
+                        Result = CallbackResults.ServerError,
                         ResultObject = subscriptionResult.Error.Message
                     });
                 }
