@@ -57,8 +57,8 @@ namespace Telderia.Api.Getters
                     if (re.Result == CallbackResults.Successful)
                     {
                         var responseArray = response.ResultObject as JArray;
-                        // Contacts sit at index 2 of the reply array; a shorter array leaves a
-                        // Successful result with no ResultObject.
+                        // Contacts sit at index 2 of the reply array; a shorter array is
+                        // reported as Failed.
                         if (responseArray != null && responseArray.Count > 2)
                         {
                             ContactsCallback cc = responseArray[2].ToObject<ContactsCallback>();
@@ -72,6 +72,10 @@ namespace Telderia.Api.Getters
                             
                             re.Result = CallbackResults.Successful;
                             re.ResultObject = cc;
+                        }
+                        else
+                        {
+                            re.Result = CallbackResults.Failed;
                         }
                     }
                     contactCallback(re);

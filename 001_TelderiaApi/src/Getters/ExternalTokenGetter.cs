@@ -47,11 +47,11 @@ namespace Telderia.Api.Getters
                     var requestParameters2 = string.Format("access_token={0}&client_id={1}", accessToken, ClientId);
                     webClient2.ProcessUploadStringAsync("POST", requestParameters2, response2 =>
                     {
-                        // Starts from the first call's status, which is Successful here; the
-                        // second call's status is used only to decide whether to read the link.
+                        // The second call's status is the result: a failed link request is not
+                        // reported as Successful.
                         var cr = new CallbackResult<ExternalTokenCallback>
                         {
-                            Result = response1.Result,
+                            Result = response2.Result,
                             ResultObject = new ExternalTokenCallback()
                         };
                         if (response2.Result == CallbackResults.Successful)

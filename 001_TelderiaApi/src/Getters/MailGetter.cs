@@ -79,10 +79,11 @@ namespace Telderia.Api.Getters
 							return;
 						}
 
-						// For a "NoMSG" reply the method returns without ever invoking the
-						// callback.
+						// A "NoMSG" reply, a mail the server no longer has, is reported as Failed.
 						if (firstLetter[0].ToString().Contains("\"NoMSG\": \"1\""))
 						{
+							newApiResult.Result = CallbackResults.Failed;
+							callback.Invoke(newApiResult);
 							return;
 						}
 						

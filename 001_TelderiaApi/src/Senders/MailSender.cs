@@ -25,7 +25,9 @@ namespace Telderia.Api.Senders
                 sendMailCallback(new CallbackResult<string> { Result = CallbackResults.NoNetwork });
                 return;
             }
-            if (parameters.Mail.Attachments == null || parameters.Mail.Attachments.Count == 0)
+            // A mail whose every attachment was removed still goes through the removals below.
+            if ((parameters.Mail.Attachments == null || parameters.Mail.Attachments.Count == 0)
+                && (parameters.IndexesAttachToRemove == null || parameters.IndexesAttachToRemove.Count == 0))
             {
                 SendMailAsyncWithoutAttaches(context, parameters, sendMailCallback);
                 return;
@@ -96,8 +98,17 @@ namespace Telderia.Api.Senders
                 multipartFromDataItems.Read(byteResult, 0, byteResult.Length);
             }
 
-            // The upload result is ignored. The message is sent even if the upload failed.
-            webClient.ProcessUploadStringAsync("POST", byteResult, response =>SendMailAsyncWithoutAttaches(context, parameters, sendMailCallback), TypeResults.String);
+            // The message is sent only after the upload succeeded; a failed upload ends the send
+            // with its result.
+            webClient.ProcessUploadStringAsync("POST", byteResult, response =>
+            {
+                if (response.Result != CallbackResults.Successful)
+                {
+                    sendMailCallback.Invoke(new CallbackResult<string> { Result = response.Result });
+                    return;
+                }
+                SendMailAsyncWithoutAttaches(context, parameters, sendMailCallback);
+            }, TypeResults.String);
         }
 
         private void SendMailAsyncWithoutAttaches(RequestContext context, SendMailParameters parameters, Action<CallbackResult<string>> sendMailCallback)
@@ -212,9 +223,11 @@ namespace Telderia.Api.Senders
                                           response =>
                                               {
                                                   var content = response.ResultObject as JArray;
-                                                  if (content == null)
+                                                  // A reply without the message at index 2 ends the
+                                                  // send as failed.
+                                                  if (content == null || content.Count < 3)
                                                   {
-                                                      sendMailCallback.Invoke(new CallbackResult<string>() { Result = response.Result });
+                                                      sendMailCallback.Invoke(new CallbackResult<string>() { Result = response.Result == CallbackResults.Successful ? CallbackResults.Failed : response.Result });
                                                       return;
                                                   }
                                                   // Index 2 holds the message whose attachment list
