@@ -28,23 +28,30 @@ namespace Telderia.Api.Getters
 
 					if (apiResult.Result == CallbackResults.Successful)
 					{
-						// Each "&" becomes "+" so the reply parses as XML with no entity errors.
-						// The image link later gets "&" back.
-						var parsedXml = XDocument.Load(XmlReader.Create(new StringReader(xml.Replace("&", "+")), new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore }));
+						try
+						{
+							// Each "&" becomes "+" so the reply parses as XML with no entity errors.
+							// The image link later gets "&" back.
+							var parsedXml = XDocument.Load(XmlReader.Create(new StringReader(xml.Replace("&", "+")), new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore }));
 
-						var result = parsedXml.Root.Elements().ToList();
+							var result = parsedXml.Root.Elements().ToList();
 
-						// The value is taken from the last attribute of the first three root
-						// children, in order: id, image link, image id. A reply with fewer
-						// children throws here.
-						var captchaTokens = new CaptchaTokens
-												{
-													Id = result[0].Attributes().Last().Value,
-													ImageLink = new Uri(string.Format("https://signup.example/cgi-bin/{0}", result[1].Attributes().Last().Value.Replace("+", "&")), UriKind.Absolute),
-													ImageId = result[2].Attributes().Last().Value
-												};
+							// The value is taken from the last attribute of the first three root
+							// children, in order: id, image link, image id.
+							var captchaTokens = new CaptchaTokens
+													{
+														Id = result[0].Attributes().Last().Value,
+														ImageLink = new Uri(string.Format("https://signup.example/cgi-bin/{0}", result[1].Attributes().Last().Value.Replace("+", "&")), UriKind.Absolute),
+														ImageId = result[2].Attributes().Last().Value
+													};
 
-						apiResult.ResultObject = captchaTokens;
+							apiResult.ResultObject = captchaTokens;
+						}
+						catch (Exception)
+						{
+							// An empty body, a body that is not XML, or fewer than three children.
+							apiResult.Result = CallbackResults.ServerError;
+						}
 					}
 
 					signUpCallback.Invoke(apiResult);
