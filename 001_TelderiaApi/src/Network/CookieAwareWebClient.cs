@@ -271,8 +271,11 @@ namespace Telderia.Api.Network
                                         // are checked after parsing.
                                         if (IsNoAuthResponse(typeResult, result))
                                         {
-                                            if (RenewAuth != null)
+                                            // The login is renewed once per call; a call still refused
+                                            // after that ends with NoAuth.
+                                            if (RenewAuth != null && !_isattempt)
                                             {
+                                                _isattempt = true;
                                                 RenewAuth(_context, (mpop, signTokens) =>
                                                 {
                                                     // The new Mpop cookie is saved before retrying so
@@ -285,10 +288,10 @@ namespace Telderia.Api.Network
                                                     }
 
                                                     var uriString = request.RequestUri.AbsoluteUri;
-                                                    // Cuts the last character of the old URI before new
-                                                    // sign tokens are added; it assumes the old tokens
-                                                    // end in a way this handles.
-                                                    uriString = uriString.Remove(uriString.Length - 1);
+                                                    // The old sign tokens, added last, are cut off before
+                                                    // the new ones are added.
+                                                    if (_signTokenType != SignTokenType.None)
+                                                        uriString = uriString.Remove(uriString.LastIndexOf("&form_token=", StringComparison.Ordinal));
                                                     switch (_signTokenType)
                                                     {
                                                         case SignTokenType.Sentmsg:
@@ -309,12 +312,12 @@ namespace Telderia.Api.Network
                                                     string.Format("&form_token={0}&form_sign={1}", _formToken,
                                                         _formSign));
                                             // An HttpWebRequest cannot be reused, so a fresh one
-                                            // is built for the retry.
+                                            // is built for the retry, with the caller's headers.
                                             WrappedWebRequest = WebRequest.CreateHttp(uriString);
+                                            Headers = request.Headers;
+                                            ContentType = request.ContentType;
 
-                                                    // Retries with the same method, body and callback;
-                                                    // if the server still reports NoAuth, this renews
-                                                    // the login again.
+                                                    // Retries with the same method, body and callback.
                                                     ProcessUploadStringAsync(request.Method, content, callback, typeResult);
 												}, () =>
                                                 {
@@ -330,7 +333,7 @@ namespace Telderia.Api.Network
                                             }
                                             else
                                             {
-                                                successResult.Result = CallbackResults.Successful;
+                                                successResult.Result = CallbackResults.NoAuth;
                                                 successResult.ResultObject = result;
                                                 callback.Invoke(successResult);
                                             }
