@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Windows;
 using Microsoft.Phone.Controls;
 using Telderia.Example;
+using Telderia.Model;
 using Telderia.UI.View.Controls;
+using Telderia.UI.ViewModel;
 using Telderia.UI.ViewModel.Page;
 using Xunit;
 
@@ -65,6 +68,24 @@ namespace Telderia.Tests
             var main = Shown<MainPageViewModel>(frame);
             Assert.Equal("start@alpha.example", PhoneHost.Run(() => main.CurrentAccount.Account));
             Assert.True(PhoneHost.PumpUntil(() => main.Mails.Any(m => m.Subject == "Welcome to Telderia"), Timeout));
+        }
+
+        [Fact]
+        public void TheAccountOfTheSingleAccountVersionIsMovedIntoTheListWithItsSettingsAndKeepsTheOthers()
+        {
+            var store = IsolatedStorageSettings.ApplicationSettings;
+            store[typeof(AccountInfo).FullName] = new AccountInfo { Account = "old@alpha.example" };
+            store[typeof(PreferenceInfo).FullName] = new PreferenceInfo { IsNotificationEnabled = false };
+            store["preferences"] = new List<PreferenceInfo> { new PreferenceInfo { AccountName = "other@alpha.example", IsNotificationEnabled = false } };
+            store.Save();
+            Assert.True(new ViewModelLocator().ApiHandlersFabric.AccountService.IfAccountExist());
+
+            // The app ends; its next start reads what was stored.
+            PhoneHost.ReloadSettings();
+            var accounts = new ViewModelLocator().ApiHandlersFabric.AccountService;
+            Assert.Equal("old@alpha.example", accounts.Accounts.Single().Account);
+            Assert.False(accounts.GetPreferences("old@alpha.example").IsNotificationEnabled);
+            Assert.False(accounts.GetPreferences("other@alpha.example").IsNotificationEnabled);
         }
     }
 }

@@ -207,14 +207,16 @@ namespace Telderia.Api.Service
 
                
                     AccountInfo = info;
-                // The list itself is not written here. It reaches storage only when a later
-                // AddAccount, RemoveAccount or similar call persists it.
+                // The list is written before the single-account entry is deleted.
+                _accountsSetting.SetSettings(Accounts);
                 _accountSetting.Remove();
                 if (_preferenceSetting.IsExist)
                 {
-                    // The preference list may not have been loaded yet. In that case this starts a
-                    // new list that does not include stored preferences, and that list is then
-                    // written over them.
+                    // The preference list may not have been loaded yet; the stored one is read first.
+                    if (PreferenceInfos == null && _preferenceListSetting.IsExist)
+                    {
+                        PreferenceInfos = _preferenceListSetting.GetSettings();
+                    }
                     if( PreferenceInfos == null)
                     {
                         PreferenceInfos = new List<PreferenceInfo>();
@@ -405,7 +407,7 @@ namespace Telderia.Api.Service
         }
 
         /// <summary>
-        /// Only the lazy load happens under the lock. The removal and the write run outside it.
+        /// The lazy load, the removal and the write all happen under the lock.
         /// </summary>
         public void RemovePrefernces(string accountName)
         {
@@ -419,15 +421,14 @@ namespace Telderia.Api.Service
                 {
                     PreferenceInfos = new List<PreferenceInfo>();
                 }
-            }
-            if (PreferenceInfos.Any(x => x.AccountName.Equals(accountName)))
-            {
-                PreferenceInfos.Remove(PreferenceInfos.SingleOrDefault(x => x.AccountName.Equals(accountName)));
-            }
+                if (PreferenceInfos.Any(x => x.AccountName.Equals(accountName)))
+                {
+                    PreferenceInfos.Remove(PreferenceInfos.SingleOrDefault(x => x.AccountName.Equals(accountName)));
+                }
 
-            _preferenceListSetting.SetSettings(PreferenceInfos);
-            SaveSettings();
-
+                _preferenceListSetting.SetSettings(PreferenceInfos);
+                SaveSettings();
+            }
         } 
         #endregion
 
