@@ -93,6 +93,14 @@ namespace Telderia.Tests
         }
 
         [Fact]
+        public void TheTileCounterIsZeroUntilOneIsSaved()
+        {
+            Assert.Equal(0, _cache.GetTileCounter());
+            _cache.SaveTileCounter(3);
+            Assert.Equal(3, _cache.GetTileCounter());
+        }
+
+        [Fact]
         public void FullMailKeepsBodyAndAttachmentsAndDeleteRemovesIt()
         {
             var mail = new Mail

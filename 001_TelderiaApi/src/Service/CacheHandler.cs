@@ -180,15 +180,18 @@ namespace Telderia.Api.Service
 			try
 			{
 				List<Mail> inCache = this.GetMailHeaderList(toSave.FolderId) ?? new List<Mail>();
-				// A header with the same Id is replaced rather than duplicated, so saving the same
-				// mail twice keeps one entry.
-				Mail mailToRemove = inCache.FirstOrDefault(x => x.Id == toSave.Id);
-				if (mailToRemove != null)
+				lock (this.SyncKnight)
 				{
-					inCache.Remove(mailToRemove);
-				}
+					// A header with the same Id is replaced rather than duplicated, so saving the
+					// same mail twice keeps one entry.
+					Mail mailToRemove = inCache.FirstOrDefault(x => x.Id == toSave.Id);
+					if (mailToRemove != null)
+					{
+						inCache.Remove(mailToRemove);
+					}
 
-				inCache.Add(toSave);
+					inCache.Add(toSave);
+				}
 				this.PutMailHeaderList(inCache, toSave.FolderId);
 
 				// эвент при добавленном письме в список
@@ -240,7 +243,7 @@ namespace Telderia.Api.Service
 			}
 
 			// The file is read outside the lock, so two callers for the same uncached folder can
-			// both read it; the later assignment below replaces the first list in memory.
+			// both read it; the list stored first is kept and handed to both.
 			var data = this.cache.GetFile(string.Format(@"mailList_folder{0}.bin", folderid));
 			var list = new List<Mail>();
 			if (data != null)
@@ -292,6 +295,11 @@ namespace Telderia.Api.Service
 			{
 				// The list is stored in memory so later reads and SaveMailToList edit this same
 				// instance, which is what PutMailHeaderList later writes out.
+				if (this.memcacheHeaderList.ContainsKey(folderid))
+				{
+					return this.memcacheHeaderList[folderid];
+				}
+
 				this.memcacheHeaderList[folderid] = list;
 			}
 
@@ -334,19 +342,25 @@ namespace Telderia.Api.Service
 				any = this.writeFoldersList.Any();
 			}
 
-			// Each pass writes one queued folder and removes it only after the write, so folders
-			// queued during the loop are also written before it ends.
+			// Each pass takes one queued folder and a copy of its list under the lock and unqueues
+			// it, so a change made during the write queues it again and the loop writes it too.
 			while (any)
 			{
-				var mailHeadersFolder = this.writeFoldersList.First();
-				// If a queued folder has no list in memory, the loop stops here, leaving it and
-				// any later folders queued and the timer in place.
-				if (!this.memcacheHeaderList.ContainsKey(mailHeadersFolder))
+				string mailHeadersFolder;
+				List<Mail> inCache;
+				lock (this.SyncKnight)
 				{
-					return;
-				}
+					mailHeadersFolder = this.writeFoldersList.First();
+					// If a queued folder has no list in memory, the loop stops here, leaving it and
+					// any later folders queued and the timer in place.
+					if (!this.memcacheHeaderList.ContainsKey(mailHeadersFolder))
+					{
+						return;
+					}
 
-				var inCache = this.memcacheHeaderList[mailHeadersFolder];
+					inCache = this.memcacheHeaderList[mailHeadersFolder].ToList();
+					this.writeFoldersList.Remove(mailHeadersFolder);
+				}
 				try
 				{
 					using (var localStream = new MemoryStream())
@@ -391,7 +405,6 @@ namespace Telderia.Api.Service
 
 				lock (this.SyncKnight)
 				{
-					this.writeFoldersList.Remove(mailHeadersFolder);
 					any = this.writeFoldersList.Any();
 				}
 			}
@@ -569,10 +582,14 @@ namespace Telderia.Api.Service
 		public void DeleteMail(Mail mailToDelete)
 		{
 			List<Mail> inCache = this.GetMailHeaderList(mailToDelete.FolderId) ?? new List<Mail>();
-			Mail header = inCache.FirstOrDefault(x => x.Id == mailToDelete.Id);
-			if (header != null)
+			Mail header;
+			lock (this.SyncKnight)
 			{
-				inCache.Remove(header);
+				header = inCache.FirstOrDefault(x => x.Id == mailToDelete.Id);
+				if (header != null)
+				{
+					inCache.Remove(header);
+				}
 			}
 
 			this.PutMailHeaderList(inCache, mailToDelete.FolderId);
@@ -1017,9 +1034,8 @@ namespace Telderia.Api.Service
 		/// <returns>Значение счётчика</returns>
 		public int GetTileCounter()
 		{
-			// The stored value is cast straight to int, so a missing counter fails here rather
-			// than returning 0.
-			return (int)this.cache.GetOne<object>(TileCounter, false);
+			// A missing counter reads as 0.
+			return (int?)this.cache.GetOne<object>(TileCounter, false) ?? 0;
 		}
 	}
 }
