@@ -34,8 +34,8 @@ namespace Telderia.Api
         }
 
         /// <summary>
-        /// Guarded by a lock only when clients are added or removed. Creating the list for a new
-        /// type happens before the lock.
+        /// Guarded by a lock whenever it or its lists are changed, including when the list for a
+        /// new type is created.
         /// </summary>
         private static readonly Dictionary<RequestType, List<CookieAwareWebClient>> RequestPool = new Dictionary<RequestType, List<CookieAwareWebClient>>();
 
@@ -81,9 +81,12 @@ namespace Telderia.Api
                                                         UserAgent, !DontUseGzip, !DontUseHttps, context, formSign, formToken, signTokenType) 
                                                      { RenewAuth = RenewAuth, CacheHandler = CacheHandler, AccountService = AccountService };
 
-            if (!RequestPool.ContainsKey(requesttype) || RequestPool[requesttype] == null)
+            lock (RequestPool)
             {
-                RequestPool[requesttype] = new List<CookieAwareWebClient>();
+                if (!RequestPool.ContainsKey(requesttype) || RequestPool[requesttype] == null)
+                {
+                    RequestPool[requesttype] = new List<CookieAwareWebClient>();
+                }
             }
 
             // Only user-driven list and body loads are tracked here. Prefetcher and counter
