@@ -22,6 +22,7 @@ using Telderia.UI.Localization;
 using Telderia.UI.Services;
 using Telderia.UI.View.Controls;
 using Telderia.UI.View.Pages;
+using Telderia.UI.View.Preference;
 using Telderia.UI.ViewModel.Page;
 using Xunit;
 
@@ -79,6 +80,20 @@ namespace Telderia.Tests
                     Assert.True(app.PumpUntil(() => view.OtherSettings.ErrorPort.Visibility == Visibility.Visible && _s.State(s => s.DomainSettingsFailures) == i));
                 }
                 PhoneHost.TypeText(view.OtherSettings.PortBox, "993");
+                // A captcha that does not come (its request finds no proxy) leaves the service's message.
+                var proxy = WebRequest.DefaultWebProxy;
+                _s.Server.Log = line => { if (line.Contains("/signup/external/unknown")) WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1"); };
+                try
+                {
+                    PhoneHost.Click(view.LoginController);
+                    Assert.True(app.PumpUntil(() => view.ErrorCredential.Visibility == Visibility.Visible));
+                }
+                finally
+                {
+                    _s.Server.Log = null;
+                    WebRequest.DefaultWebProxy = proxy;
+                }
+                Assert.Equal(Visibility.Collapsed, Ui(() => view.OtherSettings.CaptchaPanel.Visibility));
                 PhoneHost.Click(view.LoginController);
                 Assert.True(app.PumpUntil(() => view.OtherSettings.CaptchaPanel.Visibility == Visibility.Visible && _s.State(s => s.SwaCaptchaAnswer) != null));
 
@@ -106,9 +121,17 @@ namespace Telderia.Tests
                 PhoneHost.TypeText(login.LoginBox, email);
                 PhoneHost.TypeText(login.PasswordBox, ""); // leaving the address box looks up its provider
                 Assert.True(app.PumpUntil(() => app.ViewModel<LoginPageViewModel>().ServiceContent is OAuthUserControl));
-                var browser = Ui(() => ((OAuthUserControl)app.ViewModel<LoginPageViewModel>().ServiceContent).WebBrowser);
+                var control = Ui(() => (OAuthUserControl)app.ViewModel<LoginPageViewModel>().ServiceContent);
+                var browser = Ui(() => control.WebBrowser);
                 Assert.True(app.PumpUntil(() => browser.Source != null));
                 Assert.Equal(host, browser.Source.Host);
+
+                // A refused consent, or a code the provider doesn't take, opens its sign-in page again.
+                foreach (var answer in new[] { "?error=access_denied", "?code=unknown" })
+                {
+                    PhoneHost.Run(() => browser.Navigate(new Uri(OAuth2AccountProvider.RedirectUrl + answer)));
+                    Assert.True(app.PumpUntil(() => browser.Visibility == Visibility.Visible && browser.Source.Host == host), answer);
+                }
 
                 // The provider's page (the browser's part, which the stand-in browser does not
                 // load) answers with a redirect carrying the code; the control takes it from there.
@@ -131,6 +154,8 @@ namespace Telderia.Tests
                     Assert.True(RenewedOnRefresh(app, email), "renewal " + i);
                 }
                 Assert.IsType<MainPage>(app.Page);
+                // The control renews the provider's access token with it too.
+                Assert.Equal(Telderia.Api.Network.CallbackResults.Successful, control.RefreshAccessToken(account.Password).WaitFor(AppSession.Timeout).Result);
             }
         }
 
@@ -192,6 +217,9 @@ namespace Telderia.Tests
                 Assert.Equal("{Binding Email, Mode=TwoWay}", Declared(xaml, "LoginBox", "Text"));
                 Assert.Empty(App.Locator.ApiHandlersFabric.AccountService.Accounts);
                 Assert.True(app.PumpUntil(() => !_s.State(s => s.PushSubscriptions.Any(p => p.Account == email))));
+                // With no account left, back leads to the service picker.
+                Assert.True(PhoneHost.PressBack());
+                Assert.True(app.PumpUntil(() => app.Page is SelectServicePage));
             }
         }
 
@@ -373,7 +401,7 @@ namespace Telderia.Tests
         private string ToastParam(string email, string subject)
         {
             var m = _s.Message(email, subject);
-            return "/View/Pages/ReadMailPage.xaml?type=mail&from=tom@beta.example&to=" + email + "&subject=" + subject + "&folder=" + m.FolderId + "&id=" + m.Id + "&fromPush=1";
+            return "/View/Pages/ReadMailPage.xaml?type=mail&from=tom@beta.example&to=" + email + "&subject=" + Uri.EscapeDataString(subject) + "&folder=" + m.FolderId + "&id=" + m.Id + "&fromPush=1";
         }
 
         /// <summary>The read page shows that mail (it is marked read on the server once its body came).</summary>
@@ -447,6 +475,38 @@ namespace Telderia.Tests
                 PhoneHost.RootFrame = Ui(() => (PhoneApplicationFrame)new App().RootVisual);
                 PhoneHost.Launch(ToastParam(email, "Cold news"));
                 Assert.True(app.PumpUntil(() => ShownMail("Cold news") && !_s.Message(email, "Cold news").Unread));
+            }
+        }
+
+        [Fact]
+        public void AToastNamingNoMailOnlyShowsAndOneTappedOnAnotherPageOpensItsMailWhoseBackGoesToTheList()
+        {
+            const string email = "ui-acct-toast3@alpha.example", subject = "Q&A #2 at 100%";
+            ClosePushChannels();
+            using (var app = AppSession.Start(_s, email))
+            {
+                Assert.True(app.PumpUntil(() => Subscription(email) != null && app.Page is MainPage));
+                int before = Popup.OpenPopups.Count;
+                Assert.True(PhoneHost.DeliverToast("ToastChannel", new Dictionary<string, string> { ["wp:Text1"] = "Tom", ["wp:Text2"] = "No mail" }));
+                Assert.True(app.PumpUntil(() => Popup.OpenPopups.Count > before));
+                PhoneHost.Tap(Ui(() => Popup.OpenPopups.Skip(before).Single().Child));
+                PhoneHost.PumpUntilIdle();
+                Assert.Empty(PhoneHost.UnhandledExceptions);
+                Assert.IsType<MainPage>(app.Page);
+
+                // Tapped on the settings page: its mail opens; back leads to the mail list.
+                app.TapAppBar("settings");
+                Assert.True(app.PumpUntil(() => app.Page is PreferencePage));
+                Assert.True(PhoneHost.DeliverToast("ToastChannel", new Dictionary<string, string>
+                {
+                    ["wp:Text1"] = "Tom", ["wp:Text2"] = subject, ["wp:Param"] = ToastParam(email, subject)
+                }));
+                Popup toast = null;
+                Assert.True(app.PumpUntil(() => (toast = Popup.OpenPopups.FirstOrDefault(p => ((StackPanel)p.Child).Children.OfType<TextBlock>().Any(t => t.Text == subject))) != null));
+                PhoneHost.Tap(Ui(() => toast.Child));
+                Assert.True(app.PumpUntil(() => ShownMail(subject) && !_s.Message(email, subject).Unread));
+                Assert.True(PhoneHost.PressBack());
+                Assert.True(app.PumpUntil(() => app.Page is MainPage));
             }
         }
 

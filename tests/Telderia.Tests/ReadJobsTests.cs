@@ -114,11 +114,11 @@ namespace Telderia.Tests
                 Assert.All(new[] { "\"scroll\"", "\"cmd:\"", "mailto:", "function SetPicture", "function GetYOffset" }, part => Assert.Contains(part, Ui(() => Page(body))));
                 PhoneHost.Run(() => body.WebBrowserControl.Navigate(new Uri("http://news.example/today")));
                 Assert.True(app.PumpUntil(() => PhoneHost.Launched.OfType<WebBrowserTask>().Any(t => t.Uri.ToString() == "http://news.example/today")));
-                PhoneHost.BrowserNotify(body.WebBrowserControl, "mailto:olga@alpha.example?subject=Re%3A%20news&cc=ivan%40beta.example&body=Count%20me%20in");
+                PhoneHost.BrowserNotify(body.WebBrowserControl, "mailto:olga@alpha.example?subject=Re%3A%20news%20type&cc=ivan%40beta.example&body=Count%20me%20in");
                 Assert.True(app.PumpUntil(() => app.Page is WriteMailPage));
                 var write = app.ViewModel<WriteMailPageViewModel>();
                 Assert.Equal("olga@alpha.example", Ui(() => write.Emails));
-                Assert.Equal("Re: news", Ui(() => write.Subject));
+                Assert.Equal("Re: news type", Ui(() => write.Subject));
                 Assert.Equal("ivan@beta.example", Ui(() => write.EmailsCC));
                 Assert.StartsWith("Count me in\r", Ui(() => write.Body));
             }

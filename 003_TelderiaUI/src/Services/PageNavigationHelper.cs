@@ -89,10 +89,10 @@ namespace Telderia.UI.Services
         public static void ShowReadMailPage(string from, string to, string subject, string folder, string id)
         {
             // The subject is cut to its first 40 characters to keep the URI short; a null subject
-            // would throw here.
+            // would throw here. Sender and subject are escaped, as the page reads them back unescaped.
             var uri = new Uri(
-                string.Format("/View/Pages/ReadMailPage.xaml?from={0}&to={1}&subject={2}&folder={3}&id={4}", from, to,
-                              subject.Length > 40 ? subject.Substring(0, 40) : subject, folder, id), UriKind.Relative);
+                string.Format("/View/Pages/ReadMailPage.xaml?from={0}&to={1}&subject={2}&folder={3}&id={4}", Uri.EscapeDataString(from ?? string.Empty), to,
+                              Uri.EscapeDataString(subject.Length > 40 ? subject.Substring(0, 40) : subject), folder, id), UriKind.Relative);
 
             ProcessNavigate(uri, NavigateMethod.Navigate);
         }

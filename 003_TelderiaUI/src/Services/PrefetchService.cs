@@ -272,8 +272,13 @@ namespace Telderia.UI.Services
 
         private void Prefetch()
         {
-            // If another step holds the mutex, this call returns without doing anything.
-            if (!_mutex.WaitOne(0)) return;
+            // If another step holds the mutex, this call returns without doing anything and
+            // leaves the next entry point to start a new chain.
+            if (!_mutex.WaitOne(0))
+            {
+                _prefetcherLaunched = false;
+                return;
+            }
 
             try
             {
@@ -286,8 +291,8 @@ namespace Telderia.UI.Services
                     _prefetcherLaunched = false;
                     return;
                 }
-                // The task is only peeked here. Each handler removes it itself and puts it back at
-                // the head if it fails.
+                // The task is only peeked here. Each handler removes that task itself and puts it
+                // back at the head if it fails.
                 var prefetchTask = _prefetchQueue.Peek();
                 accountInfo = _accountInfo;
                 if (accountInfo == null)
@@ -323,7 +328,8 @@ namespace Telderia.UI.Services
 
         private void PrefetchMailListFromFolder(Folder folder, AccountInfo accountInfo)
         {
-            var prefetchItem = _prefetchQueue.Dequeue();
+            var prefetchItem = new PrefetchTask() { Folder = folder, PrefetchType = PrefetchType.Folder };
+            _prefetchQueue.Remove(prefetchItem);
             var parameters =
                 new GetMailListParameters()
                     {
@@ -381,7 +387,8 @@ namespace Telderia.UI.Services
 
         private void PrefetchMailBody(Mail mail, AccountInfo accountInfo)
         {
-            var prefetchItem = _prefetchQueue.Dequeue();
+            var prefetchItem = new PrefetchTask() { Mail = mail, PrefetchType = PrefetchType.Mail };
+            _prefetchQueue.Remove(prefetchItem);
             _apiHandlersFabric.MailGetter.GetMailAsync(
                 RequestContext.InternalPrefetcher,
                 new GetMailParameters()
@@ -424,7 +431,8 @@ namespace Telderia.UI.Services
 
         private void PrefetchAttach(Attach attach, AccountInfo accountInfo, string attachmentHost)
         {
-            var prefetchItem = _prefetchQueue.Dequeue();
+            var prefetchItem = new PrefetchTask() { Attach = attach, Host = attachmentHost, PrefetchType = PrefetchType.Attach };
+            _prefetchQueue.Remove(prefetchItem);
             _apiHandlersFabric.AttachGetter.DownloadAttachAsync(
                 RequestContext.InternalPrefetcher,
                 new AttachDownloadParameters()
@@ -469,7 +477,8 @@ namespace Telderia.UI.Services
 
         private void PrefetchAttachPreview(Attach attach, AccountInfo accountInfo)
         {
-            var prefetchItem = _prefetchQueue.Dequeue();
+            var prefetchItem = new PrefetchTask() { Attach = attach, PrefetchType = PrefetchType.AttachPreview };
+            _prefetchQueue.Remove(prefetchItem);
             _apiHandlersFabric.AttachGetter.DownloadAttachAsync(
                 RequestContext.InternalPrefetcher,
                 new AttachDownloadParameters()
@@ -574,7 +583,8 @@ namespace Telderia.UI.Services
     }
 
     /// <summary>
-    /// Очередь, в которую можно добавлять элемент в голову и  конец
+    /// Очередь, в которую можно добавлять элемент в голову и  конец. Each call holds the list's
+    /// lock, as the entry points and the download callbacks use it from different threads.
     /// </summary>
     /// <typeparam name="T">Тип элемента в очереди</typeparam>
     public class SpecialQueue<T>
@@ -587,7 +597,7 @@ namespace Telderia.UI.Services
         /// <param name="t">Добавляемый элемент</param>
         public void Enqueue(T t)
         {
-            _list.AddLast(t);
+            lock (_list) _list.AddLast(t);
         }
 
         /// <summary>
@@ -596,13 +606,13 @@ namespace Telderia.UI.Services
         /// <param name="t">Добавляемый элемент</param>
         public void AddFirst(T t)
         {
-            _list.AddFirst(t);
+            lock (_list) _list.AddFirst(t);
         }
 
         /// <summary>
         /// Получает количество элементов в очереди
         /// </summary>
-        public int Count { get { return _list.Count; } }
+        public int Count { get { lock (_list) return _list.Count; } }
 
         /// <summary>
         /// Убирает и возвращает первый элемент очереди
@@ -612,9 +622,12 @@ namespace Telderia.UI.Services
         {
             // This throws when the queue is empty, because First is null. Callers check Count
             // before calling it.
-            T result = _list.First.Value;
-            _list.RemoveFirst();
-            return result;
+            lock (_list)
+            {
+                T result = _list.First.Value;
+                _list.RemoveFirst();
+                return result;
+            }
         }
 
         /// <summary>
@@ -623,7 +636,7 @@ namespace Telderia.UI.Services
         /// <returns>Первый элемент очереди</returns>
         public T Peek()
         {
-            return _list.First.Value;
+            lock (_list) return _list.First.Value;
         }
 
         /// <summary>
@@ -634,20 +647,23 @@ namespace Telderia.UI.Services
         {
             // LinkedList.Remove takes out only the first match, so duplicates added by AddFirst
             // stay in the list.
-            if (_list.Contains(t))
+            lock (_list)
             {
-                _list.Remove(t);
+                if (_list.Contains(t))
+                {
+                    _list.Remove(t);
+                }
             }
         }
 
         public bool Contains(T t)
         {
-            return _list.Contains(t);
+            lock (_list) return _list.Contains(t);
         }
 
         public void Clear()
         {
-            _list.Clear();
+            lock (_list) _list.Clear();
         }
     }
 }

@@ -253,15 +253,16 @@ namespace Telderia.UI.Services
             var txt2 = e.Collection.ContainsKey(keytxt2) ? e.Collection[keytxt2] : Strings.WITHOUT_SUBJECT;
             var queryMailInfo = e.Collection.ContainsKey(keyparam) ? e.Collection[keyparam] : String.Empty;
 
-            // Without wp:Param queryParams stays empty, so the queryParams["to"] lookups below
-            // throw KeyNotFoundException.
+            // Without wp:Param queryParams stays empty, and the account is then null.
             if (e.Collection.ContainsKey(keyparam))
                 queryParams = ParseQueryString(queryMailInfo);
+            string to;
+            queryParams.TryGetValue("to", out to);
 
             EventHandler<System.Windows.Input.GestureEventArgs> OnToastPopupClick = (delegate_sender, delegate_e) =>
             {
                 var account = _apiHandlersFabric.AccountService.Accounts.FirstOrDefault(
-                    x => x.Account.Equals(queryParams["to"]));
+                    x => x.Account.Equals(to));
                 if (account != null && !account.Equals(_apiHandlersFabric.AccountService.AccountInfo))
                     App.Locator.SwitchAccount(account);
                 var rootpage = (Application.Current.RootVisual as PhoneApplicationFrame);
@@ -297,15 +298,15 @@ namespace Telderia.UI.Services
             // Refreshes the folders of the current view when the toast is for the active account;
             // otherwise the refresh goes through the account address.
             if (_apiHandlersFabric.AccountService.AccountInfo != null &&
-                _apiHandlersFabric.AccountService.AccountInfo.Account.Equals(queryParams["to"]))
+                _apiHandlersFabric.AccountService.AccountInfo.Account.Equals(to))
                 _mainPageViewModel.UpdateFolders();
             else
-                _mainPageViewModel.UpdateFoldersbyAccount(queryParams["to"]);
+                _mainPageViewModel.UpdateFoldersbyAccount(to);
         }
 
         /// <summary>
         /// Only pairs that follow '?' or '&amp;' count, and a repeated name keeps its last value;
-        /// e.g. "?id=5&amp;to=a&amp;id=7" gives id=7, to=a.
+        /// e.g. "?id=5&amp;to=a&amp;id=7" gives id=7, to=a. Values are unescaped, as the page's query is.
         /// </summary>
         static Dictionary<string, string> ParseQueryString(string query)
         {
@@ -315,7 +316,7 @@ namespace Telderia.UI.Services
             for (var index = 0; index < collection.Count; index += 1)
             {
                 var match = collection[index];
-                parameters[match.Groups["name"].Value] = match.Groups["value"].Value;
+                parameters[match.Groups["name"].Value] = Uri.UnescapeDataString(match.Groups["value"].Value);
             }
 
             return parameters;

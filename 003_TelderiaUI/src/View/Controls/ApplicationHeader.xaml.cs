@@ -22,14 +22,14 @@ namespace Telderia.UI.View.Controls
                 // Set once immediately, so the clock is not blank until the first tick.
                 txtTime.Text = DateTime.Now.ToString("HH:mm");
                 //Таймер времени в заголовке
-                _timer.Start();
                 // The display has minute precision and refreshes every 30 seconds, so it lags the
                 // real time by at most 30 seconds.
                 _timer.Interval = new TimeSpan(0, 0, 0, 30);
                 _timer.Tick += new EventHandler((s, e) => { txtTime.Text = DateTime.Now.ToString("HH:mm"); });
                 // Hides the system tray when each hosting page loads, since this header shows its
-                // own clock.
-                Loaded += new RoutedEventHandler((s, e) => { SystemTray.IsVisible = false; });
+                // own clock. The clock runs while the header is shown, so a left page is not kept.
+                Loaded += new RoutedEventHandler((s, e) => { SystemTray.IsVisible = false; txtTime.Text = DateTime.Now.ToString("HH:mm"); _timer.Start(); });
+                Unloaded += new RoutedEventHandler((s, e) => _timer.Stop());
                 // This label is set only here and on tap, so it shows the state at construction.
                 btnNetworkStatus.Content = NetworkHelper.IsNetworkAvailable ? "ON" : "OFF";
                 //Для эмулятора есть соответствующая кнопка (для удобства тестирования)

@@ -89,9 +89,10 @@ namespace Telderia.UI.View.Controls
         private void LoginView_Loaded(object sender, RoutedEventArgs e)
         {
             BindToPageTranslate();
-            // Distance from the top of this control down to LoginGrid, measured once after layout.
-            // TextBox_OnGotFocus slides the grid up by this amount less 20, so the fields sit near
-            // the top while the keyboard is open.
+            // Distance from the top of this control down to LoginGrid, negated (this control's top
+            // in LoginGrid's coordinates), measured once after layout. TextBox_OnGotFocus slides
+            // the grid up by that distance less 20, so the fields sit near the top while the
+            // keyboard is open.
             this.loginpadding = this.TransformToVisual(this.LoginGrid).Transform(new System.Windows.Point(0, 0)).Y;
 
             var loginViewModel = this.DataContext as LoginViewModel;
@@ -151,7 +152,7 @@ namespace Telderia.UI.View.Controls
         private void TextBox_OnGotFocus(object sender, RoutedEventArgs e)
         {
             // The 20 leaves a small gap above the grid once it has slid up.
-            this.LoginGridTranslate.To = this.loginpadding - 20;
+            this.LoginGridTranslate.To = this.loginpadding + 20;
             this.TranslateStoryBoard.Begin();
         }
 

@@ -274,8 +274,7 @@ namespace Telderia.UI.View.Controls
                 }
                 PageNavigationHelper.ShowWriteMailPage(SendType.New, vm, PageNavigationHelper.NavigateMethod.Navigate);
             }
-
-            if (e.Value.Length > 4 && e.Value.Substring(0, 4) == "cmd:")
+            else if (e.Value.Length > 4 && e.Value.Substring(0, 4) == "cmd:")
             {
                 string[] pars = e.Value.Substring(4).Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
                 if (pars.Length % 2 == 0)
@@ -343,8 +342,7 @@ namespace Telderia.UI.View.Controls
                     }
                 }
             }
-
-            if (e.Value.Contains("type"))
+            else if (e.Value.Contains("type"))
             {
                Dictionary<string, string> messages = JsonConvert.DeserializeObject<Dictionary<string, string>>(e.Value);
                if(messages.ContainsKey("type"))

@@ -86,8 +86,14 @@ namespace Telderia.UI.View.Controls
                 e.Cancel = true;
                 string[] reqs = e.Uri.Query.Split('&');
                 int firstEqualIndex = reqs[0].IndexOf("=", System.StringComparison.Ordinal);
-                string authcode =   firstEqualIndex > -1 ? reqs[0].Substring(firstEqualIndex + 1) : null;
-                if (authcode != null)
+                // A refused consent comes back with an error in place of the code.
+                string authcode =   firstEqualIndex > -1 && reqs[0].StartsWith("?code=") ? reqs[0].Substring(firstEqualIndex + 1) : null;
+                if (authcode == null)
+                {
+                    // Without a code the provider's sign-in page opens again.
+                    Dispatcher.BeginInvoke(() => { WebBrowser.Visibility = Visibility.Visible; Load(); });
+                }
+                else
                 {
                     var parameters = "code=" + authcode + "&client_id=" + ClientId + "&client_secret=" + ClientSecret + "&redirect_uri=" + RedirectUrl + "&grant_type=authorization_code";
                     var req = (HttpWebRequest) WebRequest.Create(TokenUrl);
@@ -129,7 +135,8 @@ namespace Telderia.UI.View.Controls
             }
             catch (WebException)
             {
-
+                // A refused code or a failed request: the provider's sign-in page opens again.
+                Dispatcher.BeginInvoke(() => { WebBrowser.Visibility = Visibility.Visible; Load(); });
             }
         }
 
@@ -139,21 +146,33 @@ namespace Telderia.UI.View.Controls
             var accountInfoRequest = WebRequest.Create(urlParams);
             accountInfoRequest.BeginGetResponse(async (asyncState) =>
                 {
-                    using (var response = (HttpWebResponse)((HttpWebRequest)asyncState.AsyncState).EndGetResponse(asyncState))
+                    try
                     {
-                        using (var reader = new StreamReader(response.GetResponseStream()))
+                        using (var response = (HttpWebResponse)((HttpWebRequest)asyncState.AsyncState).EndGetResponse(asyncState))
                         {
-                            var result = reader.ReadToEnd();
-                            var email = JsonConvert.DeserializeObject<UserEmail>(result);
-                            var profileInfo = new ProfileInfo() { UserEmail = email, GoogleToken = token, };
-                            _taskCompletionSource.SetResult(profileInfo);
+                            using (var reader = new StreamReader(response.GetResponseStream()))
+                            {
+                                var result = reader.ReadToEnd();
+                                var email = JsonConvert.DeserializeObject<UserEmail>(result);
+                                var profileInfo = new ProfileInfo() { UserEmail = email, GoogleToken = token, };
+                                _taskCompletionSource.SetResult(profileInfo);
+                            }
                         }
+                    }
+                    catch (WebException)
+                    {
+                        Dispatcher.BeginInvoke(() => { WebBrowser.Visibility = Visibility.Visible; Load(); });
                     }
                 }, accountInfoRequest);
         }
 
         public async Task<CallbackResult<GoogleToken>> RefreshAccessToken(string refreshToken)
         {
+            // The provider sets these after the constructor has run.
+            _oAuth2LoginClient.ClientId = ClientId;
+            _oAuth2LoginClient.ClientSecret = ClientSecret;
+            _oAuth2LoginClient.RedirectUrl = RedirectUrl;
+            _oAuth2LoginClient.TokenUrl = TokenUrl;
             return await _oAuth2LoginClient.RefreshAccessToken(refreshToken);
         }
 

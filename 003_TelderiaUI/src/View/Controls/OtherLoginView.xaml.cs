@@ -250,26 +250,30 @@ namespace Telderia.UI.View.Controls
                     }
 
                     // A "429" reply fetches a captcha and reveals its panel. The answer typed
-                    // there is sent as Settings.Code on the next submit.
+                    // there is sent as Settings.Code on the next submit. A captcha that does not
+                    // come leaves only the generic message below.
                     if (error.Code.Equals("429"))
                     {
                         CallbackResult<byte[]> captchaResult = await OtherSettings.GetCaptchaImageAsync();
-
-                        var bitmapCaptchaImage = new BitmapImage();
-
-                        using (var stream = new MemoryStream(captchaResult.ResultObject))
+                        if (captchaResult.ResultObject != null)
                         {
-                            bitmapCaptchaImage.SetSource(stream);
-                        }
+                            var bitmapCaptchaImage = new BitmapImage();
 
-                        OtherSettings.CaptchaImage.Source = bitmapCaptchaImage;
-                        OtherSettings.CaptchaPanel.Visibility = Visibility.Visible;
-                        OtherSettings.CaptchaAnswerBox.Focus();
+                            using (var stream = new MemoryStream(captchaResult.ResultObject))
+                            {
+                                bitmapCaptchaImage.SetSource(stream);
+                            }
+
+                            OtherSettings.CaptchaImage.Source = bitmapCaptchaImage;
+                            OtherSettings.CaptchaPanel.Visibility = Visibility.Visible;
+                            OtherSettings.CaptchaAnswerBox.Focus();
+                        }
                     }
 
                     // Several fields can be flagged from one 400 body, since each name is matched
-                    // independently with Contains. The break skips the generic message below.
-                    if (error.Code.Equals(((int)HttpStatusCode.BadRequest).ToString()))
+                    // independently with Contains. The break skips the generic message below; a
+                    // 400 with no body gets that message.
+                    if (error.Code.Equals(((int)HttpStatusCode.BadRequest).ToString()) && error.ErrorBody != null)
                     {
                         if (error.ErrorBody.Contains("collectPort"))
                         {

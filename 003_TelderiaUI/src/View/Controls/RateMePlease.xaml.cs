@@ -189,9 +189,7 @@ namespace Telderia.UI.View.Controls
 
         private void OnToastBackgroundPropertyChanged(DependencyPropertyChangedEventArgs e)
         {
-            // The callback casts to SolidColorBrush, so only solid brushes can be applied to the
-            // toast.
-            ToastGrid.Background = (SolidColorBrush)e.NewValue;
+            ToastGrid.Background = (Brush)e.NewValue;
         }
 
         public Brush ToastBackground
@@ -439,8 +437,11 @@ namespace Telderia.UI.View.Controls
                 // The app bar of the current page is stored so HideMessage can restore that same
                 // bar's earlier visibility.
                 _applicationBar = (_transitionFrame.Content as PhoneApplicationPage).ApplicationBar;
-                _appbar = _applicationBar.IsVisible;
-                _applicationBar.IsVisible = false;
+                if (_applicationBar != null)
+                {
+                    _appbar = _applicationBar.IsVisible;
+                    _applicationBar.IsVisible = false;
+                }
             }
             
             ToastGrid.Visibility = Visibility.Collapsed;

@@ -346,7 +346,7 @@ namespace Telderia.UI.View.Controls
                 }
                 PageNavigationHelper.ShowWriteMailPage(SendType.New, mailVm, PageNavigationHelper.NavigateMethod.Navigate);
             }
-            if (e.Value.Length > 4 && e.Value.Substring(0,4) == "cmd:")
+            else if (e.Value.Length > 4 && e.Value.Substring(0,4) == "cmd:")
             {
                 var cmds = e.Value.Substring(4).Split(new [] { '|' }, StringSplitOptions.RemoveEmptyEntries);
                 if (cmds.Length % 2 == 0)
@@ -399,8 +399,7 @@ namespace Telderia.UI.View.Controls
                     }
                 }
             }
-
-            if (e.Value.Contains("type"))
+            else if (e.Value.Contains("type"))
             {
                 Dictionary<string, string> json = JsonConvert.DeserializeObject<Dictionary<string, string>>(e.Value);
                 if (json.ContainsKey("type"))

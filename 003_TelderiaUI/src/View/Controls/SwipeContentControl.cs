@@ -239,13 +239,13 @@ namespace Telderia.UI.View.Controls
         }
 
         /// <summary>
-        /// Every item must be a CustomPivotItem, or the cast throws.
+        /// Each item's page is its container: the item itself for a CustomPivotItem.
         /// </summary>
         void UpdateVisibleContent(int index)
         {
             for (int i = 0; i < this.Items.Count; i++)
             {
-                UpdateItemVisibility((CustomPivotItem)this.Items[i], i == index);
+                UpdateItemVisibility(this.GetContainer(this.Items[i]), i == index);
             }
         }
 
@@ -397,16 +397,16 @@ namespace Telderia.UI.View.Controls
             CustomPivotItem newContainer = this.GetContainer(newValue);
             CustomPivotItem oldContainer = this.GetContainer(oldValue);
 
-            // The header, index, event and page visibility are updated in this order, so
-            // SelectionChanged handlers already see a matching SelectedIndex and header.
-            this.DefineNavigation();
-
+            // The header, index, swipe flags, event and page visibility are updated in this
+            // order, so SelectionChanged handlers already see a matching SelectedIndex and header.
             this.SetSelectedHeaderIndex(newIndex);
 
             if (this.SelectedIndex != newIndex)
             {
                 this.SetSelectedIndexInternal(newIndex);
             }
+
+            this.DefineNavigation();
 
             // The removed and added lists always hold one entry each, and the old entry may be
             // null on the first selection.
@@ -437,6 +437,13 @@ namespace Telderia.UI.View.Controls
             base.OnItemsChanged(e);
 
             this.UpdateLayout();
+
+            // Items that come after the template was applied with none are selected as
+            // OnApplyTemplate selects them.
+            if (this._itemsPresenter != null && this.SelectedItem == null && this.Items.Count > 0)
+            {
+                this.UpdateSelectedIndex(-1, this.SelectedIndex < 0 ? 0 : this.SelectedIndex);
+            }
         }
 
         private bool _updatingHeaderItems = false, _ignorePropertyChange = false;

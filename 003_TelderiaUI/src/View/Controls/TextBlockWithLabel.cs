@@ -164,13 +164,13 @@ namespace Telderia.UI.View.Controls
                 source.TextBlock.Inlines.Clear();
                 // Font size, family and brushes are copied when the runs are built. Later changes
                 // to FontSize, FontFamily, Foreground or LabelForeground only show after Label,
-                // Text or the template changes.
+                // Text or the template changes. Without a LabelForeground the label takes Foreground.
                 source.TextBlock.Inlines.Add(new Run
                 {
                     Text = source.Label,
                     FontSize = source.FontSize,
                     FontFamily = source.FontFamily,
-                    Foreground = source.LabelForeground
+                    Foreground = source.LabelForeground ?? source.Foreground
                 });
                 source.TextBlock.Inlines.Add(new Run
                 {

@@ -28,12 +28,13 @@ namespace Telderia.UI.View.Controls
             set
             {
                 SetValue(SourceProperty, value);
-                value.ImageOpened += MainImage_OnImageOpened;
+                if (value != null)
+                    value.ImageOpened += MainImage_OnImageOpened;
                 _bitmap = value;
                 MainImage.Source = value;
                 // A bitmap that already has pixels is fitted now; otherwise ImageOpened fits it
                 // once it loads.
-                if (value.PixelWidth > 0)
+                if (value != null && value.PixelWidth > 0)
                 {
                     Init();
                 }
@@ -77,9 +78,8 @@ namespace Telderia.UI.View.Controls
                 _scale = _originalScale = _coercedScale;
             }
 
-            // A drag counts only when both axes moved, so a purely horizontal or vertical delta is
-            // ignored.
-            if (!e.DeltaManipulation.Translation.X.Equals(0) && !e.DeltaManipulation.Translation.Y.Equals(0))
+            // A drag counts when either axis moved, so a purely horizontal or vertical delta pans too.
+            if (!e.DeltaManipulation.Translation.X.Equals(0) || !e.DeltaManipulation.Translation.Y.Equals(0))
             {
                 // Deltas are multiplied by the current scale, so at 0.5 a 10-pixel finger move
                 // shifts the image 5 pixels.

@@ -44,6 +44,7 @@ namespace Telderia.UI.View.Pages
                 {
                     NavigationService.RemoveBackEntry();
                 }
+                e.Cancel = true;
                 PageNavigationHelper.ShowSelectServicePage();
             }
         }

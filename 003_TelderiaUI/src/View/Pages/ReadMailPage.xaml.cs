@@ -252,6 +252,7 @@ namespace Telderia.UI.View.Pages
 
                 while (NavigationService.CanGoBack)
                     NavigationService.RemoveBackEntry();
+                e.Cancel = true;
                 PageNavigationHelper.ShowMainListPage();
             }
         }
