@@ -195,6 +195,20 @@ namespace Telderia.Tests
                 {
                     PhoneHost.MediaLibraryBusy = false;
                 }
+
+                // Turned on to a mail's next picture, a GIF, which nothing fetches beforehand (the
+                // flip view's SelectedItem binding, done here), the image browser downloads it and
+                // keeps it in the cache.
+                PhoneHost.PressBack();
+                PhoneHost.PressBack();
+                read = Open(app, "Two pictures");
+                var photos = Ui(() => read.SelectedItem.Attachments.ToList());
+                PhoneHost.Run(() => photos[0].Open.Execute(null));
+                Assert.True(app.PumpUntil(() => app.Page is ImageBrowserPage && (browser = app.ViewModel<ImageBrowserPageViewModel>()).Attach == photos[0]), "second image page");
+                PhoneHost.Run(() => browser.Attach = browser.Attachs[1]);
+                Assert.True(app.PumpUntil(() => photos[1].Image != null), "next image");
+                var cached = Ui(() => App.Locator.ApiHandlersFabric.CacheHandler.GetFile(photos[1].Attach));
+                Assert.Equal(_s.Message(email, "Two pictures").Attachments[1].Data, cached?.Data);
             }
         }
 

@@ -219,7 +219,7 @@ namespace Telderia.UI.ViewModel {
                     // reflects whether Data is non-null.
                     if (result.ResultObject != null && result.ResultObject.Length != 0) Attach.Data = result.ResultObject;
                     IsInCache = Attach.Data != null;
-                    RaisePropertyChanged("IsInCache");
+                    Deployment.Current.Dispatcher.BeginInvoke(() => RaisePropertyChanged("IsInCache"));
                 });
             }
 
@@ -263,7 +263,7 @@ namespace Telderia.UI.ViewModel {
                 if (obj.Result == CallbackResults.Successful) _handlersFabric.CacheHandler.SaveFile(Attach);
                 IsInCache = Attach.Data != null;
                 Deployment.Current.Dispatcher.BeginInvoke(() => RaisePropertyChanged("IsInCache"));
-                OpenAttach();
+                Deployment.Current.Dispatcher.BeginInvoke(OpenAttach);
             }
         }
 
@@ -328,10 +328,9 @@ namespace Telderia.UI.ViewModel {
             getter.DownloadAttachAsync(RequestContext.UiMessage, new AttachDownloadParameters {Attach = Attach, AttachmentHost = _mail.AttachmentHost, Tokens = accountInfo.Tokens}, result => Deployment.Current.Dispatcher.BeginInvoke(() => {
                 IsDownloadProgress = false;
                 if (AuthChecker.CheckNoNetwork(result)) return;
-                // The cache is saved before Data is assigned, so SaveFile sees whatever Data held
-                // before this download.
-                if (result.Result == CallbackResults.Successful) _handlersFabric.CacheHandler.SaveFile(Attach);
+                // Data is assigned before the cache is saved, so SaveFile writes this download.
                 Attach.Data = result.ResultObject;
+                if (result.Result == CallbackResults.Successful) _handlersFabric.CacheHandler.SaveFile(Attach);
                 if (Attach.Data != null && Attach.Data.Length != 0) {
                     try {
                         var bitmapImage = new BitmapImage();
