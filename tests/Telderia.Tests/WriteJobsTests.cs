@@ -357,6 +357,46 @@ namespace Telderia.Tests
         }
 
         [Fact]
+        public void AReplyAndAMailToASenderKeptAsDraftsAreNewDraftsAndTheMailStaysAsItWas()
+        {
+            const string email = "ui-write-redraft@alpha.example";
+            using (var app = Start(_s, email))
+            {
+                // A reply kept as a draft offline: the mail it answers still reads as it did.
+                Read(app, "Dinner plans");
+                app.TapAppBar("reply");
+                Answer<ReplyMessageBox>(app, b => b.ReplyButton);
+                var vm = Compose(app);
+                PhoneHost.Run(() => vm.Body = "Tacos!" + vm.Body);
+                NetworkInterface.NetworkInterfaceType = NetworkInterfaceType.None;
+                try
+                {
+                    PhoneHost.PressBack();
+                    Answer<DraftMessageBox>(app, b => b.DraftButton);
+                    Assert.True(app.PumpUntil(() => app.Page is MainPage && Toast(Strings.WriteMail_DraftToast_Header)));
+                    var read = Read(app, "Dinner plans");
+                    Assert.Equal("Pasta?", PhoneHost.Run(() => read.SelectedItem.Body));
+                }
+                finally
+                {
+                    NetworkInterface.NetworkInterfaceType = NetworkInterfaceType.Wireless80211;
+                }
+
+                // Written to its sender from their profile and kept as a draft, it goes to Drafts.
+                var body = ReadJobsTests.Body(app);
+                PhoneHost.Tap(body.ShowHideButton);
+                PhoneHost.Tap(body.FromTexBlock);
+                Assert.True(app.PumpUntil(() => app.Page is ProfilePage));
+                PhoneHost.Run(() => app.ViewModel<ProfilePageViewModel>().NavigateToWriteMailPage.Execute(null));
+                vm = Compose(app);
+                PhoneHost.Run(() => { vm.Subject = "Dinner at mine"; vm.Body = "Come over" + vm.Body; });
+                PhoneHost.PressBack();
+                Answer<DraftMessageBox>(app, b => b.DraftButton);
+                Assert.True(app.PumpUntil(() => _s.Message(email, "Dinner at mine")?.FolderId == "500001"));
+            }
+        }
+
+        [Fact]
         public void AComposeLeftWhenThePhonePutsTheAppAwayIsThereAtTheNextStarts()
         {
             using (var app = Start(_s, "ui-write-tomb@alpha.example"))

@@ -274,13 +274,14 @@ namespace Telderia.UI.ViewModel.Page
             // from.
             parameters.Mail.FolderId = "500001";
             parameters.MailHeader.FolderId = "500001";
-            // When an existing mail is edited, its id is reused so the saved draft replaces that
-            // mail instead of adding a new one.
-            if (Info.ActedMail != null)
+            // When a draft is edited, its id is reused so the saved draft replaces it instead of
+            // adding a new one; a reply or forward saved as a draft is a new mail.
+            if (Info.Action == SendType.Edit)
             {
                 parameters.Mail.Id = Info.ActedMail.Mail.Id;
                 parameters.MailHeader.Id = Info.ActedMail.Mail.Id;
             }
+            else parameters.Mail.Id = parameters.MailHeader.Id = string.Empty;
             // The header's To_From is set to the recipients for the draft sent to the server.
             parameters.MailHeader.To_From = parameters.MailHeader.To;
 
