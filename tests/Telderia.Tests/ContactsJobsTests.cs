@@ -73,6 +73,26 @@ namespace Telderia.Tests
                     Assert.True(app.PumpUntil(() => app.Page is MainPage && _s.Message("ui-contacts-pal@alpha.example", "Hi Nell") != null));
                     vm = NewMail(app);
                     Assert.True(app.PumpUntil(() => vm.EmailItems.Any(c => c.Email == "ui-contacts-new@alpha.example" && c.DisplayName == "Nell New")));
+
+                    // A day on and with no network, the app still holds them once the next mail
+                    // has asked for them.
+                    PhoneHost.PressBack();
+                    Assert.True(app.PumpUntil(() => app.Page is MainPage));
+                    var accounts = App.Locator.ApiHandlersFabric.AccountService;
+                    PhoneHost.Run(() => { var a = accounts.AccountInfo; a.LastABUpdate = DateTime.Now.AddDays(-1); accounts.AccountInfo = a; });
+                    var shown = PhoneHost.Run(() => vm.EmailItems);
+                    NetworkInterface.NetworkInterfaceType = NetworkInterfaceType.None;
+                    try
+                    {
+                        vm = NewMail(app);
+                        Assert.True(app.PumpUntil(() => vm.EmailItems != shown));
+                        PhoneHost.PumpUntilIdle();
+                        Assert.Equal(offered.Select(c => c.DisplayName), PhoneHost.Run(() => App.Locator.ContactsViewModel.ContactsByPriority.Select(c => c.DisplayName).Take(4).ToList()));
+                    }
+                    finally
+                    {
+                        NetworkInterface.NetworkInterfaceType = NetworkInterfaceType.Wireless80211;
+                    }
                 }
             }
             finally

@@ -88,7 +88,7 @@ namespace Telderia.UI.ViewModel.Page
                                                      // определить нужно ли обновлять список контактов с сервера, если после последнего обновления прошло менее 24 часов то не нужно
                                                      if (NetworkInterface.NetworkInterfaceType == NetworkInterfaceType.Ethernet ||
                                                          NetworkInterface.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 ||
-                                                         (DateTime.Now - accountInfo.LastABUpdate > TimeSpan.FromHours(24)))
+                                                         (accountInfo != null && DateTime.Now - accountInfo.LastABUpdate > TimeSpan.FromHours(24)))
                                                      {
                                                          fromcache = false;
                                                      }
@@ -154,8 +154,8 @@ namespace Telderia.UI.ViewModel.Page
             {
                 // список контактов, запоминаем его для дальнейшего сравнения с новыми
                 var oldContacts = Contacts;
-                // список контаков
-                Contacts = new List<Contact>();
+                // список контаков; a failed request keeps the list as it was
+                Contacts = result.Result == CallbackResults.Successful || result.Result == CallbackResults.FromCache ? new List<Contact>() : oldContacts;
 
                 // метод добавления в список контактов
                 Action<Contact> addToEmailItems =
@@ -164,8 +164,8 @@ namespace Telderia.UI.ViewModel.Page
                         Contacts.Add(contact);
                     };
 
-                // When authorisation has failed, Contacts is left as the new empty list and no
-                // change notification is raised.
+                // When authorisation has failed, Contacts is left as it was and no change
+                // notification is raised.
                 if (AuthChecker.CheckNoAuth(result))
                     return;
 
