@@ -447,6 +447,14 @@ namespace Telderia.Tests
                 PhoneHost.RootFrame = Ui(() => (PhoneApplicationFrame)new App().RootVisual);
                 PhoneHost.Launch(ToastParam(email, "Cold news"));
                 Assert.True(app.PumpUntil(() => ShownMail("Cold news") && !_s.Message(email, "Cold news").Unread));
+                // Its deletion asked and cancelled: the mail stays, with nothing in progress.
+                var read = Ui(() => (ReadMailPageViewModel)PhoneHost.CurrentPage.DataContext);
+                int boxes = PhoneHost.MessageBoxes.Count;
+                PhoneHost.MessageBoxAnswers.Enqueue(MessageBoxResult.Cancel);
+                app.TapAppBar("delete");
+                Assert.True(app.PumpUntil(() => PhoneHost.MessageBoxes.Count > boxes));
+                PhoneHost.PumpUntilIdle();
+                Assert.False(Ui(() => read.InProgress));
             }
         }
 

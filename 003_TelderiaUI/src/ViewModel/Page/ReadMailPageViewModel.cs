@@ -92,12 +92,12 @@ namespace Telderia.UI.ViewModel.Page
                 InProgress = IsFromPush;
                 ProgressText = Strings.ReadMail_SyncText_Delete;
                 // Folder "500002" gets a different confirmation text from every other folder.
-                // Progress state is set before the question, so if the user cancels, InProgress
-                // stays as set.
+                // Progress state is set before the question and cleared if the user cancels.
                 if (MessageBox.Show(SelectedItem.Mail.FolderId.Equals("500002") ? Strings.DeleteMailQuestion : Strings.DeleteBinMailQuestion, string.Empty, MessageBoxButton.OKCancel) == MessageBoxResult.OK)
                 {
                     SelectedItem.DeleteMail(MoveCallback, !IsFromPush);
                 }
+                else InProgress = false;
             }));
 
             Spam = new NetworkCommand(() =>
@@ -278,8 +278,9 @@ namespace Telderia.UI.ViewModel.Page
         {
             Deployment.Current.Dispatcher.BeginInvoke(() => IsLoading = true);
             _accountInfo = _handlersFabric.AccountService.AccountInfo;
-            // Captured now because _selectedItem may change before the async callback runs.
-            var selitem = _selectedItem;
+            // The item asked for, because _selectedItem may change before this worker or the
+            // async callback runs.
+            var selitem = value;
             _handlersFabric.MailGetter.GetMailAsync(RequestContext.UiMessage, new GetMailParameters { MailId = value.Mail.Id,Tokens = _accountInfo.Tokens}, new CacheParameters(), x =>
                 {
                     try
@@ -405,7 +406,7 @@ namespace Telderia.UI.ViewModel.Page
                             // service. This block runs before the queued UI update above.
                             if (_mainPageViewModel.Folders.Count == 0)
                             {
-                                SelectedItem.Mail.FolderId = x.ResultObject.Mail.FolderId;
+                                selitem.Mail.FolderId = x.ResultObject.Mail.FolderId;
                                 if(_mainPageViewModel.Accounts == null)
                                 {
                                     _mainPageViewModel.Accounts = new ObservableCollection<AccountInfo>(_handlersFabric.AccountService.Accounts); 
