@@ -291,9 +291,18 @@ namespace Telderia.UI.ViewModel.Page
                     _locator.SwitchAccount(result.ResultObject);
                     _locator.TryCreateDefaultPreference();
                     _locator.PushService.ProcessToastSubscription(false);
-                    InProgress = false;
-                    // Clears the back stack so Back cannot return to sign-up.
-                    PageNavigationHelper.ShowMainListPage(false, PageNavigationHelper.NavigateMethod.NavigateAndClear, true);
+                    // The await may end off the UI thread, so the page is left on the dispatcher.
+                    Deployment.Current.Dispatcher.BeginInvoke(() =>
+                        {
+                            InProgress = false;
+                            // Clears the back stack so Back cannot return to sign-up.
+                            PageNavigationHelper.ShowMainListPage(false, PageNavigationHelper.NavigateMethod.NavigateAndClear, true);
+                        });
+                }
+                else
+                {
+                    // The mailbox exists now, so a failed sign-in opens the sign-in page for it.
+                    Deployment.Current.Dispatcher.BeginInvoke(() => PageNavigationHelper.ShowLoginPage1(AccountProviderType.TeldeRia, Email));
                 }
             }
         }
