@@ -21,10 +21,10 @@ namespace Telderia.UI.Converters
             }
 
             // FileSize is summed and then treated as kilobytes; over 1024 it is shown as megabytes
-            // with a rough fraction, e.g. 2600 gives 2 and (552 / 10) = 55.
+            // with tenths, e.g. 2600 gives 2 and (552 * 10 / 1024) = 5.
             var fullSize = attaches.Sum(a => a.Attach.FileSize);
             string sizeInKb = fullSize > 1024
-                                  ? String.Format(Strings.Attach_Size_MB, (fullSize / 1024), (fullSize % 1024) / 10)
+                                  ? String.Format(Strings.Attach_Size_MB, (fullSize / 1024), (fullSize % 1024) * 10 / 1024)
                                   : string.Format(Strings.Attach_Size_KB, (fullSize));
             // The declension string doubles as the format string, taking the count as {0} and the
             // size text as {1}.

@@ -1,6 +1,8 @@
 using Telderia.Model;
 using Microsoft.Practices.Prism.ViewModel;
 using System;
+using System.Linq;
+using Toolkit.Extensions;
 
 namespace Telderia.UI.ViewModel
 {
@@ -38,7 +40,7 @@ namespace Telderia.UI.ViewModel
                 // A null filter shows every contact.
                 if (Contact == null || FilterValue == null) return true;
 
-                if (!string.IsNullOrEmpty(SelectedEmails) && SelectedEmails.Contains(Contact.Email)) return false;
+                if (!string.IsNullOrEmpty(SelectedEmails) && SelectedEmails.GetEmails().Contains(Contact.Email)) return false;
 
                 return Contact.DisplayName.StartsWith(FilterValue, StringComparison.InvariantCultureIgnoreCase) || Contact.Email.StartsWith(FilterValue, StringComparison.InvariantCultureIgnoreCase);
             }

@@ -972,12 +972,12 @@ namespace Telderia.UI.ViewModel
 			{
 				switch (sendType)
 				{
-					// Reply and ForwardAttach both set Reply. Only ForwardInline sets Forward.
+					// Reply sets Reply; Forward and ForwardAttach set Forward.
 					// Other send types change nothing but still raise the notifications.
 					case SendType.Reply:
-					case SendType.ForwardAttach:
 						MailHeader.Reply = 1;
 						break;
+					case SendType.ForwardAttach:
 					case SendType.Forward:
 						MailHeader.Forward = 1;
 						break;

@@ -104,9 +104,9 @@ namespace Telderia.UI.ViewModel.Page
 
             }
 
-            // The cache is matched on the raw incoming text, so a "Name <address>" string finds no
+            // The cache is matched on the parsed address, so a "Name <address>" string finds its
             // cached contact. SingleOrDefault throws if two cached contacts share that address.
-            var contact = _apiHandlersFabric.CacheHandler.GetContacts().SingleOrDefault(c => c.Email.Equals(tmpContact.Email));
+            var contact = _apiHandlersFabric.CacheHandler.GetContacts().SingleOrDefault(c => c.Email.Equals(email));
 
             if (contact == null)
             {

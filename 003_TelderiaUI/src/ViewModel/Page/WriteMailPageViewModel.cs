@@ -565,15 +565,15 @@ namespace Telderia.UI.ViewModel.Page
                         break;
                     case SendType.Forward:
                         //копия аттачей
-                        if(Info.ActedMail.Mail.Attachments != null)
+                        if(Info.ActedMail.Mail != null && Info.ActedMail.Mail.Attachments != null)
                         {
                             Attachments = new ObservableCollection<Attach>(Info.ActedMail.Mail.Attachments);
                             CopyAttachments = new ObservableCollection<Attach>(Info.ActedMail.Mail.Attachments);
                         }
-                        AttachmentHost = Info.ActedMail.Mail.AttachmentHost;
+                        AttachmentHost = Info.ActedMail.Mail != null ? Info.ActedMail.Mail.AttachmentHost : null;
 
                         //тема
-                        if (string.IsNullOrEmpty(Info.ActedMail.Mail.SubjectFwd))
+                        if (Info.ActedMail.Mail == null || string.IsNullOrEmpty(Info.ActedMail.Mail.SubjectFwd))
                         {
                             Subject = "Fwd: " +  (string.IsNullOrEmpty(Info.ActedMail.MailHeader.Subject) ? "your mail" : Info.ActedMail.MailHeader.Subject);
                         }
