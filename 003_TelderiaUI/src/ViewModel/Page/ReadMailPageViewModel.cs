@@ -452,8 +452,8 @@ namespace Telderia.UI.ViewModel.Page
                             Deployment.Current.Dispatcher.BeginInvoke(() => IsBodyUnLoaded = true);
                         }
                         // Large HTML bodies end the loading state here instead of waiting for the
-                        // body-loaded event.
-                        if (x.ResultObject.Mail.IsBigHTMLBody)
+                        // body-loaded event. A failed read, e.g. of a mail deleted meanwhile, has no mail.
+                        if (x.ResultObject != null && x.ResultObject.Mail.IsBigHTMLBody)
                         {
                             Deployment.Current.Dispatcher.BeginInvoke(OnBodyLoaded);
                         }
