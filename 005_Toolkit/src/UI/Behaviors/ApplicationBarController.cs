@@ -102,16 +102,9 @@ namespace Toolkit.UI.Behaviors {
                 return;
             }
 
-            var appBar = controller.AssociatedObject.ApplicationBar;
-
             // If it exist an external appBar, this is the one use
-            if (!string.IsNullOrEmpty(controller.AppBarKey)) {
-                var externalAppBar = ((FrameworkElement)controller.AssociatedObject).Resources[controller.AppBarKey] as ApplicationBar;
-                if (externalAppBar != null) {
-                    appBar = externalAppBar;
-                }
-            }
-
+            var externalAppBar = string.IsNullOrEmpty(controller.AppBarKey) ? null : ((FrameworkElement)controller.AssociatedObject).Resources[controller.AppBarKey] as ApplicationBar;
+            var appBar = externalAppBar ?? controller.AssociatedObject.ApplicationBar;
             var button = appBar.Buttons.Cast<ApplicationBarIconButton>().FirstOrDefault(x => x.Text == controller.Text);
 
             if (button != null) {
