@@ -36,7 +36,7 @@ namespace Telderia.Tests
 
         public static AppSession Start(StandIn standIn, string email = null)
         {
-            PhoneHost.WipeIsolatedStorage();
+            WipeStore();
             PhoneHost.ResetRecords();
             if (email != null)
             {
@@ -143,6 +143,15 @@ namespace Telderia.Tests
         public static void Wipe()
         {
             PhoneHost.Run(() => App.Locator.PrefetchService.StopPrefetcher());
+            WipeStore();
+        }
+
+        /// <summary>
+        /// The cache writes its header lists a few seconds after a change, so an ended test's app can
+        /// still put a file in the way of the next one's wipe: it is tried again then.
+        /// </summary>
+        public static void WipeStore()
+        {
             for (int attempt = 1; ; attempt++)
             {
                 try { PhoneHost.WipeIsolatedStorage(); break; }

@@ -26,7 +26,7 @@ namespace Telderia.Tests
         public AppStartTests(StandIn standIn)
         {
             _standIn = standIn;
-            PhoneHost.WipeIsolatedStorage();
+            AppSession.WipeStore();
         }
 
         public void Dispose()
