@@ -67,6 +67,15 @@ namespace Telderia.UI.View.Controls
             WebBrowser.Navigate(new Uri(url));
         }
        
+        /// <summary>
+        /// Shows the provider's sign-in page again, after a refused consent or a failed token or
+        /// profile request; signing in there completes the same waiting task.
+        /// </summary>
+        private void ShowSignInAgain()
+        {
+            Dispatcher.BeginInvoke(() => { WebBrowser.Visibility = Visibility.Visible; Load(); });
+        }
+
         private async void ClearAuthCookie()
         {
             await WebBrowser.ClearCookiesAsync();
@@ -91,7 +100,7 @@ namespace Telderia.UI.View.Controls
                 if (authcode == null)
                 {
                     // Without a code the provider's sign-in page opens again.
-                    Dispatcher.BeginInvoke(() => { WebBrowser.Visibility = Visibility.Visible; Load(); });
+                    ShowSignInAgain();
                 }
                 else
                 {
@@ -136,7 +145,7 @@ namespace Telderia.UI.View.Controls
             catch (WebException)
             {
                 // A refused code or a failed request: the provider's sign-in page opens again.
-                Dispatcher.BeginInvoke(() => { WebBrowser.Visibility = Visibility.Visible; Load(); });
+                ShowSignInAgain();
             }
         }
 
@@ -161,7 +170,7 @@ namespace Telderia.UI.View.Controls
                     }
                     catch (WebException)
                     {
-                        Dispatcher.BeginInvoke(() => { WebBrowser.Visibility = Visibility.Visible; Load(); });
+                        ShowSignInAgain();
                     }
                 }, accountInfoRequest);
         }
