@@ -65,16 +65,14 @@ namespace DorvaTec
         {
             // Login and password are URL-encoded because they travel in the query string.
             var url = string.Format("/cgi-bin/auth?Login={0}&Password={1}&simple=1&mob_json=1", HttpUtility.UrlEncode(email), HttpUtility.UrlEncode(password));
-            var result = await Login(url, email);
-            return result;
+            return await Login(url, email);
         }
 
 
         public async Task<CallbackResult<AccountInfo>> OAuth2Login(string uri, ProfileInfo profileInfo)
         {
             // The profile's Email is used first, and Emails.Account only when Email is null.
-            var result = await Login(uri, profileInfo.UserEmail.Email ?? profileInfo.UserEmail.Emails.Account);
-            return result;
+            return await Login(uri, profileInfo.UserEmail.Email ?? profileInfo.UserEmail.Emails.Account);
         }
 
         /// <summary>
@@ -193,13 +191,11 @@ namespace DorvaTec
                     {
                         using (var response = (HttpWebResponse)rs.EndGetResponse(asyncresponse))
                         {
-                            string ss;
                             // The task completes only when the response has a header collection. A
                             // missing X-Auth-URI header completes it with null.
                             if (response.Headers != null)
                             {
-                                ss = response.Headers["X-Auth-URI"];
-                                tcs.SetResult(ss);
+                                tcs.SetResult(response.Headers["X-Auth-URI"]);
                             }
                         }
                     }
@@ -230,10 +226,9 @@ namespace DorvaTec
             // Each request replaces _client. Cancel therefore aborts only the most recent request
             // made through this method.
             _client = WebClientFabric.GetWebClient(WebClientFabric.RequestType.Auth, RequestContext.UiAuth, url, null);
-            var _taskCompletionSource = new TaskCompletionSource<CallbackResult<object>>();
-            _client.ProcessUploadStringAsync(method, content, _taskCompletionSource.SetResult, typeResult);
-            var code = (await _taskCompletionSource.Task);
-            return code;
+            var taskCompletionSource = new TaskCompletionSource<CallbackResult<object>>();
+            _client.ProcessUploadStringAsync(method, content, taskCompletionSource.SetResult, typeResult);
+            return await taskCompletionSource.Task;
         }
 
         Errors ErrorFromResponse(WebHeaderCollection headers)
@@ -549,7 +544,7 @@ namespace DorvaTec
 
         public async Task<CallbackResult<byte[]>> GetCaptchaImageAsync()
         {
-            var _taskCompletionSource1 = new TaskCompletionSource<CallbackResult<byte[]>>();
+            var taskCompletionSource = new TaskCompletionSource<CallbackResult<byte[]>>();
 
             // This client is local and never stored in _client, so Cancel cannot abort a captcha
             // download.
@@ -565,7 +560,7 @@ namespace DorvaTec
                 if (imageStream == null)
                 {
                     result.Result = CallbackResults.ServerError;
-                    _taskCompletionSource1.SetResult(result);
+                    taskCompletionSource.SetResult(result);
                     return;
                 }
 
@@ -575,18 +570,15 @@ namespace DorvaTec
                     // response stream staying open.
                     imageStream.CopyTo(ms);
 
-                    var arr = ms.ToArray();
-
                     result.Result = CallbackResults.Successful;
-                    result.ResultObject = arr;
+                    result.ResultObject = ms.ToArray();
 
-                    _taskCompletionSource1.SetResult(result);
+                    taskCompletionSource.SetResult(result);
                 }
 
             }, TypeResults.Stream);
 
-            var code = (await _taskCompletionSource1.Task);
-            return code;
+            return await taskCompletionSource.Task;
         }
 
         #endregion Methods
