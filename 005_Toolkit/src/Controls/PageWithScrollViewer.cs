@@ -80,8 +80,7 @@ namespace Toolkit.Controls {
 
     private void PrepareTextBoxControls() {
       // Only text boxes already in the tree at load get handlers.
-      foreach (var v in FindVisualChildren<TextBox>(_scrollViewer)) {
-        var textBox = (UIElement)v;
+      foreach (var textBox in FindVisualChildren<TextBox>(_scrollViewer)) {
         textBox.GotFocus += ScrollViewer_GotFocus;
         textBox.LostFocus += ScrollViewer_LostFocus;
       }
