@@ -30,7 +30,7 @@ namespace Telderia.UI.ViewModel.Page
         /// Shared by every instance and created signalled, so the first WaitOne passes; LoadAvatars
         /// and AddNewContacts take it in turn so they do not touch the list at the same moment.
         /// </summary>
-        private static readonly AutoResetEvent AutoEvent = new AutoResetEvent(true);
+        private static readonly AutoResetEvent ContactsLock = new AutoResetEvent(true);
 
         public ContactsViewModel(ApiHandlersFabric handlersFabric)
         {
@@ -273,7 +273,7 @@ namespace Telderia.UI.ViewModel.Page
 
             // Serialises avatar passes so that two loads do not probe and save the same list at
             // the same time.
-            AutoEvent.WaitOne();
+            ContactsLock.WaitOne();
 
             try
             {               
@@ -328,7 +328,7 @@ namespace Telderia.UI.ViewModel.Page
             {
                 // This is released in finally, so an exception while probing cannot leave the lock
                 // held and block later loads and AddNewContacts.
-                AutoEvent.Set();
+                ContactsLock.Set();
             }
         }
 
@@ -349,7 +349,7 @@ namespace Telderia.UI.ViewModel.Page
         {
             // Waits for any avatar pass to finish, so the shared list is not changed while it is
             // being saved.
-            AutoEvent.WaitOne();
+            ContactsLock.WaitOne();
 
             foreach (var emailnickpair in addresses.Select(address=>address.ExtractEmailNickPair(true)))
             {
@@ -363,7 +363,7 @@ namespace Telderia.UI.ViewModel.Page
                     Contacts.Add(new Contact { Email = emailnickpair[0], Name = emailnickpair[1] });
             }
 
-            AutoEvent.Set();
+            ContactsLock.Set();
         }
 
 
