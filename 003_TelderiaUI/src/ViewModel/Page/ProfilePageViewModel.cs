@@ -91,15 +91,15 @@ namespace Telderia.UI.ViewModel.Page
             string email = string.Empty;
 
             //парсим  то что пришло.
-            var matches7 = Regex.Matches(tmpContact.Email,
+            var addressMatches = Regex.Matches(tmpContact.Email,
                                                          @"(([^\<]+)\<)?([^\<]+@[^\>]+)\>?");
 
-            if (matches7.Count != 0)
+            if (addressMatches.Count != 0)
             {
-                if (matches7[0].Groups.Count > 3)
+                if (addressMatches[0].Groups.Count > 3)
                 {
-                    name = matches7[0].Groups[2].Value.Trim();
-                    email = matches7[0].Groups[3].Value.Trim();
+                    name = addressMatches[0].Groups[2].Value.Trim();
+                    email = addressMatches[0].Groups[3].Value.Trim();
                 }
 
             }
@@ -120,12 +120,12 @@ namespace Telderia.UI.ViewModel.Page
             }
             Contact = contact;
 
-            var matches5 = Regex.Matches(tmpContact.Email, @"\<?([^\<^@]+)@([^\.]+)\.");
+            var avatarMatches = Regex.Matches(tmpContact.Email, @"\<?([^\<^@]+)@([^\.]+)\.");
 
-            if (matches5.Count != 0 && matches5[0].Groups.Count > 2)
+            if (avatarMatches.Count != 0 && avatarMatches[0].Groups.Count > 2)
             {
-                var contactName = matches5[0].Groups[1].Value.Trim();
-                var domain = matches5[0].Groups[2].Value;
+                var contactName = avatarMatches[0].Groups[1].Value.Trim();
+                var domain = avatarMatches[0].Groups[2].Value;
                 AvatarPath = string.Format("https://avt.foto.alpha.example/{0}/{1}/_avatar180", domain, contactName);
                 RaisePropertyChanged(() => AvatarPath);
             }
