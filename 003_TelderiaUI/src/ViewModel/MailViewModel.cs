@@ -286,16 +286,16 @@ namespace Telderia.UI.ViewModel
 		/// <summary>
 		/// Move callback method for all MoveMail methods
 		/// </summary>
-		/// <param name="obj">folder which is selected for the move</param>
+		/// <param name="folder">folder which is selected for the move</param>
 		/// <param name="doneCallback">call back for successful move</param>
 		/// <param name="cancelCallback">call back for cancellation of move</param>
 		/// <param name="isasync">Whether the operation is performed asynchronously. If false, the method is in fact synchronous. Defaults to true.</param>
-		private void FolderSelectedCallback(Folder obj, Action doneCallback, Action cancelCallback, 
+		private void FolderSelectedCallback(Folder folder, Action doneCallback, Action cancelCallback, 
 			bool isasync = true)
 		{
 			// A null folder means the picker was dismissed. Only cancelCallback runs then, and no
 			// server call is made.
-			if (obj != null)
+			if (folder != null)
 			{
 				var accountInfo = _handlersFabric.AccountService.AccountInfo;
 
@@ -316,7 +316,7 @@ namespace Telderia.UI.ViewModel
 							doneCallback();
 						}
 
-						MoveToFolder(obj.Id);
+						MoveToFolder(folder.Id);
 					}
 
 					currentHandler.MoveMailsAsync(RequestContext.UiMessage, new MoveMailsParameters
@@ -324,7 +324,7 @@ namespace Telderia.UI.ViewModel
 						FromFolderId = origfolder,
 						Tokens = accountInfo.Tokens,
 						MovingMails = new List<Mail> { Mail },
-						ToFolder = obj
+						ToFolder = folder
 					}, x =>
 					{
 						// Async roll back to original folder incase of failure
@@ -345,14 +345,14 @@ namespace Telderia.UI.ViewModel
 									doneCallback();
 								}
 
-								MoveToFolder(obj.Id);
+								MoveToFolder(folder.Id);
 							}
 						}
 
 						// ack toast
 						if (x.Result == CallbackResults.Successful)
 						{
-							App.ShowToast(string.Format(Strings.MoveToast_Header, obj.Name), "", null);
+							App.ShowToast(string.Format(Strings.MoveToast_Header, folder.Name), "", null);
 						}
 
 						if (x.Result == CallbackResults.NoNetwork)
@@ -364,9 +364,9 @@ namespace Telderia.UI.ViewModel
 				// A locked target folder needs a login first. The move runs only when the dialog
 				// returns a result with LoggedIn set; a null result or a failed login drops the
 				// move silently, and cancelCallback is not called.
-				if (obj.LockedStatus == FolderLockStatus.Locked)
+				if (folder.LockedStatus == FolderLockStatus.Locked)
 				{
-					_objectLocator.Put(obj);
+					_objectLocator.Put(folder);
 					var messageBox = new MessageBoxService<LoginToFolderMessageBox, LoginMessageBoxResult>();
 					messageBox.Show((Microsoft.Phone.Controls.PhoneApplicationFrame)Application.Current.RootFrame(), x =>
 					{
@@ -381,10 +381,10 @@ namespace Telderia.UI.ViewModel
 						}
 
 						// The matching folder in the main page list is marked Authorized so later
-						// moves skip the login. FirstOrDefault returns null if obj is not in that
+						// moves skip the login. FirstOrDefault returns null if folder is not in that
 						// list, and this line then throws.
-						_mainPageViewModel.Folders.FirstOrDefault(i => i.Id == obj.Id).LockedStatus = FolderLockStatus.Unlocked;
-						_handlersFabric.CacheHandler.UpdateFolder(obj);
+						_mainPageViewModel.Folders.FirstOrDefault(i => i.Id == folder.Id).LockedStatus = FolderLockStatus.Unlocked;
+						_handlersFabric.CacheHandler.UpdateFolder(folder);
 						moveMail();
 					});
 					return;
@@ -453,7 +453,7 @@ namespace Telderia.UI.ViewModel
 			{
 				var messageBox = new MessageBoxService<FoldersMessageBox, Folder>();
 				messageBox.Show((Microsoft.Phone.Controls.PhoneApplicationFrame)Application.Current.RootFrame(),
-					obj => FolderSelectedCallback(obj, doneCallback: doneCallback, cancelCallback: cancelCallback, isasync: isasync));
+					folder => FolderSelectedCallback(folder, doneCallback: doneCallback, cancelCallback: cancelCallback, isasync: isasync));
 			};
 
 			// Only invoke using dispatcher if not already in UI thread.

@@ -215,13 +215,13 @@ namespace Telderia.UI.ViewModel.Page
                 });
         }
 
-        private void ReplyMessageBoxCallback(ReplyMessageBoxResult obj)
+        private void ReplyMessageBoxCallback(ReplyMessageBoxResult reply)
         {
             // Reply is ignored while the body is still loading, because the compose page needs the
             // loaded item.
-            if (obj != null && !IsLoading)
+            if (reply != null && !IsLoading)
             {
-                PageNavigationHelper.ShowWriteMailPage(obj.Result, _selectedItem, PageNavigationHelper.NavigateMethod.Navigate);
+                PageNavigationHelper.ShowWriteMailPage(reply.Result, _selectedItem, PageNavigationHelper.NavigateMethod.Navigate);
             }
         }
 

@@ -906,24 +906,24 @@ namespace Telderia.UI.ViewModel.Page
             {
                 _draftMessageBoxController.Show(
                     ApplicationExtensions.RootFrame(Application.Current),
-                    obj =>
+                    choice =>
                         {
-                            if(obj == null) {return;}
+                            if(choice == null) {return;}
                             // Delete drops the local draft and clears _needToSave so leaving the
                             // page does not store it again.
-                            if (obj.Result == DraftMessageBoxResults.Delete)
+                            if (choice.Result == DraftMessageBoxResults.Delete)
                             {
                                 ClearDraft();
                                 _needToSave = false;
                                 PageNavigationHelper.GoBack();
                             }
-                            if (obj.Result == DraftMessageBoxResults.Draft)
+                            if (choice.Result == DraftMessageBoxResults.Draft)
                             {
                                 IsHideSIP = true;
                                 InProgress = true;
                                 InProgressText = Strings.WriteMail_Process_Saving;
                                 RaisePropertyChanged("IsSendButtonEnabled"); 
-                                DraftCallback(obj);
+                                DraftCallback(choice);
                             }
                         });
             }            
