@@ -441,15 +441,15 @@ namespace Telderia.UI.Services
                         Tokens = accountInfo.Tokens,
                         AttachmentHost = attachmentHost
                     },
-                obj =>
+                result =>
                     {
                         try
                         {
-                            if(obj.Result == CallbackResults.Successful || obj.Result == CallbackResults.NotModified)
+                            if(result.Result == CallbackResults.Successful || result.Result == CallbackResults.NotModified)
                             {
                                 // Only a new download resets the failure count. NotChanged
                                 // continues the chain but leaves the count as it is.
-                                if (obj.Result == CallbackResults.Successful)
+                                if (result.Result == CallbackResults.Successful)
                                 {
                                     _restartAttempts = 0;
                                 }
@@ -487,11 +487,11 @@ namespace Telderia.UI.Services
                     Tokens = accountInfo.Tokens,
                     Mode = DownloadAttachMode.Preview
                 },
-                obj =>
+                result =>
                 {
                     try
                     {
-                        if (obj.Result == CallbackResults.Successful || obj.Result == CallbackResults.NotModified)
+                        if (result.Result == CallbackResults.Successful || result.Result == CallbackResults.NotModified)
                         {
                             _restartAttempts = 0;
                             if (_prefetchQueue.Count > 0)

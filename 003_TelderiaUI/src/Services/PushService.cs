@@ -216,9 +216,9 @@ namespace Telderia.UI.Services
 
         }
 
-        private void PushSubscribeCallback(CallbackResult<List<PushParameters>> obj)
+        private void PushSubscribeCallback(CallbackResult<List<PushParameters>> result)
         {
-                    if (obj.Result == CallbackResults.Successful)
+                    if (result.Result == CallbackResults.Successful)
                     {
                         if (_channelUri != null)
                         {

@@ -253,14 +253,14 @@ namespace Telderia.UI.ViewModel {
         /// Result of a full download started by Open; it may run off the UI thread, so UI work is
         /// marshalled to the dispatcher.
         /// </summary>
-        private void AttachCallback(CallbackResult<byte[]> obj) {
+        private void AttachCallback(CallbackResult<byte[]> result) {
             Deployment.Current.Dispatcher.BeginInvoke(() => IsDownloadProgress = false);
-            if (AuthChecker.CheckNoNetwork(obj)) return;
-            if (obj.Result == CallbackResults.Successful || obj.Result == CallbackResults.FromCache) {
-                Attach.Data = obj.ResultObject;
+            if (AuthChecker.CheckNoNetwork(result)) return;
+            if (result.Result == CallbackResults.Successful || result.Result == CallbackResults.FromCache) {
+                Attach.Data = result.ResultObject;
                 // Only Success results are written to the cache; FromCache keeps the data in
                 // memory only.
-                if (obj.Result == CallbackResults.Successful) _handlersFabric.CacheHandler.SaveFile(Attach);
+                if (result.Result == CallbackResults.Successful) _handlersFabric.CacheHandler.SaveFile(Attach);
                 IsInCache = Attach.Data != null;
                 Deployment.Current.Dispatcher.BeginInvoke(() => RaisePropertyChanged("IsInCache"));
                 Deployment.Current.Dispatcher.BeginInvoke(OpenAttach);
@@ -270,12 +270,12 @@ namespace Telderia.UI.ViewModel {
         /// <summary>
         /// On failure it falls back to previewing the full Data, if that is loaded by then.
         /// </summary>
-        private void AttachPreviewCallback(CallbackResult<byte[]> obj) {
-            if (obj.Result == CallbackResults.Successful || obj.Result == CallbackResults.FromCache) {
+        private void AttachPreviewCallback(CallbackResult<byte[]> result) {
+            if (result.Result == CallbackResults.Successful || result.Result == CallbackResults.FromCache) {
                 Deployment.Current.Dispatcher.BeginInvoke(() => {
                     try {
                         var bi = new BitmapImage();
-                        bi.SetSource(new MemoryStream(obj.ResultObject));
+                        bi.SetSource(new MemoryStream(result.ResultObject));
                         Preview = bi;
                         HasPreview = true;
                         Background = new SolidColorBrush(new Color { A = 255, R = 255, G = 255, B = 255 });

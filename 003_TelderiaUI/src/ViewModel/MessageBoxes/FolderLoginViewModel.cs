@@ -48,13 +48,13 @@ namespace Telderia.UI.ViewModel.MessageBoxes {
             Cancel = new DelegateCommand(() => OnResultGet.Invoke(new LoginMessageBoxResult { Cancel = true }));
         }
 
-        private void FolderLoginCallback(CallbackResult<FolderLoginCallback> obj) {
+        private void FolderLoginCallback(CallbackResult<FolderLoginCallback> result) {
             InProgress = false;
             // Offline only shows the network notice; every other non-success result leaves the
             // dialog unchanged with no message.
-            if (obj.Result == CallbackResults.NoNetwork) App.ShowNetworkUnavailable();
-            if (obj.Result != CallbackResults.Successful) return;
-            if (obj.ResultObject.Result) Deployment.Current.Dispatcher.BeginInvoke(() => OnResultGet.Invoke(new LoginMessageBoxResult { LoggedIn = true }));
+            if (result.Result == CallbackResults.NoNetwork) App.ShowNetworkUnavailable();
+            if (result.Result != CallbackResults.Successful) return;
+            if (result.ResultObject.Result) Deployment.Current.Dispatcher.BeginInvoke(() => OnResultGet.Invoke(new LoginMessageBoxResult { LoggedIn = true }));
             else Deployment.Current.Dispatcher.BeginInvoke(() => {
                 // A wrong password clears the field and shows the credentials error; focusing the
                 // box again hides it.

@@ -828,21 +828,21 @@ namespace Telderia.UI.ViewModel.Page
             Deployment.Current.Dispatcher.BeginInvoke(()=> AttachmentsViewModel.Each(x => x.Init()));
         }
 
-        private void UpdateDraftInfo(CallbackResult<GetMailCallback> obj)
+        private void UpdateDraftInfo(CallbackResult<GetMailCallback> result)
         {
-            if (AuthChecker.CheckNoAuth(obj)) { return; }
-            if (obj.Result == CallbackResults.Successful)
+            if (AuthChecker.CheckNoAuth(result)) { return; }
+            if (result.Result == CallbackResults.Successful)
             {
                 var accountInfo = _handlersFabric.AccountService.AccountInfo;
                 // A successful fetch returns new sign tokens, which are stored back into the
                 // account info.
-                accountInfo.Tokens.SignTokens = obj.ResultObject.Tokens;
+                accountInfo.Tokens.SignTokens = result.ResultObject.Tokens;
                 _handlersFabric.AccountService.AccountInfo = accountInfo;
             }
-            if (obj.Result == CallbackResults.Successful || obj.Result == CallbackResults.FromCache)
+            if (result.Result == CallbackResults.Successful || result.Result == CallbackResults.FromCache)
             {
-                Subject = obj.ResultObject.Mail.Subject;
-                var body = obj.ResultObject.Mail.Let_Body_Converted ?? obj.ResultObject.Mail.Let_Body;
+                Subject = result.ResultObject.Mail.Subject;
+                var body = result.ResultObject.Mail.Let_Body_Converted ?? result.ResultObject.Mail.Let_Body;
                 if (body != null)
                 {
                     // Bodies from the server use "\n", which is turned into "\r" for the editor.
@@ -852,13 +852,13 @@ namespace Telderia.UI.ViewModel.Page
                 {
                     Emails = Info.ActedMail.MailHeader.To.Replace(",", ";");
                 }
-                EmailsCC = obj.ResultObject.Mail.CC.Replace(",", ";");
+                EmailsCC = result.ResultObject.Mail.CC.Replace(",", ";");
                 IsShowCopy = EmailsCC.Length > 1;
-                AttachmentHost = obj.ResultObject.Mail.AttachmentHost;
-                if(obj.ResultObject.Mail.Attachments != null)
+                AttachmentHost = result.ResultObject.Mail.AttachmentHost;
+                if(result.ResultObject.Mail.Attachments != null)
                 {
                     CopyAttachments = new ObservableCollection<Attach>();
-                    obj.ResultObject.Mail.Attachments.Each(x => 
+                    result.ResultObject.Mail.Attachments.Each(x => 
                         {
                             // Server attachments are merged by PartID, so ones already present are
                             // not added twice. Each one added is also tracked in CopyAttachments
