@@ -22,7 +22,7 @@ namespace Telderia.UI.ViewModel.Page
         private readonly ViewModelLocator _locator;
         private readonly ApiHandlersFabric _apiHandlerFabric;
 
-        private LoginWebClient _accountProvider;
+        private LoginWebClient _loginWebClient;
 
         private bool _focusOnRoot;
         private bool _focusOnPassword;

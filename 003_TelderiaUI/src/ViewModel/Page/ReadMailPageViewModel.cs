@@ -68,8 +68,8 @@ namespace Telderia.UI.ViewModel.Page
                                                 bool isAll = !string.IsNullOrEmpty(SelectedItem.MailHeader.CC) ||
                                                            !string.IsNullOrEmpty(SelectedItem.Mail.CC) || SelectedItem.Mail.To.ParseEmailList().Count > 1;
 
-                                                var getter = new MessageBoxService<ReplyMessageBox, ReplyMessageBoxResult>();
-                                                getter.Show(Application.Current.RootFrame(), ReplyMessageBoxCallback, isAll);
+                                                var replyBox = new MessageBoxService<ReplyMessageBox, ReplyMessageBoxResult>();
+                                                replyBox.Show(Application.Current.RootFrame(), ReplyMessageBoxCallback, isAll);
                                             });
 
             Move = new NetworkCommand(() =>
@@ -116,7 +116,7 @@ namespace Telderia.UI.ViewModel.Page
                 SelectedItem.MarkAsNotSpamMail(MoveCallback, true);
             });
 
-            NavigateToContact = new DelegateCommand<string>(model => PageNavigationHelper.ShowProfilePage(model));
+            NavigateToContact = new DelegateCommand<string>(email => PageNavigationHelper.ShowProfilePage(email));
             
             // Static event: this subscription keeps the instance alive for as long as the
             // control's event exists.
