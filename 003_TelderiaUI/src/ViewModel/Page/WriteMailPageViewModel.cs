@@ -204,14 +204,14 @@ namespace Telderia.UI.ViewModel.Page
             // reported as invalid recipients. Otherwise the raw error text is shown as it is.
             if (x.Result == CallbackResults.ServerError && !string.IsNullOrWhiteSpace(x.ResultObject))
             {
-                var mass = x.ResultObject.GetEmails();
-                if (mass.Any())
+                var addresses = x.ResultObject.GetEmails();
+                if (addresses.Any())
                 {
                     string notValidMessage =
-                        mass.Count() == 1
-                            ? string.Format(Strings.WriteMail_ViewModel_ErrorIncorrectAddressMessage, mass.FirstOrDefault())
+                        addresses.Count() == 1
+                            ? string.Format(Strings.WriteMail_ViewModel_ErrorIncorrectAddressMessage, addresses.FirstOrDefault())
                             : string.Format(Strings.WriteMail_ViewModel_ErrorFewIncorrectAddressMessage,
-                                            mass.Aggregate((a, b) => a + ", " + b));
+                                            addresses.Aggregate((a, b) => a + ", " + b));
 
                     Deployment.Current.Dispatcher.BeginInvoke(() => MessageBox.Show(notValidMessage, Strings.WriteMail_ViewModel_Error_IncorrectAdressess, MessageBoxButton.OK));
                 }
