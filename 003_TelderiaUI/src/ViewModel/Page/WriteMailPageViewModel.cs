@@ -863,8 +863,8 @@ namespace Telderia.UI.ViewModel.Page
                             // Server attachments are merged by PartID, so ones already present are
                             // not added twice. Each one added is also tracked in CopyAttachments
                             // so that removals can be reported by index.
-                            var attach = Attachments.All(i => i.PartID != x.PartID);
-                            if(attach)
+                            var isNew = Attachments.All(i => i.PartID != x.PartID);
+                            if(isNew)
                             {
                                 Attachments.Add(x);
                                 CopyAttachments.Add(x);
