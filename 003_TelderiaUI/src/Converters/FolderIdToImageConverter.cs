@@ -15,11 +15,11 @@ namespace Telderia.UI.Converters
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             // Value must be a non-null Folder, or this line throws.
-            if (((Folder) value as Folder).LockedStatus == FolderLockStatus.Locked)
+            if (((Folder) value).LockedStatus == FolderLockStatus.Locked)
                 return MultiResImageChooser.FoldersLocked;
             // Fixed ids select the built-in folder icons, and every other id gets the custom
             // folder icon.
-            switch (((Folder) value as Folder).Id)
+            switch (((Folder) value).Id)
             {
                 case "0":
                     return MultiResImageChooser.FoldersInbox;
