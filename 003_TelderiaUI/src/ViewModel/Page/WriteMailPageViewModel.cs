@@ -397,7 +397,7 @@ namespace Telderia.UI.ViewModel.Page
         {
             if (string.IsNullOrEmpty(Emails) && string.IsNullOrEmpty(EmailsCC))
             {
-                var w = MessageBox.Show(Strings.WriteMail_ViewModel_Error_NoAdressee, Strings.WriteMail_ViewModel_Error_ImpossibleToSend,
+                MessageBox.Show(Strings.WriteMail_ViewModel_Error_NoAdressee, Strings.WriteMail_ViewModel_Error_ImpossibleToSend,
                                       MessageBoxButton.OK);
 
                 return false;
