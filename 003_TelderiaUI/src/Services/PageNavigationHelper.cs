@@ -171,9 +171,9 @@ namespace Telderia.UI.Services
                     ProcessNavigate(signPreferences, NavigateMethod.Navigate);
                     break;
                 case NavigationPreferencePage.Notification:
-                    var filterPreferences = new Uri("/View/Preference/NotificationPage.xaml",
+                    var notificationPreferences = new Uri("/View/Preference/NotificationPage.xaml",
                                                     UriKind.Relative);
-                    ProcessNavigate(filterPreferences, NavigateMethod.Navigate);
+                    ProcessNavigate(notificationPreferences, NavigateMethod.Navigate);
                     break;
                 case NavigationPreferencePage.Appearance:
                     var appearancePreferences = new Uri("/View/Preference/AppearancePage.xaml",
@@ -222,7 +222,7 @@ namespace Telderia.UI.Services
                                 string basepage = GetPageName(page);
                                 // Pages are matched by file name only, ignoring path and query, so
                                 // any earlier instance of the same page counts as a hit.
-                                var entry = rootFrame.BackStack.FirstOrDefault(favorite => GetPageName(favorite.Source).Equals(basepage));
+                                var entry = rootFrame.BackStack.FirstOrDefault(backEntry => GetPageName(backEntry.Source).Equals(basepage));
                                 if (method == NavigateMethod.BackOrNavigate && entry != null)
                                 {
                                     // BackStack lists the most recent entry first. An index of 2
