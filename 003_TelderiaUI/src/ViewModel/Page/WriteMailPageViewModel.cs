@@ -186,7 +186,7 @@ namespace Telderia.UI.ViewModel.Page
         /// before any result is checked, so the send button is re-enabled on every path, including
         /// auth failure and offline.
         /// </summary>
-        private void SendMailCallback(CallbackResult<string> x)
+        private void SendMailCallback(CallbackResult<string> result)
         {
             IsHideSIP = false;
             Deployment.Current.Dispatcher.BeginInvoke(() =>
@@ -194,17 +194,17 @@ namespace Telderia.UI.ViewModel.Page
                     InProgress = false;
                     RaisePropertyChanged("IsSendButtonEnabled");
                 });
-            if (AuthChecker.CheckNoAuth(x)) { return; }
-            if (x.Result == CallbackResults.NoNetwork)
+            if (AuthChecker.CheckNoAuth(result)) { return; }
+            if (result.Result == CallbackResults.NoNetwork)
             {
                 App.ShowNetworkUnavailable();
                 return;
             }
             // A server error text is searched for e-mail addresses. If any are found, they are
             // reported as invalid recipients. Otherwise the raw error text is shown as it is.
-            if (x.Result == CallbackResults.ServerError && !string.IsNullOrWhiteSpace(x.ResultObject))
+            if (result.Result == CallbackResults.ServerError && !string.IsNullOrWhiteSpace(result.ResultObject))
             {
-                var addresses = x.ResultObject.GetEmails();
+                var addresses = result.ResultObject.GetEmails();
                 if (addresses.Any())
                 {
                     string notValidMessage =
@@ -217,12 +217,12 @@ namespace Telderia.UI.ViewModel.Page
                 }
                 else
                 {
-                    Deployment.Current.Dispatcher.BeginInvoke(() => MessageBox.Show(x.ResultObject));
+                    Deployment.Current.Dispatcher.BeginInvoke(() => MessageBox.Show(result.ResultObject));
                 }
                 return;
             }
 
-            if (x.Result == CallbackResults.Successful)
+            if (result.Result == CallbackResults.Successful)
             {
                 // The replied or forwarded mail is marked with the response type only after the
                 // server accepts the send.
