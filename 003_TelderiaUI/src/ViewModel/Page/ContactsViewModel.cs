@@ -281,17 +281,17 @@ namespace Telderia.UI.ViewModel.Page
                 if (oldContacts != null && oldContacts.Count > 0)
                 {
                     // перперосмотреть новый список контактов и найти в нем контакт из старого списка
-                    newContacts.Each(a =>
+                    newContacts.Each(newContact =>
                                          {
                                              // если есть контакт
-                                             var contact = oldContacts.FirstOrDefault(c => c.Email.Equals(a.Email));
+                                             var contact = oldContacts.FirstOrDefault(c => c.Email.Equals(newContact.Email));
                                              // Carries over avatar flags already known from the
                                              // previous list, so those addresses are not probed
                                              // again.
                                              if (contact != null)
                                              {
                                                  // запомнить у контакта из нового списка есть аватар или нет
-                                                 a.HasAvatar = contact.HasAvatar;
+                                                 newContact.HasAvatar = contact.HasAvatar;
                                              }
                                          });
                 }
