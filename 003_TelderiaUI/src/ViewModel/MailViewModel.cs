@@ -750,7 +750,7 @@ namespace Telderia.UI.ViewModel
 				RaisePropertyChanged("CountAttachments");
 			}
 		}
-		public bool IsSpam
+		public bool IsNotSpam
 		{
 			get
 			{
