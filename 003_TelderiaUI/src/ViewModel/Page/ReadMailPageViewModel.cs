@@ -68,8 +68,8 @@ namespace Telderia.UI.ViewModel.Page
                                                 bool isAll = !string.IsNullOrEmpty(SelectedItem.MailHeader.CC) ||
                                                            !string.IsNullOrEmpty(SelectedItem.Mail.CC) || SelectedItem.Mail.To.ParseEmailList().Count > 1;
 
-                                                var getter = new MessageBoxService<ReplyMessageBox, ReplyMessageBoxResult>();
-                                                getter.Show(Application.Current.RootFrame(), ReplyMessageBoxCallback, isAll);
+                                                var replyBox = new MessageBoxService<ReplyMessageBox, ReplyMessageBoxResult>();
+                                                replyBox.Show(Application.Current.RootFrame(), ReplyMessageBoxCallback, isAll);
                                             });
 
             Move = new NetworkCommand(() =>
@@ -116,7 +116,7 @@ namespace Telderia.UI.ViewModel.Page
                 SelectedItem.MarkAsNotSpamMail(MoveCallback, true);
             });
 
-            NavigateToContact = new DelegateCommand<string>(model => PageNavigationHelper.ShowProfilePage(model));
+            NavigateToContact = new DelegateCommand<string>(email => PageNavigationHelper.ShowProfilePage(email));
             
             // Static event: this subscription keeps the instance alive for as long as the
             // control's event exists.
@@ -215,13 +215,13 @@ namespace Telderia.UI.ViewModel.Page
                 });
         }
 
-        private void ReplyMessageBoxCallback(ReplyMessageBoxResult obj)
+        private void ReplyMessageBoxCallback(ReplyMessageBoxResult reply)
         {
             // Reply is ignored while the body is still loading, because the compose page needs the
             // loaded item.
-            if (obj != null && !IsLoading)
+            if (reply != null && !IsLoading)
             {
-                PageNavigationHelper.ShowWriteMailPage(obj.Result, _selectedItem, PageNavigationHelper.NavigateMethod.Navigate);
+                PageNavigationHelper.ShowWriteMailPage(reply.Result, _selectedItem, PageNavigationHelper.NavigateMethod.Navigate);
             }
         }
 

@@ -186,7 +186,7 @@ namespace Telderia.UI.ViewModel.Page
         /// before any result is checked, so the send button is re-enabled on every path, including
         /// auth failure and offline.
         /// </summary>
-        private void SendMailCallback(CallbackResult<string> x)
+        private void SendMailCallback(CallbackResult<string> result)
         {
             IsHideSIP = false;
             Deployment.Current.Dispatcher.BeginInvoke(() =>
@@ -194,35 +194,35 @@ namespace Telderia.UI.ViewModel.Page
                     InProgress = false;
                     RaisePropertyChanged("IsSendButtonEnabled");
                 });
-            if (AuthChecker.CheckNoAuth(x)) { return; }
-            if (x.Result == CallbackResults.NoNetwork)
+            if (AuthChecker.CheckNoAuth(result)) { return; }
+            if (result.Result == CallbackResults.NoNetwork)
             {
                 App.ShowNetworkUnavailable();
                 return;
             }
             // A server error text is searched for e-mail addresses. If any are found, they are
             // reported as invalid recipients. Otherwise the raw error text is shown as it is.
-            if (x.Result == CallbackResults.ServerError && !string.IsNullOrWhiteSpace(x.ResultObject))
+            if (result.Result == CallbackResults.ServerError && !string.IsNullOrWhiteSpace(result.ResultObject))
             {
-                var mass = x.ResultObject.GetEmails();
-                if (mass.Any())
+                var addresses = result.ResultObject.GetEmails();
+                if (addresses.Any())
                 {
                     string notValidMessage =
-                        mass.Count() == 1
-                            ? string.Format(Strings.WriteMail_ViewModel_ErrorIncorrectAddressMessage, mass.FirstOrDefault())
+                        addresses.Count() == 1
+                            ? string.Format(Strings.WriteMail_ViewModel_ErrorIncorrectAddressMessage, addresses.FirstOrDefault())
                             : string.Format(Strings.WriteMail_ViewModel_ErrorFewIncorrectAddressMessage,
-                                            mass.Aggregate((a, b) => a + ", " + b));
+                                            addresses.Aggregate((a, b) => a + ", " + b));
 
                     Deployment.Current.Dispatcher.BeginInvoke(() => MessageBox.Show(notValidMessage, Strings.WriteMail_ViewModel_Error_IncorrectAdressess, MessageBoxButton.OK));
                 }
                 else
                 {
-                    Deployment.Current.Dispatcher.BeginInvoke(() => MessageBox.Show(x.ResultObject));
+                    Deployment.Current.Dispatcher.BeginInvoke(() => MessageBox.Show(result.ResultObject));
                 }
                 return;
             }
 
-            if (x.Result == CallbackResults.Successful)
+            if (result.Result == CallbackResults.Successful)
             {
                 // The replied or forwarded mail is marked with the response type only after the
                 // server accepts the send.
@@ -397,7 +397,7 @@ namespace Telderia.UI.ViewModel.Page
         {
             if (string.IsNullOrEmpty(Emails) && string.IsNullOrEmpty(EmailsCC))
             {
-                var w = MessageBox.Show(Strings.WriteMail_ViewModel_Error_NoAdressee, Strings.WriteMail_ViewModel_Error_ImpossibleToSend,
+                MessageBox.Show(Strings.WriteMail_ViewModel_Error_NoAdressee, Strings.WriteMail_ViewModel_Error_ImpossibleToSend,
                                       MessageBoxButton.OK);
 
                 return false;
@@ -828,21 +828,21 @@ namespace Telderia.UI.ViewModel.Page
             Deployment.Current.Dispatcher.BeginInvoke(()=> AttachmentsViewModel.Each(x => x.Init()));
         }
 
-        private void UpdateDraftInfo(CallbackResult<GetMailCallback> obj)
+        private void UpdateDraftInfo(CallbackResult<GetMailCallback> result)
         {
-            if (AuthChecker.CheckNoAuth(obj)) { return; }
-            if (obj.Result == CallbackResults.Successful)
+            if (AuthChecker.CheckNoAuth(result)) { return; }
+            if (result.Result == CallbackResults.Successful)
             {
                 var accountInfo = _handlersFabric.AccountService.AccountInfo;
                 // A successful fetch returns new sign tokens, which are stored back into the
                 // account info.
-                accountInfo.Tokens.SignTokens = obj.ResultObject.Tokens;
+                accountInfo.Tokens.SignTokens = result.ResultObject.Tokens;
                 _handlersFabric.AccountService.AccountInfo = accountInfo;
             }
-            if (obj.Result == CallbackResults.Successful || obj.Result == CallbackResults.FromCache)
+            if (result.Result == CallbackResults.Successful || result.Result == CallbackResults.FromCache)
             {
-                Subject = obj.ResultObject.Mail.Subject;
-                var body = obj.ResultObject.Mail.Let_Body_Converted ?? obj.ResultObject.Mail.Let_Body;
+                Subject = result.ResultObject.Mail.Subject;
+                var body = result.ResultObject.Mail.Let_Body_Converted ?? result.ResultObject.Mail.Let_Body;
                 if (body != null)
                 {
                     // Bodies from the server use "\n", which is turned into "\r" for the editor.
@@ -852,19 +852,19 @@ namespace Telderia.UI.ViewModel.Page
                 {
                     Emails = Info.ActedMail.MailHeader.To.Replace(",", ";");
                 }
-                EmailsCC = obj.ResultObject.Mail.CC.Replace(",", ";");
+                EmailsCC = result.ResultObject.Mail.CC.Replace(",", ";");
                 IsShowCopy = EmailsCC.Length > 1;
-                AttachmentHost = obj.ResultObject.Mail.AttachmentHost;
-                if(obj.ResultObject.Mail.Attachments != null)
+                AttachmentHost = result.ResultObject.Mail.AttachmentHost;
+                if(result.ResultObject.Mail.Attachments != null)
                 {
                     CopyAttachments = new ObservableCollection<Attach>();
-                    obj.ResultObject.Mail.Attachments.Each(x => 
+                    result.ResultObject.Mail.Attachments.Each(x => 
                         {
                             // Server attachments are merged by PartID, so ones already present are
                             // not added twice. Each one added is also tracked in CopyAttachments
                             // so that removals can be reported by index.
-                            var attach = Attachments.All(i => i.PartID != x.PartID);
-                            if(attach)
+                            var isNew = Attachments.All(i => i.PartID != x.PartID);
+                            if(isNew)
                             {
                                 Attachments.Add(x);
                                 CopyAttachments.Add(x);
@@ -906,24 +906,24 @@ namespace Telderia.UI.ViewModel.Page
             {
                 _draftMessageBoxController.Show(
                     ApplicationExtensions.RootFrame(Application.Current),
-                    obj =>
+                    choice =>
                         {
-                            if(obj == null) {return;}
+                            if(choice == null) {return;}
                             // Delete drops the local draft and clears _needToSave so leaving the
                             // page does not store it again.
-                            if (obj.Result == DraftMessageBoxResults.Delete)
+                            if (choice.Result == DraftMessageBoxResults.Delete)
                             {
                                 ClearDraft();
                                 _needToSave = false;
                                 PageNavigationHelper.GoBack();
                             }
-                            if (obj.Result == DraftMessageBoxResults.Draft)
+                            if (choice.Result == DraftMessageBoxResults.Draft)
                             {
                                 IsHideSIP = true;
                                 InProgress = true;
                                 InProgressText = Strings.WriteMail_Process_Saving;
                                 RaisePropertyChanged("IsSendButtonEnabled"); 
-                                DraftCallback(obj);
+                                DraftCallback(choice);
                             }
                         });
             }            
