@@ -48,7 +48,7 @@ namespace Telderia.Tests
         internal static T LoginView<T>(AppSession app, string service) where T : class
         {
             PhoneHost.Run(() => app.ViewModel<SelectServicePageViewModel>().NavigateToLoginPage.Execute(service));
-            Assert.True(app.PumpUntil(() => app.Page is LoginPage1));
+            Assert.True(app.PumpUntil(() => app.Page is LoginPage));
             return Ui(() => (T)app.ViewModel<LoginPageViewModel>().ServiceContent);
         }
 
@@ -207,12 +207,12 @@ namespace Telderia.Tests
                 EndSessions(email);
                 app.TapAppBar("refresh");
 
-                Assert.True(app.PumpUntil(() => app.Page is LoginPage1 && viewType.IsInstanceOfType(app.ViewModel<LoginPageViewModel>().ServiceContent)));
+                Assert.True(app.PumpUntil(() => app.Page is LoginPage && viewType.IsInstanceOfType(app.ViewModel<LoginPageViewModel>().ServiceContent)));
                 Assert.Equal(email, app.ViewModel<LoginPageViewModel>().Email);
                 // The page shows its sign-in view (its ContentControl's binding, done here); loaded, the
                 // view gives the address to its model, whose Email the address box's binding shows.
                 var view = Ui(() => (UserControl)app.ViewModel<LoginPageViewModel>().ServiceContent);
-                PhoneHost.Run(() => ((LoginPage1)app.Page).LayoutRoot.Children.Add(view));
+                PhoneHost.Run(() => ((LoginPage)app.Page).LayoutRoot.Children.Add(view));
                 Assert.Equal(email, Ui(() => ((LoginViewModel)view.DataContext).Email));
                 Assert.Equal("{Binding Email, Mode=TwoWay}", Declared(xaml, "LoginBox", "Text"));
                 Assert.Empty(App.Locator.ApiHandlersFabric.AccountService.Accounts);
@@ -242,7 +242,7 @@ namespace Telderia.Tests
                 PhoneHost.TypeText(other.PasswordBox, ""); // leaving the address box looks up its provider
                 Assert.True(app.PumpUntil(() => app.ViewModel<LoginPageViewModel>().ServiceContent is OtherLoginView v && v != other));
                 var view = Ui(() => (OtherLoginView)app.ViewModel<LoginPageViewModel>().ServiceContent);
-                PhoneHost.Run(() => ((LoginPage1)app.Page).LayoutRoot.Children.Add(view));
+                PhoneHost.Run(() => ((LoginPage)app.Page).LayoutRoot.Children.Add(view));
                 var vm = Ui(() => (OtherLoginViewModel)view.DataContext);
                 Assert.Equal("leo@rambler.ru", Ui(() => vm.Email));
 

@@ -50,7 +50,7 @@ namespace Telderia.Tests
 
             // The own service, then its login view: e-mail and password, and the login button.
             PhoneHost.Run(() => Shown<SelectServicePageViewModel>(frame).NavigateToLoginPage.Execute("TeldeRia"));
-            Assert.True(PhoneHost.PumpUntil(() => pages.Contains("LoginPage1"), Timeout));
+            Assert.True(PhoneHost.PumpUntil(() => pages.Contains("LoginPage"), Timeout));
             var view = PhoneHost.Run(() => (LoginView)Shown<LoginPageViewModel>(frame).ServiceContent);
             PhoneHost.Run(() =>
             {

@@ -52,7 +52,7 @@ namespace Telderia.UI.Services
         {
             // The provider type and email go into the query string unescaped, so the target page
             // has to read them back from the raw query.
-            var uri = new Uri(string.Format("/View/Pages/LoginPage1.xaml?serviceName={0}&email={1}", accountProviderType, email), UriKind.Relative);
+            var uri = new Uri(string.Format("/View/Pages/LoginPage.xaml?serviceName={0}&email={1}", accountProviderType, email), UriKind.Relative);
             ProcessNavigate(uri, method);
         }
 

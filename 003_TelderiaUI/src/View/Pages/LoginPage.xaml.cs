@@ -17,12 +17,12 @@ using Telderia.UI.ViewModel.Page;
 
 namespace Telderia.UI.View.Pages
 {
-    public partial class LoginPage1 : Toolkit.Controls.PageWithScrollViewer
+    public partial class LoginPage : Toolkit.Controls.PageWithScrollViewer
     {
-        public LoginPage1()
+        public LoginPage()
         {
             InitializeComponent();
-            BackKeyPress += LoginPage1_BackKeyPress;
+            BackKeyPress += LoginPage_BackKeyPress;
         }
 
         /// <summary>
@@ -30,7 +30,7 @@ namespace Telderia.UI.View.Pages
         /// targets are cleared and service selection opened, so the user cannot reach pages that
         /// need an account.
         /// </summary>
-        void LoginPage1_BackKeyPress(object sender, CancelEventArgs e)
+        void LoginPage_BackKeyPress(object sender, CancelEventArgs e)
         {
             var first = NavigationService.BackStack.FirstOrDefault();
             if ((first != null) && (first.Source.ToString().Contains("SelectServicePage")))
