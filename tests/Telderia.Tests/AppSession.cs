@@ -106,7 +106,7 @@ namespace Telderia.Tests
             Assert.True(PumpUntil(() => Page is MainPage && (mail = main.Mails.FirstOrDefault(which)) != null && !main.InProgress), "listed");
             PhoneHost.Run(() =>
             {
-                var list = ((MainPage)Page).mail1;
+                var list = ((MainPage)Page).MailList;
                 list.ItemsSource = main.Mails;
                 list.SelectedItem = mail;
             });

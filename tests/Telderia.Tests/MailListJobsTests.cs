@@ -69,7 +69,7 @@ namespace Telderia.Tests
                 Assert.Equal("Page mail 25", Ui(() => vm.Mails[0].Subject));
 
                 // The list scrolled to its end: the next page is added below.
-                AppSession.Raise(((MainPage)app.Page).mail1, "LoadNew");
+                AppSession.Raise(((MainPage)app.Page).MailList, "LoadNew");
                 Assert.True(app.PumpUntil(() => vm.Mails.Count == 25 && !vm.InProgress));
                 Assert.Equal("Page mail 01", Ui(() => vm.Mails[24].Subject));
 
@@ -98,7 +98,7 @@ namespace Telderia.Tests
                 Assert.True(app.PumpUntil(() => vm.Mails.Count == 1 && !vm.InProgress));
 
                 Arrive(email, "Breaking news");
-                AppSession.Raise(((MainPage)app.Page).mail1, "ReachTop");
+                AppSession.Raise(((MainPage)app.Page).MailList, "ReachTop");
 
                 Assert.True(app.PumpUntil(() => vm.Mails.Count == 2 && vm.Mails[0].Subject == "Breaking news"));
                 Assert.Equal(1, Ui(() => vm.Folders.Single(f => f.Id == "0").UnreadCount));
@@ -168,7 +168,7 @@ namespace Telderia.Tests
                 app.TapAppBar("search");
                 Assert.True(app.PumpUntil(() => vm.IsSearchEnabled && vm.Mails.Count == 20 && !vm.InProgress));
                 Assert.Equal("Report 22 on budget", Ui(() => vm.Mails[0].Subject));
-                AppSession.Raise(((MainPage)app.Page).mail1, "LoadNew");
+                AppSession.Raise(((MainPage)app.Page).MailList, "LoadNew");
                 Assert.True(app.PumpUntil(() => vm.Mails.Count == 22 && !vm.InProgress));
                 Assert.DoesNotContain("Cheap budget loans", Ui(() => vm.Mails.Select(m => m.Subject).ToList()));
 

@@ -105,7 +105,7 @@ namespace Telderia.UI.View.Pages
         {
             // A new folder shows its list from the top, not at the previous folder's scroll
             // offset.
-            mail1.ScrollToBegin();
+            MailList.ScrollToBegin();
         }
 
         /// <summary>
@@ -114,9 +114,9 @@ namespace Telderia.UI.View.Pages
         /// </summary>
         private void Mail_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var mail = mail1.SelectedItem as Mail;
+            var mail = MailList.SelectedItem as Mail;
             if (mail == null) return;
-            mail1.SelectedItem = null;
+            MailList.SelectedItem = null;
             ((MainPageViewModel)DataContext).OpenMail.Execute(mail);
         }
 
@@ -140,7 +140,7 @@ namespace Telderia.UI.View.Pages
         private void Account_OnTap(object sender, System.Windows.Input.GestureEventArgs e)
         {
             SwipeControl.SelectedIndex = 2;
-            mail1.ScrollToBegin();
+            MailList.ScrollToBegin();
         }
 
         /// <summary>
