@@ -298,7 +298,7 @@ namespace Telderia.UI.View.Controls
                                              "scope=stat.api,mail.read,mail.imap,mail.smtp,mail.messages.write,offline_access,mail.attachment&mobile=1&" + "display=mobile";
                     string s = "https://oauth.mail.ru/code?client_id=mailrumailapp&response_type=code";
                     var uri = new Uri(ok);
-                    this.WebBrowserc.Navigate(uri, null, s);
+                    this.WebBrowser.Navigate(uri, null, s);
                     break;
                 default:
                     this.ErrorCredential.Text = errors.ErrorText;
