@@ -26,10 +26,10 @@ namespace Telderia.UI.MessageBoxes
             (DataContext as Telderia.UI.ViewModel.MessageBoxes.FolderLoginViewModel).OnResultGet += ResultGetted;
         }
 
-        private void ResultGetted(LoginMessageBoxResult obj)
+        private void ResultGetted(LoginMessageBoxResult result)
         {
             if (OnResultGet != null)
-                OnResultGet(obj);
+                OnResultGet(result);
         }
 
         /// <summary>

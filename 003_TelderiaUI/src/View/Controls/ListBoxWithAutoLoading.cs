@@ -34,9 +34,9 @@ namespace Telderia.UI.View.Controls
 
         private static void ChangeableItemTemplateChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var t = (ListBoxWithAutoLoading)d;
-            t.ItemTemplate = e.NewValue as DataTemplate;
-            t.InternalItemsUpdate();
+            var listBox = (ListBoxWithAutoLoading)d;
+            listBox.ItemTemplate = e.NewValue as DataTemplate;
+            listBox.InternalItemsUpdate();
         }
 
         public DataTemplate ChangeableItemTemplate
@@ -90,9 +90,9 @@ namespace Telderia.UI.View.Controls
 
         private static void OnVerticallOffsetPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var d1 = d as ListBoxWithAutoLoading;
-            if (d1 == null) return;
-            d1.OnVerticallOffsetPropertyChanged(e);
+            var listBox = d as ListBoxWithAutoLoading;
+            if (listBox == null) return;
+            listBox.OnVerticallOffsetPropertyChanged(e);
         }
         #endregion
 

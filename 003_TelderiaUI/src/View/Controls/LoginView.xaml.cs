@@ -291,14 +291,14 @@ namespace Telderia.UI.View.Controls
                     // Opens the two-step sign-in page in the embedded browser; nothing else in
                     // this case updates the panel, so the error text and settings stay as they
                     // were.
-                    string ok = "https://oauth.mail.ru/ios/authorize?" +
+                    string authorizeUrl = "https://oauth.mail.ru/ios/authorize?" +
                                              "client_id=mailrumailapp&" +
                                              "redirect_uri=http%3A%2F%2F" + "connect.mail.ru%2Foauth%2Fsuccess.html&" +
                                              "response_type=token&" +
                                              "scope=stat.api,mail.read,mail.imap,mail.smtp,mail.messages.write,offline_access,mail.attachment&mobile=1&" + "display=mobile";
-                    string s = "https://oauth.mail.ru/code?client_id=mailrumailapp&response_type=code";
-                    var uri = new Uri(ok);
-                    this.WebBrowser.Navigate(uri, null, s);
+                    string codeUrl = "https://oauth.mail.ru/code?client_id=mailrumailapp&response_type=code";
+                    var uri = new Uri(authorizeUrl);
+                    this.WebBrowser.Navigate(uri, null, codeUrl);
                     break;
                 default:
                     this.ErrorCredential.Text = errors.ErrorText;

@@ -209,9 +209,9 @@ namespace Telderia.UI.View.Controls
             if (e.Uri.ToString().Contains("http"))
             {
                 e.Cancel = true;
-                var t = new WebBrowserTask();
-                t.Uri = new Uri(e.Uri.ToString(), UriKind.Absolute);
-                t.Show();
+                var browserTask = new WebBrowserTask();
+                browserTask.Uri = new Uri(e.Uri.ToString(), UriKind.Absolute);
+                browserTask.Show();
              
             }
         }
@@ -291,14 +291,14 @@ namespace Telderia.UI.View.Controls
                         _command = _regrx.Replace(_command, @"${host}|${id}|${mime}|${name}");
 
 
-                        string[] _temp = _command.Split('|');
-                        if (_temp.Length == 4)
+                        string[] parts = _command.Split('|');
+                        if (parts.Length == 4)
                         {
 
-                            var host = _temp[0];
-                            var messageId = _temp[1];
-                            var mime = System.Net.HttpUtility.UrlDecode(_temp[2]);
-                            var name = _temp[3];
+                            var host = parts[0];
+                            var messageId = parts[1];
+                            var mime = System.Net.HttpUtility.UrlDecode(parts[2]);
+                            var name = parts[3];
 
 
                             App.Locator.ApiHandlersFabric.AttachGetter.DownloadAttachAsync(RequestContext.Internal, new Api.Parameters.AttachDownloadParameters()
@@ -322,8 +322,8 @@ namespace Telderia.UI.View.Controls
                                             {
                                                 try
                                                 {
-                                                    var t = sender as WebBrowser;        
-                                                    t.InvokeScript("SetPicture", attachid, mime, base64data);
+                                                    var browser = sender as WebBrowser;        
+                                                    browser.InvokeScript("SetPicture", attachid, mime, base64data);
                                                 }
                                                 catch (Exception exception)
                                                 {
@@ -371,8 +371,8 @@ namespace Telderia.UI.View.Controls
         {
             try
             {
-                var t = WebBrowserControl.InvokeScript("GetYOffset");
-                return t.ToString();
+                var offset = WebBrowserControl.InvokeScript("GetYOffset");
+                return offset.ToString();
             }
             catch (Exception e)
             {

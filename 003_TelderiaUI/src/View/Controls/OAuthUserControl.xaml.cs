@@ -111,15 +111,15 @@ namespace Telderia.UI.View.Controls
                      
                     req.BeginGetRequestStream(asyncresultpost =>
                         {
-                            var request1 = (HttpWebRequest)asyncresultpost.AsyncState;
-                            using (var postStream = request1.EndGetRequestStream(asyncresultpost))
+                            var request = (HttpWebRequest)asyncresultpost.AsyncState;
+                            using (var postStream = request.EndGetRequestStream(asyncresultpost))
                             {
                                 var byteArray = System.Text.Encoding.UTF8.GetBytes(parameters);
                                 postStream.Write(byteArray, 0, byteArray.Length);
                                 postStream.Close();
                             }
 
-                            request1.BeginGetResponse(GetRequestStreamCallback, request1);
+                            request.BeginGetResponse(GetRequestStreamCallback, request);
                         }, req);
                 }
                

@@ -112,23 +112,23 @@ namespace Telderia.UI.View.Controls
             WebClientFabric.GetWebClient(WebClientFabric.RequestType.Captcha, RequestContext.UiAuth, "https://captcha.example/c/2", null).ProcessUploadStringAsync("GET", string.Empty,
                         (response) =>
                         {
-                            var tempResult = new CallbackResult<byte[]>();
+                            var result = new CallbackResult<byte[]>();
                             var stream = response.ResultObject as Stream;
                             if (stream == null)
                             {
-                                tempResult.Result = CallbackResults.ServerError;
-                                tcs.SetResult(tempResult);
+                                result.Result = CallbackResults.ServerError;
+                                tcs.SetResult(result);
                                 return;
                             }
                             // Copies the data into memory so the bytes outlive the response
                             // stream.
-                            using (var stream1 = new MemoryStream())
+                            using (var memoryStream = new MemoryStream())
                             {
-                                stream.CopyTo(stream1);
-                                var data = stream1.ToArray();
-                                tempResult.Result = CallbackResults.Successful;
-                                tempResult.ResultObject = data;
-                                tcs.SetResult(tempResult);
+                                stream.CopyTo(memoryStream);
+                                var data = memoryStream.ToArray();
+                                result.Result = CallbackResults.Successful;
+                                result.ResultObject = data;
+                                tcs.SetResult(result);
                             }
                         }, TypeResults.Stream);
             return await tcs.Task;
