@@ -119,14 +119,14 @@ namespace Telderia.UI.View.Controls
                                 postStream.Close();
                             }
 
-                            request.BeginGetResponse(GetRequestStreamCallback, request);
+                            request.BeginGetResponse(GetTokenResponseCallback, request);
                         }, req);
                 }
                
             }
         }
 
-        private void GetRequestStreamCallback(IAsyncResult asynchronousResult)
+        private void GetTokenResponseCallback(IAsyncResult asynchronousResult)
         {
             try
             {
@@ -151,8 +151,8 @@ namespace Telderia.UI.View.Controls
 
         private void GetUserProfile(GoogleToken token)
         {
-            var urlParams = string.Format("{0}?access_token={1}", UserProfileUrl, token.AccessToken);
-            var accountInfoRequest = WebRequest.Create(urlParams);
+            var profileUrl = string.Format("{0}?access_token={1}", UserProfileUrl, token.AccessToken);
+            var accountInfoRequest = WebRequest.Create(profileUrl);
             accountInfoRequest.BeginGetResponse(async (asyncState) =>
                 {
                     try

@@ -292,9 +292,9 @@ namespace Telderia.UI.View.Controls
             if (e.Uri.ToString().Contains("http"))
             {
                 e.Cancel = true;
-                var backgroundTask = new WebBrowserTask();
-                backgroundTask.Uri = new Uri(e.Uri.ToString(), UriKind.Absolute);
-                backgroundTask.Show();
+                var browserTask = new WebBrowserTask();
+                browserTask.Uri = new Uri(e.Uri.ToString(), UriKind.Absolute);
+                browserTask.Show();
             }
         }
         #endregion

@@ -642,11 +642,11 @@ namespace Telderia.UI.View.Controls
 
             if (e.DeltaManipulation.Translation.X < 0 && CanSwipeLeft || e.DeltaManipulation.Translation.X > 0 && CanSwipeRight)
             {
-                TranslateTransform canvasTransform = (TranslateTransform)_itemsPresenter.RenderTransform;
-                if (canvasTransform.X == 0 && (e.DeltaManipulation.Translation.X > -15 && e.DeltaManipulation.Translation.X < 15))
+                TranslateTransform itemsTransform = (TranslateTransform)_itemsPresenter.RenderTransform;
+                if (itemsTransform.X == 0 && (e.DeltaManipulation.Translation.X > -15 && e.DeltaManipulation.Translation.X < 15))
                     return;
 
-                canvasTransform.X += e.DeltaManipulation.Translation.X;
+                itemsTransform.X += e.DeltaManipulation.Translation.X;
             }
         }
 
