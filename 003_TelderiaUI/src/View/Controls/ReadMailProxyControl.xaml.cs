@@ -278,7 +278,7 @@ namespace Telderia.UI.View.Controls
         bool _isDoubleTapOccured = false;
         private void WebBrowserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            _border = WebBrowserControl.Descendants<Border>().Cast<DependencyObject>().Last() as Border;
+            _border = WebBrowserControl.Descendants<Border>().Last() as Border;
             if (_border == null) return;
             _border.ManipulationCompleted += Border_ManipulationCompleted;
             _border.ManipulationDelta += Border_ManipulationDelta;

@@ -231,7 +231,7 @@ namespace Telderia.UI.View.Controls
                 {
                     // Replaying the current index, with -1 as the old value, brings SelectedItem
                     // in line with an index set before the template existed.
-                    this.UpdateSelectedIndex((int)-1, (int)this.SelectedIndex);
+                    this.UpdateSelectedIndex(-1, this.SelectedIndex);
                 }
             }
             UpdateVisibleContent(this.SelectedIndex);
