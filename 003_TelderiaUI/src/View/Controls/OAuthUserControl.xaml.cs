@@ -111,22 +111,22 @@ namespace Telderia.UI.View.Controls
                      
                     req.BeginGetRequestStream(asyncresultpost =>
                         {
-                            var request1 = (HttpWebRequest)asyncresultpost.AsyncState;
-                            using (var postStream = request1.EndGetRequestStream(asyncresultpost))
+                            var request = (HttpWebRequest)asyncresultpost.AsyncState;
+                            using (var postStream = request.EndGetRequestStream(asyncresultpost))
                             {
                                 var byteArray = System.Text.Encoding.UTF8.GetBytes(parameters);
                                 postStream.Write(byteArray, 0, byteArray.Length);
                                 postStream.Close();
                             }
 
-                            request1.BeginGetResponse(GetRequestStreamCallback, request1);
+                            request.BeginGetResponse(GetTokenResponseCallback, request);
                         }, req);
                 }
                
             }
         }
 
-        private void GetRequestStreamCallback(IAsyncResult asynchronousResult)
+        private void GetTokenResponseCallback(IAsyncResult asynchronousResult)
         {
             try
             {
@@ -151,8 +151,8 @@ namespace Telderia.UI.View.Controls
 
         private void GetUserProfile(GoogleToken token)
         {
-            var urlParams = string.Format("{0}?access_token={1}", UserProfileUrl, token.AccessToken);
-            var accountInfoRequest = WebRequest.Create(urlParams);
+            var profileUrl = string.Format("{0}?access_token={1}", UserProfileUrl, token.AccessToken);
+            var accountInfoRequest = WebRequest.Create(profileUrl);
             accountInfoRequest.BeginGetResponse(async (asyncState) =>
                 {
                     try

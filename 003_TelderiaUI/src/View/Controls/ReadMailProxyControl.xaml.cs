@@ -278,7 +278,7 @@ namespace Telderia.UI.View.Controls
         bool _isDoubleTapOccured = false;
         private void WebBrowserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            _border = WebBrowserControl.Descendants<Border>().Cast<DependencyObject>().Last() as Border;
+            _border = WebBrowserControl.Descendants<Border>().Last() as Border;
             if (_border == null) return;
             _border.ManipulationCompleted += Border_ManipulationCompleted;
             _border.ManipulationDelta += Border_ManipulationDelta;
@@ -292,9 +292,9 @@ namespace Telderia.UI.View.Controls
             if (e.Uri.ToString().Contains("http"))
             {
                 e.Cancel = true;
-                var backgroundTask = new WebBrowserTask();
-                backgroundTask.Uri = new Uri(e.Uri.ToString(), UriKind.Absolute);
-                backgroundTask.Show();
+                var browserTask = new WebBrowserTask();
+                browserTask.Uri = new Uri(e.Uri.ToString(), UriKind.Absolute);
+                browserTask.Show();
             }
         }
         #endregion

@@ -231,7 +231,7 @@ namespace Telderia.UI.View.Controls
                 {
                     // Replaying the current index, with -1 as the old value, brings SelectedItem
                     // in line with an index set before the template existed.
-                    this.UpdateSelectedIndex((int)-1, (int)this.SelectedIndex);
+                    this.UpdateSelectedIndex(-1, this.SelectedIndex);
                 }
             }
             UpdateVisibleContent(this.SelectedIndex);
@@ -642,11 +642,11 @@ namespace Telderia.UI.View.Controls
 
             if (e.DeltaManipulation.Translation.X < 0 && CanSwipeLeft || e.DeltaManipulation.Translation.X > 0 && CanSwipeRight)
             {
-                TranslateTransform canvasTransform = (TranslateTransform)_itemsPresenter.RenderTransform;
-                if (canvasTransform.X == 0 && (e.DeltaManipulation.Translation.X > -15 && e.DeltaManipulation.Translation.X < 15))
+                TranslateTransform itemsTransform = (TranslateTransform)_itemsPresenter.RenderTransform;
+                if (itemsTransform.X == 0 && (e.DeltaManipulation.Translation.X > -15 && e.DeltaManipulation.Translation.X < 15))
                     return;
 
-                canvasTransform.X += e.DeltaManipulation.Translation.X;
+                itemsTransform.X += e.DeltaManipulation.Translation.X;
             }
         }
 
