@@ -23,14 +23,14 @@ namespace Telderia.UI.Services
         /// Prefetch lets only one caller start a step and makes any other caller give up at once.
         /// </summary>
         private readonly Mutex _mutex = new Mutex(false, "syncMutex");
-        private readonly object _prefetchLock = new object();
+        private readonly object _syncKnight = new object();
         /// <summary>
         /// The queue is static but is replaced by every constructor call, so all instances share
         /// whichever queue was created last.
         /// </summary>
         private static SpecialQueue<PrefetchTask> _prefetchQueue;
         /// <summary>
-        /// True while a chain of steps is running. The entry points check it under _prefetchLock so
+        /// True while a chain of steps is running. The entry points check it under _syncKnight so
         /// that a second chain is not started.
         /// </summary>
         private static volatile bool _prefetcherLaunched;
@@ -160,7 +160,7 @@ namespace Telderia.UI.Services
         /// </summary>
         private void LaunchPrefetcher()
         {
-            lock (_prefetchLock)
+            lock (_syncKnight)
             {
                 if (_prefetcherLaunched) return;
                 _prefetcherLaunched = true;
