@@ -20,7 +20,7 @@ namespace Telderia.UI.Services
                     return true;
                 account.AccountStatus = AccountStatus.SessionExpired;
                 App.Locator.ApiHandlersFabric.AccountService.RemoveAccount(account.Account);
-                PageNavigationHelper.ShowLoginPage1(account.AccountAccountProviderType, account.Account, PageNavigationHelper.NavigateMethod.Navigate);
+                PageNavigationHelper.ShowLoginPage(account.AccountAccountProviderType, account.Account, PageNavigationHelper.NavigateMethod.Navigate);
                 return true;
             }
             return false;

@@ -48,7 +48,7 @@ namespace Telderia.UI.Services
             ProcessNavigate(uri, NavigateMethod.Navigate);
         }
 
-        public static void ShowLoginPage1(AccountProviderType accountProviderType, string email = "", NavigateMethod method = NavigateMethod.Navigate)
+        public static void ShowLoginPage(AccountProviderType accountProviderType, string email = "", NavigateMethod method = NavigateMethod.Navigate)
         {
             // The provider type and email go into the query string unescaped, so the target page
             // has to read them back from the raw query.

@@ -18,7 +18,7 @@ namespace Telderia.UI.ViewModel.Page
 			{
 				// The parameter must be an AccountProviderType member name, matched ignoring case;
 				// anything else makes Enum.Parse throw, and a null one throws too.
-				PageNavigationHelper.ShowLoginPage1((AccountProviderType)Enum.Parse(typeof(AccountProviderType), serviceName, true));
+				PageNavigationHelper.ShowLoginPage((AccountProviderType)Enum.Parse(typeof(AccountProviderType), serviceName, true));
 			});
 
 			// Entries come from the enum names so each matches what the command parses.

@@ -302,7 +302,7 @@ namespace Telderia.UI.ViewModel.Page
                 else
                 {
                     // The mailbox exists now, so a failed sign-in opens the sign-in page for it.
-                    Deployment.Current.Dispatcher.BeginInvoke(() => PageNavigationHelper.ShowLoginPage1(AccountProviderType.TeldeRia, Email));
+                    Deployment.Current.Dispatcher.BeginInvoke(() => PageNavigationHelper.ShowLoginPage(AccountProviderType.TeldeRia, Email));
                 }
             }
         }
