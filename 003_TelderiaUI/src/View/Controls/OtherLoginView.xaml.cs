@@ -118,7 +118,7 @@ namespace Telderia.UI.View.Controls
         {
             // Slides the form up by the load-time offset while an input has focus.
             // TextBox_OnLostFocus returns it to 0.
-            LoginGridTranslate.To = _loginPadding - 0;
+            LoginGridTranslate.To = _loginPadding;
             TranslateStoryBoard.Begin();
         }
 

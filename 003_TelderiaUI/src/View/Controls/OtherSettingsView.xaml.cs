@@ -103,7 +103,7 @@ namespace Telderia.UI.View.Controls
 
         /// <summary>
         /// Wraps the callback-based request in a task. A response that is not a stream yields
-        /// InvalidResponse with a null ResultObject.
+        /// ServerError with a null ResultObject.
         /// </summary>
         public async Task<CallbackResult<byte[]>> GetCaptchaImageAsync()
         {

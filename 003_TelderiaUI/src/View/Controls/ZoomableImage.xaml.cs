@@ -109,7 +109,7 @@ namespace Telderia.UI.View.Controls
         {
             // A running flick animation owns Canvas.Left/Top, so it is paused and the shown
             // position read back before a new gesture starts from it.
-            bool isPlaying = AnimBrd.GetCurrentState() == System.Windows.Media.Animation.ClockState.Active? true:false;
+            bool isPlaying = AnimBrd.GetCurrentState() == System.Windows.Media.Animation.ClockState.Active;
             if (isPlaying)
             {
                 AnimBrd.Pause();
