@@ -56,7 +56,6 @@ namespace Telderia.UI.Services
 
         public void GetMailListByFolderId(Action<CallbackResult<MailListCallback>> callback, GetMailListParameters parameters, RequestContext context = RequestContext.UiMessages)
         {
-            var account = _apiHandlersFabric.AccountService.AccountInfo;
             _apiHandlersFabric.MailListGetter.GetMailHeaderListAsync(context, parameters, callback);
         }
 

@@ -182,8 +182,7 @@ namespace Telderia.UI.ViewModel {
                                     var webBrowserTask = new WebBrowserTask { Uri = new Uri(uri, UriKind.Absolute) };
                                     webBrowserTask.Show();
                                 }
-                                catch (Exception e) {
-                                    string message = e.Message;
+                                catch (Exception) {
                                 }
                             }
                             else
