@@ -56,7 +56,7 @@ namespace Telderia.Api.Service
 
 		private List<FolderMetaData> _foldersCts;
 
-		public object SyncKnight { get; private set; }
+		public object CacheLock { get; private set; }
 
 		/// <summary>
 		/// Событие изменения заголовка письма.
@@ -73,8 +73,8 @@ namespace Telderia.Api.Service
 		/// </summary>
 		public CacheHandler()
 		{
-			this.SyncKnight = new object();
-			cache = new BinaryCacheService(this.SyncKnight);
+			this.CacheLock = new object();
+			cache = new BinaryCacheService(this.CacheLock);
 		}
 
 		/// <summary>
@@ -82,7 +82,7 @@ namespace Telderia.Api.Service
 		/// </summary>
 		public void DoSyncIsoStoreBackgroundOperation(ThreadStart start)
 		{
-			lock (this.SyncKnight)
+			lock (this.CacheLock)
 			{
 				new Thread(start).Start();
 			}
@@ -90,7 +90,7 @@ namespace Telderia.Api.Service
 
 		public void DoSyncIsoStoreAction(Action action)
 		{
-			lock (this.SyncKnight)
+			lock (this.CacheLock)
 			{
 				action();
 			}
@@ -180,7 +180,7 @@ namespace Telderia.Api.Service
 			try
 			{
 				List<Mail> inCache = this.GetMailHeaderList(toSave.FolderId) ?? new List<Mail>();
-				lock (this.SyncKnight)
+				lock (this.CacheLock)
 				{
 					// A header with the same Id is replaced rather than duplicated, so saving the
 					// same mail twice keeps one entry.
@@ -234,7 +234,7 @@ namespace Telderia.Api.Service
 
 		public List<Mail> GetMailHeaderList(string folderid)
 		{
-			lock (this.SyncKnight)
+			lock (this.CacheLock)
 			{
 				if (this.memcacheHeaderList.ContainsKey(folderid))
 				{
@@ -291,7 +291,7 @@ namespace Telderia.Api.Service
 				}
 			}
 
-			lock (this.SyncKnight)
+			lock (this.CacheLock)
 			{
 				// The list is stored in memory so later reads and SaveMailToList edit this same
 				// instance, which is what PutMailHeaderList later writes out.
@@ -312,7 +312,7 @@ namespace Telderia.Api.Service
 		/// </summary>
 		public void PutMailHeaderList(List<Mail> inCache, string folderid)
 		{
-			lock (this.SyncKnight)
+			lock (this.CacheLock)
 			{
 				this.memcacheHeaderList[folderid] = inCache;
 				if (!this.writeFoldersList.Contains(folderid))
@@ -337,7 +337,7 @@ namespace Telderia.Api.Service
 		public void WriteMailHeaderLists()
 		{
 			bool any;
-			lock (this.SyncKnight)
+			lock (this.CacheLock)
 			{
 				any = this.writeFoldersList.Any();
 			}
@@ -348,7 +348,7 @@ namespace Telderia.Api.Service
 			{
 				string mailHeadersFolder;
 				List<Mail> inCache;
-				lock (this.SyncKnight)
+				lock (this.CacheLock)
 				{
 					mailHeadersFolder = this.writeFoldersList.First();
 					// If a queued folder has no list in memory, the loop stops here, leaving it and
@@ -403,7 +403,7 @@ namespace Telderia.Api.Service
 				{
 				}
 
-				lock (this.SyncKnight)
+				lock (this.CacheLock)
 				{
 					any = this.writeFoldersList.Any();
 				}
@@ -583,7 +583,7 @@ namespace Telderia.Api.Service
 		{
 			List<Mail> inCache = this.GetMailHeaderList(mailToDelete.FolderId) ?? new List<Mail>();
 			Mail header;
-			lock (this.SyncKnight)
+			lock (this.CacheLock)
 			{
 				header = inCache.FirstOrDefault(x => x.Id == mailToDelete.Id);
 				if (header != null)
