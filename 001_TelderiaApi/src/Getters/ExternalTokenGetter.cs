@@ -15,7 +15,7 @@ namespace Telderia.Api.Getters
     {
         private const string ClientId = "YOUR_CLIENT_ID";
 
-        public void GetExternalTokenAsync(RequestContext context, ExternalTokenParameters parameters, Action<CallbackResult<ExternalTokenCallback>> contactCallback)
+        public void GetExternalTokenAsync(RequestContext context, ExternalTokenParameters parameters, Action<CallbackResult<ExternalTokenCallback>> externalTokenCallback)
         {
             var webClient = WebClientFabric.GetWebClient(WebClientFabric.RequestType.AccessToken, context, "https://auth.example/token", parameters.AccountInfo.Tokens.CookieToken);
             var requestParameters = string.Format("grant_type=password&username={0}&password={1}&client_id={2}", System.Net.HttpUtility.UrlEncode(parameters.AccountInfo.Account), System.Net.HttpUtility.UrlEncode(parameters.AccountInfo.Password), ClientId);
@@ -27,7 +27,7 @@ namespace Telderia.Api.Getters
                             {
                                 Result = response1.Result
                             };
-                        contactCallback(cr);
+                        externalTokenCallback(cr);
                         return;
                     }
                     var result = JsonConvert.DeserializeObject(response1.ResultObject as string) as JContainer;
@@ -39,7 +39,7 @@ namespace Telderia.Api.Getters
                                      {
                                          Result = CallbackResults.Failed
                                      };
-                        contactCallback(cr);
+                        externalTokenCallback(cr);
                         return;
                     }
                     var accessToken = result["access_token"].Value<string>();
@@ -63,7 +63,7 @@ namespace Telderia.Api.Getters
                                 cr.Result = CallbackResults.Failed;
                             }
                         }
-                        contactCallback(cr);
+                        externalTokenCallback(cr);
                     }, TypeResults.Redirect);
                 }, TypeResults.String);
         }
