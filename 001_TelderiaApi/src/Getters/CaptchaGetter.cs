@@ -10,7 +10,7 @@ namespace Telderia.Api.Getters
 {
 	public class CaptchaGetter
 	{
-		public void GetCaptchaInfoAsync(RequestContext context, Action<CallbackResult<CaptchaTokens>> signUpCallback)
+		public void GetCaptchaInfoAsync(RequestContext context, Action<CallbackResult<CaptchaTokens>> captchaCallback)
 		{
 			// The tick count goes into the URL so that every request is unique and no cached
 			// response is reused.
@@ -54,7 +54,7 @@ namespace Telderia.Api.Getters
 						}
 					}
 
-					signUpCallback.Invoke(apiResult);
+					captchaCallback.Invoke(apiResult);
 				}, TypeResults.String);
 		}
 
