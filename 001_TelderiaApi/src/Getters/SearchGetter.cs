@@ -98,7 +98,7 @@ namespace Telderia.Api.Getters
                     }, TypeResults.Json);
         }
 
-        public void SearchSuggest(RequestContext context, SearchParameters parameters, Action<CallbackResult<SearchSuggestCallback>> mailsCallback)
+        public void SearchSuggest(RequestContext context, SearchParameters parameters, Action<CallbackResult<SearchSuggestCallback>> suggestCallback)
         {
             var requestParameters = string.Format("/cgi-bin/gosearch_ajax?ajax_call=1&func_name=ajax_suggest&data=[%22{0}%22]&ajax_call=1", Uri.EscapeDataString(parameters.Query ?? string.Empty));
             var url = requestParameters;
@@ -124,7 +124,7 @@ namespace Telderia.Api.Getters
 
                        re.ResultObject = cc;
                        // The callback runs only on success; any other outcome reports nothing.
-                       mailsCallback(re);
+                       suggestCallback(re);
                    }
                }, TypeResults.Json);
         }
