@@ -13,7 +13,7 @@ namespace Telderia.Api.Senders
     /// </summary>
     public class LogoutSender
     {
-        private Action<List<string>> _callbackResult;
+        private Action<List<string>> _deleteCookiesCallback;
         private Queue<string> _cookiesForDelete;
         private List<string> unDeleteCookies = null;
 
@@ -40,7 +40,7 @@ namespace Telderia.Api.Senders
         /// </summary>
         public void DeleteCookies(RequestContext context, List<string> cookies, Action<List<string>> callback)
         {
-            _callbackResult = callback;
+            _deleteCookiesCallback = callback;
             _cookiesForDelete = new Queue<string>(cookies);
             // An empty list has nothing to log out, so the callback is told at once.
             if (_cookiesForDelete.Any())
@@ -122,9 +122,9 @@ namespace Telderia.Api.Senders
                                                   }
                                                   else
                                                   {
-                                                      if (_callbackResult != null)
+                                                      if (_deleteCookiesCallback != null)
                                                       {
-                                                          _callbackResult.Invoke(unDeleteCookies);
+                                                          _deleteCookiesCallback.Invoke(unDeleteCookies);
                                                       }    
                                                   }
                                               }, TypeResults.StatusCode); 
