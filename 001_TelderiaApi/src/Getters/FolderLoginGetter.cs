@@ -30,20 +30,20 @@ namespace Telderia.Api.Getters
                 string.Empty,
                 response =>
                 {
-                    var re1 = new CallbackResult<FolderLoginCallback>();
-                    re1.Result = response.Result;
-                    if (re1.Result == CallbackResults.Successful)
+                    var callbackResult = new CallbackResult<FolderLoginCallback>();
+                    callbackResult.Result = response.Result;
+                    if (callbackResult.Result == CallbackResults.Successful)
                     {
                         // Index 1 of the reply is a status word; only "OK", in any case, means the
                         // password was accepted.
                         var result = (response.ResultObject as JArray)[1].Value<string>();
-                        re1.Result = CallbackResults.Successful;
-                        re1.ResultObject = new FolderLoginCallback
+                        callbackResult.Result = CallbackResults.Successful;
+                        callbackResult.ResultObject = new FolderLoginCallback
                                                {
                                                    Result = string.Equals(result, "OK", StringComparison.InvariantCultureIgnoreCase)
                                                };
                     }
-                    folderLoginCallback(re1);
+                    folderLoginCallback(callbackResult);
                 }, TypeResults.Json);
         }
     }
