@@ -61,17 +61,17 @@ namespace Telderia.Api.Getters
                         // reported as Failed.
                         if (responseArray != null && responseArray.Count > 2)
                         {
-                            ContactsCallback cc = responseArray[2].ToObject<ContactsCallback>();
+                            ContactsCallback contacts = responseArray[2].ToObject<ContactsCallback>();
                             // A missing list is stored and reported as empty so callers never get
                             // null.
-                            if (cc.Result == null)
+                            if (contacts.Result == null)
                             {
-                                cc.Result = new List<Contact>();
+                                contacts.Result = new List<Contact>();
                             }
-                            _cacheHandler.SaveContacts(cc.Result);
+                            _cacheHandler.SaveContacts(contacts.Result);
                             
                             re.Result = CallbackResults.Successful;
-                            re.ResultObject = cc;
+                            re.ResultObject = contacts;
                         }
                         else
                         {
