@@ -38,12 +38,12 @@ namespace Telderia.Api.Getters
 
             // Cached message ids are sent as a comma list with a trailing comma, e.g. ids 1 and 2
             // give "&cached_messages=1,2,".
-            string ds = parameters.CachedId.Any()
+            string cachedMessages = parameters.CachedId.Any()
                             ? parameters.CachedId.Aggregate("&cached_messages=", (x, y) => x + y + ",")
                             : "";
             var q = Uri.EscapeDataString(parameters.Query);
             // Page size is fixed at 20.
-            var requestParameters = string.Format("/cgi-bin/gosearch?q_query={0}&page={1}&json=Y&mobile=1&mp=w8&mmp=mail&count={2}{3}", q, parameters.Page, 20, ds);
+            var requestParameters = string.Format("/cgi-bin/gosearch?q_query={0}&page={1}&json=Y&mobile=1&mp=w8&mmp=mail&count={2}{3}", q, parameters.Page, 20, cachedMessages);
 
             var url = requestParameters;
 
@@ -62,13 +62,13 @@ namespace Telderia.Api.Getters
                         if (re.Result == CallbackResults.Successful)
                         {
                             var responseArray = response.ResultObject as JArray;
-                            var cc = new SearchCallback();
+                            var searchCallback = new SearchCallback();
                             var responseArray2 = responseArray as JArray;
                             // Index 2 of the reply holds the total match count at [1] and the
                             // message rows at [2].
-                            cc.NumberOfFound = (int)responseArray2[2][1];
-                            var countOfMessages = (JArray)responseArray2[2][2];
-                            cc.MailHeaders = countOfMessages
+                            searchCallback.NumberOfFound = (int)responseArray2[2][1];
+                            var messageRows = (JArray)responseArray2[2][2];
+                            searchCallback.MailHeaders = messageRows
                                 .Cast<JArray>()
                                 .Where(x => x.Count > 4)
                                 .Select(
@@ -92,7 +92,7 @@ namespace Telderia.Api.Getters
                                             FolderId = x[16].Value<string>()
                                         }).ToList();
                             re.Result = CallbackResults.Successful;
-                            re.ResultObject = cc;
+                            re.ResultObject = searchCallback;
                         }
                         mailsCallback(re);
                     }, TypeResults.Json);
@@ -116,13 +116,13 @@ namespace Telderia.Api.Getters
                    {
                        // Suggestions are at index 2; a null result is replaced so callers always
                        // get an object.
-                       SearchSuggestCallback cc = (response.ResultObject as JArray)[2].ToObject<SearchSuggestCallback>() ?? new SearchSuggestCallback();
-                       if (cc.Response == null)
+                       SearchSuggestCallback suggestions = (response.ResultObject as JArray)[2].ToObject<SearchSuggestCallback>() ?? new SearchSuggestCallback();
+                       if (suggestions.Response == null)
                        {
-                           cc.Response = new List<Telderia.Model.SearchSuggest>();
+                           suggestions.Response = new List<Telderia.Model.SearchSuggest>();
                        }
 
-                       re.ResultObject = cc;
+                       re.ResultObject = suggestions;
                        // The callback runs only on success; any other outcome reports nothing.
                        suggestCallback(re);
                    }
