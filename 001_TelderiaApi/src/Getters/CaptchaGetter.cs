@@ -63,9 +63,7 @@ namespace Telderia.Api.Getters
 		/// </summary>
 		public void GetCaptchaImageAsync(RequestContext context, Action<CallbackResult<byte[]>> imageCallback, string imageLink)
 		{
-			var requestUrl = imageLink;
-
-			var client = WebClientFabric.GetWebClient(WebClientFabric.RequestType.Captcha, context, requestUrl);
+			var client = WebClientFabric.GetWebClient(WebClientFabric.RequestType.Captcha, context, imageLink);
 			client.ProcessUploadStringAsync("GET", string.Empty,
 				(response) =>
 				{

@@ -40,9 +40,7 @@ namespace Telderia.Api.Getters
             }
 
             // Asks for up to 10000 contacts in one page.
-            var requestParameters = string.Format("/cgi-bin/addressbook?ajax_call=1&func_name=get_list&result=nick,email,name,priority&count=10000&page=1&viewmode=l&mobile=1");
-
-            string url = requestParameters;
+            var url = string.Format("/cgi-bin/addressbook?ajax_call=1&func_name=get_list&result=nick,email,name,priority&count=10000&page=1&viewmode=l&mobile=1");
 
             WebClientFabric.GetWebClient(
                 WebClientFabric.RequestType.ContactList,

@@ -20,8 +20,7 @@ namespace Telderia.Api.Getters
             }
 
             // A null password is sent as empty.
-            var requestParameters = string.Format("/cgi-bin/folderlogin?ajax=1&folder={0}&password={1}", parameters.Folder.Id, Uri.EscapeDataString(parameters.Password ?? string.Empty));
-            var url = requestParameters;
+            var url = string.Format("/cgi-bin/folderlogin?ajax=1&folder={0}&password={1}", parameters.Folder.Id, Uri.EscapeDataString(parameters.Password ?? string.Empty));
             WebClientFabric.GetWebClient(
                 WebClientFabric.RequestType.FolderLogin,
                 context, url, parameters.Tokens.CookieToken)

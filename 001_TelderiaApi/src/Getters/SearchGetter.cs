@@ -43,9 +43,7 @@ namespace Telderia.Api.Getters
                             : "";
             var q = Uri.EscapeDataString(parameters.Query);
             // Page size is fixed at 20.
-            var requestParameters = string.Format("/cgi-bin/gosearch?q_query={0}&page={1}&json=Y&mobile=1&mp=w8&mmp=mail&count={2}{3}", q, parameters.Page, 20, cachedMessages);
-
-            var url = requestParameters;
+            var url = string.Format("/cgi-bin/gosearch?q_query={0}&page={1}&json=Y&mobile=1&mp=w8&mmp=mail&count={2}{3}", q, parameters.Page, 20, cachedMessages);
 
             WebClientFabric.GetWebClient(
                 WebClientFabric.RequestType.SearchList,
@@ -63,11 +61,10 @@ namespace Telderia.Api.Getters
                         {
                             var responseArray = response.ResultObject as JArray;
                             var searchCallback = new SearchCallback();
-                            var responseArray2 = responseArray as JArray;
                             // Index 2 of the reply holds the total match count at [1] and the
                             // message rows at [2].
-                            searchCallback.NumberOfFound = (int)responseArray2[2][1];
-                            var messageRows = (JArray)responseArray2[2][2];
+                            searchCallback.NumberOfFound = (int)responseArray[2][1];
+                            var messageRows = (JArray)responseArray[2][2];
                             searchCallback.MailHeaders = messageRows
                                 .Cast<JArray>()
                                 .Where(x => x.Count > 4)
@@ -100,8 +97,7 @@ namespace Telderia.Api.Getters
 
         public void SearchSuggest(RequestContext context, SearchParameters parameters, Action<CallbackResult<SearchSuggestCallback>> suggestCallback)
         {
-            var requestParameters = string.Format("/cgi-bin/gosearch_ajax?ajax_call=1&func_name=ajax_suggest&data=[%22{0}%22]&ajax_call=1", Uri.EscapeDataString(parameters.Query ?? string.Empty));
-            var url = requestParameters;
+            var url = string.Format("/cgi-bin/gosearch_ajax?ajax_call=1&func_name=ajax_suggest&data=[%22{0}%22]&ajax_call=1", Uri.EscapeDataString(parameters.Query ?? string.Empty));
             WebClientFabric.GetWebClient(
                WebClientFabric.RequestType.SendMail,
                context, url, parameters.Tokens.CookieToken)
