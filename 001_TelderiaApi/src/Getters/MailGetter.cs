@@ -87,8 +87,8 @@ namespace Telderia.Api.Getters
 							return;
 						}
 						
-						var tokens = ((Newtonsoft.Json.Linq.JArray) jsonObject[2])[0].ToObject<SignTokens>();
-						var mail_ = ((Newtonsoft.Json.Linq.JArray)jsonObject[2])[0].ToObject<Mail>();
+						var tokens = firstLetter[0].ToObject<SignTokens>();
+						var mail_ = firstLetter[0].ToObject<Mail>();
 
 						// In case of loading of a letter having some field in an another letter field etc
 						mail_.To = HttpUtility.HtmlDecode(mail_.To);

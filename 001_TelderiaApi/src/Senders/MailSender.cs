@@ -167,7 +167,7 @@ namespace Telderia.Api.Senders
                 if (content != null && content.Count > 2)
                                                                            {
                         var sendResult = content[2].ToObject<MailSendResult>();
-                        var stringResult = ((JToken)content[1]).ToString();
+                        var stringResult = content[1].ToString();
                         if (parameters.Action == SendType.Draft || parameters.Action == SendType.Edit)
                         {
                             // Once an offline draft is saved, the "offline" marker is removed from
