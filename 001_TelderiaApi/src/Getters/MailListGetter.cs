@@ -57,7 +57,7 @@ namespace Telderia.Api.Getters
 			// The page size is fixed at 20. noF and noMsg are the inverse of UpdateFlds and
 			// UpdateMsgs, so the server skips the parts that will not be refreshed.
 			var requestUrl = string.Format("/cgi-bin/checknew?force=1&folder={0}&page={1}&count={2}&noF={3}&noMsg={4}&sortby=D",
-				parameters.Folder.Id, parameters.Page, 20, parameters.UpdateFlds ? "N" : "Y", parameters.UpdateMsgs ? "N" : "Y");
+				parameters.Folder.Id, parameters.Page, Constants.PAGE_ITEMS_COUNT, parameters.UpdateFlds ? "N" : "Y", parameters.UpdateMsgs ? "N" : "Y");
 
 			var client = WebClientFabric.GetWebClient(WebClientFabric.RequestType.MailList, context, requestUrl, parameters.Tokens.CookieToken);
 			client.ProcessUploadStringAsync("POST", null,

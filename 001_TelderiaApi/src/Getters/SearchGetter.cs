@@ -43,7 +43,7 @@ namespace Telderia.Api.Getters
                             : "";
             var q = Uri.EscapeDataString(parameters.Query);
             // Page size is fixed at 20.
-            var url = string.Format("/cgi-bin/gosearch?q_query={0}&page={1}&json=Y&mobile=1&mp=w8&mmp=mail&count={2}{3}", q, parameters.Page, 20, cachedMessages);
+            var url = string.Format("/cgi-bin/gosearch?q_query={0}&page={1}&json=Y&mobile=1&mp=w8&mmp=mail&count={2}{3}", q, parameters.Page, Constants.PAGE_ITEMS_COUNT, cachedMessages);
 
             WebClientFabric.GetWebClient(
                 WebClientFabric.RequestType.SearchList,

@@ -45,7 +45,7 @@ namespace Telderia.Api.Network
 
             // Relative paths get the default host and port 443 before the request is built.
             if (uriString.Substring(0, 4) != "http")
-                uriString = string.Format("{0}:{1}{2}", "https://aj.postbox.example", "443", uriString);
+                uriString = string.Format("{0}:{1}{2}", "https://aj.postbox.example", Constants.BASE_PORT_SECURE, uriString);
             // Sign tokens go at the end of the query string, so uriString must already hold a '?'.
             if (_signTokenType != SignTokenType.None)
 			    uriString = string.Format("{0}{1}", uriString, string.Format("&form_token={0}&form_sign={1}", _formToken, _formSign));

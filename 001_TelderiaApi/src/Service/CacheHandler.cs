@@ -137,8 +137,8 @@ namespace Telderia.Api.Service
 				List<Mail> inCache = this.GetMailHeaderList(parameters.Folder.Id) ?? new List<Mail>();
 				// Pages are 1-based with 20 headers each, newest Id first; page 3 skips 40 and
 				// takes the next 20.
-				int skip = (parameters.Page - 1) * 20;
-				return inCache.OrderByDescending(x => x.Id).Skip(skip).Take(20).ToList();
+				int skip = (parameters.Page - 1) * Constants.PAGE_ITEMS_COUNT;
+				return inCache.OrderByDescending(x => x.Id).Skip(skip).Take(Constants.PAGE_ITEMS_COUNT).ToList();
 			}
 			catch
 			{
@@ -157,7 +157,7 @@ namespace Telderia.Api.Service
 			var folderId = parameters.Folder.Id;
 			var inCache = this.GetMailHeaderList(folderId) ?? new List<Mail>();
 			var ids = headers.Select(x => x.Id).OrderBy(x => x, StringComparer.Ordinal).ToList();
-			string minId = headers.Count < 20 ? null : ids.First();
+			string minId = headers.Count < Constants.PAGE_ITEMS_COUNT ? null : ids.First();
 			string maxId = parameters.Page <= 1 ? null : ids.LastOrDefault();
 			var list = inCache
 				.Where(x => !ids.Contains(x.Id)
@@ -807,7 +807,7 @@ namespace Telderia.Api.Service
 			// Oldest cached attachments (list front) are deleted until the new one plus the rest
 			// stays under 25600; with sizes 20000 and 6000 cached and a new 1000, only the first
 			// is removed.
-			while (attach.FileSize + sumsize >= 25600 && list.Count > 0)
+			while (attach.FileSize + sumsize >= Constants.MAX_ATTACHMENTSCACHE_SIZE && list.Count > 0)
 			{
 				this.cache.DeleteFile(list.First().PartID + list.First().TNEFID, AttachFolder);
 				sumsize -= list.First().FileSize;
