@@ -147,7 +147,7 @@ namespace Telderia.Api.Getters
 						mailHeader.Subject = mail_.Subject;
 						// For these two folder ids the list shows the recipients; for every other
 						// folder it shows the sender's nick.
-						if (mail_.FolderId == "500000" || mail_.FolderId == "500001")
+						if (mail_.FolderId == Constants.FOLDER_SEND || mail_.FolderId == Constants.FOLDER_DRAFT)
 							mailHeader.To_From = mailHeader.To;
 						else
 							mailHeader.To_From = mailHeader.FromFull.ExtractNick(true);

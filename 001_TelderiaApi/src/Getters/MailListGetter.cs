@@ -112,7 +112,7 @@ namespace Telderia.Api.Getters
 										UnreadCount = x[2].Value<int>(),
 										NumberMails = x[3].Value<int>(),
 										Locked = x[4].Value<int>()
-									}).Where(x => x.Id != "500003").ToList();
+									}).Where(x => x.Id != Constants.FOLDER_AGENT).ToList();
 
 							// The cache writes run off the response thread, so the callback is not
 							// held up. Callers wait on CacheSaveDoneEvent before relying on the

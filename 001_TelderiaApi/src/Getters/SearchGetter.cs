@@ -22,7 +22,7 @@ namespace Telderia.Api.Getters
             if (parameters.Folder != null)
             {
                 // Searches in these two folder ids are answered as Canceled with no request sent.
-                if (parameters.Folder.Id.Equals("500002") || parameters.Folder.Id.Equals("950"))
+                if (parameters.Folder.Id.Equals(Constants.FOLDER_BIN) || parameters.Folder.Id.Equals(Constants.FOLDER_SPAM))
                 {
                     CallbackResult<SearchCallback> result = new CallbackResult<SearchCallback> { Result = CallbackResults.Canceled };
                     mailsCallback(result);

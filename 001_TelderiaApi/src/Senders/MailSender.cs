@@ -53,7 +53,7 @@ namespace Telderia.Api.Senders
             // digits of a new Guid.
             if (parameters.Mail.MessageId.IsEmpty())
             {
-                if (parameters.Action == SendType.Draft && parameters.ActedMail != null && parameters.ActedMail.FolderId == "500001")
+                if (parameters.Action == SendType.Draft && parameters.ActedMail != null && parameters.ActedMail.FolderId == Constants.FOLDER_DRAFT)
                 {
                     parameters.Mail.MessageId = parameters.ActedMail.Id;
                 }
@@ -131,7 +131,7 @@ namespace Telderia.Api.Senders
             }
             // Re-saving a draft opened from folder 500001 links to that draft so it is updated
             // rather than duplicated.
-            if (parameters.Action == SendType.Draft && parameters.ActedMail != null && parameters.ActedMail.FolderId == "500001")
+            if (parameters.Action == SendType.Draft && parameters.ActedMail != null && parameters.ActedMail.FolderId == Constants.FOLDER_DRAFT)
             {
                 url = url + "&draft_msg=" + parameters.ActedMail.Id + "&";
             }

@@ -612,10 +612,10 @@ namespace Telderia.Api.Service
 		/// </summary>
 		public void ClearBinFolder()
 		{
-			var mails = this.GetMailHeaderList("500002") ?? new List<Mail>();
+			var mails = this.GetMailHeaderList(Constants.FOLDER_BIN) ?? new List<Mail>();
 			// The folder list is emptied before body files are removed, using the copy taken just
 			// above.
-			this.PutMailHeaderList(new List<Mail>(), "500002");
+			this.PutMailHeaderList(new List<Mail>(), Constants.FOLDER_BIN);
 			foreach (var mail in mails)
 			{
 				this.cache.DeleteFile(string.Format(@"{0}.bin", mail.Id), subfolder: MailFolder);
