@@ -30,13 +30,13 @@ namespace Telderia.Api.Handlers
 
         public void ClearBinfolder(RequestContext context, Tokens tokens, Action<CallbackResult<bool>> callback)
         {
-            var apiAddress = string.Format(@"ajax_call=1&func_name=clear_folder&folder={0}", BinFolderId);
+            var queryData = string.Format(@"ajax_call=1&func_name=clear_folder&folder={0}", BinFolderId);
             var client = WebClientFabric.GetWebClient(WebClientFabric.RequestType.UpdateFlagMove, context, @"/cgi-bin/clearfolder", tokens.CookieToken, tokens.SignTokens.Form_Sign_Movemsg, tokens.SignTokens.Form_Token_Movemsg, SignTokenType.Movemsg);
 
             var webHeaderCollection = new WebHeaderCollection();
             webHeaderCollection["Referer"] = @"https://web.service.example/cgi-bin/msglist?back=1";
             client.Headers = webHeaderCollection;
-            client.ProcessUploadStringAsync("POST", apiAddress, response =>
+            client.ProcessUploadStringAsync("POST", queryData, response =>
             {
                 callback(new CallbackResult<bool>
                 {
