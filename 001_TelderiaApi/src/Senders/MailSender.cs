@@ -136,7 +136,7 @@ namespace Telderia.Api.Senders
                 url = url + "&draft_msg=" + parameters.ActedMail.Id + "&";
             }
 
-            var s = string.Format("&Body={0}&Subject={1}&To={2}&CC={3}",
+            var queryData = string.Format("&Body={0}&Subject={1}&To={2}&CC={3}",
                                   HttpUtility.UrlEncode(parameters.Mail.Body),
                                   HttpUtility.UrlEncode(parameters.Mail.Subject),
                                   HttpUtility.UrlEncode(parameters.Mail.To),
@@ -144,20 +144,20 @@ namespace Telderia.Api.Senders
 
             if (parameters.Mail.IsHiPriority)
             {
-                s += "&Priority=1";
+                queryData += "&Priority=1";
             }
 			
             // The message id is sent first, so the server ties earlier uploads to this send.
             if(!string.IsNullOrEmpty(parameters.Mail.MessageId))
             {
-				s = "&message=" + parameters.Mail.MessageId + s;
+				queryData = "&message=" + parameters.Mail.MessageId + queryData;
 			}
 
             WebClientFabric.GetWebClient(WebClientFabric.RequestType.SendMail, context, url,
                                          parameters.Tokens.CookieToken,
                                          parameters.Tokens.SignTokens.Form_Sign_Sentmsg,
                                          parameters.Tokens.SignTokens.Form_Token_Sentmsg, SignTokenType.Sentmsg)
-                                         .ProcessUploadStringAsync("POST", s,
+                                         .ProcessUploadStringAsync("POST", queryData,
                                                                    response =>
                                                                        {
                                                                            var result = new CallbackResult<string>();
