@@ -40,9 +40,7 @@ namespace Telderia.Api.Getters
             }
 
             // Asks for up to 10000 contacts in one page.
-            var requestParameters = string.Format("/cgi-bin/addressbook?ajax_call=1&func_name=get_list&result=nick,email,name,priority&count=10000&page=1&viewmode=l&mobile=1");
-
-            string url = requestParameters;
+            var url = string.Format("/cgi-bin/addressbook?ajax_call=1&func_name=get_list&result=nick,email,name,priority&count=10000&page=1&viewmode=l&mobile=1");
 
             WebClientFabric.GetWebClient(
                 WebClientFabric.RequestType.ContactList,
@@ -61,17 +59,17 @@ namespace Telderia.Api.Getters
                         // reported as Failed.
                         if (responseArray != null && responseArray.Count > 2)
                         {
-                            ContactsCallback cc = responseArray[2].ToObject<ContactsCallback>();
+                            ContactsCallback contacts = responseArray[2].ToObject<ContactsCallback>();
                             // A missing list is stored and reported as empty so callers never get
                             // null.
-                            if (cc.Result == null)
+                            if (contacts.Result == null)
                             {
-                                cc.Result = new List<Contact>();
+                                contacts.Result = new List<Contact>();
                             }
-                            _cacheHandler.SaveContacts(cc.Result);
+                            _cacheHandler.SaveContacts(contacts.Result);
                             
                             re.Result = CallbackResults.Successful;
-                            re.ResultObject = cc;
+                            re.ResultObject = contacts;
                         }
                         else
                         {

@@ -87,8 +87,8 @@ namespace Telderia.Api.Getters
 							return;
 						}
 						
-						var tokens = ((Newtonsoft.Json.Linq.JArray) jsonObject[2])[0].ToObject<SignTokens>();
-						var mail_ = ((Newtonsoft.Json.Linq.JArray)jsonObject[2])[0].ToObject<Mail>();
+						var tokens = firstLetter[0].ToObject<SignTokens>();
+						var mail_ = firstLetter[0].ToObject<Mail>();
 
 						// In case of loading of a letter having some field in an another letter field etc
 						mail_.To = HttpUtility.HtmlDecode(mail_.To);
@@ -147,7 +147,7 @@ namespace Telderia.Api.Getters
 						mailHeader.Subject = mail_.Subject;
 						// For these two folder ids the list shows the recipients; for every other
 						// folder it shows the sender's nick.
-						if (mail_.FolderId == "500000" || mail_.FolderId == "500001")
+						if (mail_.FolderId == Constants.FOLDER_SEND || mail_.FolderId == Constants.FOLDER_DRAFT)
 							mailHeader.To_From = mailHeader.To;
 						else
 							mailHeader.To_From = mailHeader.FromFull.ExtractNick(true);

@@ -22,7 +22,7 @@ namespace Telderia.Api.Getters
             if (parameters.Folder != null)
             {
                 // Searches in these two folder ids are answered as Canceled with no request sent.
-                if (parameters.Folder.Id.Equals("500002") || parameters.Folder.Id.Equals("950"))
+                if (parameters.Folder.Id.Equals(Constants.FOLDER_BIN) || parameters.Folder.Id.Equals(Constants.FOLDER_SPAM))
                 {
                     CallbackResult<SearchCallback> result = new CallbackResult<SearchCallback> { Result = CallbackResults.Canceled };
                     mailsCallback(result);
@@ -38,14 +38,12 @@ namespace Telderia.Api.Getters
 
             // Cached message ids are sent as a comma list with a trailing comma, e.g. ids 1 and 2
             // give "&cached_messages=1,2,".
-            string ds = parameters.CachedId.Any()
+            string cachedMessages = parameters.CachedId.Any()
                             ? parameters.CachedId.Aggregate("&cached_messages=", (x, y) => x + y + ",")
                             : "";
             var q = Uri.EscapeDataString(parameters.Query);
             // Page size is fixed at 20.
-            var requestParameters = string.Format("/cgi-bin/gosearch?q_query={0}&page={1}&json=Y&mobile=1&mp=w8&mmp=mail&count={2}{3}", q, parameters.Page, 20, ds);
-
-            var url = requestParameters;
+            var url = string.Format("/cgi-bin/gosearch?q_query={0}&page={1}&json=Y&mobile=1&mp=w8&mmp=mail&count={2}{3}", q, parameters.Page, Constants.PAGE_ITEMS_COUNT, cachedMessages);
 
             WebClientFabric.GetWebClient(
                 WebClientFabric.RequestType.SearchList,
@@ -62,13 +60,12 @@ namespace Telderia.Api.Getters
                         if (re.Result == CallbackResults.Successful)
                         {
                             var responseArray = response.ResultObject as JArray;
-                            var cc = new SearchCallback();
-                            var responseArray2 = responseArray as JArray;
+                            var searchCallback = new SearchCallback();
                             // Index 2 of the reply holds the total match count at [1] and the
                             // message rows at [2].
-                            cc.NumberOfFound = (int)responseArray2[2][1];
-                            var countOfMessages = (JArray)responseArray2[2][2];
-                            cc.MailHeaders = countOfMessages
+                            searchCallback.NumberOfFound = (int)responseArray[2][1];
+                            var messageRows = (JArray)responseArray[2][2];
+                            searchCallback.MailHeaders = messageRows
                                 .Cast<JArray>()
                                 .Where(x => x.Count > 4)
                                 .Select(
@@ -92,16 +89,15 @@ namespace Telderia.Api.Getters
                                             FolderId = x[16].Value<string>()
                                         }).ToList();
                             re.Result = CallbackResults.Successful;
-                            re.ResultObject = cc;
+                            re.ResultObject = searchCallback;
                         }
                         mailsCallback(re);
                     }, TypeResults.Json);
         }
 
-        public void SearchSuggest(RequestContext context, SearchParameters parameters, Action<CallbackResult<SearchSuggestCallback>> mailsCallback)
+        public void SearchSuggest(RequestContext context, SearchParameters parameters, Action<CallbackResult<SearchSuggestCallback>> suggestCallback)
         {
-            var requestParameters = string.Format("/cgi-bin/gosearch_ajax?ajax_call=1&func_name=ajax_suggest&data=[%22{0}%22]&ajax_call=1", Uri.EscapeDataString(parameters.Query ?? string.Empty));
-            var url = requestParameters;
+            var url = string.Format("/cgi-bin/gosearch_ajax?ajax_call=1&func_name=ajax_suggest&data=[%22{0}%22]&ajax_call=1", Uri.EscapeDataString(parameters.Query ?? string.Empty));
             WebClientFabric.GetWebClient(
                WebClientFabric.RequestType.SendMail,
                context, url, parameters.Tokens.CookieToken)
@@ -116,15 +112,15 @@ namespace Telderia.Api.Getters
                    {
                        // Suggestions are at index 2; a null result is replaced so callers always
                        // get an object.
-                       SearchSuggestCallback cc = (response.ResultObject as JArray)[2].ToObject<SearchSuggestCallback>() ?? new SearchSuggestCallback();
-                       if (cc.Response == null)
+                       SearchSuggestCallback suggestions = (response.ResultObject as JArray)[2].ToObject<SearchSuggestCallback>() ?? new SearchSuggestCallback();
+                       if (suggestions.Response == null)
                        {
-                           cc.Response = new List<Telderia.Model.SearchSuggest>();
+                           suggestions.Response = new List<Telderia.Model.SearchSuggest>();
                        }
 
-                       re.ResultObject = cc;
+                       re.ResultObject = suggestions;
                        // The callback runs only on success; any other outcome reports nothing.
-                       mailsCallback(re);
+                       suggestCallback(re);
                    }
                }, TypeResults.Json);
         }

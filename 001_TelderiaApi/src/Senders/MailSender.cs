@@ -53,7 +53,7 @@ namespace Telderia.Api.Senders
             // digits of a new Guid.
             if (parameters.Mail.MessageId.IsEmpty())
             {
-                if (parameters.Action == SendType.Draft && parameters.ActedMail != null && parameters.ActedMail.FolderId == "500001")
+                if (parameters.Action == SendType.Draft && parameters.ActedMail != null && parameters.ActedMail.FolderId == Constants.FOLDER_DRAFT)
                 {
                     parameters.Mail.MessageId = parameters.ActedMail.Id;
                 }
@@ -131,12 +131,12 @@ namespace Telderia.Api.Senders
             }
             // Re-saving a draft opened from folder 500001 links to that draft so it is updated
             // rather than duplicated.
-            if (parameters.Action == SendType.Draft && parameters.ActedMail != null && parameters.ActedMail.FolderId == "500001")
+            if (parameters.Action == SendType.Draft && parameters.ActedMail != null && parameters.ActedMail.FolderId == Constants.FOLDER_DRAFT)
             {
                 url = url + "&draft_msg=" + parameters.ActedMail.Id + "&";
             }
 
-            var s = string.Format("&Body={0}&Subject={1}&To={2}&CC={3}",
+            var queryData = string.Format("&Body={0}&Subject={1}&To={2}&CC={3}",
                                   HttpUtility.UrlEncode(parameters.Mail.Body),
                                   HttpUtility.UrlEncode(parameters.Mail.Subject),
                                   HttpUtility.UrlEncode(parameters.Mail.To),
@@ -144,20 +144,20 @@ namespace Telderia.Api.Senders
 
             if (parameters.Mail.IsHiPriority)
             {
-                s += "&Priority=1";
+                queryData += "&Priority=1";
             }
 			
             // The message id is sent first, so the server ties earlier uploads to this send.
             if(!string.IsNullOrEmpty(parameters.Mail.MessageId))
             {
-				s = "&message=" + parameters.Mail.MessageId + s;
+				queryData = "&message=" + parameters.Mail.MessageId + queryData;
 			}
 
             WebClientFabric.GetWebClient(WebClientFabric.RequestType.SendMail, context, url,
                                          parameters.Tokens.CookieToken,
                                          parameters.Tokens.SignTokens.Form_Sign_Sentmsg,
                                          parameters.Tokens.SignTokens.Form_Token_Sentmsg, SignTokenType.Sentmsg)
-                                         .ProcessUploadStringAsync("POST", s,
+                                         .ProcessUploadStringAsync("POST", queryData,
                                                                    response =>
                                                                        {
                                                                            var result = new CallbackResult<string>();
@@ -167,7 +167,7 @@ namespace Telderia.Api.Senders
                 if (content != null && content.Count > 2)
                                                                            {
                         var sendResult = content[2].ToObject<MailSendResult>();
-                        var stringResult = ((JToken)content[1]).ToString();
+                        var stringResult = content[1].ToString();
                         if (parameters.Action == SendType.Draft || parameters.Action == SendType.Edit)
                         {
                             // Once an offline draft is saved, the "offline" marker is removed from

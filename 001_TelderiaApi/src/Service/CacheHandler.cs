@@ -56,7 +56,7 @@ namespace Telderia.Api.Service
 
 		private List<FolderMetaData> _foldersCts;
 
-		public object SyncKnight { get; private set; }
+		public object CacheLock { get; private set; }
 
 		/// <summary>
 		/// Событие изменения заголовка письма.
@@ -73,8 +73,8 @@ namespace Telderia.Api.Service
 		/// </summary>
 		public CacheHandler()
 		{
-			this.SyncKnight = new object();
-			cache = new BinaryCacheService(this.SyncKnight);
+			this.CacheLock = new object();
+			cache = new BinaryCacheService(this.CacheLock);
 		}
 
 		/// <summary>
@@ -82,7 +82,7 @@ namespace Telderia.Api.Service
 		/// </summary>
 		public void DoSyncIsoStoreBackgroundOperation(ThreadStart start)
 		{
-			lock (this.SyncKnight)
+			lock (this.CacheLock)
 			{
 				new Thread(start).Start();
 			}
@@ -90,7 +90,7 @@ namespace Telderia.Api.Service
 
 		public void DoSyncIsoStoreAction(Action action)
 		{
-			lock (this.SyncKnight)
+			lock (this.CacheLock)
 			{
 				action();
 			}
@@ -137,8 +137,8 @@ namespace Telderia.Api.Service
 				List<Mail> inCache = this.GetMailHeaderList(parameters.Folder.Id) ?? new List<Mail>();
 				// Pages are 1-based with 20 headers each, newest Id first; page 3 skips 40 and
 				// takes the next 20.
-				int skip = (parameters.Page - 1) * 20;
-				return inCache.OrderByDescending(x => x.Id).Skip(skip).Take(20).ToList();
+				int skip = (parameters.Page - 1) * Constants.PAGE_ITEMS_COUNT;
+				return inCache.OrderByDescending(x => x.Id).Skip(skip).Take(Constants.PAGE_ITEMS_COUNT).ToList();
 			}
 			catch
 			{
@@ -157,7 +157,7 @@ namespace Telderia.Api.Service
 			var folderId = parameters.Folder.Id;
 			var inCache = this.GetMailHeaderList(folderId) ?? new List<Mail>();
 			var ids = headers.Select(x => x.Id).OrderBy(x => x, StringComparer.Ordinal).ToList();
-			string minId = headers.Count < 20 ? null : ids.First();
+			string minId = headers.Count < Constants.PAGE_ITEMS_COUNT ? null : ids.First();
 			string maxId = parameters.Page <= 1 ? null : ids.LastOrDefault();
 			var list = inCache
 				.Where(x => !ids.Contains(x.Id)
@@ -180,7 +180,7 @@ namespace Telderia.Api.Service
 			try
 			{
 				List<Mail> inCache = this.GetMailHeaderList(toSave.FolderId) ?? new List<Mail>();
-				lock (this.SyncKnight)
+				lock (this.CacheLock)
 				{
 					// A header with the same Id is replaced rather than duplicated, so saving the
 					// same mail twice keeps one entry.
@@ -234,7 +234,7 @@ namespace Telderia.Api.Service
 
 		public List<Mail> GetMailHeaderList(string folderid)
 		{
-			lock (this.SyncKnight)
+			lock (this.CacheLock)
 			{
 				if (this.memcacheHeaderList.ContainsKey(folderid))
 				{
@@ -291,7 +291,7 @@ namespace Telderia.Api.Service
 				}
 			}
 
-			lock (this.SyncKnight)
+			lock (this.CacheLock)
 			{
 				// The list is stored in memory so later reads and SaveMailToList edit this same
 				// instance, which is what PutMailHeaderList later writes out.
@@ -312,7 +312,7 @@ namespace Telderia.Api.Service
 		/// </summary>
 		public void PutMailHeaderList(List<Mail> inCache, string folderid)
 		{
-			lock (this.SyncKnight)
+			lock (this.CacheLock)
 			{
 				this.memcacheHeaderList[folderid] = inCache;
 				if (!this.writeFoldersList.Contains(folderid))
@@ -337,7 +337,7 @@ namespace Telderia.Api.Service
 		public void WriteMailHeaderLists()
 		{
 			bool any;
-			lock (this.SyncKnight)
+			lock (this.CacheLock)
 			{
 				any = this.writeFoldersList.Any();
 			}
@@ -348,7 +348,7 @@ namespace Telderia.Api.Service
 			{
 				string mailHeadersFolder;
 				List<Mail> inCache;
-				lock (this.SyncKnight)
+				lock (this.CacheLock)
 				{
 					mailHeadersFolder = this.writeFoldersList.First();
 					// If a queued folder has no list in memory, the loop stops here, leaving it and
@@ -403,7 +403,7 @@ namespace Telderia.Api.Service
 				{
 				}
 
-				lock (this.SyncKnight)
+				lock (this.CacheLock)
 				{
 					any = this.writeFoldersList.Any();
 				}
@@ -583,7 +583,7 @@ namespace Telderia.Api.Service
 		{
 			List<Mail> inCache = this.GetMailHeaderList(mailToDelete.FolderId) ?? new List<Mail>();
 			Mail header;
-			lock (this.SyncKnight)
+			lock (this.CacheLock)
 			{
 				header = inCache.FirstOrDefault(x => x.Id == mailToDelete.Id);
 				if (header != null)
@@ -612,10 +612,10 @@ namespace Telderia.Api.Service
 		/// </summary>
 		public void ClearBinFolder()
 		{
-			var mails = this.GetMailHeaderList("500002") ?? new List<Mail>();
+			var mails = this.GetMailHeaderList(Constants.FOLDER_BIN) ?? new List<Mail>();
 			// The folder list is emptied before body files are removed, using the copy taken just
 			// above.
-			this.PutMailHeaderList(new List<Mail>(), "500002");
+			this.PutMailHeaderList(new List<Mail>(), Constants.FOLDER_BIN);
 			foreach (var mail in mails)
 			{
 				this.cache.DeleteFile(string.Format(@"{0}.bin", mail.Id), subfolder: MailFolder);
@@ -807,7 +807,7 @@ namespace Telderia.Api.Service
 			// Oldest cached attachments (list front) are deleted until the new one plus the rest
 			// stays under 25600; with sizes 20000 and 6000 cached and a new 1000, only the first
 			// is removed.
-			while (attach.FileSize + sumsize >= 25600 && list.Count > 0)
+			while (attach.FileSize + sumsize >= Constants.MAX_ATTACHMENTSCACHE_SIZE && list.Count > 0)
 			{
 				this.cache.DeleteFile(list.First().PartID + list.First().TNEFID, AttachFolder);
 				sumsize -= list.First().FileSize;
