@@ -56,7 +56,7 @@ namespace Telderia.Api.Service
 
 		private List<FolderMetaData> _foldersCts;
 
-		public object CacheLock { get; private set; }
+		public object SyncKnight { get; private set; }
 
 		/// <summary>
 		/// Событие изменения заголовка письма.
@@ -73,8 +73,8 @@ namespace Telderia.Api.Service
 		/// </summary>
 		public CacheHandler()
 		{
-			this.CacheLock = new object();
-			cache = new BinaryCacheService(this.CacheLock);
+			this.SyncKnight = new object();
+			cache = new BinaryCacheService(this.SyncKnight);
 		}
 
 		/// <summary>
@@ -82,7 +82,7 @@ namespace Telderia.Api.Service
 		/// </summary>
 		public void DoSyncIsoStoreBackgroundOperation(ThreadStart start)
 		{
-			lock (this.CacheLock)
+			lock (this.SyncKnight)
 			{
 				new Thread(start).Start();
 			}
@@ -90,7 +90,7 @@ namespace Telderia.Api.Service
 
 		public void DoSyncIsoStoreAction(Action action)
 		{
-			lock (this.CacheLock)
+			lock (this.SyncKnight)
 			{
 				action();
 			}
@@ -180,7 +180,7 @@ namespace Telderia.Api.Service
 			try
 			{
 				List<Mail> inCache = this.GetMailHeaderList(toSave.FolderId) ?? new List<Mail>();
-				lock (this.CacheLock)
+				lock (this.SyncKnight)
 				{
 					// A header with the same Id is replaced rather than duplicated, so saving the
 					// same mail twice keeps one entry.
@@ -234,7 +234,7 @@ namespace Telderia.Api.Service
 
 		public List<Mail> GetMailHeaderList(string folderid)
 		{
-			lock (this.CacheLock)
+			lock (this.SyncKnight)
 			{
 				if (this.memcacheHeaderList.ContainsKey(folderid))
 				{
@@ -291,7 +291,7 @@ namespace Telderia.Api.Service
 				}
 			}
 
-			lock (this.CacheLock)
+			lock (this.SyncKnight)
 			{
 				// The list is stored in memory so later reads and SaveMailToList edit this same
 				// instance, which is what PutMailHeaderList later writes out.
@@ -312,7 +312,7 @@ namespace Telderia.Api.Service
 		/// </summary>
 		public void PutMailHeaderList(List<Mail> inCache, string folderid)
 		{
-			lock (this.CacheLock)
+			lock (this.SyncKnight)
 			{
 				this.memcacheHeaderList[folderid] = inCache;
 				if (!this.writeFoldersList.Contains(folderid))
@@ -337,7 +337,7 @@ namespace Telderia.Api.Service
 		public void WriteMailHeaderLists()
 		{
 			bool any;
-			lock (this.CacheLock)
+			lock (this.SyncKnight)
 			{
 				any = this.writeFoldersList.Any();
 			}
@@ -348,7 +348,7 @@ namespace Telderia.Api.Service
 			{
 				string mailHeadersFolder;
 				List<Mail> inCache;
-				lock (this.CacheLock)
+				lock (this.SyncKnight)
 				{
 					mailHeadersFolder = this.writeFoldersList.First();
 					// If a queued folder has no list in memory, the loop stops here, leaving it and
@@ -403,7 +403,7 @@ namespace Telderia.Api.Service
 				{
 				}
 
-				lock (this.CacheLock)
+				lock (this.SyncKnight)
 				{
 					any = this.writeFoldersList.Any();
 				}
@@ -583,7 +583,7 @@ namespace Telderia.Api.Service
 		{
 			List<Mail> inCache = this.GetMailHeaderList(mailToDelete.FolderId) ?? new List<Mail>();
 			Mail header;
-			lock (this.CacheLock)
+			lock (this.SyncKnight)
 			{
 				header = inCache.FirstOrDefault(x => x.Id == mailToDelete.Id);
 				if (header != null)
