@@ -2,6 +2,7 @@ using System;
 using System.Windows.Data;
 using Telderia.UI.Services;
 using Telderia.UI.ViewModel;
+using Telderia.Api;
 using Telderia.Model;
 
 namespace Telderia.UI.Converters
@@ -21,15 +22,15 @@ namespace Telderia.UI.Converters
             // folder icon.
             switch (((Folder) value).Id)
             {
-                case "0":
+                case Constants.FOLDER_INBOX:
                     return MultiResImageChooser.FoldersInbox;
-                case "500000":
+                case Constants.FOLDER_SEND:
                     return MultiResImageChooser.FoldersSent;
-                case "500001":
+                case Constants.FOLDER_DRAFT:
                     return MultiResImageChooser.FoldersDraft;
-                case "950":
+                case Constants.FOLDER_SPAM:
                     return MultiResImageChooser.FoldersSpam;
-                case "500002":
+                case Constants.FOLDER_BIN:
                     return MultiResImageChooser.FoldersBin;
                 default:
                     return MultiResImageChooser.FoldersCustom;

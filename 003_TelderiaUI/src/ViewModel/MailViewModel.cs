@@ -488,9 +488,9 @@ namespace Telderia.UI.ViewModel
 			// none.
 			string origfolder = Mail.FolderId ?? MailHeader.FolderId;
 
-			// Deleting from "500002" sends an empty target folder, and any other folder targets
-			// "500002". The toast choice below rests on the same test.
-			string toFolder = origfolder.Equals("500002") ? string.Empty : "500002";// Move to trash or if already in trash complete delete
+			// Deleting from FOLDER_BIN sends an empty target folder, and any other folder targets
+			// FOLDER_BIN. The toast choice below rests on the same test.
+			string toFolder = origfolder.Equals(Constants.FOLDER_BIN) ? string.Empty : Constants.FOLDER_BIN;// Move to trash or if already in trash complete delete
 			// For Async we invoke and return
 			if (isasync)
 			{
@@ -539,7 +539,7 @@ namespace Telderia.UI.ViewModel
 				if (x.Result == CallbackResults.Successful)
 				{
 					// The toast text depends on where the mail went, not where it came from.
-					App.ShowToast((toFolder.Equals("500002") ? Strings.DeleteBinToast_Header : Strings.DeleteToast_Header), "", null, false, 3, false);
+					App.ShowToast((toFolder.Equals(Constants.FOLDER_BIN) ? Strings.DeleteBinToast_Header : Strings.DeleteToast_Header), "", null, false, 3, false);
 				}
 
 				if (x.Result == CallbackResults.NoNetwork)
@@ -560,7 +560,7 @@ namespace Telderia.UI.ViewModel
 			var currentHandler = new MailHandler();
 
 			// origfolder is the rollback target if reporting fails after the mail was moved to
-			// "950".
+			// FOLDER_SPAM.
 			string origfolder = Mail.FolderId;
 			// Move to spam folder as it is Async
 			if (isasync)
@@ -570,7 +570,7 @@ namespace Telderia.UI.ViewModel
 					endCallback();
 				}
 
-				MoveToFolder("950");
+				MoveToFolder(Constants.FOLDER_SPAM);
 			}
 			currentHandler.ReportAbuseAsync(RequestContext.UiMessage, new MarkMailsParameters
 			{
@@ -596,7 +596,7 @@ namespace Telderia.UI.ViewModel
 							endCallback();
 						}
 
-						MoveToFolder("950");
+						MoveToFolder(Constants.FOLDER_SPAM);
 					}
 				}
 
@@ -629,9 +629,9 @@ namespace Telderia.UI.ViewModel
 					endCallback();
 				}
 
-				// The async path always moves to "0" and rolls back to "950", whatever folder the
+				// The async path always moves to FOLDER_INBOX and rolls back to FOLDER_SPAM, whatever folder the
 				// mail was in before.
-				MoveToFolder("0");
+				MoveToFolder(Constants.FOLDER_INBOX);
 			}
 			currentHandler.MarkMailNotSpam(RequestContext.UiMessage, new MarkMailsParameters
 			{
@@ -644,7 +644,7 @@ namespace Telderia.UI.ViewModel
 				{
 					if (x.Result != CallbackResults.Successful)
 					{
-						MoveToFolder("950");
+						MoveToFolder(Constants.FOLDER_SPAM);
 					}
 				}
 				else
@@ -657,7 +657,7 @@ namespace Telderia.UI.ViewModel
 							endCallback();
 						}
 
-						MoveToFolder("0");
+						MoveToFolder(Constants.FOLDER_INBOX);
 					}
 				}
 
@@ -754,7 +754,7 @@ namespace Telderia.UI.ViewModel
 		{
 			get
 			{
-				return !Mail.FolderId.Equals("950");
+				return !Mail.FolderId.Equals(Constants.FOLDER_SPAM);
 			}
 		}
 		public bool IsBigHTMLBody
@@ -903,15 +903,15 @@ namespace Telderia.UI.ViewModel
 		}
 
 		/// <summary>
-		/// For folder "500000" the recipients decide the fallback text; for every other folder the
-		/// senders do. For example, a header in "500000" with an empty To returns the
+		/// For folder FOLDER_SEND the recipients decide the fallback text; for every other folder the
+		/// senders do. For example, a header in FOLDER_SEND with an empty To returns the
 		/// unknown-recipient text.
 		/// </summary>
 		public string To_From
 		{
 			get
 			{
-				if (MailHeader.FolderId == "500000")
+				if (MailHeader.FolderId == Constants.FOLDER_SEND)
 				{
 					// Handle the case of offline drafts with no To
 					if (EmailsTo.Length == 0)
@@ -923,7 +923,7 @@ namespace Telderia.UI.ViewModel
 				else
 				{
 					// Handle the case of any mail with no From
-					if (MailHeader.FolderId != "500000" && EmailsFrom.Length == 0)
+					if (MailHeader.FolderId != Constants.FOLDER_SEND && EmailsFrom.Length == 0)
 					{
 						return Strings.ReadMail_UnknownSender;
 					}
@@ -938,26 +938,26 @@ namespace Telderia.UI.ViewModel
 
 		public Visibility IsFromVisible
 		{
-			get { return (MailHeader.FolderId == "500000" && MailHeader.From.Length > 0 ? Visibility.Visible : Visibility.Collapsed); }
+			get { return (MailHeader.FolderId == Constants.FOLDER_SEND && MailHeader.From.Length > 0 ? Visibility.Visible : Visibility.Collapsed); }
 		}
 		public Visibility IsFromSplashVisible
 		{
-			get { return (MailHeader.FolderId == "500000" && MailHeader.From.Length == 0 ? Visibility.Visible : Visibility.Collapsed); }
+			get { return (MailHeader.FolderId == Constants.FOLDER_SEND && MailHeader.From.Length == 0 ? Visibility.Visible : Visibility.Collapsed); }
 		}
 
 		public Visibility IsToVisible
 		{
-			// In "500000" the To row needs more than one address, because To_From already shows a
+			// In FOLDER_SEND the To row needs more than one address, because To_From already shows a
 			// single recipient.
-			get { return ((MailHeader.FolderId != "500000" && EmailsTo.Length > 0) || (MailHeader.FolderId == "500000" && EmailsTo.Length > 1) ? Visibility.Visible : Visibility.Collapsed); }
+			get { return ((MailHeader.FolderId != Constants.FOLDER_SEND && EmailsTo.Length > 0) || (MailHeader.FolderId == Constants.FOLDER_SEND && EmailsTo.Length > 1) ? Visibility.Visible : Visibility.Collapsed); }
 		}
 		public Visibility IsToSplashVisible
 		{
-			get { return (MailHeader.FolderId != "500000" && EmailsTo.Length == 0 ? Visibility.Visible : Visibility.Collapsed); }
+			get { return (MailHeader.FolderId != Constants.FOLDER_SEND && EmailsTo.Length == 0 ? Visibility.Visible : Visibility.Collapsed); }
 		}
 		public Visibility IsToCollapsed
 		{
-			get { return (MailHeader.FolderId == "500000" && EmailsTo.Length == 0 ? Visibility.Collapsed : Visibility.Visible); }
+			get { return (MailHeader.FolderId == Constants.FOLDER_SEND && EmailsTo.Length == 0 ? Visibility.Collapsed : Visibility.Visible); }
 		}
 		#endregion
 

@@ -91,9 +91,9 @@ namespace Telderia.UI.ViewModel.Page
             {
                 InProgress = IsFromPush;
                 ProgressText = Strings.ReadMail_SyncText_Delete;
-                // Folder "500002" gets a different confirmation text from every other folder.
+                // Folder FOLDER_BIN gets a different confirmation text from every other folder.
                 // Progress state is set before the question and cleared if the user cancels.
-                if (MessageBox.Show(SelectedItem.Mail.FolderId.Equals("500002") ? Strings.DeleteMailQuestion : Strings.DeleteBinMailQuestion, string.Empty, MessageBoxButton.OKCancel) == MessageBoxResult.OK)
+                if (MessageBox.Show(SelectedItem.Mail.FolderId.Equals(Constants.FOLDER_BIN) ? Strings.DeleteMailQuestion : Strings.DeleteBinMailQuestion, string.Empty, MessageBoxButton.OKCancel) == MessageBoxResult.OK)
                 {
                     SelectedItem.DeleteMail(MoveCallback, !IsFromPush);
                 }
@@ -192,13 +192,13 @@ namespace Telderia.UI.ViewModel.Page
         public void Load()
         {
             // With no header or folder id, Spam stays visible. Otherwise it is hidden in folders
-            // "950", "500000" and "500001".
-            IsSpamVisible = _selectedItem == null || _selectedItem.MailHeader == null || _selectedItem.MailHeader.FolderId == null || !_selectedItem.MailHeader.FolderId.Equals("950")
-                            && !_selectedItem.MailHeader.FolderId.Equals("500000") && !_selectedItem.MailHeader.FolderId.Equals("500001");
+            // FOLDER_SPAM, FOLDER_SEND and FOLDER_DRAFT.
+            IsSpamVisible = _selectedItem == null || _selectedItem.MailHeader == null || _selectedItem.MailHeader.FolderId == null || !_selectedItem.MailHeader.FolderId.Equals(Constants.FOLDER_SPAM)
+                            && !_selectedItem.MailHeader.FolderId.Equals(Constants.FOLDER_SEND) && !_selectedItem.MailHeader.FolderId.Equals(Constants.FOLDER_DRAFT);
             // && binds tighter than ||, so NotSpam shows only where Spam is hidden and the folder
-            // is neither "500000" nor "500001". Among those values that leaves "950".
+            // is neither FOLDER_SEND nor FOLDER_DRAFT. Among those values that leaves FOLDER_SPAM.
             IsNotSpamVisible = (_selectedItem == null || _selectedItem.MailHeader == null || _selectedItem.MailHeader.FolderId == null
-                                || !_selectedItem.MailHeader.FolderId.Equals("500000") && !_selectedItem.MailHeader.FolderId.Equals("500001")) && !IsSpamVisible;
+                                || !_selectedItem.MailHeader.FolderId.Equals(Constants.FOLDER_SEND) && !_selectedItem.MailHeader.FolderId.Equals(Constants.FOLDER_DRAFT)) && !IsSpamVisible;
         }
 
         /// <summary>

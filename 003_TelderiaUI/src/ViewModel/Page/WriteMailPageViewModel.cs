@@ -272,8 +272,8 @@ namespace Telderia.UI.ViewModel.Page
             };
             // Drafts are always saved into this folder id, whatever folder the acted mail came
             // from.
-            parameters.Mail.FolderId = "500001";
-            parameters.MailHeader.FolderId = "500001";
+            parameters.Mail.FolderId = Constants.FOLDER_DRAFT;
+            parameters.MailHeader.FolderId = Constants.FOLDER_DRAFT;
             // When a draft is edited, its id is reused so the saved draft replaces it instead of
             // adding a new one; a reply or forward saved as a draft is a new mail.
             if (Info.Action == SendType.Edit)
@@ -333,7 +333,7 @@ namespace Telderia.UI.ViewModel.Page
                         // A successful save of a draft opened from Drafts removes its locally
                         // cached copy, so an "_offline" one does not show up twice and a server one
                         // opens again with what was saved.
-                        if (x.Result == CallbackResults.Successful && parameters.ActedMail != null && parameters.ActedMail.FolderId == "500001")
+                        if (x.Result == CallbackResults.Successful && parameters.ActedMail != null && parameters.ActedMail.FolderId == Constants.FOLDER_DRAFT)
                             _handlersFabric.CacheHandler.DeleteMail(parameters.Mail);                        
                         _needToSave = false;
                         Deployment.Current.Dispatcher.BeginInvoke(() =>
@@ -588,9 +588,9 @@ namespace Telderia.UI.ViewModel.Page
                     case SendType.ReplyAll:
                         if (Info.Action == SendType.Reply)
                         {
-                            // For mails in folder "500000", reply goes to the sender's full
+                            // For mails in folder FOLDER_SEND, reply goes to the sender's full
                             // address. In other folders it goes to ReplyTo when that is set.
-                            if(Info.ActedMail.MailHeader.FolderId != "500000")
+                            if(Info.ActedMail.MailHeader.FolderId != Constants.FOLDER_SEND)
                             {
                                 Emails = string.IsNullOrEmpty(Info.ActedMail.MailHeader.ReplyTo)
                                 ? Info.ActedMail.MailHeader.FromFull
@@ -609,7 +609,7 @@ namespace Telderia.UI.ViewModel.Page
                             // match is by substring through Contains, not by exact address.
                             var toEmails = String.Join(";", Info.ActedMail.MailHeader.To.ParseEmailList().Where(x => !x.Contains(Account)));
                             var copyEmails = String.Join(";", Info.ActedMail.MailHeader.CC.ParseEmailList().Where(x => !x.Contains(Account)));
-                            if ((!string.IsNullOrEmpty(toEmails)) && !(Info.ActedMail.MailHeader.FolderId.Equals("500000")))
+                            if ((!string.IsNullOrEmpty(toEmails)) && !(Info.ActedMail.MailHeader.FolderId.Equals(Constants.FOLDER_SEND)))
                             {
                                 // CC is copy addresses first, then the original To addresses. For
                                 // example, CC "c@x" and To "b@x" give "c@x;b@x".
