@@ -42,7 +42,7 @@ namespace Telderia.Api.Getters
             else if (parameters.Mode == DownloadAttachMode.Inletterimage)
                 fileData = _cacheHandler.GetInletterImage(parameters.Attach.PartID);
 
-		    // An empty cached array counts as a miss; with Source Local, the cache result is
+		    // An empty cached array counts as a miss; with Source CacheOnly, the cache result is
 		    // returned even when it is null.
 		    if (fileData != null && fileData.Length != 0 || parameters.Source == DataSource.CacheOnly)
 			{
