@@ -176,7 +176,7 @@ namespace Telderia.UI.ViewModel {
                                 else href = string.Format("/cgi-bin/get_tnef_part?id={0}&ct={1}&notype=1&tnef_id={2}&mode=tnef_attach&channel", Attach.PartID, Attach.ContentType, Attach.TNEFID);
                                 
                                 
-                                href = string.Format("{0}:{1}{2}", "https://aj-https.webmail.example", "443", href);
+                                href = string.Format("{0}:{1}{2}", "https://aj-https.webmail.example", Constants.BASE_PORT_SECURE, href);
                                 string uri = string.Format("{0}&page={1}", result.ResultObject.RedirectUri, HttpUtility.UrlEncode(href));
                                 try {
                                     var webBrowserTask = new WebBrowserTask { Uri = new Uri(uri, UriKind.Absolute) };
