@@ -161,7 +161,8 @@ namespace Telderia.Stubs.MailServer
                     if (close) break;
                 }
             }
-            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is SocketException || e is System.Security.Authentication.AuthenticationException) { }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is SocketException || e is System.Security.Authentication.AuthenticationException
+                                       || e is ArgumentException) { }
             finally
             {
                 lock (_clients) _clients.Remove(client);
