@@ -201,7 +201,6 @@ namespace Telderia.UI.View.Pages
 
             if (verticalOffest > 0 && verticalOffest > _lastDelta)//Show sip
             {
-                _isAutoScroll = true;
                 _isAutoScroll = false;
                 _isSip = true;
             }
@@ -210,8 +209,6 @@ namespace Telderia.UI.View.Pages
             // going away.
             if (verticalOffest <= 0 || (verticalOffest > 0 && verticalOffest < _lastDelta))//Hide sip
             {
-                _isAutoScroll = true;
-
                 _isAutoScroll = false;
             }
             _lastDelta = verticalOffest;
