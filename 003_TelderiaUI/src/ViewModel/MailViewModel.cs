@@ -629,8 +629,8 @@ namespace Telderia.UI.ViewModel
 					endCallback();
 				}
 
-				// The async path always moves to FOLDER_INBOX and rolls back to FOLDER_SPAM, whatever folder the
-				// mail was in before.
+				// The async path always moves to FOLDER_INBOX and rolls back to FOLDER_SPAM, whatever
+				// folder the mail was in before.
 				MoveToFolder(Constants.FOLDER_INBOX);
 			}
 			currentHandler.MarkMailNotSpam(RequestContext.UiMessage, new MarkMailsParameters
