@@ -13,7 +13,7 @@ namespace Telderia.Api.Handlers
         /// Id of the bin folder. Moving to it deletes a message, and moving from it to itself
         /// removes the message permanently.
         /// </summary>
-        private const string BinFolderId = "500002";
+        private const string BinFolderId = Constants.FOLDER_BIN;
 
         public void RemoveMailsAsync(RequestContext context, MoveMailsParameters parameters, Action<CallbackResult<bool>> moveCallback)
         {

@@ -30,8 +30,8 @@ namespace Telderia.UI.ViewModel.Page
     /// </summary>
     public class MainPageViewModel : BaseViewModel
     {
-        private const string InboxId = "0";
-        private const string DraftsId = "500001";
+        private const string InboxId = Constants.FOLDER_INBOX;
+        private const string DraftsId = Constants.FOLDER_DRAFT;
         private const string SupportAddress = "support@alpha.example";
 
         private readonly ApiHandlersFabric _handlersFabric;
